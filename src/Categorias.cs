@@ -20,7 +20,7 @@ using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using SI.Bindable;
 using SI.Bindable.Events;
-using SI.Bindable.MenuTemplate;
+using static SI.Bindable.MenuTemplate;
 using SI.Core;
 using SI.Translation;
 using UnityEngine;
@@ -30,6 +30,8 @@ namespace ManagerSuite;
 
 internal static class Categorias
 {
+    // a pagina Cosmetics do menu da cabeca, guardada por Secoes ao montar o menu
+    internal static UnityEngine.AddressableAssets.AssetReferenceT<VisualTreeAsset>? PaginaCosmeticos { get; set; }
     /// <summary>
     /// One button: the category key plus its English and Portuguese titles; Portugues() decides
     /// which title is shown.

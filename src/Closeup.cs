@@ -76,7 +76,7 @@ internal static class Closeup
             if (ssi != null) {
                 h.Patch(ssi, null, new HarmonyMethod(typeof(Closeup), nameof(SetImagePostfix)) {
                     priority = Priority.Low,
-                }, null, null, null);
+                }, null, null);
                 Plugin.Registro.LogInfo("closeup: patch em ManagerCloseupShotGenerator.SetManagerCloseupImage");
             }
         } catch (Exception ex) {
@@ -97,7 +97,7 @@ internal static class Closeup
             }
             h.Patch(alvo, new HarmonyMethod(typeof(Closeup), pre) {
                 priority = Priority.Low,
-            }, null, null, null, null);
+            }, null, null, null);
             Plugin.Registro.LogInfo($"closeup: patch em {alvo.DeclaringType?.Name}.{alvo.Name}");
         } catch (Exception ex) {
             Plugin.Registro.LogError($"closeup: patch {alvo?.Name}: {ex}");
@@ -293,6 +293,12 @@ internal static class Closeup
             return null;
         if (FotoDoManagerPhoto(id)) return null;
         return Retrato.FotoAtual();
+    }
+
+    // Retrato tirou uma foto nova: leva ja para as closeups, sem esperar o meio segundo do Passo.
+    internal static void Atualizar(Texture2D foto)
+    {
+        if (foto != null) Passo(true);
     }
 
     /// <summary>

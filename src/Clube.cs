@@ -11,9 +11,9 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppSI.Bindable;
-using Il2CppSI.Bindable.Mutable;
-using Il2CppSI.Core;
+using SI.Bindable;
+using SI.Bindable.Mutable;
+using SI.Core;
 using UnityEngine;
 
 namespace ManagerSuite;

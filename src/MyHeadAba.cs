@@ -596,6 +596,9 @@ internal static class MyHeadAba {
         LerEa();
     }
 
+    // placeholder until the issue "MyHead panel" replaces it
+    internal static void Mostrar(SI.Bindable.GridSelector grade, string chave) => throw new NotImplementedException();
+
     /// <summary>
     /// The rebuild check runs before the raiz check, so a scheduled rebuild still fires once the
     /// panel is gone. A null panel means the panel has been detached, so pending edits are flushed;

@@ -11,6 +11,7 @@ using FM.UI.CentralizedInstantiation;
 using FM.UI.CharacterClothingCustomization;
 using FM.UI.Match;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 

@@ -96,7 +96,7 @@ internal static class Peso
     /// WeightMorph_02/WeightMorph_01), as ativas primeiro.</summary>
     private static List<(SkinnedMeshRenderer smr, int endo, int ecto)> Referencias(Transform boneco)
     {
-        var refs = new List<(SkinnedMeshRenderer, int, int)>();
+        var refs = new List<(SkinnedMeshRenderer smr, int endo, int ecto)>();
         // Passing true includes inactive children, so a hidden game mesh can still be chosen; the
         // later sort puts active ones first.
         foreach (var smr in boneco.GetComponentsInChildren<SkinnedMeshRenderer>(true))

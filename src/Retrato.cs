@@ -18,6 +18,7 @@ using FM.UI;
 using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace ManagerSuite;
 

@@ -7,6 +7,7 @@
 using System.Text;
 using BepInEx;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using UnityEngine.UIElements;
 
 namespace ManagerSuite;
