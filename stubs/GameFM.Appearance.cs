@@ -3,7 +3,8 @@
 // components of hair, beard and outfits, and the asset registries (chance tables of hair, beard and
 // outfit items) the indices of the appearance data point into. Plain behaviour: the controller keeps
 // the data, clamps it to its registries, loads each chosen item's prefab through Addressables, puts
-// the copy under the avatar and colours hair and beard through their LUT material properties.
+// the copy under the avatar (its skinned renderers moved onto the avatar's bones) and colours hair
+// and beard through their LUT material properties.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -386,9 +387,26 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
             if (item?.m_assetReference != null)
             {
                 GameObject prefab = Addressables.LoadAssetAsync<GameObject>(item.m_assetReference.RuntimeKey).WaitForCompletion();
-                if (prefab != null) { copia = Instantiate(prefab, ao.transform); copia.name = prefab.name; }
+                if (prefab != null) { copia = Instantiate(prefab, ao.transform); copia.name = prefab.name; Religar(ao, copia); }
             }
             ao.SetPart(slot, copia);
+        }
+
+        /// <summary>A part's skinned renderers move onto the avatar's own bones (same names); the
+        /// skeleton the part was authored on is dropped.</summary>
+        private void Religar(AppearanceObject ao, GameObject copia)
+        {
+            var ossos = new Dictionary<string, Transform>();
+            foreach (var t in GetComponentsInChildren<Transform>(true))
+                if (t.name.StartsWith("Character_") && !t.IsChildOf(ao.transform)) ossos.TryAdd(t.name, t);
+            foreach (var smr in copia.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            {
+                Transform[] b = smr.bones;
+                for (int i = 0; i < b.Length; i++) if (b[i] != null && ossos.TryGetValue(b[i].name, out var o)) b[i] = o;
+                smr.bones = b;
+                if (smr.rootBone != null && ossos.TryGetValue(smr.rootBone.name, out var r)) smr.rootBone = r;
+            }
+            foreach (Transform f in copia.transform) if (f.name.StartsWith("Character_")) Destroy(f.gameObject);
         }
 
         /// <summary>Applies the current data to the avatar, then calls onDone.</summary>

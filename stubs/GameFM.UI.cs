@@ -2,9 +2,11 @@
 // the close-up shot generator (the faces shown on the manager screens) and its helper that reads an
 // appearance out of character settings, the close-up camera menu events, and the other FM.* UI,
 // cloth and database namespaces the plug-in imports. Plain behaviour: the editor edits the
-// controller's data and saves it; the generator queues requests, takes one per frame with its rig
-// avatar and a camera, caches the texture per manager id and hands it to the waiting callbacks.
+// controller's data (its grids' binding paths set the avatar's indices) and saves it; the generator
+// queues requests, takes one per frame with its rig avatar and a camera, caches the texture per
+// manager id and hands it to the waiting callbacks.
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using FM.Graphics;
 using FM.Graphics.CharacterBuilder.AppearanceController;
@@ -137,6 +139,44 @@ namespace FM.UI
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ClosePanel() => m_panelOpen = false;
+
+        /// <summary>The editor's grids: binding path -> the appearance field its selected row sets.</summary>
+        public static readonly Dictionary<string, string> Selections = new()
+        {
+            ["manager.attiretop"] = "OutfitTorsoIndex", ["manager.attirebottom"] = "OutfitLegsIndex",
+            ["manager.attireshoes"] = "OutfitFeetIndex", ["hairselection"] = "HairIndex",
+            ["manager.headfacialhairstyle"] = "FacialHairIndex", ["manager.headnosestyle"] = "NoseIndex",
+            ["manager.headmouthstyle"] = "MouthIndex", ["manager.headfaceshapestyle"] = "FaceShapeIndex",
+            ["manager.headeyeshapestyle"] = "EyeShapeIndex", ["manager.headeyebrowstyle"] = "EyebrowIndex",
+            ["manager.headeyeglassesstyle"] = "GlassesIndex", ["manager.headlipstickstyle"] = "MakeupIndex",
+        };
+        private Bindings vinculadas;
+
+        /// <summary>Publishes the avatar's indices on the editor's binding paths (no change event) and,
+        /// the first time, listens to them: a new row goes into the avatar's data and is applied.</summary>
+        public void BindSelections(Bindings bindings)
+        {
+            foreach (var (caminho, campo) in Selections)
+            {
+                if (vinculadas != bindings)
+                    bindings.Bind(caminho, this, new Bindings.ValueChangedCallback((System.Action<Bindings.Key, TypedValue>)((_, v) => OnSelection(campo, v.AsInt()))));
+                var k = Bindings.GetKey(caminho);
+                if (m_appearanceController != null)
+                    bindings.Set(ref k, TypedValue.Create((int)typeof(AppearanceData).GetField(campo).GetValue(m_appearanceController.m_currentAppearanceData)), Bindings.SetFlags.None);
+            }
+            vinculadas = bindings;
+        }
+
+        private void OnSelection(string campo, int indice)
+        {
+            if (campo == "HairIndex") { OnHairSelectionChanged(indice); return; }
+            if (campo == "FacialHairIndex") { OnFacialHairSelectionChanged(indice); return; }
+            if (m_appearanceController == null) return;
+            object d = m_appearanceController.m_currentAppearanceData;
+            typeof(AppearanceData).GetField(campo).SetValue(d, indice);
+            m_appearanceController.SetAppearanceData((AppearanceData)d);
+            m_appearanceController.ApplyUpdates(null);
+        }
     }
 
     /// <summary>Makes the close-up face pictures of managers, one request per frame, cached per id.</summary>

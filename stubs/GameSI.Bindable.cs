@@ -236,11 +236,30 @@ namespace SI.Bindable
             m_selectionIndexKey = bindings.Bind(path, this, m_callback);
         }
 
+        /// <summary>The table the cells take their images from (row value = row of the table).</summary>
+        public SI.Core.DataCollection m_dataCollection;
+
+        /// <summary>Shows one cell per item (its image from the table's first Images column); a
+        /// click on a cell selects it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetList(Il2CppSystem.Collections.IList list)
         {
             m_items = list;
             if (m_selectedIndex >= ItemCount) m_selectedIndex = -1;
+            Clear();
+            SI.Core.StringDataSet imagens = null;
+            for (int i = 0; m_dataCollection?.ColumnData != null && i < m_dataCollection.ColumnData.Count && imagens == null; i++)
+                if (m_dataCollection.ColumnData[i] is SI.Core.StringDataSet s && s.Name.StartsWith("Images")) imagens = s;
+            for (int i = 0; i < ItemCount; i++)
+            {
+                int linha = (list[i] as TypedValue)?.AsInt() ?? i, pos = i;
+                var celula = new VisualElement { name = "grid-cell" };
+                var imagem = new SI.UI.Image();
+                celula.Add(imagem);
+                Add(celula);
+                celula.RegisterCallback<ClickEvent>((System.Action<ClickEvent>)(_ => OnSelectionChanged(pos, celula, true, true)));
+                imagem.SetImage(imagens != null && linha >= 0 && linha < imagens.Count ? imagens.m_rows[linha] : null, null);
+            }
         }
 
         /// <summary>A cell was chosen: marks it, and with updateBinding writes the index to the binding.</summary>
@@ -314,6 +333,8 @@ namespace SI.Bindable
         public Il2CppReferenceArray<MenuTemplate.MenuData> m_items;
         /// <summary>One element per non-null item, in order, with its item.</summary>
         public readonly List<(MenuTemplate.MenuData item, SIText choice)> m_choices = new();
+        /// <summary>Called with the item of a clicked choice (the menu's owner raises its events).</summary>
+        public System.Action<MenuTemplate.MenuData> m_onChoice;
 
         public SIMenu() { }
 
@@ -331,6 +352,7 @@ namespace SI.Bindable
                 var item = data[i];
                 if (item == null) continue;
                 var el = new SIText { name = item.m_style ?? "", text = item.m_label.GetTranslatedString() };
+                el.RegisterCallback<ClickEvent>((System.Action<ClickEvent>)(_ => m_onChoice?.Invoke(item)));
                 Add(el);
                 m_choices.Add((item, el));
             }

@@ -24,4 +24,14 @@ public class InicioTests
         Assert.True(Patchado(AccessTools.Method(typeof(GridSelector), "SetList"), "tellaren.managersuite.categorias"));
         Assert.True(Patchado(AccessTools.Method(typeof(AppearanceController), "SetHairIndex"), "tellaren.managersuite.diagcabelo"));
     }
+
+    [Fact]
+    public void OInicioRodaQuadrosSemErro()
+    {
+        _ = Jogo.Pasta;
+        UnityEngine.Quadros.Rodar(60);
+        // Lines caused by the placeholders (NotImplementedException) aside.
+        var erros = Jogo.Linhas("").Where(l => (l.StartsWith("[Error]") || l.StartsWith("[Fatal]")) && !l.Contains("NotImplementedException"));
+        Assert.Empty(erros);
+    }
 }

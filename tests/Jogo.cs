@@ -1,6 +1,7 @@
 // The tests' host: plays BepInEx once per test run. The plug-in DLL is copied into a fresh
 // BepInEx/plugins folder under a temporary game root and loaded from there by the stand-in
-// chainloader, so Plugin.Pasta is that folder, as in the game.
+// chainloader, so Plugin.Pasta is that folder, as in the game; then the stand-in world is built.
+// Log holds the plug-in's lines and the errors thrown by Update methods.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,7 +39,9 @@ internal static class Jogo
         Directory.CreateDirectory(destino);
         File.Copy(Path.Combine(AppContext.BaseDirectory, "plugin", "ManagerSuite.dll"), Path.Combine(destino, "ManagerSuite.dll"));
         BepInEx.Logging.Logger.LinhaRecebida += e => { lock (Log) Log.Add($"[{e.Level}] {e.Data}"); };
+        UnityEngine.Quadros.Erro += s => { lock (Log) Log.Add("[Error] " + s); };
         IL2CPPChainloader.Instance.CarregarPasta(Paths.PluginPath);
+        GameStubs.Mundo.Construir();
         return destino;
     }
 
