@@ -291,8 +291,14 @@ namespace GameStubs
             foreach (var s in Elementos().OfType<Slider>())
             {
                 bool casa = s.name == nome;
+                // the nearest texts around the slider are its title
                 for (var p = s.parent; !casa && p != null && p != s.panel?.visualTree; p = p.parent)
-                    casa = p.Query<TextElement>().ToList().Any(t => !s.Contains(t) && t.text != null && t.text.IndexOf(nome, StringComparison.OrdinalIgnoreCase) >= 0);
+                {
+                    var textos = p.Query<TextElement>().ToList().Where(t => !s.Contains(t) && !string.IsNullOrEmpty(t.text)).ToList();
+                    if (textos.Count == 0) continue;
+                    casa = textos.Any(t => t.text.IndexOf(nome, StringComparison.OrdinalIgnoreCase) >= 0);
+                    break;
+                }
                 if (!casa) continue;
                 s.value = valor;
                 Quadros.Rodar(2);
@@ -483,7 +489,13 @@ namespace GameStubs
             foreach (var doc in UnityEngine.Object.FindObjectsOfType<UIDocument>())
                 if (doc.isActiveAndEnabled && doc.rootVisualElement.panel != null)
                     foreach (var e in doc.rootVisualElement.panel.visualTree.Query<VisualElement>().ToList())
-                        if (e.resolvedStyle.display != DisplayStyle.None) yield return e;
+                        if (Mostrado(e)) yield return e;
+        }
+
+        private static bool Mostrado(VisualElement e)
+        {
+            for (var x = e; x != null; x = x.parent) if (x.resolvedStyle.display == DisplayStyle.None) return false;
+            return true;
         }
 
         private static string Desc(Texture t) => t == null ? "no image" : $"'{t.name}' {t.width}x{t.height}";
