@@ -1,11 +1,13 @@
 /*
  * Builds a two-tab slider panel: the first tab edits float config entries for the head overlay and
  * eyes, the second edits per-accessory offsets held by AjusteMyHead. Montar creates every control
- * once, and raiz stays null if any part fails. TrocarAba and TrocarPeca first flush pending edits,
- * then switch what is shown and reload stored values. On each call, Passo compares every visible
- * slider with its last known value, sets a pending flag and stamps mudouEm, and calls Gravar once
- * Espera seconds pass with no further change. Writing head config sets remontarEm, and a later
- * Passo call fires the rebuild; all state is static, so only one panel exists at a time.
+ * once, and raiz stays null if any part fails. Mostrar shows it alone on the face-paint page for the
+ * MyHead key, hiding the page's other children, and gives them back for any other key. TrocarAba
+ * and TrocarPeca first flush pending edits, then switch what is shown and reload stored values. On
+ * each call, Passo compares every visible slider with its last known value, sets a pending flag and
+ * stamps mudouEm, and calls Gravar once Espera seconds pass with no further change. Writing head
+ * config sets remontarEm, and a later Passo call fires the rebuild; all state is static, so only
+ * one panel exists at a time.
  */
 using System;
 using System.Collections.Generic;
@@ -596,8 +598,38 @@ internal static class MyHeadAba {
         LerEa();
     }
 
-    // placeholder until the issue "MyHead panel" replaces it
-    internal static void Mostrar(SI.Bindable.GridSelector grade, string chave) => throw new NotImplementedException();
+    /// <summary>
+    /// Called with every list the face-paint grid gets. On Chave the panel is built once, put in
+    /// the page that holds the grid and shown alone there: the page's other shown children are
+    /// hidden and kept in escondidos. Any other key hides the panel and gives them back.
+    /// </summary>
+    internal static void Mostrar(SI.Bindable.GridSelector grade, string chave) {
+        try {
+            if (chave != Chave) {
+                Esconder();
+                return;
+            }
+            if (raiz == null && !Montar()) return;
+            var pagina = Pagina(grade);
+            if (pagina == null) return;
+            if (raiz.hierarchy.parent != pagina) {
+                raiz.RemoveFromHierarchy();
+                pagina.hierarchy.Add(raiz);
+                Plugin.Registro.LogInfo($"myhead (aba): painel {(montadoNaPagina ? "levado para" : "posto em")} {pagina.GetType().Name} '{pagina.name}'");
+                montadoNaPagina = true;
+            }
+            // What is already hidden, by the game or by an earlier call, is left as it is.
+            foreach (var e in pagina.hierarchy.Children()) {
+                if (e == raiz || e.resolvedStyle.display == DisplayStyle.None) continue;
+                escondidos.Add((e, e.style.display));
+                e.style.display = DisplayStyle.None;
+            }
+            raiz.style.display = DisplayStyle.Flex;
+            LerCfg();
+            Atualizar();
+        }
+        catch (Exception e) { Aviso($"mostrar: {e.Message}"); }
+    }
 
     /// <summary>
     /// The rebuild check runs before the raiz check, so a scheduled rebuild still fires once the

@@ -288,23 +288,21 @@ namespace GameStubs
         /// <summary>Moves the slider titled (or named) nome on the active screens.</summary>
         public static string Barra(string nome, float valor)
         {
+            Slider achado = null;
+            int perto = int.MaxValue;
             foreach (var s in Elementos().OfType<Slider>())
             {
                 bool casa = s.name == nome;
-                // the nearest texts around the slider are its title
-                for (var p = s.parent; !casa && p != null && p != s.panel?.visualTree; p = p.parent)
-                {
-                    var textos = p.Query<TextElement>().ToList().Where(t => !s.Contains(t) && !string.IsNullOrEmpty(t.text)).ToList();
-                    if (textos.Count == 0) continue;
-                    casa = textos.Any(t => t.text.IndexOf(nome, StringComparison.OrdinalIgnoreCase) >= 0);
-                    break;
-                }
-                if (!casa) continue;
-                s.value = valor;
-                Quadros.Rodar(2);
-                return $"slider '{nome}' = {s.value}";
+                // the slider nearest to a text with that title is the one it names
+                int d = 0;
+                for (var p = s.parent; !casa && p != null && p != s.panel?.visualTree && d < perto; p = p.parent, d++)
+                    casa = p.Query<TextElement>().ToList().Any(t => !s.Contains(t) && t.text != null && t.text.IndexOf(nome, StringComparison.OrdinalIgnoreCase) >= 0);
+                if (casa && d < perto) (achado, perto) = (s, d);
             }
-            return $"slider: none titled '{nome}'";
+            if (achado == null) return $"slider: none titled '{nome}'";
+            achado.value = valor;
+            Quadros.Rodar(2);
+            return $"slider '{nome}' = {achado.value}";
         }
 
         /// <summary>The editor's Confirm: the appearance is saved, the profile picture marked dirty, the panel closed.</summary>

@@ -90,14 +90,14 @@ namespace ManagerHeads
             P?.Log.LogInfo($"profile '{perfil}'");
         }
 
-        /// <summary>Puts the head on every avatar of the user that lacks one (all of them when force is set).</summary>
+        /// <summary>Puts the head on every avatar of the user (SelfPlayer, or the editor's) that lacks one (all of them when force is set).</summary>
         public void Scan(bool force)
         {
             if (perfil == null) ScanProfile();
             int n = 0;
             foreach (var ac in UnityEngine.Object.FindObjectsOfType<AppearanceController>())
             {
-                if (ac == null || ac.Role != CharacterRole.SelfPlayer) continue;
+                if (ac == null || (ac.Role != CharacterRole.SelfPlayer && ac.UsageContext != CharacterUsageContext.Editor)) continue;
                 var osso = Achar(ac.transform, "Character_Head");
                 if (osso == null) continue;
                 var ja = Cabecas(ac.transform).ToList();
@@ -109,7 +109,7 @@ namespace ManagerHeads
             if (n > 0) P?.Log.LogInfo($"head '{perfil}' put on {n} avatar(s)");
         }
 
-        /// <summary>Takes every head off and gives the game's head back.</summary>
+        /// <summary>Takes every head off the avatars.</summary>
         public void RestoreAll()
         {
             int n = 0;

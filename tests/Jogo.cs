@@ -9,6 +9,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 
@@ -40,10 +41,17 @@ internal static class Jogo
         File.Copy(Path.Combine(AppContext.BaseDirectory, "plugin", "ManagerSuite.dll"), Path.Combine(destino, "ManagerSuite.dll"));
         BepInEx.Logging.Logger.LinhaRecebida += e => { lock (Log) Log.Add($"[{e.Level}] {e.Data}"); };
         UnityEngine.Quadros.Erro += s => { lock (Log) Log.Add("[Error] " + s); };
+        // The MyHead stand-in is installed too, switched off until a test turns Manager/Enabled on.
+        myHead = ((BasePlugin)IL2CPPChainloader.Instance.Carregar(typeof(ManagerHeads.MyHeadPlugin)).Instance).Config;
+        myHead.Bind("Manager", "Enabled", true).Value = false;
         IL2CPPChainloader.Instance.CarregarPasta(Paths.PluginPath);
         GameStubs.Mundo.Construir();
         return destino;
     }
+
+    private static ConfigFile myHead;
+    /// <summary>The stand-in MyHead's config.</summary>
+    internal static ConfigFile MyHead { get { _ = Pasta; return myHead; } }
 
     internal static string[] Linhas(string trecho) { lock (Log) return Log.Where(l => l.Contains(trecho)).ToArray(); }
 }
