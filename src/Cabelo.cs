@@ -557,11 +557,11 @@ internal static class Cabelo
         var triTudo = parte.Tri;
         // Strands are pushed under the hat only when a hat file exists and CabeloCurtoChapeu
         // returns null.
-        if (pac.Peca == "cabelo" && controleHosp != null && Acessorios.ArquivoChapeu(controleHosp) != null && Acessorios.CabeloCurtoChapeu(controleHosp) == null)
+        if (pac.Peca == "cabelo" && controleHosp != null)
         {
             try
             {
-                var chapeu = Acessorios.ChapeuMontado(controleHosp);
+                var chapeu = Acessorios.ArquivoChapeu(controleHosp) != null && Acessorios.CabeloCurtoChapeu(controleHosp) == null ? Acessorios.ChapeuMontado(controleHosp) : null;
                 if (chapeu.HasValue)
                 {
                     // 2 mm margin and no distance limit, so every point outside the shell is
@@ -588,6 +588,8 @@ internal static class Cabelo
         // flow-tangent block below verts still matches ehTouca in length.
         if (comTouca && !shaderProprio)
             triCartoes = Tenis.Juntar(triCartoes, Tenis.LadoDeDentro(ref verts, ref normais, ref uv, ref pesos, triCartoes));
+        // the back faces LadoDeDentro appended are card vertices: ehTouca grows with verts, false
+        Array.Resize(ref ehTouca, verts.Length);
 
         malha.vertices = verts;
         malha.normals = normais;
@@ -709,6 +711,7 @@ internal static class Cabelo
             Anfitriao.Ligar(smr, achado, comRaiz && raizDoHosp ? 0 : -1, antes.Length - 1, antes.Length, cartoes.Length > 1 ? antes.Length + 1 : -1, log);
         else if (hosp != null)
             Anfitriao.Esconder(smr, hosp, log);
+        log.AppendLine(Fisica.Aplicar(obj, smr, verts, pesos, ParaArray(ossos), ParaArray(bindposes), ehTouca, raiz));
         // The mesh, and on the custom path each material, are registered with the created object.
         Posses.Guardar(obj, malha);
         if (ea)

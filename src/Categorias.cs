@@ -849,11 +849,12 @@ internal static class Categorias
     }
 
     /// <summary>
-    /// Hidden from every button: the image named FMManagerSuite_Peca1, pack images whose .fmcloth
-    /// is missing, and images LogosGrade.Vazia reports.
+    /// Hidden from every button: the torso image FMManagerSuite_Peca1 while roupas/tronco.fmcloth is
+    /// missing, pack images whose .fmcloth is missing, and images LogosGrade.Vazia reports.
     /// </summary>
     private static bool Oculta(string imagem)
-        => imagem == "FMManagerSuite_Peca1" || SemPacote(imagem) || LogosGrade.Vazia(imagem);
+        => imagem == "FMManagerSuite_Peca1" && !File.Exists(Caminhos.C(Plugin.Pasta, "roupas", "tronco.fmcloth"))
+           || SemPacote(imagem) || LogosGrade.Vazia(imagem);
 
     /// <summary>
     /// Refilters every lapel badge grid, then puts each one's selection back on the chosen logo

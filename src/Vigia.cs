@@ -5,6 +5,12 @@
  * SelfPlayer first, then the editor's Default avatar. The user's appearance is written to the
  * save's aparencia_usuario.txt, so a rig built later from the same appearance (a portrait) is
  * recognised as the user's. With diagnostics on, the avatar's meshes are exported a few per frame.
+ * It also dresses the user's avatar: each piece kind in Tipos maps the avatar's pick to a package
+ * under wardrobe/, read and pre-decoded when its key (file, date, colour, signatures) changes, built
+ * once its textures are ready, and taken off, with the game renderers it hid shown again, when the
+ * pick goes back to a game item. The portrait rig of the user gets the same pieces while it is
+ * photographed. The save's portrait_signature.txt keeps the look of the last photo, so a look
+ * changed since then gets a new photo at start.
  */
 using System;
 using System.Collections.Generic;
@@ -71,10 +77,15 @@ internal class Vigia : MonoBehaviour
             procurarEm = Time.unscaledTime + 0.5f;
             Passo("procurar", Procurar);
         }
-        if (fotoPendente && !chutado)
+        Passo("vestir", MontarProntas);
+        // as fotos saem com o visual ja montado no boneco: a do Confirm e, no inicio de cada save, a
+        // de um visual que mudou desde a ultima foto
+        if ((fotoPendente || usuario != null && conferidoEm != Saves.Pasta) && !chutado && !vestidas.Values.Any(v => v.Pendente))
         {
+            bool confirm = fotoPendente;
             fotoPendente = false;
-            Passo("foto", () => Retrato.CapturarAgora("Confirm no editor"));
+            conferidoEm = Saves.Pasta;
+            Passo("foto", () => { if (confirm || Visual() != VisualDaFoto()) Fotografar(confirm ? "Confirm no editor" : "o visual mudou desde a ultima foto"); });
         }
         Passo("teclas", Teclas);
         Passo("anfitriao", Anfitriao.Passo);
@@ -111,6 +122,7 @@ internal class Vigia : MonoBehaviour
 
     private static void Procurar()
     {
+        bool tudo = chutado;
         chutado = false;
         AppearanceController achado = null;
         foreach (var ac in FindObjectsOfType<AppearanceController>())
@@ -125,13 +137,19 @@ internal class Vigia : MonoBehaviour
         }
         if (achado != usuario)
         {
+            // as pecas ficam no boneco novo, nao no antigo
+            foreach (var v in vestidas.Values) { Tirar(v); v.Chave = null; }
             usuario = achado;
             exportar = achado != null;
             Plugin.Registro.LogInfo(achado != null
                 ? $"vigia: boneco do usuario {achado.Role}/{achado.UsageContext} '{achado.gameObject.name}'"
                 : "vigia: boneco do usuario saiu");
         }
-        if (usuario != null) GuardarAparencia(usuario);
+        if (usuario == null) return;
+        GuardarAparencia(usuario);
+        Conferir(usuario, tudo);
+        foreach (var v in vestidas.Values)
+            if (v.Peca?.Raiz != null) Tronco.SincronizarMaos(v.Peca.Raiz, v.Peca.Raiz.transform.parent);
     }
 
     // A aparencia do boneco em texto: os campos simples de m_currentAppearanceData, como Closeup compara.
@@ -197,9 +215,188 @@ internal class Vigia : MonoBehaviour
     }
     private static bool fotoPendente;
 
-    // placeholder until the issue "Dressing the avatar: torso, hair and beard, the portrait rig" replaces it
-    internal static void EsconderNaTroca(GameObject peca) => throw new NotImplementedException();
-    internal bool RetratoVestido(AppearanceController ac) => throw new NotImplementedException();
-    internal void VestirRetrato(AppearanceController ac) => throw new NotImplementedException();
-    internal void LimparRetrato(AppearanceController ac) => throw new NotImplementedException();
+    // ---- vestir: as pecas do Provador no boneco do usuario e no boneco de retrato dele ----
+
+    /// <summary>
+    /// A kind of piece: the file the avatar picked (relative to wardrobe/, null for a game item), the
+    /// editor's colour for Ajuste.Tinta, what else its build depends on, and the builder. Its
+    /// settings are wardrobe/&lt;Nome&gt;.ini. A later kind (loose pieces, accessories, faces) is one more
+    /// line in Tipos.
+    /// </summary>
+    private sealed record Tipo(string Nome, Func<AppearanceController, string> Arquivo, Func<AppearanceController, Color?> Tinta,
+        Func<AppearanceController, Pacote, string> Assinatura, Func<AppearanceOutfitObject, Pacote, Ajuste, Tenis.Resultado> Montar);
+
+    private static readonly Tipo[] Tipos =
+    {
+        // a linha de tronco que o Catalogo acrescenta e o roupas/tronco.fmcloth
+        new("tronco", ac => Catalogo.Pronto && ac.OutfitTorsoIndex == Catalogo.IndiceTorso ? "tronco.fmcloth" : null, null, null, Tronco.Aplicar),
+        new("cabelo", Fios.ArquivoCabelo, ac => Fios.CorCabelo(ac), Fio("cabelo"), Cabelo.Aplicar),
+        new("barba", Fios.ArquivoBarba, ac => Fios.CorBarba(ac), Fio("barba"), Cabelo.Aplicar),
+    };
+
+    // o cabelo muda com o modo das teclas, com o hospedeiro do jogo e com os ajustes do MyHead
+    private static Func<AppearanceController, Pacote, string> Fio(string qual) =>
+        (ac, pac) => Cabelo.AssinaturaModo() + "|" + Anfitriao.Assinatura(ac, qual) + "|" + AjusteMyHead.Assinatura(pac);
+
+    /// <summary>A built piece: its root and the game renderers it hid, shown again when it comes off.</summary>
+    private sealed class Peca { public GameObject Raiz; public readonly List<Renderer> Escondidos = new(); }
+
+    /// <summary>
+    /// One kind on the user's avatar: Chave decides a rebuild, Visual is the part of it a photo shows;
+    /// the package stays read while its file is unchanged, and Pendente waits for its textures.
+    /// </summary>
+    private sealed class Vestida
+    {
+        public string Chave, Visual, Arquivo;
+        public DateTime Data;
+        public Pacote Pac;
+        public Ajuste Aj;
+        public bool Pendente;
+        public Peca Peca;
+    }
+    private static readonly Dictionary<string, Vestida> vestidas = new();
+
+    // Le o que mudou (ou tudo, depois de Chutar) e deixa pendente; MontarProntas monta.
+    private static void Conferir(AppearanceController ac, bool tudo)
+    {
+        foreach (var t in Tipos)
+        {
+            if (!vestidas.TryGetValue(t.Nome, out var v)) vestidas[t.Nome] = v = new Vestida();
+            try
+            {
+                var arq = t.Arquivo(ac);
+                if (arq == null)
+                {
+                    if (v.Peca != null) Plugin.Registro.LogInfo($"vigia: {t.Nome} do Provador tirado (peca do jogo de volta)");
+                    Tirar(v);
+                    v.Chave = v.Visual = null; v.Pac = null; v.Pendente = false;
+                    continue;
+                }
+                var caminho = Caminhos.C(Plugin.Pasta, "roupas", arq);
+                var ini = Caminhos.C(Plugin.Pasta, "roupas", t.Nome + ".ini");
+                var data = File.GetLastWriteTimeUtc(caminho);
+                var tinta = t.Tinta?.Invoke(ac);
+                var visual = $"{t.Nome}={arq}|{data.Ticks}|{File.GetLastWriteTimeUtc(ini).Ticks}|{tinta}";
+                string Chave() => visual + "|" + t.Assinatura?.Invoke(ac, v.Pac);
+                // a peca montada sumiu com a peca do jogo em que estava
+                bool sumiu = v.Peca != null && v.Peca.Raiz == null;
+                if (!tudo && !sumiu && Chave() == v.Chave) continue;
+                v.Visual = visual;
+                if (v.Pac == null || v.Arquivo != caminho || v.Data != data)
+                {
+                    v.Pac = null; v.Arquivo = caminho; v.Data = data;
+                    try { v.Pac = Pacote.Ler(caminho); }
+                    catch (Exception e)
+                    {
+                        Tirar(v); v.Pendente = false; v.Chave = Chave();
+                        Plugin.Registro.LogWarning($"vigia: {t.Nome}: pacote {caminho} recusado: {e.Message}");
+                        continue;
+                    }
+                    Tenis.PreCarregar(v.Pac);
+                }
+                v.Aj = Ajuste.Ler(ini);
+                v.Aj.Tinta = tinta;
+                v.Chave = Chave();
+                v.Pendente = true;
+            }
+            catch (Exception e) { Plugin.Registro.LogWarning($"vigia: {t.Nome}: {e.Message}"); }
+        }
+    }
+
+    // as pecas cujas texturas ja estao decodificadas: a velha sai, a nova entra
+    private static void MontarProntas()
+    {
+        foreach (var t in Tipos)
+        {
+            if (!vestidas.TryGetValue(t.Nome, out var v) || !v.Pendente || !Tenis.Pronto(v.Pac)) continue;
+            v.Pendente = false;
+            Tirar(v);
+            if (UltimoUsuario != null) v.Peca = Montar(UltimoUsuario, t, v.Pac, v.Aj);
+        }
+    }
+
+    // o tronco do boneco: a roupa do jogo que nao e de pernas nem de pes (Tronco acha as pernas ao lado dela)
+    private static AppearanceOutfitObject Torso(AppearanceController ac) =>
+        ac.GetComponentsInChildren<AppearanceOutfitObject>(true)
+            .FirstOrDefault(o => o != null && !o.gameObject.name.Contains("_Legs") && !o.gameObject.name.Contains("_Feet"));
+
+    /// <summary>
+    /// Builds one piece on an avatar and logs what the builder returned. The game renderers the build
+    /// hides (a snapshot before and after, plus legs and feet of full-body packages and the head of
+    /// FC-head ones) become the piece's own, shown again by Tirar; so do the parts EsconderNaTroca hid.
+    /// </summary>
+    private static Peca Montar(AppearanceController ac, Tipo t, Pacote pac, Ajuste aj)
+    {
+        var torso = Torso(ac);
+        if (torso == null) { Plugin.Registro.LogWarning($"vigia: {t.Nome}: '{ac.gameObject.name}' sem tronco do jogo"); return null; }
+        var antes = ac.GetComponentsInChildren<Renderer>(true).Where(r => r != null && (!r.forceRenderingOff || naTroca.Contains(r))).ToList();
+        Tenis.Resultado res;
+        try { res = t.Montar(torso, pac, aj); }
+        catch (Exception e) { res = new Tenis.Resultado { Texto = e.ToString() }; }
+        if (res.Raiz == null) { Plugin.Registro.LogWarning($"vigia: {t.Nome} '{pac.Origem}' nao montado em '{ac.gameObject.name}': {res.Texto}"); return null; }
+        var p = new Peca { Raiz = res.Raiz };
+        if (pac.CorpoInteiro) Tronco.EsconderPernasEPes(ac.transform, p.Escondidos);
+        if (pac.CabecaFc) Tronco.EsconderCabeca(ac.transform, p.Escondidos);
+        p.Escondidos.AddRange(antes.Where(r => r != null && r.forceRenderingOff && !p.Escondidos.Contains(r)));
+        naTroca.RemoveAll(r => r == null || p.Escondidos.Contains(r));
+        Plugin.Registro.LogInfo($"vigia: {t.Nome} '{pac.Origem}' montado em '{ac.gameObject.name}' ({p.Escondidos.Count} renderizador(es) do jogo escondidos)\n{res.Texto.TrimEnd()}\n{Peso.Preparar(res.Raiz.GetComponent<SkinnedMeshRenderer>(), torso.transform)}");
+        return p;
+    }
+
+    // tira a peca e mostra de novo o que ela escondeu, menos o que outra peca viva ainda esconde
+    private static void Tirar(Peca p, IEnumerable<Peca> outras)
+    {
+        if (p == null) return;
+        if (p.Raiz != null) Destroy(p.Raiz);
+        foreach (var r in p.Escondidos)
+            if (r != null && !outras.Any(o => o != null && o.Escondidos.Contains(r))) r.forceRenderingOff = false;
+    }
+    private static void Tirar(Vestida v)
+    {
+        Tirar(v.Peca, vestidas.Values.Where(x => x != v).Select(x => x.Peca));
+        v.Peca = null;
+    }
+
+    // pecas do jogo postas sob uma solta: somem ja; a solta montada nelas as leva como suas
+    private static readonly List<Renderer> naTroca = new();
+    internal static void EsconderNaTroca(GameObject peca)
+    {
+        foreach (var r in peca.GetComponentsInChildren<Renderer>(true))
+            if (r != null && !r.forceRenderingOff) { r.forceRenderingOff = true; naTroca.Add(r); }
+    }
+
+    // boneco de retrato (instance id) -> as pecas vestidas nele
+    private static readonly Dictionary<int, List<Peca>> retratos = new();
+
+    internal bool RetratoVestido(AppearanceController ac) => ac != null && retratos.ContainsKey(ac.GetInstanceID());
+
+    /// <summary>Dresses the user's portrait rig with the packages the user's avatar wears.</summary>
+    internal void VestirRetrato(AppearanceController ac)
+    {
+        LimparRetrato(ac);
+        var pecas = retratos[ac.GetInstanceID()] = new List<Peca>();
+        foreach (var t in Tipos)
+            if (vestidas.TryGetValue(t.Nome, out var v) && v.Pac != null && Montar(ac, t, v.Pac, v.Aj) is { } p) pecas.Add(p);
+        Plugin.Registro.LogInfo($"vigia: boneco de retrato '{ac.gameObject.name}' vestido com {pecas.Count} peca(s) do Provador");
+    }
+
+    internal void LimparRetrato(AppearanceController ac)
+    {
+        if (ac == null || !retratos.Remove(ac.GetInstanceID(), out var pecas)) return;
+        for (int i = pecas.Count - 1; i >= 0; i--) Tirar(pecas[i], pecas.Take(i));
+        Plugin.Registro.LogInfo($"vigia: boneco de retrato '{ac.gameObject.name}' sem as pecas do Provador");
+    }
+
+    // o visual que uma foto mostra: o que esta montado no boneco do usuario
+    private static string Visual() => string.Join("\n", vestidas.Values.Where(v => v.Peca != null).Select(v => v.Visual));
+    private static string ArqAssinatura => Saves.Arquivo("portrait_signature.txt");
+    private static string VisualDaFoto() => File.Exists(ArqAssinatura) ? File.ReadAllText(ArqAssinatura) : "";
+    // a pasta do save em que o visual da foto ja foi conferido nesta sessao
+    private static string conferidoEm;
+
+    private static void Fotografar(string motivo)
+    {
+        Retrato.CapturarAgora(motivo);
+        File.WriteAllText(ArqAssinatura, Visual());
+    }
 }

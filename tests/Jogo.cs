@@ -45,6 +45,8 @@ internal static class Jogo
         myHead = ((BasePlugin)IL2CPPChainloader.Instance.Carregar(typeof(ManagerHeads.MyHeadPlugin)).Instance).Config;
         myHead.Bind("Manager", "Enabled", true).Value = false;
         IL2CPPChainloader.Instance.CarregarPasta(Paths.PluginPath);
+        // the hair list is read when the world's registries are first prepared
+        Pacotes.Fios(Path.Combine(destino, "wardrobe"));
         GameStubs.Mundo.Construir();
         return destino;
     }
