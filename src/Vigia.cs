@@ -169,8 +169,9 @@ internal class Vigia : MonoBehaviour
     private static void GuardarAparencia(AppearanceController ac)
     {
         var a = Aparencia(ac);
-        if (a == aparenciaGravada) return;
-        aparenciaGravada = a;
+        // por save: a pasta nova recebe a aparencia mesmo sem ela mudar
+        if (Saves.Pasta + "\n" + a == aparenciaGravada) return;
+        aparenciaGravada = Saves.Pasta + "\n" + a;
         File.WriteAllText(Saves.Arquivo("aparencia_usuario.txt"), a);
     }
 
