@@ -557,11 +557,11 @@ internal static class Cabelo
         var triTudo = parte.Tri;
         // Strands are pushed under the hat only when a hat file exists and CabeloCurtoChapeu
         // returns null.
-        if (pac.Peca == "cabelo" && controleHosp != null)
+        if (pac.Peca == "cabelo" && controleHosp != null && Acessorios.ArquivoChapeu(controleHosp) != null && Acessorios.CabeloCurtoChapeu(controleHosp) == null)
         {
             try
             {
-                var chapeu = Acessorios.ArquivoChapeu(controleHosp) != null && Acessorios.CabeloCurtoChapeu(controleHosp) == null ? Acessorios.ChapeuMontado(controleHosp) : null;
+                var chapeu = Acessorios.ChapeuMontado(controleHosp);
                 if (chapeu.HasValue)
                 {
                     // 2 mm margin and no distance limit, so every point outside the shell is

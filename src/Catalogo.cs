@@ -205,7 +205,7 @@ internal static class Catalogo
             foreach (OutfitsRegistry r in Resources.FindObjectsOfTypeAll<OutfitsRegistry>())
             {
                 if (r == null || r.name != NomeRegistro) continue;
-                try { Acessorios.PrepararRegistro(r); } catch (Exception ex) { Plugin.Registro.LogWarning($"acessorios: {ex.Message}"); }
+                Acessorios.PrepararRegistro(r);
                 // Runs Estender again when the registry object changed or the item is not yet in
                 // place; otherwise the existing IndiceTorso is kept.
                 if (r.Pointer != registroFeito || IndiceTorso < 0) Estender(r);

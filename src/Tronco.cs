@@ -581,7 +581,7 @@ internal static class Tronco
         malhaT.RecalculateTangents();
 
         // A failure while adding logos is only logged; the torso is still built.
-        try { Logos.Aplicar(malhaT, m, v, normM, Logos.Ossos(torso.transform), pac, false, log); }
+        try { Logos.Aplicar(malhaT, m, v, normM, Logos.Ossos(torso.transform), pac, pac.Solta == "calca", log); }
         catch (Exception e) { log.AppendLine($"  AVISO: logos: {e.Message}"); }
 
         // The new root is parented to the torso keeping its local transform and takes the shirt's
@@ -1088,7 +1088,7 @@ internal static class Tronco
         return n;
     }
     // rosto externo: malhas soltas entre os ossos (MH_Eye_*, MH_Head_*), até três níveis acima
-    private static bool DoMyHead(Transform t)
+    internal static bool DoMyHead(Transform t)
     {
         // k = 0 is the transform itself, so the transform, its parent and its grandparent are
         // checked.

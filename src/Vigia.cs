@@ -227,17 +227,32 @@ internal class Vigia : MonoBehaviour
     private sealed record Tipo(string Nome, Func<AppearanceController, string> Arquivo, Func<AppearanceController, Color?> Tinta,
         Func<AppearanceController, Pacote, string> Assinatura, Func<AppearanceOutfitObject, Pacote, Ajuste, Tenis.Resultado> Montar);
 
-    private static readonly Tipo[] Tipos =
+    private static readonly Tipo[] Tipos = new Tipo[]
     {
         // a linha de tronco que o Catalogo acrescenta e o roupas/tronco.fmcloth
         new("tronco", ac => Catalogo.Pronto && ac.OutfitTorsoIndex == Catalogo.IndiceTorso ? "tronco.fmcloth" : null, null, null, Tronco.Aplicar),
-        new("cabelo", Fios.ArquivoCabelo, ac => Fios.CorCabelo(ac), Fio("cabelo"), Cabelo.Aplicar),
+        // o rosto do FC escolhido em Face Regions (FC), antes do cabelo, que se encaixa nele
+        new("rosto", Rostos.Arquivo, null, Rostos.Assinatura, Rostos.Montar),
+        // o cabelo que vem com o chapeu toma o lugar do escolhido; sem ele, o cabelo e apertado sob o chapeu
+        new("cabelo", ac => Acessorios.CabeloDoChapeu(ac) ?? Fios.ArquivoCabelo(ac), ac => Fios.CorCabelo(ac),
+            (ac, pac) => Fio("cabelo")(ac, pac) + "|" + Acessorios.ArquivoChapeu(ac), Cabelo.Aplicar),
         new("barba", Fios.ArquivoBarba, ac => Fios.CorBarba(ac), Fio("barba"), Cabelo.Aplicar),
-    };
+        // as soltas de roupas/soltas/, cada uma na roupa do jogo do seu lugar (top.ini, calca.ini, sapato.ini)
+        new("top", Soltas.ArquivoTop, null, null, Tronco.Aplicar),
+        new("calca", Soltas.ArquivoCalca, null, null, NaRoupa("_Legs")),
+        new("sapato", Soltas.ArquivoSapato, null, null, NaRoupa("_Feet")),
+    }.Concat(Acessorios.Pecas.Select(p => new Tipo(p, ac => Acessorios.Arquivo(ac, p), null,
+        (ac, pac) => AjusteMyHead.Assinatura(pac), (torso, pac, aj) => Acessorios.Montar(torso, pac, aj, p)))).ToArray();
 
-    // o cabelo muda com o modo das teclas, com o hospedeiro do jogo e com os ajustes do MyHead
+    // calca e sapato: montados na roupa de pernas ou de pes ao lado do tronco, que e a que escondem
+    private static Func<AppearanceOutfitObject, Pacote, Ajuste, Tenis.Resultado> NaRoupa(string nome) => (torso, pac, aj) =>
+        Tronco.Aplicar(torso.transform.parent.GetComponentsInChildren<AppearanceOutfitObject>(true).First(o => o.gameObject.name.Contains(nome)), pac, aj);
+
+    // o cabelo muda com o modo das teclas, com o hospedeiro do jogo, com os ajustes do MyHead e com
+    // o rosto do FC montado, em que se encaixa
     private static Func<AppearanceController, Pacote, string> Fio(string qual) =>
-        (ac, pac) => Cabelo.AssinaturaModo() + "|" + Anfitriao.Assinatura(ac, qual) + "|" + AjusteMyHead.Assinatura(pac);
+        (ac, pac) => Cabelo.AssinaturaModo() + "|" + Anfitriao.Assinatura(ac, qual) + "|" + AjusteMyHead.Assinatura(pac)
+            + "|" + (vestidas.TryGetValue("rosto", out var r) && r.Peca?.Raiz != null ? r.Peca.Raiz.GetInstanceID() : 0);
 
     /// <summary>A built piece: its root and the game renderers it hid, shown again when it comes off.</summary>
     private sealed class Peca { public GameObject Raiz; public readonly List<Renderer> Escondidos = new(); }
@@ -309,6 +324,7 @@ internal class Vigia : MonoBehaviour
     {
         foreach (var t in Tipos)
         {
+            RostoAtivo = vestidas.TryGetValue("rosto", out var r) && r.Peca?.Raiz != null;
             if (!vestidas.TryGetValue(t.Nome, out var v) || !v.Pendente || !Tenis.Pronto(v.Pac)) continue;
             v.Pendente = false;
             Tirar(v);
@@ -358,12 +374,13 @@ internal class Vigia : MonoBehaviour
         v.Peca = null;
     }
 
-    // pecas do jogo postas sob uma solta: somem ja; a solta montada nelas as leva como suas
+    // pecas do jogo postas sob uma solta: somem ja, menos a pele (o Tronco decide dela); a solta
+    // montada nelas as leva como suas
     private static readonly List<Renderer> naTroca = new();
     internal static void EsconderNaTroca(GameObject peca)
     {
         foreach (var r in peca.GetComponentsInChildren<Renderer>(true))
-            if (r != null && !r.forceRenderingOff) { r.forceRenderingOff = true; naTroca.Add(r); }
+            if (r != null && !r.forceRenderingOff && r.name.IndexOf("Skin", StringComparison.OrdinalIgnoreCase) < 0) { r.forceRenderingOff = true; naTroca.Add(r); }
     }
 
     // boneco de retrato (instance id) -> as pecas vestidas nele

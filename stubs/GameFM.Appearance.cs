@@ -84,7 +84,9 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
         public int OutfitFeetIndex;
         public int OutfitHatIndex;
         public int GlassesIndex;
+        public int EyePatchIndex, LeftHearingDeviceIndex, RightHearingDeviceIndex, ScarfIndex, GlovesIndex, LeftWristwearIndex, RightWristwearIndex;
         public int MakeupIndex;
+        public int FacePaintIndex;
         public int BeautyMarkIndex;
         public bool IsFemale;
         public float Height;

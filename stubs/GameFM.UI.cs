@@ -149,6 +149,7 @@ namespace FM.UI
             ["manager.headmouthstyle"] = "MouthIndex", ["manager.headfaceshapestyle"] = "FaceShapeIndex",
             ["manager.headeyeshapestyle"] = "EyeShapeIndex", ["manager.headeyebrowstyle"] = "EyebrowIndex",
             ["manager.headeyeglassesstyle"] = "GlassesIndex", ["manager.headlipstickstyle"] = "MakeupIndex",
+            ["manager.headfacepaintstyle"] = "FacePaintIndex",
         };
         private Bindings vinculadas;
 

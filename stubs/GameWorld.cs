@@ -686,8 +686,8 @@ namespace GameStubs
             // Left boxes get a mirrored Right twin.
             var todas = caixas.Concat(caixas.Where(c => c.o.StartsWith("Left")).Select(c => (c.o.Replace("Left", "Right"), -c.x, c.y, c.z, c.w, c.h, c.d))).ToArray();
             var nomes = todas.Select(c => c.Item1).Distinct().ToList();
-            // pieces with body shapes (shirts, face) carry the whole skeleton, as the suite's torso builder expects
-            if (formas.Length > 0) nomes.AddRange(ossos.Keys.Select(k => k["Character_".Length..]).Where(k => !nomes.Contains(k)));
+            // outfit pieces and those with body shapes (face) carry the whole skeleton, as the suite's builder expects
+            if (formas.Length > 0 || pai.GetComponent<AppearanceOutfitObject>() != null) nomes.AddRange(ossos.Keys.Select(k => k["Character_".Length..]).Where(k => !nomes.Contains(k)));
             var v = new List<Vector3>(); var tri = new List<int>(); var pesos = new List<BoneWeight>(); var delta = new List<Vector3>();
             foreach (var (o, x, y, z, w, h, d) in todas)
             {

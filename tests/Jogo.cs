@@ -45,8 +45,9 @@ internal static class Jogo
         myHead = ((BasePlugin)IL2CPPChainloader.Instance.Carregar(typeof(ManagerHeads.MyHeadPlugin)).Instance).Config;
         myHead.Bind("Manager", "Enabled", true).Value = false;
         IL2CPPChainloader.Instance.CarregarPasta(Paths.PluginPath);
-        // the hair list is read when the world's registries are first prepared
+        // the hair list and the loose pieces are read when the world's registries are first prepared
         Pacotes.Fios(Path.Combine(destino, "wardrobe"));
+        Pacotes.Soltas(Path.Combine(destino, "wardrobe"));
         GameStubs.Mundo.Construir();
         return destino;
     }

@@ -1,5 +1,6 @@
-// Packages (.fmcloth) made by code for the tests: info.txt, cor.png and parte_0.bin in the layout
-// Pacote.Ler reads, boxes each skinned to one bone, already in the avatar's space (espaco=fm).
+// Packages (.fmcloth) made by code for the tests: info.txt, cor.png (also as miniatura.png) and
+// parte_0.bin in the layout Pacote.Ler reads, boxes each skinned to one bone, already in the
+// avatar's space (espaco=fm).
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -27,6 +28,22 @@ internal static class Pacotes
         File.WriteAllText(Path.Combine(roupas, "hair", "list.txt"), "cabelo|teste_cabelo.fmcloth|Teste\nbarba|teste_barba.fmcloth|Teste\n");
     }
 
+    /// <summary>
+    /// The loose pieces of wardrobe/pieces/, read when the registry is first prepared: a top, a bottom
+    /// and shoes, and two left out (a hat; a package without info.txt).
+    /// </summary>
+    internal static void Soltas(string roupas)
+    {
+        var pasta = Path.Combine(roupas, "pieces");
+        Gravar(Path.Combine(pasta, "camisa_solta.fmcloth"), "solta=top\norigem=teste_top\nespaco=fm", ("Character_Spine1", 0, 1.27f, 0, .42f, .5f, .26f));
+        Gravar(Path.Combine(pasta, "bottom_1.fmcloth"), "solta=calca\norigem=teste_calca\nespaco=fm",
+            ("Character_LeftUpLeg", -.1f, .73f, 0, .16f, .46f, .16f), ("Character_RightUpLeg", .1f, .73f, 0, .16f, .46f, .16f));
+        Gravar(Path.Combine(pasta, "shoe_1.fmcloth"), "solta=sapato\norigem=teste_sapato\nespaco=fm",
+            ("Character_LeftFoot", -.1f, .04f, .05f, .12f, .1f, .28f), ("Character_RightFoot", .1f, .04f, .05f, .12f, .1f, .28f));
+        Gravar(Path.Combine(pasta, "boina.fmcloth"), "solta=chapeu", ("Character_Head", 0, 1.8f, 0, .2f, .1f, .2f));
+        using (ZipFile.Open(Path.Combine(pasta, "sem_info.fmcloth"), ZipArchiveMode.Create)) { }
+    }
+
     internal static void Gravar(string arquivo, string info, params (string osso, float x, float y, float z, float w, float h, float d)[] caixas) =>
         Gravar(arquivo, info, Bin(caixas));
 
@@ -40,6 +57,7 @@ internal static class Pacotes
         var png = new MemoryStream();
         new StbImageWriteSharp.ImageWriter().WritePng(Enumerable.Repeat((byte)160, 4 * 4 * 4).ToArray(), 4, 4, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, png);
         Entrada("cor.png", png.ToArray());
+        Entrada("miniatura.png", png.ToArray());
         Entrada("parte_0.bin", bin);
     }
 

@@ -27,15 +27,15 @@ public class VestirTests
     }
 
     // frames until feito holds (the textures decode on worker threads, so real time counts too)
-    private static void Ate(Func<bool> feito)
+    internal static void Ate(Func<bool> feito)
     {
         var t = Stopwatch.StartNew();
         while (!feito() && t.Elapsed.TotalSeconds < 10) Quadros.Rodar(1);
         Assert.True(feito());
     }
 
-    private static Renderer[] Todos(Component ac, string nome) => ac.GetComponentsInChildren<Renderer>(true).Where(r => r.name == nome).ToArray();
-    private static Renderer R(Component ac, string nome) => Todos(ac, nome).Single();
+    internal static Renderer[] Todos(Component ac, string nome) => ac.GetComponentsInChildren<Renderer>(true).Where(r => r.name == nome).ToArray();
+    internal static Renderer R(Component ac, string nome) => Todos(ac, nome).Single();
     private static Renderer[] Tronco => Todos(Avatar, "FMManagerSuite_Tronco");
     private static string[] Desde(int i, string trecho) { lock (Jogo.Log) return Jogo.Log.Skip(i).Where(l => l.Contains(trecho)).ToArray(); }
 
@@ -76,7 +76,7 @@ public class VestirTests
         Assert.True(R(Avatar, "Short_01_LOD0").isVisible);
     }
 
-    [Fact(Skip = "Peso reads the game's shapes through Acessorios.LerMalha, a placeholder until the issue 'Acessorios'")]
+    [Fact]
     public void J15_OTroncoSegueOPesoDoCorpoDoJogo()
     {
         Pacotes.Tronco(Corpo, "camisa_peso");
