@@ -43,6 +43,8 @@ public class VigiaTests
     {
         _ = Jogo.Pasta;
         Mundo.AbrirEditor();
+        // PainelMyHead looks for the Confirm button at most every 2 s
+        UnityEngine.Quadros.Segundos(2.5f);
         var foto = Saves.Arquivo("retrato.png");
         File.Delete(foto);
         Mundo.Clicar("Confirm");
