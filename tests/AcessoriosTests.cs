@@ -36,7 +36,7 @@ public class AcessoriosTests
     });
 
     // The page opened, and the row (from 1) showing that image.
-    private static int Linha(string pagina, string imagem)
+    internal static int Linha(string pagina, string imagem)
     {
         _ = guarda.Value;
         if (!Mundo.Editor.m_panelOpen) Mundo.AbrirEditor();

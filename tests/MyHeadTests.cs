@@ -1,6 +1,6 @@
 // The MyHead panel (Head > MyHead, with MyHead on): shown alone on the face-paint page, its head
 // sliders write MyHead's config and rebuild its head, and its EA FC sliders write the save's
-// myhead_fit.txt.
+// myhead_fit.txt and move the worn hair and glasses.
 using System;
 using System.IO;
 using System.Linq;
@@ -21,7 +21,6 @@ public class MyHeadTests : IDisposable
     {
         ligado.Value = false;
         MyHeadPonte.Tirar();
-        AjusteMyHead.Cabelo = null;
     }
 
     // The editor's Head > MyHead with MyHead on; returns the panel, on the given tab.
@@ -32,9 +31,15 @@ public class MyHeadTests : IDisposable
         Quadros.Segundos(1f);   // MyHead's own scan, once a second
         Assert.Contains("page ManagerCreationFacePaintPage", Mundo.Abrir("Head/MyHead"));
         var painel = UnityEngine.Object.FindObjectsOfType<UIDocument>().Select(d => d.rootVisualElement.Q("FMManagerSuite_MyHeadAba")).Single(e => e != null);
-        painel.Query<Button>().ToList().First(b => b.Query<TextElement>().ToList().Any(t => t.text == aba)).Clicar();
+        Botao(painel, aba).Clicar();
         return painel;
     }
+
+    private static Button Botao(VisualElement painel, string texto) =>
+        painel.Query<Button>().ToList().First(b => b.Query<TextElement>().ToList().Any(t => t.text == texto));
+
+    // the height of the worn piece's mesh (null while none is worn)
+    private static float? Y(string nome) => (VestirTests.Todos(Mundo.Avatar, nome).FirstOrDefault() as SkinnedMeshRenderer)?.sharedMesh.bounds.center.y;
 
     private static Transform Cabeca(AppearanceController ac) =>
         ac.GetComponentsInChildren<Transform>(true).SingleOrDefault(t => t.name.StartsWith("MH_Head_"));
@@ -60,12 +65,26 @@ public class MyHeadTests : IDisposable
     }
 
     [Fact]
-    public void OAjusteDoCabeloDoEaFcVaiParaOMyheadFitDoSave()
+    public void UmAjusteDoEaFcVaiParaOMyheadFitDoSaveEMoveOCabeloEOsOculosVestidos()
     {
-        AjusteMyHead.Cabelo = "hair_fc/curto";   // the worn EA FC hair, as the dressing names it
-        Abrir("EA FC Accessories");
-        Assert.Equal("slider 'Height' = 5", Mundo.Barra("Height", 5));   // mm
-        Quadros.Segundos(0.5f);
-        Assert.Contains("_cabelo|5|0|100|2|0|100|0|0", File.ReadAllLines(Saves.Arquivo("myhead_fit.txt")));
+        ligado.Value = true;
+        Mundo.Escolher(AcessoriosTests.Linha("Accessories/Glasses", "FMManagerSuite_Acess_aro"));
+        Mundo.Abrir("Hair");
+        Mundo.Escolher(5);
+        VestirTests.Ate(() => Y("FMManagerSuite_Cabelo_Hair") != null && Y("FMManagerSuite_Acess_oculos") != null);
+        var painel = Abrir("EA FC Accessories");
+        foreach (var (peca, nome, linha) in new[] { ("Hair", "FMManagerSuite_Cabelo_Hair", "_cabelo|5|0|100|2|0|100|0|0"),
+                     ("Glasses", "FMManagerSuite_Acess_oculos", "_oculos|5|0|100|1.5|0|100|0|0") })
+        {
+            Botao(painel, peca).Clicar();
+            float antes = Y(nome).Value;
+            Assert.Equal("slider 'Height' = 5", Mundo.Barra("Height", 5));   // mm
+            VestirTests.Ate(() => Y(nome) is float y && Math.Abs(y - antes - 0.005f) < 1e-4f);
+            Assert.Contains(linha, File.ReadAllLines(Saves.Arquivo("myhead_fit.txt")));
+        }
+        Mundo.Abrir("Hair");
+        Mundo.Escolher(2);
+        Mundo.Abrir("Accessories/Glasses");
+        Mundo.Escolher(1);
     }
 }
