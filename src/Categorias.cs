@@ -6,7 +6,8 @@
  * prefixes then form a chain. TraducaoPrefix turns those ids into titles. FillEventPrefix stores
  * the key per grid path in `ativo` and has Reaplicar resend the grid's full list. SetListPrefix
  * filters that list and keeps a map from filtered positions to game rows. SelecaoPrefix and
- * VinculoPrefix then translate clicks and bound indices through that map.
+ * VinculoPrefix then translate clicks and bound indices through that map. A save change refilters
+ * the logo grids and marks the new save's choice (AtualizarLogos).
  */
 using System;
 using System.Collections.Generic;
@@ -228,6 +229,8 @@ internal static class Categorias
         Patch(h, AccessTools.Method(typeof(GridSelector), nameof(GridSelector.OnSelectionChanged),
             new[] { typeof(int), typeof(VisualElement), typeof(bool), typeof(bool) }), nameof(SelecaoPrefix), null);
         Patch(h, AccessTools.Method(typeof(GridSelector), nameof(GridSelector.OnBoundSelectionIndexChanged)), nameof(VinculoPrefix), null);
+        // Each save has its own logo choices: a logo grid on screen is marked again on a save change.
+        Saves.AoTrocar(AtualizarLogos);
     }
 
     /// <summary>
@@ -511,6 +514,9 @@ internal static class Categorias
             return null;
         }
         var grade = new[] { "manager.attirelapelbadge" };
+        // The lapel button itself is the "fm" view of the grid, as the wristwear one: otherwise it
+        // would keep the rows of the last logo button opened.
+        Registrar(abre, grade, "fm");
         // With an existing Logos button, only its own event (shown as "logo_crest") and each
         // child's event are registered again.
         if (logos != null)

@@ -18,7 +18,7 @@ public class LogosTests
         .Select(d => d.rootVisualElement.Q("FMManagerSuite_LogosPainel")).First(p => p != null);
 
     // as imagens das logos, o editor aberto, nenhuma escolha ainda; abre o botao na aba Imagem e na camisa
-    private static string Abrir(string botao)
+    internal static string Abrir(string botao)
     {
         foreach (var (logo, nome) in new[] { ("crest", "a.png"), ("crest", "b.png"), ("supplier", "s.png"), ("sponsor", "p.png") })
         {
