@@ -48,8 +48,8 @@ public class VigiaTests
         var foto = Saves.Arquivo("retrato.png");
         File.Delete(foto);
         Mundo.Clicar("Confirm");
-        UnityEngine.Quadros.Rodar(3);
-        Assert.True(File.Exists(foto));
+        // the photo waits for the look to be built, and textures decode on worker threads
+        VestirTests.Ate(() => File.Exists(foto));
         Assert.EndsWith("portrait.png", foto);
         Assert.NotEmpty(Jogo.Linhas("retrato: tirando a foto do perfil (Confirm no editor)"));
     }
