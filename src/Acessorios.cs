@@ -673,31 +673,5 @@ internal static class Acessorios
     private static readonly Dictionary<string, Texture2D> miniaturas = new();
     private static readonly HashSet<string> miniaturasFalhas = new();
 
-    internal static Texture2D Miniatura(string addressableID)
-    {
-        int i = addressableID.IndexOf(PrefixoImagem, StringComparison.Ordinal);
-        if (i < 0) return null;
-        string chave = addressableID.Substring(i + PrefixoImagem.Length);
-        if (miniaturas.TryGetValue(chave, out var cache) && cache != null) return cache;
-        if (miniaturasFalhas.Contains(chave)) return null;
-        try
-        {
-            using var zip = ZipFile.OpenRead(Caminhos.C(Pasta, chave + ".fmcloth"));
-            var ent = zip.GetEntry("miniatura.png");
-            if (ent == null) { miniaturasFalhas.Add(chave); return null; }
-            using var ms = new MemoryStream();
-            using (var s = ent.Open()) s.CopyTo(ms);
-            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = PrefixoImagem + chave };
-            if (!ImageConversion.LoadImage(tex, ms.ToArray()))
-            {
-                UnityEngine.Object.Destroy(tex);
-                miniaturasFalhas.Add(chave);
-                return null;
-            }
-            SeloEA.Aplicar(tex);
-            tex.hideFlags = HideFlags.DontUnloadUnusedAsset;
-            return miniaturas[chave] = tex;
-        }
-        catch (Exception ex) { miniaturasFalhas.Add(chave); Plugin.Registro.LogWarning($"acessorios: miniatura {chave}: {ex.Message}"); return null; }
-    }
+    internal static Texture2D Miniatura(string addressableID) => Soltas.MiniaturaDe(PrefixoImagem, Pasta, addressableID, miniaturas, miniaturasFalhas, "acessorios");
 }

@@ -232,32 +232,38 @@ internal static class Soltas
     private static readonly HashSet<string> miniaturasFalhas = new();
 
     /// <summary>miniatura.png do pacote, com o selo, guardada entre cenas.</summary>
-    internal static Texture2D Miniatura(string addressableID)
+    internal static Texture2D Miniatura(string addressableID) => MiniaturaDe(PrefixoImagem, Pasta, addressableID, miniaturas, miniaturasFalhas, "soltas");
+
+    /// <summary>
+    /// miniatura.png do .fmcloth que a imagem nomeia (prefixo + chave, em pasta), como a dos fios:
+    /// com o selo e guardada entre cenas; uma chave que falhou nao e tentada de novo. Os acessorios
+    /// usam a mesma.
+    /// </summary>
+    internal static Texture2D MiniaturaDe(string prefixo, string pasta, string addressableID, Dictionary<string, Texture2D> miniaturas, HashSet<string> falhas, string quem)
     {
-        int i = addressableID.IndexOf(PrefixoImagem, StringComparison.Ordinal);
+        int i = addressableID.IndexOf(prefixo, StringComparison.Ordinal);
         if (i < 0) return null;
-        string chave = addressableID.Substring(i + PrefixoImagem.Length);
+        string chave = addressableID.Substring(i + prefixo.Length);
         if (miniaturas.TryGetValue(chave, out var cache) && cache != null) return cache;
-        if (miniaturasFalhas.Contains(chave)) return null;
+        if (falhas.Contains(chave)) return null;
         try
         {
-            using var zip = ZipFile.OpenRead(Caminhos.C(Pasta, chave + ".fmcloth"));
+            using var zip = ZipFile.OpenRead(Caminhos.C(pasta, chave + ".fmcloth"));
             var ent = zip.GetEntry("miniatura.png");
-            if (ent == null) { miniaturasFalhas.Add(chave); return null; }
+            if (ent == null) { falhas.Add(chave); return null; }
             using var ms = new MemoryStream();
             using (var fluxo = ent.Open()) fluxo.CopyTo(ms);
-            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = PrefixoImagem + chave };
+            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = prefixo + chave };
             if (!ImageConversion.LoadImage(tex, ms.ToArray()))
             {
                 UnityEngine.Object.Destroy(tex);
-                miniaturasFalhas.Add(chave);
+                falhas.Add(chave);
                 return null;
             }
             SeloEA.Aplicar(tex);
             tex.hideFlags = HideFlags.DontUnloadUnusedAsset;
-            miniaturas[chave] = tex;
-            return tex;
+            return miniaturas[chave] = tex;
         }
-        catch (Exception ex) { miniaturasFalhas.Add(chave); Plugin.Registro.LogWarning($"soltas: miniatura {chave}: {ex.Message}"); return null; }
+        catch (Exception ex) { falhas.Add(chave); Plugin.Registro.LogWarning($"{quem}: miniatura {chave}: {ex.Message}"); return null; }
     }
 }
