@@ -514,13 +514,15 @@ namespace GameStubs
                 var caminho = r.name;
                 for (var t = r.transform.parent; t != null && t != ac.transform; t = t.parent) caminho = t.name + "/" + caminho;
                 sb.Append($"\n  {(r.isVisible ? "shown " : "hidden")} {caminho}: mesh '{malha?.name}' ({malha?.vertexCount ?? 0} v)");
+                // the extra uv channels (2 to 7) the mesh carries, e.g. logo coordinates
+                var canais = Enumerable.Range(2, 6).Where(c => malha != null && malha.HasVertexAttribute(UnityEngine.Rendering.VertexAttribute.TexCoord0 + c)).ToList();
+                if (canais.Count > 0) sb.Append(" uv" + string.Join(",", canais));
                 foreach (var m in (Material[])r.sharedMaterials)
                 {
                     if (m == null) continue;
                     sb.Append($"; material '{m.name}' ({m.shader?.name})");
-                    for (int i = 0; m.shader != null && i < m.shader.GetPropertyCount(); i++)
-                        if (m.shader.GetPropertyType(i) == ShaderPropertyType.Texture && m.GetTexture(m.shader.GetPropertyName(i)) is Texture t)
-                            sb.Append($" {m.shader.GetPropertyName(i)}={Desc(t)}");
+                    foreach (var nome in (string[])m.GetTexturePropertyNames())
+                        if (m.GetTexture(nome) is Texture t) sb.Append($" {nome}={Desc(t)}");
                 }
             }
             return sb.ToString();
