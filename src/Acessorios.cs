@@ -207,22 +207,10 @@ internal static class Acessorios
     {
         try
         {
-            var cols = dc.ColumnData;
-            int n = -1;
             var ints = new List<IntDataSet>(); var strs = new List<StringDataSet>(); var bools = new List<BoolDataSet>();
-            for (int i = 0; i < cols.Count; i++)
-            {
-                var ds = cols[i];
-                if (ds == null) continue;
-                var di = ds.TryCast<IntDataSet>(); var dstr = di == null ? ds.TryCast<StringDataSet>() : null;
-                var db = di == null && dstr == null ? ds.TryCast<BoolDataSet>() : null;
-                int l = di != null ? di.m_rows.Count : dstr != null ? dstr.m_rows.Count : db != null ? db.m_rows.Count : -1;
-                if (l < 0) { Plugin.Registro.LogWarning($"acessorios: {dc.name}: coluna '{ds.Name}' de tipo desconhecido; grade nao alterada"); return -1; }
-                if (n >= 0 && l != n) { Plugin.Registro.LogWarning($"acessorios: {dc.name}: colunas com tamanhos diferentes; grade nao alterada"); return -1; }
-                n = l;
-                if (di != null) ints.Add(di); else if (dstr != null) strs.Add(dstr); else bools.Add(db);
-            }
-            if (n <= 0) { Plugin.Registro.LogWarning($"acessorios: {dc.name}: grade vazia; nao alterada"); return -1; }
+            int n = Fios.Colunas(dc, "acessorios", ints, strs, bools);
+            if (n < 0) return -1;
+            if (n == 0) { Plugin.Registro.LogWarning($"acessorios: {dc.name}: grade vazia; nao alterada"); return -1; }
             foreach (var st in strs)
                 if (st.Name.StartsWith("Images"))
                     for (int r = 0; r < n; r++)

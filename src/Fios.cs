@@ -342,6 +342,30 @@ internal static class Fios
         }
     }
 
+    /// <summary>
+    /// Sorts the grid's columns by type and checks that all of them have the same row count before
+    /// anything changes: the row count, or -1 (logged under quem) for a column of unknown type or
+    /// columns of different lengths. Soltas, Acessorios, Rostos and LogosGrade extend grids with it too.
+    /// </summary>
+    internal static int Colunas(DataCollection dc, string quem, List<IntDataSet> ints, List<StringDataSet> strs, List<BoolDataSet> bools)
+    {
+        var cols = dc.ColumnData;
+        int n = -1;
+        for (int i = 0; i < cols.Count; i++)
+        {
+            var ds = cols[i];
+            if (ds == null) continue;
+            var di = ds.TryCast<IntDataSet>(); var ds2 = di == null ? ds.TryCast<StringDataSet>() : null;
+            var db = di == null && ds2 == null ? ds.TryCast<BoolDataSet>() : null;
+            int l = di != null ? di.m_rows.Count : ds2 != null ? ds2.m_rows.Count : db != null ? db.m_rows.Count : -1;
+            if (l < 0) { Plugin.Registro.LogWarning($"{quem}: {dc.name}: coluna '{ds.Name}' de tipo desconhecido; grade nao alterada"); return -1; }
+            if (n >= 0 && l != n) { Plugin.Registro.LogWarning($"{quem}: {dc.name}: colunas com tamanhos diferentes; grade nao alterada"); return -1; }
+            n = l;
+            if (di != null) ints.Add(di); else if (ds2 != null) strs.Add(ds2); else bools.Add(db);
+        }
+        return n;
+    }
+
     // Grade: uma lista por coluna, mesmo comprimento em todas. As linhas novas
     // entram na posicao dos itens do registro, copiando a linha anterior; as
     // posicoes do FM continuam as mesmas. Devolve false so em erro.
@@ -349,24 +373,10 @@ internal static class Fios
     {
         try
         {
-            // The first pass sorts the columns by type and checks that all of them have the same
-            // row count before anything changes.
-            var cols = dc.ColumnData;
-            int n = -1;
             var ints = new List<IntDataSet>(); var strs = new List<StringDataSet>(); var bools = new List<BoolDataSet>();
-            for (int i = 0; i < cols.Count; i++)
-            {
-                var ds = cols[i];
-                if (ds == null) continue;
-                var di = ds.TryCast<IntDataSet>(); var ds2 = di == null ? ds.TryCast<StringDataSet>() : null;
-                var db = di == null && ds2 == null ? ds.TryCast<BoolDataSet>() : null;
-                int l = di != null ? di.m_rows.Count : ds2 != null ? ds2.m_rows.Count : db != null ? db.m_rows.Count : -1;
-                // Returning true here means the table is left unchanged for good, not retried.
-                if (l < 0) { Plugin.Registro.LogWarning($"fios: {dc.name}: coluna '{ds.Name}' de tipo desconhecido; grade nao alterada"); return true; }
-                if (n >= 0 && l != n) { Plugin.Registro.LogWarning($"fios: {dc.name}: colunas com tamanhos diferentes; grade nao alterada"); return true; }
-                n = l;
-                if (di != null) ints.Add(di); else if (ds2 != null) strs.Add(ds2); else bools.Add(db);
-            }
+            // Returning true here means the table is left unchanged for good, not retried.
+            int n = Colunas(dc, "fios", ints, strs, bools);
+            if (n < 0) return true;
             // The table must have at least one row per game item, or the added rows could not line
             // up with the registry indices.
             if (n < pos) { Plugin.Registro.LogWarning($"fios: {dc.name}: {n} linhas, menos que os {pos} itens do FM; grade nao alterada"); return true; }

@@ -110,20 +110,9 @@ internal static class LogosGrade
     {
         try
         {
-            var cols = dc.ColumnData;
-            int n = -1;
             var ints = new List<IntDataSet>(); var strs = new List<StringDataSet>(); var bools = new List<BoolDataSet>();
-            for (int i = 0; i < cols.Count; i++)
-            {
-                var ds = cols[i];
-                if (ds == null) continue;
-                var di = ds.TryCast<IntDataSet>(); var dt = di == null ? ds.TryCast<StringDataSet>() : null;
-                var db = di == null && dt == null ? ds.TryCast<BoolDataSet>() : null;
-                int l = di != null ? di.m_rows.Count : dt != null ? dt.m_rows.Count : db != null ? db.m_rows.Count : -1;
-                if (l < 0 || (n >= 0 && l != n)) { Plugin.Registro.LogWarning($"logos: {dc.name}: coluna '{ds.Name}' estranha; grade nao alterada"); return true; }
-                n = l;
-                if (di != null) ints.Add(di); else if (dt != null) strs.Add(dt); else bools.Add(db);
-            }
+            int n = Fios.Colunas(dc, "logos", ints, strs, bools);
+            if (n < 0) return true;
             if (n < 1) { Plugin.Registro.LogWarning($"logos: {dc.name} vazia; grade nao alterada"); return true; }
             foreach (var col in strs)
                 if (col.Name.StartsWith("Images"))

@@ -116,21 +116,10 @@ internal static class Rostos
     {
         try
         {
-            var cols = dc.ColumnData;
             var ints = new List<IntDataSet>(); var strs = new List<StringDataSet>(); var bools = new List<BoolDataSet>();
-            int n = -1;
-            for (int i = 0; i < cols.Count; i++)
-            {
-                var ds = cols[i];
-                if (ds == null) continue;
-                var di = ds.TryCast<IntDataSet>(); var ds2 = di == null ? ds.TryCast<StringDataSet>() : null;
-                var db = di == null && ds2 == null ? ds.TryCast<BoolDataSet>() : null;
-                int l = di != null ? di.m_rows.Count : ds2 != null ? ds2.m_rows.Count : db != null ? db.m_rows.Count : -1;
-                if (l < 0) { Plugin.Registro.LogWarning($"rostos: {dc.name}: coluna '{ds.Name}' de tipo desconhecido; grade nao alterada"); return true; }
-                if (n >= 0 && l != n || l == 0) { Plugin.Registro.LogWarning($"rostos: {dc.name}: colunas vazias ou com tamanhos diferentes; grade nao alterada"); return true; }
-                n = l;
-                if (di != null) ints.Add(di); else if (ds2 != null) strs.Add(ds2); else bools.Add(db);
-            }
+            int n = Fios.Colunas(dc, "rostos", ints, strs, bools);
+            if (n < 0) return true;
+            if (n == 0) { Plugin.Registro.LogWarning($"rostos: {dc.name}: colunas vazias; grade nao alterada"); return true; }
             // Ja estendida (o jogo recarregou a mesma grade): nada entra duas vezes.
             foreach (var col in strs)
                 for (int i = 0; col.Name.StartsWith("Images") && i < n; i++)

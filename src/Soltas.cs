@@ -171,28 +171,11 @@ internal static class Soltas
     {
         try
         {
-            var cols = dc.ColumnData;
             var ints = new List<IntDataSet>(); var strs = new List<StringDataSet>(); var bools = new List<BoolDataSet>();
-            int comPecas = 0;
-            for (int i = 0; i < cols.Count; i++)
-            {
-                var ds = cols[i];
-                if (ds == null) continue;
-                var di = ds.TryCast<IntDataSet>(); var ds2 = di == null ? ds.TryCast<StringDataSet>() : null;
-                var db = di == null && ds2 == null ? ds.TryCast<BoolDataSet>() : null;
-                int l = di != null ? di.m_rows.Count : ds2 != null ? ds2.m_rows.Count : db != null ? db.m_rows.Count : -1;
-                if (l < 0) { Plugin.Registro.LogWarning($"soltas: {dc.name}: coluna '{ds.Name}' de tipo desconhecido; grade nao alterada"); return true; }
-                if (l == t.Base + t.Chaves.Count) { comPecas++; continue; } // ja tem as linhas
-                if (l != t.Base)
-                { Plugin.Registro.LogWarning($"soltas: {dc.name}: coluna '{ds.Name}' tem {l} linhas e o registro {t.Base}; grade nao alterada"); return true; }
-                if (di != null) ints.Add(di); else if (ds2 != null) strs.Add(ds2); else bools.Add(db);
-            }
-            if (comPecas > 0)
-            {
-                if (ints.Count + strs.Count + bools.Count > 0)
-                    Plugin.Registro.LogWarning($"soltas: {dc.name}: colunas com tamanhos diferentes; grade nao alterada");
-                return true;
-            }
+            int n = Fios.Colunas(dc, "soltas", ints, strs, bools);
+            if (n < 0 || n == t.Base + t.Chaves.Count) return true; // ja tem as linhas
+            if (n != t.Base)
+            { Plugin.Registro.LogWarning($"soltas: {dc.name}: {n} linhas e o registro {t.Base}; grade nao alterada"); return true; }
             int ult = t.Base - 1;
             for (int i = 0; i < t.Chaves.Count; i++)
             {
