@@ -661,5 +661,5 @@ internal static class Acessorios
     private static readonly Dictionary<string, Texture2D> miniaturas = new();
     private static readonly HashSet<string> miniaturasFalhas = new();
 
-    internal static Texture2D Miniatura(string addressableID) => Soltas.MiniaturaDe(PrefixoImagem, Pasta, addressableID, miniaturas, miniaturasFalhas, "acessorios");
+    internal static Texture2D Miniatura(string addressableID) => Fios.MiniaturaDe(PrefixoImagem, Pasta, addressableID, miniaturas, miniaturasFalhas, "acessorios");
 }

@@ -557,40 +557,38 @@ internal static class Fios
 
     /// <summary>Miniatura do .fmcloth como Texture2D cacheada - a Texture2D nao
     /// e descarregada na troca de cena.</summary>
-    internal static Texture2D Miniatura(string addressableID)
+    internal static Texture2D Miniatura(string addressableID) => MiniaturaDe(PrefixoImagem, Pasta, addressableID, miniaturas, miniaturasFalhas, "fios");
+
+    /// <summary>
+    /// miniatura.png do .fmcloth que a imagem nomeia (prefixo + chave, em pasta),
+    /// com o selo e guardada entre cenas; uma chave que falhou nao e tentada de novo. As soltas e os
+    /// acessorios usam a mesma.
+    /// </summary>
+    internal static Texture2D MiniaturaDe(string prefixo, string pasta, string addressableID, Dictionary<string, Texture2D> miniaturas, HashSet<string> falhas, string quem)
     {
-        // The key is the text after the prefix, wherever the prefix appears in the id; an id
-        // without it returns null.
-        int i = addressableID.IndexOf(PrefixoImagem, StringComparison.Ordinal);
+        int i = addressableID.IndexOf(prefixo, StringComparison.Ordinal);
         if (i < 0) return null;
-        string chave = addressableID.Substring(i + PrefixoImagem.Length);
-        // The != null test uses Unity's object comparison, so a cached texture that was destroyed
-        // is loaded again.
+        string chave = addressableID.Substring(i + prefixo.Length);
         if (miniaturas.TryGetValue(chave, out var cache) && cache != null) return cache;
-        if (miniaturasFalhas.Contains(chave)) return null;
+        if (falhas.Contains(chave)) return null;
         try
         {
-            // The style file is opened as a zip archive, and its "miniatura.png" entry holds the
-            // thumbnail.
-            using var zip = ZipFile.OpenRead(Caminhos.C(Pasta, chave + ".fmcloth"));
+            using var zip = ZipFile.OpenRead(Caminhos.C(pasta, chave + ".fmcloth"));
             var ent = zip.GetEntry("miniatura.png");
-            if (ent == null) { miniaturasFalhas.Add(chave); return null; }
+            if (ent == null) { falhas.Add(chave); return null; }
             using var ms = new MemoryStream();
-            using (var entFluxo = ent.Open()) entFluxo.CopyTo(ms);
-            // The 2x2 size is a starting size; LoadImage resizes the texture to the decoded image.
-            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = PrefixoImagem + chave };
+            using (var fluxo = ent.Open()) fluxo.CopyTo(ms);
+            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = prefixo + chave };
             if (!ImageConversion.LoadImage(tex, ms.ToArray()))
             {
-                // A texture that fails to decode is destroyed and the key is recorded as failed.
                 UnityEngine.Object.Destroy(tex);
-                miniaturasFalhas.Add(chave);
+                falhas.Add(chave);
                 return null;
             }
             SeloEA.Aplicar(tex);
             tex.hideFlags = HideFlags.DontUnloadUnusedAsset;
-            miniaturas[chave] = tex;
-            return tex;
+            return miniaturas[chave] = tex;
         }
-        catch (Exception ex) { miniaturasFalhas.Add(chave); Plugin.Registro.LogWarning($"fios: miniatura {chave}: {ex.Message}"); return null; }
+        catch (Exception ex) { falhas.Add(chave); Plugin.Registro.LogWarning($"{quem}: miniatura {chave}: {ex.Message}"); return null; }
     }
 }

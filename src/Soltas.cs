@@ -215,38 +215,6 @@ internal static class Soltas
     private static readonly HashSet<string> miniaturasFalhas = new();
 
     /// <summary>miniatura.png do pacote, com o selo, guardada entre cenas.</summary>
-    internal static Texture2D Miniatura(string addressableID) => MiniaturaDe(PrefixoImagem, Pasta, addressableID, miniaturas, miniaturasFalhas, "soltas");
+    internal static Texture2D Miniatura(string addressableID) => Fios.MiniaturaDe(PrefixoImagem, Pasta, addressableID, miniaturas, miniaturasFalhas, "soltas");
 
-    /// <summary>
-    /// miniatura.png do .fmcloth que a imagem nomeia (prefixo + chave, em pasta), como a dos fios:
-    /// com o selo e guardada entre cenas; uma chave que falhou nao e tentada de novo. Os acessorios
-    /// usam a mesma.
-    /// </summary>
-    internal static Texture2D MiniaturaDe(string prefixo, string pasta, string addressableID, Dictionary<string, Texture2D> miniaturas, HashSet<string> falhas, string quem)
-    {
-        int i = addressableID.IndexOf(prefixo, StringComparison.Ordinal);
-        if (i < 0) return null;
-        string chave = addressableID.Substring(i + prefixo.Length);
-        if (miniaturas.TryGetValue(chave, out var cache) && cache != null) return cache;
-        if (falhas.Contains(chave)) return null;
-        try
-        {
-            using var zip = ZipFile.OpenRead(Caminhos.C(pasta, chave + ".fmcloth"));
-            var ent = zip.GetEntry("miniatura.png");
-            if (ent == null) { falhas.Add(chave); return null; }
-            using var ms = new MemoryStream();
-            using (var fluxo = ent.Open()) fluxo.CopyTo(ms);
-            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = prefixo + chave };
-            if (!ImageConversion.LoadImage(tex, ms.ToArray()))
-            {
-                UnityEngine.Object.Destroy(tex);
-                falhas.Add(chave);
-                return null;
-            }
-            SeloEA.Aplicar(tex);
-            tex.hideFlags = HideFlags.DontUnloadUnusedAsset;
-            return miniaturas[chave] = tex;
-        }
-        catch (Exception ex) { falhas.Add(chave); Plugin.Registro.LogWarning($"{quem}: miniatura {chave}: {ex.Message}"); return null; }
-    }
 }
