@@ -6,6 +6,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Threading;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using GameStubs;
@@ -38,13 +39,24 @@ while ((linha = Console.ReadLine()) != null)
     Console.WriteLine("> " + linha.Trim());
     string resto = linha.Trim().Substring(p[0].Length).Trim();
     float F(int i) => float.Parse(p[i], CultureInfo.InvariantCulture);
-    string Rodar(int n) { Quadros.Rodar(n); return $"{n} frames; game time {Time.time:0.00} s"; }
+    string Rodar(int n, double segundos = 0)
+    {
+        // with segundos, the frames are spread over that much real time, for the plug-in's background work
+        var relogio = System.Diagnostics.Stopwatch.StartNew();
+        for (int i = 1; i <= n; i++)
+        {
+            Quadros.Rodar(1);
+            var falta = TimeSpan.FromSeconds(segundos * i / n) - relogio.Elapsed;
+            if (falta > TimeSpan.Zero) Thread.Sleep(falta);
+        }
+        return $"{n} frames; game time {Time.time:0.00} s";
+    }
     try
     {
         string r = p[0] switch
         {
             "frames" => Rodar(int.Parse(p[1])),
-            "wait" => Rodar(Math.Max(1, (int)Math.Ceiling(F(1) / Quadros.Passo))),
+            "wait" => Rodar(Math.Max(1, (int)Math.Ceiling(F(1) / Quadros.Passo)), F(1)),
             "key" => Mundo.Tecla(p[1]),
             "editor" => Mundo.AbrirEditor(),
             "menu" => Mundo.Menu(),

@@ -64,6 +64,7 @@ namespace GameStubs
         private static readonly Dictionary<string, Texture2D> miniaturas = new();
         private static List<GridSelector> grades = new();
         private static string paginaAberta;
+        private static VisualElement abaAberta;
 
         // Skeleton: bone, parent, rest position (metres, avatar space; the Left side is mirrored to Right).
         private static readonly (string n, string p, float x, float y)[] Ossos =
@@ -273,10 +274,14 @@ namespace GameStubs
             return $"colour {(barba ? "beard" : "hair")} #{ColorUtility.ToHtmlStringRGB(cor)}: {Dados(Avatar)}";
         }
 
-        /// <summary>A left click with the mouse on the element of the active screens showing that text.</summary>
+        /// <summary>
+        /// A left click with the mouse on the element of the active screens showing that text; where
+        /// several show it, the one on the page shown last.
+        /// </summary>
         public static string Clicar(string texto)
         {
-            var el = Elementos().OfType<TextElement>().FirstOrDefault(t => string.Equals(t.text?.Trim(), texto.Trim(), StringComparison.OrdinalIgnoreCase));
+            var todos = Elementos().OfType<TextElement>().Where(t => string.Equals(t.text?.Trim(), texto.Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
+            var el = todos.FirstOrDefault(t => abaAberta != null && abaAberta.Contains(t)) ?? todos.FirstOrDefault();
             if (el == null) return $"click: nothing shows '{texto}'";
             var c = el.worldBound.center;
             var tela = new Vector2(c.x, Screen.height - c.y);
@@ -456,6 +461,7 @@ namespace GameStubs
             var arvore = modelo.Instantiate();
             aba.Add(arvore);
             paginaAberta = $"page {modelo.name} in {alvo}";
+            abaAberta = aba;
             grades = arvore.Query<GridSelector>().ToList();
             foreach (var g in grades)
             {

@@ -76,7 +76,7 @@ public class MyHeadTests : IDisposable
         foreach (var (peca, nome, linha) in new[] { ("Hair", "FMManagerSuite_Cabelo_Hair", "_cabelo|5|0|100|2|0|100|0|0"),
                      ("Glasses", "FMManagerSuite_Acess_oculos", "_oculos|5|0|100|1.5|0|100|0|0") })
         {
-            Botao(painel, peca).Clicar();
+            Assert.StartsWith($"click '{peca}'", Mundo.Clicar(peca));   // the panel's button, not the menu's
             float antes = Y(nome).Value;
             Assert.Equal("slider 'Height' = 5", Mundo.Barra("Height", 5));   // mm
             VestirTests.Ate(() => Y(nome) is float y && Math.Abs(y - antes - 0.005f) < 1e-4f);
