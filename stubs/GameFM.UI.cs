@@ -150,6 +150,10 @@ namespace FM.UI
             ["manager.headeyeshapestyle"] = "EyeShapeIndex", ["manager.headeyebrowstyle"] = "EyebrowIndex",
             ["manager.headeyeglassesstyle"] = "GlassesIndex", ["manager.headlipstickstyle"] = "MakeupIndex",
             ["manager.headfacepaintstyle"] = "FacePaintIndex",
+            ["manager.headlefteyepatch"] = "EyePatchIndex", ["manager.headrighteyepatch"] = "EyePatchIndex",
+            ["manager.headlefthearingdevice"] = "LeftHearingDeviceIndex", ["manager.headrighthearingdevice"] = "RightHearingDeviceIndex",
+            ["manager.attirescarf"] = "ScarfIndex", ["manager.attiregloves"] = "GlovesIndex",
+            ["manager.attireleftwristwear"] = "LeftWristwearIndex", ["manager.attirerightwristwear"] = "RightWristwearIndex",
         };
         private Bindings vinculadas;
 

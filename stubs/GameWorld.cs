@@ -105,6 +105,10 @@ namespace GameStubs
             ("Bottoms", "AttireTabView", "manager.attirebottom=BottomsStyleDataCollection"),
             ("Shoes", "AttireTabView", "manager.attireshoes=ShoesStyleDataCollection"),
             ("Glasses", "AccessoriesTabView", "manager.headeyeglassesstyle=GlassesDataCollection"),
+            ("EyePatches", "AccessoriesTabView", "manager.headlefteyepatch=EyePatchesLeftStyleDataCollection;manager.headrighteyepatch=EyePatchesRightStyleDataCollection"),
+            ("HearingDevices", "AccessoriesTabView", "manager.headlefthearingdevice=HearingDevicesLeftStyleDataCollection;manager.headrighthearingdevice=HearingDevicesRightStyleDataCollection"),
+            ("Scarves", "AccessoriesTabView", "manager.attirescarf=ScarvesStyleDataCollection"),
+            ("Gloves", "AccessoriesTabView", "manager.attiregloves=GlovesStyleDataCollection"),
             ("Wristwear", "AccessoriesTabView", "manager.attireleftwristwear=LeftWristwearStyleMaleDataCollection;manager.attirerightwristwear=RightWristwearStyleMaleDataCollection"),
             ("LapelBadges", "AccessoriesTabView", "manager.attirelapelbadge=LapelBadgesStyleDataCollection"),
         };
@@ -114,7 +118,8 @@ namespace GameStubs
             "Head|Cabeça", "Face Shape|Formato do rosto", "Eyes|Olhos", "Eyebrows|Sobrancelhas", "Nose|Nariz", "Mouth|Boca",
             "Cosmetics|Cosméticos", "Eyeliner|Delineador", "Lipstick|Batom", "Hair|Cabelo", "Facial Hair|Barba",
             "Tops|Partes de cima", "Bottoms|Partes de baixo", "Shoes|Sapatos", "Accessories|Acessórios", "Glasses|Óculos",
-            "Wristwear|Pulso", "Lapel Badges|Broches",
+            "Wristwear|Pulso", "Lapel Badges|Broches", "Eye Patches|Tapa-olhos", "Hearing Devices|Aparelhos auditivos",
+            "Scarves|Cachecóis", "Gloves|Luvas",
         };
 
         private static bool construido;
@@ -536,6 +541,8 @@ namespace GameStubs
                 Item("Eyebrows", "eyebrows", "Eyebrows"), Item("Nose", "nose", "Nose"), Item("Mouth", "mouth", "Mouth"),
                 Item("Cosmetics", "cosmetics", "Lipstick", Item("Eyeliner", "eyeliner", "Eyeliner"), Item("Lipstick", "lipstick", "Lipstick")));
             var acessorios = Item("Accessories", "accessories", "Glasses", Item("Glasses", "glasses", "Glasses"),
+                Item("Eye Patches", "eye-patches", "EyePatches"), Item("Hearing Devices", "hearing-devices", "HearingDevices"),
+                Item("Scarves", "scarves", "Scarves"), Item("Gloves", "gloves", "Gloves"),
                 Item("Wristwear", "wristwear", "Wristwear"), Item("Lapel Badges", "lapel-badges", "LapelBadges"));
             return new[] { cabeca, Item("Hair", "hair", "Hair"), Item("Facial Hair", "facial-hair", "FacialHair"), Item("Tops", "tops", "Tops"),
                 Item("Bottoms", "bottoms", "Bottoms"), Item("Shoes", "shoes", "Shoes"), acessorios };

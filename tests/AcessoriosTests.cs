@@ -1,8 +1,8 @@
 // Accessories (issue 8) through the stand-in world's editor: a hat and glasses from packages made
 // by Pacotes show in their grids with thumbnails, are worn when picked (the hat from the hair grid,
-// its hair in place of the game's, the glasses with a lens) and come off; then the rules: the hair
-// squeezed under a hat without hair of its own, the hat's field, the hair kept off the MyHead head,
-// meshes read through the GPU.
+// its hair in place of the game's, the glasses with a lens) and come off, as does a bracelet from
+// the wrist grid; then the rules: the hair squeezed under a hat without hair of its own, the hat's
+// field, the hair kept off the MyHead head, meshes read through the GPU.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,6 +31,8 @@ public class AcessoriosTests
             ("Character_Head", 0, 1.76f, .12f, .16f, .02f, .01f), ("Character_Head", 0, 1.74f, .125f, .14f, .04f, .002f));
         File.WriteAllText(Path.Combine(pasta, "hats.txt"), "bone.fmcloth\n");
         File.WriteAllText(Path.Combine(pasta, "glasses.txt"), "aro.fmcloth|Aro\n");
+        Pacotes.Gravar(Path.Combine(pasta, "pulseira.fmcloth"), "peca=pulso_d\norigem=pulseira\nespaco=fm", ("Character_RightForeArm", .64f, 1.5f, 0, .04f, .08f, .08f));
+        File.WriteAllText(Path.Combine(pasta, "right_wrist.txt"), "pulseira.fmcloth\n");
         Mundo.AbrirEditor();
         return true;
     });
@@ -80,6 +82,16 @@ public class AcessoriosTests
             Assert.Null(Acessorios.ArquivoChapeu(Avatar));
         }
         finally { File.Delete(cabeloDoChapeu); }
+    }
+
+    // a pick in the right wrist grid sets the avatar's index: the piece is worn; row 1 takes it off
+    [Fact]
+    public void J11_APulseiraEscolhidaNaGradeDoPulsoEVestidaEALinha1ATira()
+    {
+        Mundo.Escolher(Linha("Accessories/Wristwear", "FMManagerSuite_Acess_pulseira"), 2);
+        VestirTests.Ate(() => Todos("FMManagerSuite_Acess_pulso_d").Length == 1);
+        Mundo.Escolher(1, 2);
+        VestirTests.Ate(() => Todos("FMManagerSuite_Acess_pulso_d").Length == 0);
     }
 
     [Fact]
