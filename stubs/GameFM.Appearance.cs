@@ -3,8 +3,9 @@
 // components of hair, beard and outfits, and the asset registries (chance tables of hair, beard and
 // outfit items) the indices of the appearance data point into. Plain behaviour: the controller keeps
 // the data, clamps it to its registries, loads each chosen item's prefab through Addressables, puts
-// the copy under the avatar (its skinned renderers moved onto the avatar's bones) and colours hair
-// and beard through their LUT material properties.
+// the copy under the avatar (its skinned renderers moved onto the avatar's bones), colours hair
+// and beard through their LUT material properties and sets the body weight on the parts' endo/ecto
+// blend shapes.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -93,10 +94,12 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
         public float Weight;
     }
 
-    /// <summary>Marks a GameObject put under an avatar by <see cref="AppearanceObject.SetPart"/> with its slot.</summary>
+    /// <summary>Marks a GameObject put under an avatar by <see cref="AppearanceObject.SetPart"/> with its slot
+    /// and the part's own skinned renderers as it was set.</summary>
     public class AppearancePart : MonoBehaviour
     {
         public PartID m_partID;
+        public SkinnedMeshRenderer[] m_renderers;
         public AppearancePart() { }
         public AppearancePart(IntPtr pointer) : base(pointer) { }
     }
@@ -130,6 +133,7 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
             part.transform.SetParent(transform, false);
             var marca = part.GetComponent<AppearancePart>() ?? part.AddComponent<AppearancePart>();
             marca.m_partID = partID;
+            marca.m_renderers = part.GetComponentsInChildren<SkinnedMeshRenderer>(true);
         }
     }
 
@@ -377,6 +381,22 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
               ?.Colourise(d.HairColourH, d.HairColourS, d.HairColourB, SubPartSlot.Generic);
             ao.GetPart(PartID.FaceHair)?.GetComponentInChildren<AppearanceFacialHairObject>(true)
               ?.Colourise(d.FacialHairColourH, d.FacialHairColourS, d.FacialHairColourB, SubPartSlot.Generic);
+            Pesar(ao, d.Weight);
+        }
+
+        /// <summary>The body weight (0..1, 0.5 the middle) on the parts' own meshes: above the middle
+        /// their endo shapes (the face's WeightMorph_02) up to 100, below it the ecto ones (WeightMorph_01).</summary>
+        private static void Pesar(AppearanceObject ao, float peso)
+        {
+            float endo = Mathf.Clamp01(peso * 2f - 1f) * 100f, ecto = Mathf.Clamp01(1f - peso * 2f) * 100f;
+            foreach (var p in ao.GetComponentsInChildren<AppearancePart>(true))
+                foreach (var r in p.m_renderers ?? Array.Empty<SkinnedMeshRenderer>())
+                    for (int k = 0; r != null && r.sharedMesh != null && k < r.sharedMesh.blendShapeCount; k++)
+                    {
+                        string n = r.sharedMesh.GetBlendShapeName(k);
+                        if (n.EndsWith("_endo") || n == "WeightMorph_02") r.SetBlendShapeWeight(k, endo);
+                        else if (n.EndsWith("_ecto") || n == "WeightMorph_01") r.SetBlendShapeWeight(k, ecto);
+                    }
         }
 
         private void Construir<T>(AppearanceObject ao, PartID slot, ChanceTable<T> tabela, int indice) where T : RegistryItem

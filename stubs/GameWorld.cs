@@ -331,6 +331,17 @@ namespace GameStubs
             return $"save: manager {treinador}, club {clube} '{nomeClube}'";
         }
 
+        /// <summary>The editor's body weight slider (0 thin .. 1 heavy): the avatar's Weight, applied.</summary>
+        public static string Peso(float peso)
+        {
+            var d = Avatar.m_currentAppearanceData;
+            d.Weight = Mathf.Clamp01(peso);
+            Avatar.SetAppearanceData(d);
+            Avatar.ApplyUpdates(null);
+            Quadros.Rodar(2);
+            return $"weight {d.Weight:0.00}";
+        }
+
         /// <summary>A match: the user's manager stands on the touchline, built from the saved appearance.</summary>
         public static string Partida()
         {
@@ -522,6 +533,9 @@ namespace GameStubs
                 // the extra uv channels (2 to 7) the mesh carries, e.g. logo coordinates
                 var canais = Enumerable.Range(2, 6).Where(c => malha != null && malha.HasVertexAttribute(UnityEngine.Rendering.VertexAttribute.TexCoord0 + c)).ToList();
                 if (canais.Count > 0) sb.Append(" uv" + string.Join(",", canais));
+                // blend shapes and their weights, e.g. the body-weight ones
+                if (r is SkinnedMeshRenderer smr && malha != null && malha.blendShapeCount > 0)
+                    sb.Append(" shapes " + string.Join(",", Enumerable.Range(0, malha.blendShapeCount).Select(k => $"{malha.GetBlendShapeName(k)}={smr.GetBlendShapeWeight(k):0.#}")));
                 foreach (var m in (Material[])r.sharedMaterials)
                 {
                     if (m == null) continue;

@@ -82,12 +82,11 @@ public class VestirTests
         Pacotes.Tronco(Corpo, "camisa_peso");
         Escolher("Tops", 4);
         Ate(() => Tronco.Length == 1);
-        var nosso = (SkinnedMeshRenderer)Tronco[0];
-        int endo = nosso.sharedMesh.GetBlendShapeIndex("FMManagerSuite_endo");
-        Assert.True(endo >= 0);
-        ((SkinnedMeshRenderer)R(Avatar, "Top_TShirt_01_LOD0")).SetBlendShapeWeight(0, 60f);
-        Quadros.Rodar(2);
-        Assert.Equal(60f, nosso.GetBlendShapeWeight(endo));
+        // the game's endo shapes at 60; the torso, built again on the change, follows
+        Mundo.Peso(.8f);
+        Ate(() => Tronco.Length == 1 && (SkinnedMeshRenderer)Tronco[0] is var nosso
+            && Math.Abs(nosso.GetBlendShapeWeight(nosso.sharedMesh.GetBlendShapeIndex("FMManagerSuite_endo")) - 60f) < .01f);
+        Mundo.Peso(.5f);
         Escolher("Tops", 1);
     }
 
