@@ -55,6 +55,7 @@ while ((linha = Console.ReadLine()) != null)
             "slider" => Mundo.Barra(string.Join(' ', p[1..^1]), F(p.Length - 1)),
             "confirm" => Mundo.Confirmar(),
             "save" => Mundo.Carregar(p[1], p[2], string.Join(' ', p[3..])),
+            "leave" => Mundo.Sair(),
             "weight" => Mundo.Peso(F(1)),
             "match" => Mundo.Partida(),
             "portrait" => Mundo.Retrato(),

@@ -331,6 +331,13 @@ namespace GameStubs
             return $"save: manager {treinador}, club {clube} '{nomeClube}'";
         }
 
+        /// <summary>The game goes back to its main menu: the save's bindings carry empty values.</summary>
+        public static string Sair()
+        {
+            Carregar("", "", "");
+            return "main menu: no save loaded";
+        }
+
         /// <summary>The editor's body weight slider (0 thin .. 1 heavy): the avatar's Weight, applied.</summary>
         public static string Peso(float peso)
         {

@@ -196,7 +196,7 @@ public class TarefasTests
 
             LogosTests.Abrir("Club Crest");
             Mundo.Escolher(3);
-            Save("", "");
+            Mundo.Sair();
             Assert.Contains("camisa|crest|b.png|100|0|0|auto", File.ReadAllLines(Path.Combine(raiz, Saves.SemSave, "logos.txt")));
             Save("2102", "22");
             Assert.Equal(0, Marcada("manager.attirelapelbadge"));
