@@ -1,5 +1,5 @@
 // The host: plays BepInEx and starts the stand-in game, nothing more. BepInEx's folders point at a
-// game folder (the build's game/, or --game DIR, which gets a copy of the built plug-in DLL in
+// game folder (the build's game/, or --game DIR, which gets copies of the DLL and shader bundle in
 // BepInEx/plugins/FMManagerSuite); the chainloader loads the plug-ins from there (and the MyHead
 // stand-in with --myhead); the world is built and run. Commands come from standard input, one per
 // line (see the README); the log is printed as it comes.
@@ -19,7 +19,8 @@ var pasta = Path.Combine(Paths.PluginPath, "FMManagerSuite");
 if (raiz != Path.GetFullPath(propria))
 {
     Directory.CreateDirectory(pasta);
-    File.Copy(Path.Combine(propria, "BepInEx", "plugins", "FMManagerSuite", "ManagerSuite.dll"), Path.Combine(pasta, "ManagerSuite.dll"), true);
+    foreach (var f in new[] { "ManagerSuite.dll", "fmms_shaders.bundle" })
+        File.Copy(Path.Combine(propria, "BepInEx", "plugins", "FMManagerSuite", f), Path.Combine(pasta, f), true);
 }
 BepInEx.Logging.Logger.LinhaRecebida += e => Console.WriteLine(e);
 Quadros.Erro += s => Console.WriteLine("[Error:Unity] " + s);

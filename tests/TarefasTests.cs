@@ -116,27 +116,24 @@ public class TarefasTests
         finally { File.Delete(corpo); }
     }
 
-    // The game started with fmms_shaders.bundle beside the DLL (a stand-in bundle): ShaderEA loads it anew.
-    private static void ShaderEa(bool tentou, bool falhou, Shader[] sh)
+    // The game started with fmms_shaders.bundle beside the DLL (the placeholder the plug-in ships): ShaderEA loads it anew.
+    private static void ShaderEa(bool tentou, bool falhou, int proximo)
     {
         void Pôr(string campo, object v) => typeof(ShaderEA).GetField(campo, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, v);
-        Pôr("tentou", tentou); Pôr("falhou", falhou); Pôr("proximo", sh == null ? 0 : 4);
+        Pôr("tentou", tentou); Pôr("falhou", falhou); Pôr("proximo", proximo);
         foreach (var p in new[] { "Cabelo", "Tecido", "Pele", "Vidro" }) typeof(ShaderEA).GetProperty(p, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
     }
 
     [Fact]
     public void J16_OsShadersDoBundleVestemOsMateriaisDaSuiteEShiftF7Alterna()
     {
-        var nomes = new[] { "CabeloEA", "TecidoEA", "PeleEA", "VidroEA" };
-        var sh = nomes.Select(n => new Shader(n)).ToArray();
-        for (int i = 0; i < 4; i++) AssetBundle.Registrar("fmms_shaders.bundle", $"Assets/Shaders/{nomes[i]}.shader", sh[i]);
         var arq = Path.Combine(Jogo.Pasta, "fmms_shaders.bundle");
-        File.WriteAllBytes(arq, Array.Empty<byte>());
-        ShaderEa(false, false, null);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "plugin", "fmms_shaders.bundle"), arq, true);
+        ShaderEa(false, false, 0);
         try
         {
             Quadros.Rodar(12);
-            Assert.Equal(sh, new[] { ShaderEA.Cabelo, ShaderEA.Tecido, ShaderEA.Pele, ShaderEA.Vidro });
+            Assert.Equal(new[] { "CabeloEA", "TecidoEA", "PeleEA", "VidroEA" }, new[] { ShaderEA.Cabelo, ShaderEA.Tecido, ShaderEA.Pele, ShaderEA.Vidro }.Select(s => s?.name));
             Assert.NotEmpty(Jogo.Linhas("shaders do EA: 'VidroEA' carregado"));
             var fm = Mundo.Avatar.GetComponentsInChildren<Renderer>(true).First(r => r.name == "Top_TShirt_01_LOD0").sharedMaterial;
             Material roupa = new(fm), pele = new(fm), lente = new(fm);
@@ -150,7 +147,7 @@ public class TarefasTests
             Mundo.Tecla("shift+F7");
             Assert.Equal(new[] { "TecidoEA", "PeleEA", "VidroEA" }, new[] { roupa, pele, lente }.Select(m => m.shader.name));
         }
-        finally { File.Delete(arq); ShaderEa(true, true, sh); }
+        finally { File.Delete(arq); ShaderEa(true, true, 4); }
     }
 
     [Fact]
