@@ -106,6 +106,10 @@ namespace GameStubs
             ("Bottoms", "AttireTabView", "manager.attirebottom=BottomsStyleDataCollection"),
             ("Shoes", "AttireTabView", "manager.attireshoes=ShoesStyleDataCollection"),
             ("Glasses", "AccessoriesTabView", "manager.headeyeglassesstyle=GlassesDataCollection"),
+            ("EyePatches", "AccessoriesTabView", "manager.headlefteyepatch=EyePatchesLeftStyleDataCollection;manager.headrighteyepatch=EyePatchesRightStyleDataCollection"),
+            ("HearingDevices", "AccessoriesTabView", "manager.headlefthearingdevice=HearingDevicesLeftStyleDataCollection;manager.headrighthearingdevice=HearingDevicesRightStyleDataCollection"),
+            ("Scarves", "AccessoriesTabView", "manager.attirescarf=ScarvesStyleDataCollection"),
+            ("Gloves", "AccessoriesTabView", "manager.attiregloves=GlovesStyleDataCollection"),
             ("Wristwear", "AccessoriesTabView", "manager.attireleftwristwear=LeftWristwearStyleMaleDataCollection;manager.attirerightwristwear=RightWristwearStyleMaleDataCollection"),
             ("LapelBadges", "AccessoriesTabView", "manager.attirelapelbadge=LapelBadgesStyleDataCollection"),
         };
@@ -115,7 +119,8 @@ namespace GameStubs
             "Head|Cabeça", "Face Shape|Formato do rosto", "Eyes|Olhos", "Eyebrows|Sobrancelhas", "Nose|Nariz", "Mouth|Boca",
             "Cosmetics|Cosméticos", "Eyeliner|Delineador", "Lipstick|Batom", "Hair|Cabelo", "Facial Hair|Barba",
             "Tops|Partes de cima", "Bottoms|Partes de baixo", "Shoes|Sapatos", "Accessories|Acessórios", "Glasses|Óculos",
-            "Wristwear|Pulso", "Lapel Badges|Broches",
+            "Wristwear|Pulso", "Lapel Badges|Broches", "Eye Patches|Tapa-olhos", "Hearing Devices|Aparelhos auditivos",
+            "Scarves|Cachecóis", "Gloves|Luvas",
         };
 
         private static bool construido;
@@ -331,6 +336,24 @@ namespace GameStubs
             return $"save: manager {treinador}, club {clube} '{nomeClube}'";
         }
 
+        /// <summary>The game goes back to its main menu: the save's bindings carry empty values.</summary>
+        public static string Sair()
+        {
+            Carregar("", "", "");
+            return "main menu: no save loaded";
+        }
+
+        /// <summary>The editor's body weight slider (0 thin .. 1 heavy): the avatar's Weight, applied.</summary>
+        public static string Peso(float peso)
+        {
+            var d = Avatar.m_currentAppearanceData;
+            d.Weight = Mathf.Clamp01(peso);
+            Avatar.SetAppearanceData(d);
+            Avatar.ApplyUpdates(null);
+            Quadros.Rodar(2);
+            return $"weight {d.Weight:0.00}";
+        }
+
         /// <summary>A match: the user's manager stands on the touchline, built from the saved appearance.</summary>
         public static string Partida()
         {
@@ -523,6 +546,9 @@ namespace GameStubs
                 // the extra uv channels (2 to 7) the mesh carries, e.g. logo coordinates
                 var canais = Enumerable.Range(2, 6).Where(c => malha != null && malha.HasVertexAttribute(UnityEngine.Rendering.VertexAttribute.TexCoord0 + c)).ToList();
                 if (canais.Count > 0) sb.Append(" uv" + string.Join(",", canais));
+                // blend shapes and their weights, e.g. the body-weight ones
+                if (r is SkinnedMeshRenderer smr && malha != null && malha.blendShapeCount > 0)
+                    sb.Append(" shapes " + string.Join(",", Enumerable.Range(0, malha.blendShapeCount).Select(k => $"{malha.GetBlendShapeName(k)}={smr.GetBlendShapeWeight(k):0.#}")));
                 foreach (var m in (Material[])r.sharedMaterials)
                 {
                     if (m == null) continue;
@@ -542,6 +568,8 @@ namespace GameStubs
                 Item("Eyebrows", "eyebrows", "Eyebrows"), Item("Nose", "nose", "Nose"), Item("Mouth", "mouth", "Mouth"),
                 Item("Cosmetics", "cosmetics", "Lipstick", Item("Eyeliner", "eyeliner", "Eyeliner"), Item("Lipstick", "lipstick", "Lipstick")));
             var acessorios = Item("Accessories", "accessories", "Glasses", Item("Glasses", "glasses", "Glasses"),
+                Item("Eye Patches", "eye-patches", "EyePatches"), Item("Hearing Devices", "hearing-devices", "HearingDevices"),
+                Item("Scarves", "scarves", "Scarves"), Item("Gloves", "gloves", "Gloves"),
                 Item("Wristwear", "wristwear", "Wristwear"), Item("Lapel Badges", "lapel-badges", "LapelBadges"));
             return new[] { cabeca, Item("Hair", "hair", "Hair"), Item("Facial Hair", "facial-hair", "FacialHair"), Item("Tops", "tops", "Tops"),
                 Item("Bottoms", "bottoms", "Bottoms"), Item("Shoes", "shoes", "Shoes"), acessorios };
