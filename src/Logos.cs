@@ -115,7 +115,7 @@ internal static class Logos
         return nome => binds.TryGetValue(nome, out var m) ? m.inverse.MultiplyPoint3x4(Vector3.zero) : null;
     }
 
-    internal static void Aplicar(Mesh malha, Material mat, Vector3[] v, Vector3[] n, Func<string, Vector3?> ossos, Pacote pac, bool calca, StringBuilder log)
+    internal static void Aplicar(Mesh malha, Material mat, Vector3[] v, Vector3[] n, int proprios, Func<string, Vector3?> ossos, Pacote pac, bool calca, StringBuilder log)
     {
         var e = De(calca);
         var tex = new Texture2D[Nomes.Length];
@@ -126,7 +126,7 @@ internal static class Logos
             usar[i] = tex[i] != null;
         }
         var idFc = LogosLugar.IdFc(Clube.Id);
-        var coords = LogosLugar.Coordenadas(v, n, ossos, idFc, calca, usar, e.Tamanho, e.Altura, e.Lado, log);
+        var coords = LogosLugar.Coordenadas(v, n, proprios, ossos, idFc, calca, usar, e.Tamanho, e.Altura, e.Lado, log);
         var postas = new List<string>();
         for (int i = 0; i < Nomes.Length; i++)
         {

@@ -48,7 +48,7 @@ namespace ManagerSuite
         }
 
         // As três coordenadas (escudo, marca, patrocinador) de cada vértice: x e y dentro do logo, z = 1 quando o vértice está na frente. usar diz quais logos entram; null quando nenhum entra ou faltam os ossos
-        internal static Vector3[][] Coordenadas(Vector3[] v, Vector3[] n, Func<string, Vector3?> osso, string idFc, bool calca, bool[] usar, float[] tamanho, float[] altura, float[] lado, StringBuilder log)
+        internal static Vector3[][] Coordenadas(Vector3[] v, Vector3[] n, int proprios, Func<string, Vector3?> osso, string idFc, bool calca, bool[] usar, float[] tamanho, float[] altura, float[] lado, StringBuilder log)
         {
             if (!usar.Any(x => x)) return null;
             var props = osso("Character_LeftArm"); var prope = osso("Character_RightArm"); var pno = osso("Character_Neck");
@@ -71,7 +71,9 @@ namespace ManagerSuite
             double contatras = 0;
             // Each seventh vertex adds its side along p, as a sign, times its normal's component
             // along p. A negative total flips p.
-            for (int t = 0; t < v.Length; t += 7) contatras += Math.Sign((v[t].x - cx) * px + (v[t].z - cz) * pz) * (n[t].x * px + n[t].z * pz);
+            // Only the first proprios vote: the inner copies with flipped normals that
+            // Tenis.LadoDeDentro appends after them would cancel them.
+            for (int t = 0; t < proprios; t += 7) contatras += Math.Sign((v[t].x - cx) * px + (v[t].z - cz) * pz) * (n[t].x * px + n[t].z * pz);
             if (contatras < 0) { px = -px; pz = -pz; }
             // Clubes com posição própria; os IDs que começam com 4 ficam no padrão
             var pad = calca ? PadraoCalca : idFc != null && Fc.TryGetValue(idFc, out var fc) && !idFc.StartsWith("4") ? fc : PadraoCima;

@@ -581,7 +581,7 @@ internal static class Tronco
         malhaT.RecalculateTangents();
 
         // A failure while adding logos is only logged; the torso is still built.
-        try { Logos.Aplicar(malhaT, m, v, normM, Logos.Ossos(torso.transform), pac, pac.Solta == "calca", log); }
+        try { Logos.Aplicar(malhaT, m, v, normM, nTronco, Logos.Ossos(torso.transform), pac, pac.Solta == "calca", log); }
         catch (Exception e) { log.AppendLine($"  AVISO: logos: {e.Message}"); }
 
         // The new root is parented to the torso keeping its local transform and takes the shirt's

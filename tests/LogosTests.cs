@@ -96,22 +96,27 @@ public class LogosTests
         smr.transform.SetParent(raiz.transform, false);
         smr.bones = nomes.Select(n => new GameObject(n).transform).ToArray();
         smr.sharedMesh = new Mesh { bindposes = pos.Select(p => Matrix4x4.Translate(-p)).ToArray() };
-        var v = new List<Vector3>(); var n = new List<Vector3>();
+        var v = new List<Vector3>(); var n = new List<Vector3>(); var tri = new List<int>();
         for (float y = 0.9f; y <= 1.6f; y += 0.01f)
             for (int k = 0; k < 72; k++)
             {
                 float a = k * Mathf.PI / 36f;
                 n.Add(new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)));
                 v.Add(new Vector3(0.15f * Mathf.Cos(a), y, 0.15f * Mathf.Sin(a)));
+                int i = v.Count - 1, j = i - k + (k + 1) % 72;
+                if (y > 0.9f) tri.AddRange(new[] { i - 72, i, j - 72, j - 72, i, j });
             }
         // o meio do escudo: 0,58 da meia largura (0,4 m) para a esquerda, a 80% do quadril ao pescoco
         float x = 0.58f * 0.2f, z = Mathf.Sqrt(0.15f * 0.15f - x * x);
         v.Add(new Vector3(x, 1.43f, -z)); n.Add(new Vector3(x, 0, -z) / 0.15f);
         v.Add(new Vector3(x, 1.43f, z)); n.Add(new Vector3(x, 0, z) / 0.15f);
-        var malha = new Mesh { vertices = v.ToArray() };
+        // dobrado como o Tronco faz: as copias de dentro, de normais viradas, depois dos vertices do pacote
+        var (vs, ns, uv, w) = (v.ToArray(), n.ToArray(), new Vector2[v.Count], new BoneWeight[v.Count]);
+        Tenis.LadoDeDentro(ref vs, ref ns, ref uv, ref w, tri.ToArray());
+        var malha = new Mesh { vertices = vs };
         var mat = new Material(new Shader("Tecido"));
 
-        Logos.Aplicar(malha, mat, v.ToArray(), n.ToArray(), Logos.Ossos(smr.transform), new Pacote(), false, new System.Text.StringBuilder());
+        Logos.Aplicar(malha, mat, vs, ns, v.Count, Logos.Ossos(smr.transform), new Pacote(), false, new System.Text.StringBuilder());
 
         var frente = malha.uv3[v.Count - 2];
         Assert.Equal(0.5f, frente.x, 2);
@@ -120,7 +125,7 @@ public class LogosTests
         Assert.Equal(1f, mat.GetFloat("_Logo0Ligada"));
         Assert.Equal(0f, mat.GetFloat("_Logo1Ligada"));
         // o verso cai no mesmo retangulo, mas fora da frente
-        var c = LogosLugar.Coordenadas(v.ToArray(), n.ToArray(), Logos.Ossos(smr.transform), null, false, new[] { true, false, false }, e.Tamanho, e.Altura, e.Lado, null);
+        var c = LogosLugar.Coordenadas(vs, ns, v.Count, Logos.Ossos(smr.transform), null, false, new[] { true, false, false }, e.Tamanho, e.Altura, e.Lado, null);
         Assert.Equal(1f, c[0][v.Count - 2].z);
         Assert.Equal(0f, c[0][v.Count - 1].z);
     }
