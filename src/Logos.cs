@@ -74,11 +74,16 @@ internal static class Logos
                 var c = linha.Split('|');
                 int i = c.Length < 7 ? -1 : Array.IndexOf(Nomes, c[1]);
                 if (i < 0 || (c[0] != "camisa" && c[0] != "calca")) continue;
+                // a line whose size, height or side is not a number is skipped whole
+                if (!float.TryParse(c[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var tamanho)
+                    || !float.TryParse(c[4], NumberStyles.Float, CultureInfo.InvariantCulture, out var altura)
+                    || !float.TryParse(c[5], NumberStyles.Float, CultureInfo.InvariantCulture, out var lado))
+                { Plugin.Registro.LogWarning($"logos: {arq}: linha ignorada '{linha}'"); continue; }
                 var e = partes[c[0] == "calca" ? 1 : 0];
                 e.Imagem[i] = c[2].Length > 0 ? c[2] : null;
-                e.Tamanho[i] = float.Parse(c[3], CultureInfo.InvariantCulture);
-                e.Altura[i] = float.Parse(c[4], CultureInfo.InvariantCulture);
-                e.Lado[i] = float.Parse(c[5], CultureInfo.InvariantCulture);
+                e.Tamanho[i] = tamanho;
+                e.Altura[i] = altura;
+                e.Lado[i] = lado;
                 e.Cor[i] = c[6];
             }
             Plugin.Registro.LogInfo($"logos: escolhas de {arq}");

@@ -145,6 +145,24 @@ public class LogosTests
     }
 
     [Fact]
+    public void UmaLinhaQueNaoSeLeFicaDeForaEAsOutrasFicam()
+    {
+        Abrir("Club Crest");
+        // o logos.txt de um save ainda nao aberto, com um tamanho que nao e numero na segunda linha
+        var d = Directory.CreateDirectory(Path.Combine(Jogo.Pasta, "wardrobe", "saves", "1003_56")).FullName;
+        File.WriteAllLines(Path.Combine(d, "logos.txt"), new[] { "camisa|crest|b.png|100|0|0|auto", "camisa|supplier|kit_x.png|big|0|0|auto",
+            "camisa|sponsor|p.png|100|0|0|auto", "calca|crest|a.png|90|5|0|auto" });
+        Saves.Treinador("1003"); Saves.Clube("56");
+        Assert.Null(Logos.Atuais().Imagem[LogosLugar.Marca]);
+        Assert.Equal("p.png", Logos.Atuais().Imagem[LogosLugar.Patro]);
+        Assert.Single(Jogo.Linhas("linha ignorada 'camisa|supplier|kit_x.png|big|0|0|auto'"));
+        Mundo.Escolher(2);
+        Assert.Equal(new[] { "camisa|crest|a.png|100|0|0|auto", "camisa|supplier||100|0|0|auto", "camisa|sponsor|p.png|100|0|0|auto",
+            "calca|crest|a.png|90|5|0|auto", "calca|supplier||100|0|0|auto", "calca|sponsor||100|0|0|auto" }, Linhas);
+        Saves.Treinador(null); Saves.Clube(null);
+    }
+
+    [Fact]
     public void CliqueRecusadoComAbaAbertaOuEcoDaAbertura()
     {
         Abrir("Kit Supplier");
