@@ -159,6 +159,8 @@ public class TarefasTests
         {
             Mundo.AbrirEditor();
             Mundo.Confirmar();
+            // the photo waits for the look to be built, and textures decode on worker threads
+            VestirTests.Ate(() => File.Exists(Saves.Arquivo("retrato.png")));
             var photo = Path.Combine(Path.GetDirectoryName(Jogo.Pasta), "FMManagerPhoto", "managers", "2001.png");
             Directory.CreateDirectory(Path.GetDirectoryName(photo));
             File.WriteAllBytes(photo, Png(4));
