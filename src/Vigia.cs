@@ -152,7 +152,7 @@ internal class Vigia : MonoBehaviour
             if (v.Peca?.Raiz != null) Tronco.SincronizarMaos(v.Peca.Raiz, v.Peca.Raiz.transform.parent);
     }
 
-    // A aparencia do boneco em texto: os campos simples de m_currentAppearanceData, como Closeup compara.
+    // A aparencia do boneco em texto: os campos simples de m_currentAppearanceData que um pedido de retrato traz.
     private static string Aparencia(AppearanceController ac)
     {
         var d = ac.m_currentAppearanceData;
@@ -161,9 +161,13 @@ internal class Vigia : MonoBehaviour
         if (campos.Count == 0)
             campos = typeof(AppearanceData).GetProperties(BindingFlags.Instance | BindingFlags.Public)
                 .Where(p => p.GetIndexParameters().Length == 0).Select(p => (p.Name, Valor: p.GetValue(d))).ToList();
-        return string.Join("\n", campos.Where(c => c.Valor is int or float or bool or byte or short or uint or Enum)
+        return string.Join("\n", campos.Where(c => DoRetrato.Contains(c.Name) && c.Valor is int or float or bool or byte or short or uint or Enum)
             .Select(c => $"{c.Name}={(c.Valor is float f ? f.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture) : c.Valor)}"));
     }
+
+    // the fields a portrait request's appearance carries: a rig built from it has no outfit or accessory
+    private static readonly string[] DoRetrato = { "SkinToneIndex", "FaceShapeIndex", "EyeColourIndex", "HairIndex", "HairColourH", "HairColourS",
+        "HairColourB", "FacialHairIndex", "FacialHairColourH", "FacialHairColourS", "FacialHairColourB", "IsFemale", "Height", "Weight" };
 
     private static string aparenciaGravada;
     private static void GuardarAparencia(AppearanceController ac)

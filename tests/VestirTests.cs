@@ -130,6 +130,34 @@ public class VestirTests
         Escolher("Hair", 2);
     }
 
+    // In a save whose portrait request has not been seen yet, Vigia knows the user's rig whatever
+    // suite clothes are worn, and leaves another manager's rig alone.
+    [Fact]
+    public void J18_NumSaveNovoORetratoDoUsuarioEReconhecidoComAsRoupasDaSuite()
+    {
+        Pacotes.Tronco(Corpo, "camisa_save_novo");
+        try
+        {
+            Escolher("Tops", 4);
+            Escolher("Bottoms", 3);
+            Mundo.Confirmar();   // the game keeps the appearance worn
+            Mundo.Carregar("1801", "18", "Clube 18");
+            Ate(() => Saves.Pasta == "1801_18");
+            Quadros.Rodar(2);    // Vigia keeps the user's appearance in the new save's folder
+            int i = Jogo.Log.Count;
+            Mundo.Retrato();
+            Assert.Single(Desde(i, "vigia: boneco de retrato 'PortraitRig' vestido com 2 peca(s)"));
+            i = Jogo.Log.Count;
+            var outro = new FM.Graphics.NewgenResourceGenerationData { m_newgenAppearanceDescription = "SkinTone=5;HairStyle=3;" };
+            Texture feita = null;
+            FM.UI.NewGenPortraitManager.Instance.GetNewgenFromResourceIDAsync("1802", outro, (Action<Texture>)(t => feita = t));
+            Quadros.Rodar(2);
+            Assert.NotNull(feita);
+            Assert.Empty(Desde(i, "vigia: boneco de retrato"));
+        }
+        finally { Escolher("Tops", 1); Escolher("Bottoms", 1); Mundo.Confirmar(); Mundo.Carregar("1", "", "Clube "); }
+    }
+
     [Fact]
     public void J24_MalhaEMaterialDaPecaTiradaSaoDestruidos()
     {
