@@ -234,7 +234,7 @@ internal class Vigia : MonoBehaviour
     private static readonly Tipo[] Tipos = new Tipo[]
     {
         // a linha de tronco que o Catalogo acrescenta e o roupas/tronco.fmcloth
-        new("tronco", ac => Catalogo.Pronto && ac.OutfitTorsoIndex == Catalogo.IndiceTorso ? "tronco.fmcloth" : null, null, null, Tronco.Aplicar),
+        new("tronco", ac => Catalogo.Pronto && ac.OutfitTorsoIndex == Catalogo.IndiceTorso ? "tronco.fmcloth" : null, null, Tatuagem, Tronco.Aplicar),
         // o rosto do FC escolhido em Face Regions (FC), antes do cabelo, que se encaixa nele
         new("rosto", Rostos.Arquivo, null, Rostos.Assinatura, Rostos.Montar),
         // o cabelo que vem com o chapeu toma o lugar do escolhido; sem ele, o cabelo e apertado sob o chapeu
@@ -242,8 +242,8 @@ internal class Vigia : MonoBehaviour
             (ac, pac) => Fio("cabelo")(ac, pac) + "|" + Acessorios.ArquivoChapeu(ac), Cabelo.Aplicar),
         new("barba", Fios.ArquivoBarba, ac => Fios.CorBarba(ac), Fio("barba"), Cabelo.Aplicar),
         // as soltas de roupas/soltas/, cada uma na roupa do jogo do seu lugar (top.ini, calca.ini, sapato.ini)
-        new("top", Soltas.ArquivoTop, null, null, Tronco.Aplicar),
-        new("calca", Soltas.ArquivoCalca, null, null, NaRoupa("_Legs")),
+        new("top", Soltas.ArquivoTop, null, Tatuagem, Tronco.Aplicar),
+        new("calca", Soltas.ArquivoCalca, null, Tatuagem, NaRoupa("_Legs")),
         new("sapato", Soltas.ArquivoSapato, null, null, NaRoupa("_Feet")),
     }.Concat(Acessorios.Pecas.Select(p => new Tipo(p, ac => Acessorios.Arquivo(ac, p), null,
         (ac, pac) => AjusteMyHead.Assinatura(pac), (torso, pac, aj) => Acessorios.Montar(torso, pac, aj, p)))).ToArray();
@@ -257,6 +257,9 @@ internal class Vigia : MonoBehaviour
     private static Func<AppearanceController, Pacote, string> Fio(string qual) =>
         (ac, pac) => Cabelo.AssinaturaModo() + "|" + Anfitriao.Assinatura(ac, qual) + "|" + AjusteMyHead.Assinatura(pac)
             + "|" + (vestidas.TryGetValue("rosto", out var r) && r.Peca?.Raiz != null ? r.Peca.Raiz.GetInstanceID() : 0);
+
+    // a tattoo picked under Tattoos (FC) is painted into the skin of the torso pack and the loose top and bottom
+    private static string Tatuagem(AppearanceController ac, Pacote pac) => Rostos.EscolhaTat();
 
     /// <summary>A built piece: its root and the game renderers it hid, shown again when it comes off.</summary>
     private sealed class Peca { public GameObject Raiz; public readonly List<Renderer> Escondidos = new(); }

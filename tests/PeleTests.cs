@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using GameStubs;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using Xunit;
@@ -87,6 +88,44 @@ public class PeleTests
         Assert.Equal(Tinta, px[4 * 8 + 4]);
         Assert.Equal(Tinta, px[5 * 8 + 5]);
         Assert.Equal(new Color32(tom, tom, tom, 255), px[7 * 8 + 2]);
+    }
+
+    // Each tattoo picked under Tattoos (FC) rebuilds the worn loose top with it painted into its skin
+    // part; row 1 (no tattoo) rebuilds it unpainted.
+    [Fact]
+    public void CadaTatuagemEscolhidaRemontaATopSolta()
+    {
+        File.WriteAllBytes(Arquivo("tattoos", "tattoo_1.png"), Textura(3, 3, _ => Tinta).EncodeToPNG());
+        var top = Arquivo("pieces", "camisa_solta.fmcloth");
+        var original = File.ReadAllBytes(top);
+        Pacotes.Gravar(top, "solta=top\norigem=top_tatuado\nespaco=fm\npele_tri=12",
+            ("Character_Spine1", 0, 1.27f, 0, .42f, .5f, .26f), ("Character_Spine2", 0, 1.5f, 0, .1f, .1f, .1f));
+        string[] Montados() => Jogo.Linhas("vigia: top 'top_tatuado' montado");
+        try
+        {
+            Mundo.AbrirEditor();   // its grids take the tattoo
+            SoltasTests.Escolher("Tops", "FMManagerSuite_Solta_camisa_solta");
+            // a game beard: with none, each editor pick puts the empty slot again and re-dresses all
+            Mundo.Abrir("Facial Hair");
+            Mundo.Escolher(2);
+            VestirTests.Ate(() => Montados().Length > 0);
+            Quadros.Segundos(3f);   // past the start's own re-dressing (the save's bindings come at 3 s)
+            int n = Montados().Length;
+            SoltasTests.Escolher("Head/Tattoos (FC)", "FMManagerSuite_Rosto_tat_1");
+            VestirTests.Ate(() => Montados().Length == n + 1);
+            Assert.Contains("tatuagem tattoo_1.png pintada", Montados()[n]);
+            Mundo.Escolher(1);
+            VestirTests.Ate(() => Montados().Length == n + 2);
+            Assert.DoesNotContain("tatuagem", Montados()[n + 1]);
+        }
+        finally
+        {
+            Mundo.Abrir("Tops");
+            Mundo.Escolher(1);
+            Mundo.Abrir("Facial Hair");
+            Mundo.Escolher(1);
+            File.WriteAllBytes(top, original);
+        }
     }
 
     [Fact]

@@ -18,7 +18,7 @@ public class SoltasTests
     private static Renderer[] Soltas => Todos(Avatar, "FMManagerSuite_Tronco");
 
     // the row showing that image on the page, clicked
-    private static void Escolher(string pagina, string imagem)
+    internal static void Escolher(string pagina, string imagem)
     {
         _ = Jogo.Pasta;
         if (!Mundo.Editor.m_panelOpen) Mundo.AbrirEditor();
