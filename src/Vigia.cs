@@ -246,7 +246,7 @@ internal class Vigia : MonoBehaviour
         new("calca", Soltas.ArquivoCalca, null, Tatuagem, NaRoupa("_Legs")),
         new("sapato", Soltas.ArquivoSapato, null, null, NaRoupa("_Feet")),
     }.Concat(Acessorios.Pecas.Select(p => new Tipo(p, ac => Acessorios.Arquivo(ac, p), null,
-        (ac, pac) => AjusteMyHead.Assinatura(pac), (torso, pac, aj) => Acessorios.Montar(torso, pac, aj, p)))).ToArray();
+        MyHead, (torso, pac, aj) => Acessorios.Montar(torso, pac, aj, p)))).ToArray();
 
     // calca e sapato: montados na roupa de pernas ou de pes ao lado do tronco, que e a que escondem
     private static Func<AppearanceOutfitObject, Pacote, Ajuste, Tenis.Resultado> NaRoupa(string nome) => (torso, pac, aj) =>
@@ -255,11 +255,15 @@ internal class Vigia : MonoBehaviour
     // o cabelo muda com o modo das teclas, com o hospedeiro do jogo, com os ajustes do MyHead e com
     // o rosto do FC montado, em que se encaixa
     private static Func<AppearanceController, Pacote, string> Fio(string qual) =>
-        (ac, pac) => Cabelo.AssinaturaModo() + "|" + Anfitriao.Assinatura(ac, qual) + "|" + AjusteMyHead.Assinatura(pac)
+        (ac, pac) => Cabelo.AssinaturaModo() + "|" + Anfitriao.Assinatura(ac, qual) + "|" + MyHead(ac, pac)
             + "|" + (vestidas.TryGetValue("rosto", out var r) && r.Peca?.Raiz != null ? r.Peca.Raiz.GetInstanceID() : 0);
 
     // a tattoo picked under Tattoos (FC) is painted into the skin of the torso pack and the loose top and bottom
     private static string Tatuagem(AppearanceController ac, Pacote pac) => Rostos.EscolhaTat();
+
+    // hair, beard and glasses are fitted to MyHead's head: one put on the avatar after their build rebuilds them once
+    private static string MyHead(AppearanceController ac, Pacote pac) => AjusteMyHead.Assinatura(pac)
+        + (CabecaExterna && AjusteMyHead.Ajustavel(pac?.Peca) && Acessorios.CabecaMyHead(ac.transform).Count > 0 ? "|cabeca" : "");
 
     /// <summary>A built piece: its root and the game renderers it hid, shown again when it comes off.</summary>
     private sealed class Peca { public GameObject Raiz; public readonly List<Renderer> Escondidos = new(); }

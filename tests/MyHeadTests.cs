@@ -64,6 +64,39 @@ public class MyHeadTests : IDisposable
         Assert.All(outros, e => Assert.Equal(DisplayStyle.Flex, e.resolvedStyle.display));
     }
 
+    // A MyHead head put on the avatar after the worn hair was built: the hair is rebuilt once, fitted to it.
+    [Fact]
+    public void UmaCabecaQueChegaDepoisDoCabeloORemontaUmaVezEncaixado()
+    {
+        var myHead = ManagerHeads.ManagerHeadsBehaviour.Inst;
+        myHead.enabled = false;   // its once-a-second scan waits
+        try
+        {
+            ligado.Value = true;
+            MyHeadPonte.Tirar();
+            string[] Montados() => Jogo.Linhas("vigia: cabelo 'teste_cabelo' montado em 'ManagerAvatar'");
+            int n = Montados().Length;
+            Mundo.AbrirEditor();
+            Mundo.Abrir("Hair");
+            Mundo.Escolher(5);
+            VestirTests.Ate(() => Montados().Length > n);
+            Quadros.Segundos(3f);   // past the start's own re-dressing (the save's bindings come at 3 s)
+            Assert.Contains("MyHead: cabeca dele ainda nao esta no boneco", Montados()[^1]);
+            n = Montados().Length;
+            myHead.enabled = true;
+            VestirTests.Ate(() => Montados().Length > n);
+            Quadros.Segundos(2f);
+            Assert.Equal(n + 1, Montados().Length);
+            Assert.Contains("pontos do cabelo postos fora da cabeca", Montados()[^1]);
+        }
+        finally
+        {
+            myHead.enabled = true;
+            Mundo.Abrir("Hair");
+            Mundo.Escolher(2);
+        }
+    }
+
     [Fact]
     public void UmAjusteDoEaFcVaiParaOMyheadFitDoSaveEMoveOCabeloEOsOculosVestidos()
     {
