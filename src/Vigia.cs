@@ -152,7 +152,7 @@ internal class Vigia : MonoBehaviour
             if (v.Peca?.Raiz != null) Tronco.SincronizarMaos(v.Peca.Raiz, v.Peca.Raiz.transform.parent);
     }
 
-    // A aparencia do boneco em texto: os campos simples de m_currentAppearanceData, como Closeup compara.
+    // A aparencia do boneco em texto: os campos simples de m_currentAppearanceData que um pedido de retrato traz.
     private static string Aparencia(AppearanceController ac)
     {
         var d = ac.m_currentAppearanceData;
@@ -161,9 +161,13 @@ internal class Vigia : MonoBehaviour
         if (campos.Count == 0)
             campos = typeof(AppearanceData).GetProperties(BindingFlags.Instance | BindingFlags.Public)
                 .Where(p => p.GetIndexParameters().Length == 0).Select(p => (p.Name, Valor: p.GetValue(d))).ToList();
-        return string.Join("\n", campos.Where(c => c.Valor is int or float or bool or byte or short or uint or Enum)
+        return string.Join("\n", campos.Where(c => DoRetrato.Contains(c.Name) && c.Valor is int or float or bool or byte or short or uint or Enum)
             .Select(c => $"{c.Name}={(c.Valor is float f ? f.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture) : c.Valor)}"));
     }
+
+    // the fields a portrait request's appearance carries: a rig built from it has no outfit or accessory
+    private static readonly string[] DoRetrato = { "SkinToneIndex", "FaceShapeIndex", "EyeColourIndex", "HairIndex", "HairColourH", "HairColourS",
+        "HairColourB", "FacialHairIndex", "FacialHairColourH", "FacialHairColourS", "FacialHairColourB", "IsFemale", "Height", "Weight" };
 
     private static string aparenciaGravada;
     private static void GuardarAparencia(AppearanceController ac)
@@ -230,7 +234,7 @@ internal class Vigia : MonoBehaviour
     private static readonly Tipo[] Tipos = new Tipo[]
     {
         // a linha de tronco que o Catalogo acrescenta e o roupas/tronco.fmcloth
-        new("tronco", ac => Catalogo.Pronto && ac.OutfitTorsoIndex == Catalogo.IndiceTorso ? "tronco.fmcloth" : null, null, null, Tronco.Aplicar),
+        new("tronco", ac => Catalogo.Pronto && ac.OutfitTorsoIndex == Catalogo.IndiceTorso ? "tronco.fmcloth" : null, null, Tatuagem, Tronco.Aplicar),
         // o rosto do FC escolhido em Face Regions (FC), antes do cabelo, que se encaixa nele
         new("rosto", Rostos.Arquivo, null, Rostos.Assinatura, Rostos.Montar),
         // o cabelo que vem com o chapeu toma o lugar do escolhido; sem ele, o cabelo e apertado sob o chapeu
@@ -238,11 +242,11 @@ internal class Vigia : MonoBehaviour
             (ac, pac) => Fio("cabelo")(ac, pac) + "|" + Acessorios.ArquivoChapeu(ac), Cabelo.Aplicar),
         new("barba", Fios.ArquivoBarba, ac => Fios.CorBarba(ac), Fio("barba"), Cabelo.Aplicar),
         // as soltas de roupas/soltas/, cada uma na roupa do jogo do seu lugar (top.ini, calca.ini, sapato.ini)
-        new("top", Soltas.ArquivoTop, null, null, Tronco.Aplicar),
-        new("calca", Soltas.ArquivoCalca, null, null, NaRoupa("_Legs")),
+        new("top", Soltas.ArquivoTop, null, Tatuagem, Tronco.Aplicar),
+        new("calca", Soltas.ArquivoCalca, null, Tatuagem, NaRoupa("_Legs")),
         new("sapato", Soltas.ArquivoSapato, null, null, NaRoupa("_Feet")),
     }.Concat(Acessorios.Pecas.Select(p => new Tipo(p, ac => Acessorios.Arquivo(ac, p), null,
-        (ac, pac) => AjusteMyHead.Assinatura(pac), (torso, pac, aj) => Acessorios.Montar(torso, pac, aj, p)))).ToArray();
+        MyHead, (torso, pac, aj) => Acessorios.Montar(torso, pac, aj, p)))).ToArray();
 
     // calca e sapato: montados na roupa de pernas ou de pes ao lado do tronco, que e a que escondem
     private static Func<AppearanceOutfitObject, Pacote, Ajuste, Tenis.Resultado> NaRoupa(string nome) => (torso, pac, aj) =>
@@ -251,8 +255,15 @@ internal class Vigia : MonoBehaviour
     // o cabelo muda com o modo das teclas, com o hospedeiro do jogo, com os ajustes do MyHead e com
     // o rosto do FC montado, em que se encaixa
     private static Func<AppearanceController, Pacote, string> Fio(string qual) =>
-        (ac, pac) => Cabelo.AssinaturaModo() + "|" + Anfitriao.Assinatura(ac, qual) + "|" + AjusteMyHead.Assinatura(pac)
+        (ac, pac) => Cabelo.AssinaturaModo() + "|" + Anfitriao.Assinatura(ac, qual) + "|" + MyHead(ac, pac)
             + "|" + (vestidas.TryGetValue("rosto", out var r) && r.Peca?.Raiz != null ? r.Peca.Raiz.GetInstanceID() : 0);
+
+    // a tattoo picked under Tattoos (FC) is painted into the skin of the torso pack and the loose top and bottom
+    private static string Tatuagem(AppearanceController ac, Pacote pac) => Rostos.EscolhaTat();
+
+    // hair, beard and glasses are fitted to MyHead's head: one put on the avatar after their build rebuilds them once
+    private static string MyHead(AppearanceController ac, Pacote pac) => AjusteMyHead.Assinatura(pac)
+        + (CabecaExterna && AjusteMyHead.Ajustavel(pac?.Peca) && Acessorios.CabecaMyHead(ac.transform).Count > 0 ? "|cabeca" : "");
 
     /// <summary>A built piece: its root and the game renderers it hid, shown again when it comes off.</summary>
     private sealed class Peca { public GameObject Raiz; public readonly List<Renderer> Escondidos = new(); }
