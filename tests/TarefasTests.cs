@@ -129,6 +129,9 @@ public class TarefasTests
     {
         var arq = Path.Combine(Jogo.Pasta, "fmms_shaders.bundle");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "plugin", "fmms_shaders.bundle"), arq, true);
+        var tons = Path.Combine(Jogo.Pasta, "wardrobe", "skin", "skin.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(tons));
+        File.WriteAllLines(tons, new[] { "", "", "0.8 0.4 0.28" });   // the avatar's tone 2: twice a package's skin colour
         ShaderEa(false, false, 0);
         try
         {
@@ -136,10 +139,12 @@ public class TarefasTests
             Assert.Equal(new[] { "CabeloEA", "TecidoEA", "PeleEA", "VidroEA" }, new[] { ShaderEA.Cabelo, ShaderEA.Tecido, ShaderEA.Pele, ShaderEA.Vidro }.Select(s => s?.name));
             Assert.NotEmpty(Jogo.Linhas("shaders do EA: 'VidroEA' carregado"));
             var fm = Mundo.Avatar.GetComponentsInChildren<Renderer>(true).First(r => r.name == "Top_TShirt_01_LOD0").sharedMaterial;
-            Material roupa = new(fm), pele = new(fm), lente = new(fm);
+            Material roupa = new(fm), lente = new(fm);
             ShaderEA.Vestir(roupa, ShaderEA.Tipo.Tecido, null);
-            ShaderEA.Vestir(pele, ShaderEA.Tipo.Pele, null);
+            var pele = Tronco.MaterialPele(fm, new Pacote(), Mundo.Avatar.transform, new StringBuilder());
             ShaderEA.Lente(lente);
+            // the skin on the EA shader still takes the tone gain (2, linear) in its colour
+            Assert.Equal(Mathf.LinearToGammaSpace(2), pele.GetColor("_BaseColor").r, 3);
             Assert.Equal("CabeloEA", ShaderEA.Material("fios", Png(4), null, Color.white, 2, 2450).shader.name);
             Assert.Equal(new[] { "TecidoEA", "PeleEA", "VidroEA" }, new[] { roupa, pele, lente }.Select(m => m.shader.name));
             Mundo.Tecla("shift+F7");
@@ -147,7 +152,7 @@ public class TarefasTests
             Mundo.Tecla("shift+F7");
             Assert.Equal(new[] { "TecidoEA", "PeleEA", "VidroEA" }, new[] { roupa, pele, lente }.Select(m => m.shader.name));
         }
-        finally { File.Delete(arq); ShaderEa(true, true, 4); }
+        finally { File.Delete(arq); File.Delete(tons); ShaderEa(true, true, 4); }
     }
 
     [Fact]
