@@ -74,7 +74,6 @@ namespace BepInEx.Unity.IL2CPP
         }
 
         public abstract void Load();
-        public virtual bool Unload() => false;
 
         /// <summary>Registers T with the class injector and adds it to BepInEx's persistent manager object.</summary>
         public T AddComponent<T>() where T : Il2CppObjectBase => IL2CPPChainloader.AddUnityComponent<T>();
@@ -238,7 +237,6 @@ namespace BepInEx.Configuration
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public event EventHandler ConfigReloaded;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
@@ -246,12 +244,6 @@ namespace BepInEx.Configuration
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
-
-        public ICollection<ConfigDefinition> Keys { get { lock (trava) return entradas.Keys.ToList(); } }
-        public int Count { get { lock (trava) return entradas.Count; } }
-        public bool ContainsKey(ConfigDefinition key) { lock (trava) return entradas.ContainsKey(key); }
-        public ConfigEntryBase this[ConfigDefinition key] { get { lock (trava) return entradas[key]; } }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -394,24 +386,10 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void Log(LogLevel level, object data) => LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
         public void Dispose() => Logger.Sources.Remove(this);
-    }
-
-    /// <summary>Prints every line it hears as "[Level:Source] text" through the given writer (the console by default).</summary>
-    public class ConsoleLogListener : ILogListener
-    {
-        private readonly Action<string> escrever;
-        public LogLevel Filtro { get; set; } = LogLevel.All;
-        public ConsoleLogListener() : this(Console.WriteLine) { }
-        public ConsoleLogListener(Action<string> escrever) { this.escrever = escrever; }
-        public void LogEvent(object sender, LogEventArgs e) { if ((e.Level & Filtro) != 0) escrever(e.ToString()); }
-        public void Dispose() { }
     }
 
     /// <summary>Routes every source's lines to every listener. Add a listener to Listeners, or use
@@ -451,18 +429,6 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Core.Logging.Interpolation
 {
-    /// <summary>BepInEx's handler for interpolated log lines; here it just builds the text.</summary>
-    [InterpolatedStringHandler]
-    public class BepInExLogInterpolatedStringHandler
-    {
-        private readonly StringBuilder sb;
-        public bool Enabled => true;
-        public BepInExLogInterpolatedStringHandler(int literalLength, int formattedCount) { sb = new StringBuilder(literalLength + formattedCount * 8); }
-        public void AppendLiteral(string s) => sb.Append(s);
-        public void AppendFormatted<T>(T v) => sb.Append(v);
-        public void AppendFormatted<T>(T v, string format) => sb.Append(v is IFormattable f ? f.ToString(format, null) : v?.ToString());
-        public void AppendFormatted<T>(T v, int alignment) => sb.Append(string.Format($"{{0,{alignment}}}", v));
-        public void AppendFormatted<T>(T v, int alignment, string format) => sb.Append(string.Format($"{{0,{alignment}:{format}}}", v));
-        public override string ToString() => sb.ToString();
-    }
+    /// <summary>BepInEx's handler for interpolated log lines (kept for its namespace, which a using of the plug-in names).</summary>
+    public class BepInExLogInterpolatedStringHandler { }
 }

@@ -18,33 +18,12 @@ using ListaIl2 = Il2CppSystem.Collections.Generic;
 
 namespace FM.Graphics.CharacterBuilder
 {
-    /// <summary>Build settings shared by the avatars (how many LODs the parts keep).</summary>
-    public class CharacterBuildSettings : ScriptableObject
-    {
-        public int m_lodCount = 1;
-        public CharacterBuildSettings() { }
-        public CharacterBuildSettings(IntPtr pointer) : base(pointer) { }
-    }
 }
 
 namespace FM.Graphics.CharacterBuilder.Builder
 {
-    /// <summary>Queue of avatars waiting to be (re)built; each is built once per frame at most.</summary>
-    public class AppearanceBuilder : MonoBehaviour
-    {
-        public ListaIl2.List<AppearanceController.AppearanceController> m_pending = new();
-        public AppearanceBuilder() { }
-        public AppearanceBuilder(IntPtr pointer) : base(pointer) { }
-
-        public void Enqueue(AppearanceController.AppearanceController ac) { if (ac != null && !m_pending.Contains(ac)) m_pending.Add(ac); }
-
-        private void Update()
-        {
-            var lista = m_pending.ToArray();
-            m_pending.Clear();
-            foreach (var ac in lista) if (ac != null) ac.ApplyUpdates(null);
-        }
-    }
+    /// <summary>Queue of avatars waiting to be (re)built (kept for its namespace, which a using of the plug-in names).</summary>
+    public class AppearanceBuilder : MonoBehaviour { }
 }
 
 namespace FM.Graphics.CharacterBuilder.AppearanceController
@@ -101,14 +80,12 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
         public PartID m_partID;
         public SkinnedMeshRenderer[] m_renderers;
         public AppearancePart() { }
-        public AppearancePart(IntPtr pointer) : base(pointer) { }
     }
 
     /// <summary>Holds the avatar's parts: one GameObject per slot, as a child of this transform.</summary>
     public class AppearanceObject : MonoBehaviour
     {
         public AppearanceObject() { }
-        public AppearanceObject(IntPtr pointer) : base(pointer) { }
 
         /// <summary>The GameObject in the slot, or null.</summary>
         public GameObject GetPart(PartID partID)
@@ -142,7 +119,6 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
     {
         public PartID m_partID = PartID.OutfitTop;
         public AppearanceOutfitObject() { }
-        public AppearanceOutfitObject(IntPtr pointer) : base(pointer) { }
     }
 
     /// <summary>Colouring shared by hair and beard: the LUT texture the materials read, and how the
@@ -197,7 +173,6 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
         public bool m_initialised;
 
         public AppearanceHairObject() { }
-        public AppearanceHairObject(IntPtr pointer) : base(pointer) { }
 
         // A copy must not share the original's lists: it collects its own renderers.
         protected internal override void AoClonar(Component original)
@@ -239,7 +214,6 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
         public bool m_initialised;
 
         public AppearanceFacialHairObject() { }
-        public AppearanceFacialHairObject(IntPtr pointer) : base(pointer) { }
 
         protected internal override void AoClonar(Component original)
         {
@@ -284,7 +258,6 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
         private Dictionary<PartID, int> construidos = new();
 
         public AppearanceController() { }
-        public AppearanceController(IntPtr pointer) : base(pointer) { }
 
         protected internal override void AoClonar(Component original)
             => construidos = new Dictionary<PartID, int>(((AppearanceController)original).construidos);
@@ -315,8 +288,6 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
 
         public void SetFacialHairColour(int h, int s, int b)
         { m_currentAppearanceData.FacialHairColourH = h; m_currentAppearanceData.FacialHairColourS = s; m_currentAppearanceData.FacialHairColourB = b; }
-
-        public void SetOutfitTorsoIndex(int index) => m_currentAppearanceData.OutfitTorsoIndex = index;
 
         /// <summary>Picks a hair of that length from the registry by chance weight, seeded.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -437,13 +408,6 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
             SetPartsFromAppearanceData();
             onDone?.Invoke();
         }
-
-        /// <summary>Back to the default appearance, applied at once.</summary>
-        public void ResetAppearance()
-        {
-            m_currentAppearanceData = m_defaultAppearanceData;
-            SetPartsFromAppearanceData();
-        }
     }
 }
 
@@ -460,7 +424,6 @@ namespace FM.Graphics.CharacterBuilder.AssetRegistry.Data
     {
         public Il2CppReferenceArray<T> m_assets = new(0);
         public ChanceTable() { }
-        public ChanceTable(IntPtr pointer) : base(pointer) { }
 
         public int Count => m_assets?.Length ?? 0;
         public T Get(int index) => index >= 0 && index < Count ? m_assets[index] : null;
@@ -498,7 +461,6 @@ namespace FM.Graphics.CharacterBuilder.AssetRegistry
         public bool m_overrideChanceWeight;
         public float m_chanceWeight = 1f;
         public RegistryItem() { }
-        public RegistryItem(IntPtr pointer) : base(pointer) { }
         /// <summary>The weight random picks use: the overridden one, or 1.</summary>
         public float ChanceWeight => m_overrideChanceWeight ? m_chanceWeight : 1f;
     }
@@ -524,7 +486,6 @@ namespace FM.Graphics.CharacterBuilder.AssetRegistry
         public ChanceTable<HeadHairItem> m_headHairs = new();
         public ChanceTable<FacialHairItem> m_facialHairs = new();
         public HairRegistry() { }
-        public HairRegistry(IntPtr pointer) : base(pointer) { }
     }
 
     public class OutfitsRegistry : ScriptableObject
@@ -534,6 +495,5 @@ namespace FM.Graphics.CharacterBuilder.AssetRegistry
         public ChanceTable<OutfitItem> OutfitsFeet = new();
         public ChanceTable<OutfitItem> OutfitsHat = new();
         public OutfitsRegistry() { }
-        public OutfitsRegistry(IntPtr pointer) : base(pointer) { }
     }
 }

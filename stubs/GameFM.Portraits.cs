@@ -46,7 +46,6 @@ namespace FM.Graphics
         public string m_newgenAppearanceDescription;
         public int m_size = 256;
         public NewgenResourceGenerationData() { }
-        public NewgenResourceGenerationData(IntPtr pointer) : base(pointer) { }
     }
 
     /// <summary>A camera shot of an avatar's head (bone "Character_Head"), on the avatar's layer,
@@ -115,7 +114,6 @@ namespace FM.Graphics.Portraits
             public bool InUse;
             public int RequestId = -1;
             public Rig() { }
-            public Rig(IntPtr pointer) : base(pointer) { }
         }
 
         public class PortraitRequest : Il2CppSystem.Object
@@ -125,7 +123,6 @@ namespace FM.Graphics.Portraits
             public int Size = 256;
             public Il2CppSystem.Action<Texture2D> OnComplete;
             public PortraitRequest() { }
-            public PortraitRequest(IntPtr pointer) : base(pointer) { }
         }
 
         public ListaIl2.List<Rig> m_rigs = new();
@@ -134,7 +131,6 @@ namespace FM.Graphics.Portraits
         private int proximoId;
 
         public NewgenPortraitRenderer() { }
-        public NewgenPortraitRenderer(IntPtr pointer) : base(pointer) { }
 
         public Rig AddRig(AppearanceController controller)
         {
@@ -210,7 +206,6 @@ namespace FM.UI
         public ListaIl2.Dictionary<string, Texture> m_cache = new();
 
         public NewGenPortraitManager() { }
-        public NewGenPortraitManager(IntPtr pointer) : base(pointer) { }
 
         private void Awake() => Instance = this;
         protected override void AoDestruir() { if (ReferenceEquals(Instance, this)) Instance = null; }

@@ -47,7 +47,6 @@ namespace FM.UI
         public Il2CppSystem.Action m_onProfilePictureDirty;
 
         public EditManagerAppearanceModule() { }
-        public EditManagerAppearanceModule(IntPtr pointer) : base(pointer) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OpenEditorPanel()
@@ -73,14 +72,6 @@ namespace FM.UI
         {
             if (m_appearanceController == null) return;
             m_appearanceController.SetFacialHairIndex(index);
-            m_appearanceController.ApplyUpdates(null);
-        }
-
-        /// <summary>A preset colour button (0..8): the hue is the button, saturation and brightness stay.</summary>
-        public void OnHairColourPreset(int button)
-        {
-            if (m_appearanceController == null) return;
-            m_appearanceController.SetHairColour(button, m_appearanceController.HairColourS, m_appearanceController.HairColourB);
             m_appearanceController.ApplyUpdates(null);
         }
 
@@ -194,7 +185,6 @@ namespace FM.UI
             public DynamicReference CharacterSettings;
             public Il2CppSystem.Action<Texture2D> OnTextureAvailable;
             public GenerateManagerCloseupRequest() { }
-            public GenerateManagerCloseupRequest(IntPtr pointer) : base(pointer) { }
         }
 
         public static ManagerCloseupShotGenerator Instance { get; private set; }
@@ -207,7 +197,6 @@ namespace FM.UI
         public ListaIl2.Dictionary<int, Texture2D> m_closeupCache = new();
 
         public ManagerCloseupShotGenerator() { }
-        public ManagerCloseupShotGenerator(IntPtr pointer) : base(pointer) { }
 
         private void Awake() => Instance = this;
         protected override void AoDestruir() { if (ReferenceEquals(Instance, this)) Instance = null; }
@@ -276,7 +265,6 @@ namespace FM.UI.ManagerAppearance
         public TabType m_currentTab;
         public bool m_isCloseUp;
         public ManagerCloseUpCamera() { }
-        public ManagerCloseUpCamera(IntPtr pointer) : base(pointer) { }
 
         public void OnCameraEvent(ManagerCloseUpCameraEvent e)
         {
@@ -301,7 +289,6 @@ namespace FM.UI.ManagerAppearance
         public bool m_isTab;
         public bool m_isCloseUp;
         public ManagerCloseUpCameraEventContext() { }
-        public ManagerCloseUpCameraEventContext(IntPtr pointer) : base(pointer) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void FillEvent(Il2CppSystem.Object evt)
@@ -322,51 +309,29 @@ namespace FM.UI.Match
     {
         public AppearanceController m_appearanceController;
         public MatchManagerAvatar() { }
-        public MatchManagerAvatar(IntPtr pointer) : base(pointer) { }
     }
 }
 
 namespace FM.UI.CentralizedInstantiation
 {
-    /// <summary>Instantiates UI prefabs under a shared root.</summary>
-    public class CentralizedInstantiator : MonoBehaviour
-    {
-        public CentralizedInstantiator() { }
-        public CentralizedInstantiator(IntPtr pointer) : base(pointer) { }
-        public GameObject Spawn(GameObject prefab) => prefab == null ? null : Instantiate(prefab, transform);
-    }
+    /// <summary>Instantiates UI prefabs under a shared root (kept for its namespace, which a using of the plug-in names).</summary>
+    public class CentralizedInstantiator : MonoBehaviour { }
 }
 
 namespace FM.UI.CharacterClothingCustomization
 {
-    /// <summary>The clothing customisation screen of a character.</summary>
-    public class CharacterClothingCustomizationPanel : MonoBehaviour
-    {
-        public AppearanceController m_appearanceController;
-        public CharacterClothingCustomizationPanel() { }
-        public CharacterClothingCustomizationPanel(IntPtr pointer) : base(pointer) { }
-    }
+    /// <summary>The clothing customisation screen of a character (kept for its namespace, which a using of the plug-in names).</summary>
+    public class CharacterClothingCustomizationPanel : MonoBehaviour { }
 }
 
 namespace FM.ClothManager
 {
-    /// <summary>Keeps the cloth-simulated parts of the avatars.</summary>
-    public class ClothSimulationRegistry : MonoBehaviour
-    {
-        public ListaIl2.List<GameObject> m_simulated = new();
-        public ClothSimulationRegistry() { }
-        public ClothSimulationRegistry(IntPtr pointer) : base(pointer) { }
-    }
+    /// <summary>Keeps the cloth-simulated parts of the avatars (kept for its namespace, which a using of the plug-in names).</summary>
+    public class ClothSimulationRegistry : MonoBehaviour { }
 }
 
 namespace FM.Database
 {
-    /// <summary>A person record of the game's database, by unique id.</summary>
-    public class DatabasePerson : Il2CppSystem.Object
-    {
-        public int m_uniqueId;
-        public string m_name;
-        public DatabasePerson() { }
-        public DatabasePerson(IntPtr pointer) : base(pointer) { }
-    }
+    /// <summary>A person record of the game's database (kept for its namespace, which a using of the plug-in names).</summary>
+    public class DatabasePerson : Il2CppSystem.Object { }
 }

@@ -21,15 +21,10 @@ namespace SI.Bindable
         public object Valor { get; private set; }
 
         public TypedValue() { }
-        public TypedValue(IntPtr pointer) : base(pointer) { }
 
         public bool IsNull => Valor == null;
         public static TypedValue Create(int v) => new TypedValue { Valor = v };
-        public static TypedValue Create(long v) => new TypedValue { Valor = v };
-        public static TypedValue Create(float v) => new TypedValue { Valor = v };
-        public static TypedValue Create(bool v) => new TypedValue { Valor = v };
         public static TypedValue Create(string v) => new TypedValue { Valor = v };
-        public static TypedValue Create(Il2CppSystem.Object v) => new TypedValue { Valor = v };
         public static TypedValue Null => new TypedValue();
 
         public string AsString() => Valor switch
@@ -51,14 +46,6 @@ namespace SI.Bindable
             _ => throw new InvalidCastException($"TypedValue {Valor.GetType().Name} nao e int"),
         };
 
-        public bool AsBool() => Valor switch
-        {
-            null => false,
-            bool b => b,
-            string s => bool.Parse(s),
-            _ => AsInt() != 0,
-        };
-
         public override string ToString() => AsString() ?? "null";
     }
 
@@ -72,7 +59,6 @@ namespace SI.Bindable
         {
             public ulong Value;
             public Key(ulong value) { Value = value; }
-            public bool IsValid => Value != 0;
             public bool Equals(Key o) => Value == o.Value;
             public override bool Equals(object o) => o is Key k && Equals(k);
             public override int GetHashCode() => Value.GetHashCode();
@@ -82,12 +68,9 @@ namespace SI.Bindable
         /// <summary>IL2CPP delegate type of the change callbacks (key, new value).</summary>
         public sealed class ValueChangedCallback : Il2CppSystem.MulticastDelegate
         {
-            public ValueChangedCallback() { }
             public ValueChangedCallback(System.Action<Key, TypedValue> a) : base(a) { }
             public void Invoke(Key key, TypedValue value) => ((System.Action<Key, TypedValue>)Alvo)?.Invoke(key, value);
             public static implicit operator ValueChangedCallback(System.Action<Key, TypedValue> a) => a == null ? null : new ValueChangedCallback(a);
-            public static ValueChangedCallback operator +(ValueChangedCallback a, ValueChangedCallback b) => Juntar(a, b);
-            public static ValueChangedCallback operator -(ValueChangedCallback a, ValueChangedCallback b) => Tirar(a, b);
         }
 
         [Flags]
@@ -108,7 +91,6 @@ namespace SI.Bindable
         private readonly Dictionary<ulong, List<Inscricao>> inscritos = new();
 
         public Bindings() { }
-        public Bindings(IntPtr pointer) : base(pointer) { }
 
         /// <summary>The key of a path (the same for every Bindings); a new path gets the next key.</summary>
         public static Key GetKey(string path)
@@ -143,19 +125,6 @@ namespace SI.Bindable
             }
             return k;
         }
-
-        public void Unbind(Key key, ValueChangedCallback callback)
-        {
-            if (inscritos.TryGetValue(key.Value, out var l)) l.RemoveAll(i => ReferenceEquals(i.Callback, callback));
-        }
-
-        public void UnbindAll(Il2CppSystem.Object owner)
-        {
-            foreach (var l in inscritos.Values) l.RemoveAll(i => ReferenceEquals(i.Dono, owner));
-        }
-
-        public IReadOnlyList<Inscricao> Inscritos(Key key) =>
-            inscritos.TryGetValue(key.Value, out var l) ? l.ToArray() : Array.Empty<Inscricao>();
 
         public TypedValue Get(Key key) => valores.TryGetValue(key.Value, out var v) ? v : TypedValue.Null;
         public TypedValue Get(string path) => Get(GetKey(path));
@@ -316,19 +285,12 @@ namespace SI.Bindable
             public UnityEngine.AddressableAssets.AssetReferenceT<VisualTreeAsset> m_template;
 
             public MenuData() { }
-            public MenuData(IntPtr pointer) : base(pointer) { }
         }
-
-        public Il2CppReferenceArray<MenuData> m_data;
-
-        public MenuTemplate() { }
-        public MenuTemplate(IntPtr pointer) : base(pointer) { }
     }
 
     /// <summary>A menu that shows one choice per item of a menu template.</summary>
     public class SIMenu : VisualElement
     {
-        public MenuTemplate m_menuTemplate;
         /// <summary>The items the choices were last built from.</summary>
         public Il2CppReferenceArray<MenuTemplate.MenuData> m_items;
         /// <summary>One element per non-null item, in order, with its item.</summary>
@@ -337,8 +299,6 @@ namespace SI.Bindable
         public System.Action<MenuTemplate.MenuData> m_onChoice;
 
         public SIMenu() { }
-
-        public void Build() => BuildChoices(m_menuTemplate?.m_data);
 
         /// <summary>Replaces the menu's children with one labelled choice per item.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -366,7 +326,6 @@ namespace SI.Bindable.Mutable
     public class BindingSubsystem : SI.Bindable.Bindings
     {
         public BindingSubsystem() { }
-        public BindingSubsystem(IntPtr pointer) : base(pointer) { }
 
         /// <summary>Host side: sets a text value on the registered subsystem, with a change event.</summary>
         public static void Definir(string path, string valor)

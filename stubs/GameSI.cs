@@ -29,9 +29,6 @@ namespace SI.Core
         {
             lock (todos) { todos.RemoveAll(s => s.GetType() == subsystem.GetType()); todos.Add(subsystem); }
         }
-
-        public static void Unregister(object subsystem) { lock (todos) todos.Remove(subsystem); }
-        public static void Clear() { lock (todos) todos.Clear(); }
     }
 
     /// <summary>A named column of a data collection.</summary>
@@ -40,7 +37,6 @@ namespace SI.Core
         public string Name { get; set; }
         public virtual int Count => 0;
         public DataSet() { }
-        public DataSet(IntPtr pointer) : base(pointer) { }
     }
 
     public class IntDataSet : DataSet
@@ -70,14 +66,6 @@ namespace SI.Core
         public bool Ativa { get; private set; }
 
         public DataCollection() { }
-        public DataCollection(IntPtr pointer) : base(pointer) { }
-
-        public DataSet GetColumn(string nome)
-        {
-            for (int i = 0; ColumnData != null && i < ColumnData.Count; i++)
-                if (ColumnData[i]?.Name == nome) return ColumnData[i];
-            return null;
-        }
 
         /// <summary>Unity message when the asset is loaded/enabled.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -91,9 +79,7 @@ namespace SI.Translation
     public class Translation : Il2CppSystem.Object
     {
         public string m_text;
-        public Translation() { }
         public Translation(string text) { m_text = text; }
-        public Translation(IntPtr pointer) : base(pointer) { }
         public override string ToString() => m_text;
     }
 
@@ -132,7 +118,6 @@ namespace SI.Bindable.Events
     public class EventContextBase : Il2CppSystem.Object
     {
         public EventContextBase() { }
-        public EventContextBase(IntPtr pointer) : base(pointer) { }
 
         /// <summary>A copy with the same field values and its own native identity.</summary>
         public EventContextBase Copy()
@@ -162,7 +147,6 @@ namespace SI.Bindable.Events
         public AssetReferenceT<VisualTreeAsset> m_template;
 
         public OpenTabEventContext() { }
-        public OpenTabEventContext(IntPtr pointer) : base(pointer) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void FillEvent(Il2CppSystem.Object evt)
@@ -178,7 +162,6 @@ namespace SI.Bindable.Events
         public Il2CppStructArray<byte> m_bytes;
         public int Count => Events?.Length ?? 0;
 
-        public EventList() { Events = new Il2CppReferenceArray<EventContextBase>(0); }
         public EventList(Il2CppReferenceArray<EventContextBase> events) { Events = events; }
     }
 }
@@ -214,9 +197,6 @@ namespace SI.Match
     {
         public int m_uniqueId;
         public object m_value;
-        public DynamicReference() { }
         public DynamicReference(int uniqueId, object value) { m_uniqueId = uniqueId; m_value = value; }
-        public DynamicReference(IntPtr pointer) : base(pointer) { }
-        public T Get<T>() => m_value is T t ? t : default;
     }
 }

@@ -37,8 +37,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
             }
         }
 
-        public bool WasCollected => false;
-
         public static Il2CppObjectBase FromPointer(IntPtr p)
         {
             lock (porPonteiro)
@@ -78,12 +76,10 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     {
         public const int Cabecalho = 32;
         public abstract int Length { get; }
-        public int Count => Length;
         public abstract T this[int index] { get; set; }
         public IEnumerator<T> GetEnumerator() { for (int i = 0; i < Length; i++) yield return this[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public T[] ToArray() { var a = new T[Length]; for (int i = 0; i < a.Length; i++) a[i] = this[i]; return a; }
-        public static implicit operator T[](Il2CppArrayBase<T> a) => a?.ToArray();
     }
 
     /// <summary>Elements of a blittable type, in unmanaged memory after a 32-byte header.</summary>
@@ -138,7 +134,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public class Il2CppStringArray : Il2CppArrayBase<string>
     {
         private readonly string[] itens;
-        public Il2CppStringArray(long size) { itens = new string[size]; }
         public Il2CppStringArray(string[] arr) { itens = (string[])arr.Clone(); }
         public override int Length => itens.Length;
         public override string this[int index] { get => itens[index]; set => itens[index] = value; }
@@ -156,8 +151,6 @@ namespace Il2CppInterop.Runtime
         public static IntPtr Il2CppObjectBaseToPtrNotNull(Il2CppObjectBase obj) =>
             obj?.Pointer ?? throw new NullReferenceException();
 
-        public static IntPtr Il2CppObjectBaseToPtr(Il2CppObjectBase obj) => obj?.Pointer ?? IntPtr.Zero;
-
         /// <summary>Native methods are stand-ins: a method pointer names a delegate registered by
         /// NativeMethods.Register; it is called with the object and the raw argument array.</summary>
         public static unsafe IntPtr il2cpp_runtime_invoke(IntPtr method, IntPtr obj, void** param, ref IntPtr exc)
@@ -166,8 +159,6 @@ namespace Il2CppInterop.Runtime
             try { return m(Il2CppObjectBase.FromPointer(obj), (IntPtr)param); }
             catch (Exception e) { exc = new Il2CppSystem.Exception(e.Message).Pointer; return IntPtr.Zero; }
         }
-
-        private static readonly Dictionary<IntPtr, IntPtr> caixas = new();
 
         /// <summary>A boxed value is an unmanaged block holding the value after a 16-byte object header.</summary>
         public static IntPtr il2cpp_object_unbox(IntPtr obj) => obj + 16;
@@ -206,13 +197,6 @@ namespace Il2CppInterop.Runtime
     public static class Il2CppType
     {
         public static Il2CppSystem.Type Of<T>() => Il2CppSystem.Type.De(typeof(T));
-        public static Il2CppSystem.Type TypeFromPointer(IntPtr p) => null;
-    }
-
-    public static class DelegateSupport
-    {
-        public static TIl2Cpp ConvertDelegate<TIl2Cpp>(Delegate d) where TIl2Cpp : Il2CppSystem.Delegate =>
-            (TIl2Cpp)Activator.CreateInstance(typeof(TIl2Cpp), d);
     }
 }
 
@@ -221,9 +205,7 @@ namespace Il2CppInterop.Runtime.Injection
     public static class ClassInjector
     {
         public static readonly HashSet<Type> Registrados = new();
-        public static void RegisterTypeInIl2Cpp<T>() where T : class => Registrados.Add(typeof(T));
         public static void RegisterTypeInIl2Cpp(Type t) => Registrados.Add(t);
-        public static bool IsTypeRegisteredInIl2Cpp<T>() where T : class => Registrados.Contains(typeof(T));
         public static bool IsTypeRegisteredInIl2Cpp(Type t) => Registrados.Contains(t);
     }
 }

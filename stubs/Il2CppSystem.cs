@@ -12,7 +12,6 @@ namespace Il2CppSystem
         public Object() { }
         public Object(IntPtr pointer) : base(pointer) { }
         public Type GetIl2CppType() => Type.De(GetType());
-        public virtual string ToString(string formato) => ToString();
     }
 
     public class Type : Object
@@ -20,7 +19,6 @@ namespace Il2CppSystem
         public System.Type Gerenciado { get; private set; }
         public static Type De(System.Type t) => new Type { Gerenciado = t };
         public string Name => Gerenciado?.Name;
-        public string FullName => Gerenciado?.FullName;
     }
 
     public class Exception : Object
@@ -48,18 +46,11 @@ namespace Il2CppSystem
         public System.Delegate Alvo { get; protected set; }
         public Delegate() { }
         public Delegate(System.Delegate alvo) { Alvo = alvo; }
-        public object DynamicInvoke(params object[] args) => Alvo?.DynamicInvoke(args);
         protected static T Juntar<T>(T a, T b) where T : Delegate, new()
         {
             if (a == null) return b;
             if (b == null) return a;
             return new T { Alvo = System.Delegate.Combine(a.Alvo, b.Alvo) };
-        }
-        protected static T Tirar<T>(T a, T b) where T : Delegate, new()
-        {
-            if (a == null || b == null) return a;
-            var r = System.Delegate.Remove(a.Alvo, b.Alvo);
-            return r == null ? null : new T { Alvo = r };
         }
     }
 
@@ -76,7 +67,6 @@ namespace Il2CppSystem
         public void Invoke() => ((System.Action)Alvo)?.Invoke();
         public static implicit operator Action(System.Action a) => a == null ? null : new Action(a);
         public static Action operator +(Action a, Action b) => Juntar(a, b);
-        public static Action operator -(Action a, Action b) => Tirar(a, b);
     }
 
     public class Action<T> : MulticastDelegate
@@ -86,23 +76,6 @@ namespace Il2CppSystem
         public void Invoke(T v) => ((System.Action<T>)Alvo)?.Invoke(v);
         public static implicit operator Action<T>(System.Action<T> a) => a == null ? null : new Action<T>(a);
         public static Action<T> operator +(Action<T> a, Action<T> b) => Juntar(a, b);
-        public static Action<T> operator -(Action<T> a, Action<T> b) => Tirar(a, b);
-    }
-
-    public class Action<T1, T2> : MulticastDelegate
-    {
-        public Action() { }
-        public Action(System.Action<T1, T2> a) : base(a) { }
-        public void Invoke(T1 a, T2 b) => ((System.Action<T1, T2>)Alvo)?.Invoke(a, b);
-        public static implicit operator Action<T1, T2>(System.Action<T1, T2> a) => a == null ? null : new Action<T1, T2>(a);
-    }
-
-    public class Func<TResult> : MulticastDelegate
-    {
-        public Func() { }
-        public Func(System.Func<TResult> a) : base(a) { }
-        public TResult Invoke() => ((System.Func<TResult>)Alvo).Invoke();
-        public static implicit operator Func<TResult>(System.Func<TResult> a) => a == null ? null : new Func<TResult>(a);
     }
 }
 
@@ -137,19 +110,14 @@ namespace Il2CppSystem.Collections.Generic
     {
         private readonly System.Collections.Generic.List<T> itens = new();
         public List() { }
-        public List(int capacity) { }
         public List(IEnumerable<T> collection) { if (collection != null) itens.AddRange(collection); }
         public int Count => itens.Count;
         public T this[int index] { get => itens[index]; set => itens[index] = value; }
         Il2CppSystem.Object Il2CppSystem.Collections.IColecaoIl2Cpp.Item(int index) => itens[index] as Il2CppSystem.Object;
         public void Add(T item) => itens.Add(item);
         public void Insert(int index, T item) => itens.Insert(index, item);
-        public bool Remove(T item) => itens.Remove(item);
         public void RemoveAt(int index) => itens.RemoveAt(index);
-        public void Clear() => itens.Clear();
-        public bool Contains(T item) => itens.Contains(item);
         public int IndexOf(T item) => itens.IndexOf(item);
-        public T[] ToArray() => itens.ToArray();
         public IEnumerator<T> GetEnumerator() => itens.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => itens.GetEnumerator();
     }
@@ -160,20 +128,7 @@ namespace Il2CppSystem.Collections.Generic
         public int Count => itens.Count;
         public void Enqueue(T item) => itens.Enqueue(item);
         public T Dequeue() => itens.Dequeue();
-        public T Peek() => itens.Peek();
-        public void Clear() => itens.Clear();
         public T[] ToArray() => itens.ToArray();
-        public IEnumerator<T> GetEnumerator() => itens.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => itens.GetEnumerator();
-    }
-
-    public class HashSet<T> : Il2CppSystem.Object, IEnumerable<T>
-    {
-        private readonly System.Collections.Generic.HashSet<T> itens = new();
-        public int Count => itens.Count;
-        public bool Add(T item) => itens.Add(item);
-        public bool Contains(T item) => itens.Contains(item);
-        public bool Remove(T item) => itens.Remove(item);
         public IEnumerator<T> GetEnumerator() => itens.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => itens.GetEnumerator();
     }
@@ -181,14 +136,11 @@ namespace Il2CppSystem.Collections.Generic
     public class Dictionary<TKey, TValue> : Il2CppSystem.Object, IEnumerable<KeyValuePair<TKey, TValue>>
     {
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> itens = new();
-        public int Count => itens.Count;
         public TValue this[TKey key] { get => itens[key]; set => itens[key] = value; }
-        public void Add(TKey key, TValue value) => itens.Add(key, value);
         public bool ContainsKey(TKey key) => itens.ContainsKey(key);
         public bool TryGetValue(TKey key, out TValue value) => itens.TryGetValue(key, out value);
         public bool Remove(TKey key) => itens.Remove(key);
         public System.Collections.Generic.Dictionary<TKey, TValue>.KeyCollection Keys => itens.Keys;
-        public System.Collections.Generic.Dictionary<TKey, TValue>.ValueCollection Values => itens.Values;
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => itens.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => itens.GetEnumerator();
     }

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.InputSystem (the new Input System): Keyboard.current and Mouse.current
 // with their key and button controls (isPressed, wasPressedThisFrame, wasReleasedThisFrame) and
 // the mouse position and scroll. Input is frame-based: the host queues presses (Keyboard.Pressionar,
-// Segurar/Soltar; Mouse.Clicar, Rolar) and they take effect at the start of the next frame of the
+// Mouse.Clicar) and they take effect at the start of the next frame of the
 // loop (Quadros.Rodar), so wasPressedThisFrame is true during exactly that frame. A left click
 // queued with a position is also delivered to the UI Toolkit documents under the pointer.
 using System;
@@ -61,7 +61,6 @@ namespace UnityEngine.InputSystem
     {
         protected InputControl(string nome) { name = nome; }
         public string name { get; }
-        public string displayName => name;
         public InputDevice device { get; internal set; }
         public override string ToString() => $"{device?.GetType().Name}/{name}";
     }
@@ -86,8 +85,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl(string nome) : base(nome) { }
         public bool isPressed => apertado;
         public bool wasPressedThisFrame => apertouEm == Time.frameCount;
-        public bool wasReleasedThisFrame => soltouEm == Time.frameCount;
-        public bool IsPressed() => apertado;
         internal void Definir(bool baixo)
         {
             if (baixo == apertado) return;
@@ -109,14 +106,11 @@ namespace UnityEngine.InputSystem
         public Vector2Control(string nome) : base(nome) { }
         public override Vector2 ReadValue() => Valor;
         public float x => Valor.x;
-        public float y => Valor.y;
     }
 
     public abstract class InputDevice : Il2CppSystem.Object
     {
-        public bool added => true;
         public bool enabled => true;
-        public string name => GetType().Name;
     }
 
     public class Keyboard : InputDevice
@@ -145,31 +139,6 @@ namespace UnityEngine.InputSystem
         public KeyControl ctrlKey { get; }
         public KeyControl altKey { get; }
         public ButtonControl anyKey { get; }
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => this[Key.RightCtrl];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl rightAltKey => this[Key.RightAlt];
-        public KeyControl spaceKey => this[Key.Space];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl tabKey => this[Key.Tab];
-        public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl deleteKey => this[Key.Delete];
-        public KeyControl homeKey => this[Key.Home];
-        public KeyControl endKey => this[Key.End];
-        public KeyControl pageUpKey => this[Key.PageUp];
-        public KeyControl pageDownKey => this[Key.PageDown];
-        public KeyControl leftArrowKey => this[Key.LeftArrow];
-        public KeyControl rightArrowKey => this[Key.RightArrow];
-        public KeyControl upArrowKey => this[Key.UpArrow];
-        public KeyControl downArrowKey => this[Key.DownArrow];
-        public KeyControl minusKey => this[Key.Minus];
-        public KeyControl equalsKey => this[Key.Equals];
-        public KeyControl f1Key => this[Key.F1];
-        public KeyControl f2Key => this[Key.F2];
-        public KeyControl f3Key => this[Key.F3];
         public KeyControl f4Key => this[Key.F4];
         public KeyControl f5Key => this[Key.F5];
         public KeyControl f6Key => this[Key.F6];
@@ -178,28 +147,6 @@ namespace UnityEngine.InputSystem
         public KeyControl f9Key => this[Key.F9];
         public KeyControl f10Key => this[Key.F10];
         public KeyControl f11Key => this[Key.F11];
-        public KeyControl f12Key => this[Key.F12];
-        public KeyControl digit0Key => this[Key.Digit0];
-        public KeyControl digit1Key => this[Key.Digit1];
-        public KeyControl digit2Key => this[Key.Digit2];
-        public KeyControl digit3Key => this[Key.Digit3];
-        public KeyControl digit4Key => this[Key.Digit4];
-        public KeyControl digit5Key => this[Key.Digit5];
-        public KeyControl digit6Key => this[Key.Digit6];
-        public KeyControl digit7Key => this[Key.Digit7];
-        public KeyControl digit8Key => this[Key.Digit8];
-        public KeyControl digit9Key => this[Key.Digit9];
-        public KeyControl numpadPlusKey => this[Key.NumpadPlus];
-        public KeyControl numpadMinusKey => this[Key.NumpadMinus];
-        public KeyControl aKey => this[Key.A]; public KeyControl bKey => this[Key.B]; public KeyControl cKey => this[Key.C];
-        public KeyControl dKey => this[Key.D]; public KeyControl eKey => this[Key.E]; public KeyControl fKey => this[Key.F];
-        public KeyControl gKey => this[Key.G]; public KeyControl hKey => this[Key.H]; public KeyControl iKey => this[Key.I];
-        public KeyControl jKey => this[Key.J]; public KeyControl kKey => this[Key.K]; public KeyControl lKey => this[Key.L];
-        public KeyControl mKey => this[Key.M]; public KeyControl nKey => this[Key.N]; public KeyControl oKey => this[Key.O];
-        public KeyControl pKey => this[Key.P]; public KeyControl qKey => this[Key.Q]; public KeyControl rKey => this[Key.R];
-        public KeyControl sKey => this[Key.S]; public KeyControl tKey => this[Key.T]; public KeyControl uKey => this[Key.U];
-        public KeyControl vKey => this[Key.V]; public KeyControl wKey => this[Key.W]; public KeyControl xKey => this[Key.X];
-        public KeyControl yKey => this[Key.Y]; public KeyControl zKey => this[Key.Z];
 
         /// <summary>Taps a key (with modifiers held around it) for one frame: it goes down at the start
         /// of the next frame and comes up at the start of the one after.</summary>
@@ -212,10 +159,6 @@ namespace UnityEngine.InputSystem
             Entrada.Agendar(1, () => { foreach (var k in todas) this[k].Definir(true); });
             Entrada.Agendar(2, () => { foreach (var k in todas) this[k].Definir(false); });
         }
-
-        /// <summary>Holds a key down from the next frame until Soltar.</summary>
-        public void Segurar(Key tecla) { var c = this[tecla]; Entrada.Agendar(1, () => c.Definir(true)); }
-        public void Soltar(Key tecla) { var c = this[tecla]; Entrada.Agendar(1, () => c.Definir(false)); }
 
         internal void AtualizarCompostos()
         {
@@ -274,9 +217,6 @@ namespace UnityEngine.InputSystem
             });
             Entrada.Agendar(2, () => { c.Definir(false); if (botao == 0) press.Definir(false); });
         }
-
-        /// <summary>Scrolls for one frame (the next one).</summary>
-        public void Rolar(Vector2 quanto) => Entrada.Agendar(1, () => { scroll.Valor = quanto; rolouEm = Time.frameCount; });
 
         /// <summary>Scroll and delta last one frame.</summary>
         internal void NovoQuadro()

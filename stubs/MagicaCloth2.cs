@@ -25,11 +25,7 @@ namespace MagicaCloth2
     public struct ResultCodeData
     {
         public ResultCode Result { get; private set; }
-        public bool IsSuccess() => Result == ResultCode.Success;
-        public bool IsError() => Result >= ResultCode.Error;
         public void SetResult(ResultCode code) => Result = code;
-        public void SetSuccess() => Result = ResultCode.Success;
-        public void SetError(ResultCode code = ResultCode.Error) => Result = code;
         public override string ToString() => Result.ToString();
     }
 
@@ -38,18 +34,14 @@ namespace MagicaCloth2
     {
         public byte Value;
         public VertexAttribute(byte value) { Value = value; }
-        public static readonly VertexAttribute Invalid = new(0);
         public static readonly VertexAttribute Fixed = new(0x01);
         public static readonly VertexAttribute Move = new(0x02);
-        public static readonly VertexAttribute Ignore = new(0x04);
         public bool IsFixed() => (Value & 0x01) != 0;
         public bool IsMove() => (Value & 0x02) != 0;
         public bool IsInvalid() => Value == 0;
         public bool Equals(VertexAttribute o) => Value == o.Value;
         public override bool Equals(object o) => o is VertexAttribute a && Equals(a);
         public override int GetHashCode() => Value;
-        public static bool operator ==(VertexAttribute a, VertexAttribute b) => a.Value == b.Value;
-        public static bool operator !=(VertexAttribute a, VertexAttribute b) => a.Value != b.Value;
         public override string ToString() => IsFixed() ? "Fixed" : IsMove() ? "Move" : IsInvalid() ? "Invalid" : $"0x{Value:x2}";
     }
 
@@ -61,23 +53,18 @@ namespace MagicaCloth2
         public float maxConnectionDistance;
         public bool userEdit;
 
-        public SelectionData() { }
-        public SelectionData(IntPtr pointer) : base(pointer) { }
         public SelectionData(int cnt)
         {
             positions = new Il2CppStructArray<float3>(cnt);
             attributes = new Il2CppStructArray<VertexAttribute>(cnt);
         }
-        public int Count => positions?.Length ?? 0;
         public bool IsValid() => positions != null && attributes != null && positions.Length > 0 && positions.Length == attributes.Length;
-        public bool IsUserEdit() => userEdit;
     }
 
     public class CurveSerializeData : Il2CppSystem.Object
     {
         public float value;
         public bool useCurve;
-        public CurveSerializeData() { }
         public CurveSerializeData(float value) { this.value = value; }
         public override string ToString() => $"{value}{(useCurve ? " (curva)" : "")}";
     }
@@ -88,15 +75,14 @@ namespace MagicaCloth2
         public float shapeDistance = 0.0f;
     }
 
-    public class InertiaConstraint { public class SerializeData : Il2CppSystem.Object { public float worldInertia = 1f, movementInertiaSmoothing = 0.75f, localInertia = 1f, depthInertia = 0f, centrifualAcceleration = 0f, particleSpeedLimit = 4f, teleportDistance = 0.5f, teleportRotation = 90f; } }
-    public class TetherConstraint { public class SerializeData : Il2CppSystem.Object { public float distanceCompression = 0.4f; } }
-    public class DistanceConstraint { public class SerializeData : Il2CppSystem.Object { public CurveSerializeData stiffness = new(1f); } }
-    public class TriangleBendingConstraint { public class SerializeData : Il2CppSystem.Object { public float stiffness = 1f; } }
-    public class AngleConstraint { }
-    public class AngleRestorationConstraint { public class SerializeData : Il2CppSystem.Object { public bool useAngleRestoration = true; public CurveSerializeData stiffness = new(0.2f); public float velocityAttenuation = 0.8f; } }
-    public class AngleLimitConstraint { public class SerializeData : Il2CppSystem.Object { public bool useAngleLimit; public CurveSerializeData limitAngle = new(60f); public float stiffness = 1f; } }
-    public class MotionConstraint { public class SerializeData : Il2CppSystem.Object { public bool useMaxDistance; public CurveSerializeData maxDistance = new(0.3f); public bool useBackstop; public float backstopRadius = 10f; public CurveSerializeData backstopDistance = new(0f); public float stiffness = 1f; } }
-    public class WindParams : Il2CppSystem.Object { public float influence = 1f, frequency = 1f, turbulence = 1f, blend = 0.7f, synchronization = 0.7f, depthWeight = 0f, movingWind = 0f; }
+    public class InertiaConstraint { public class SerializeData : Il2CppSystem.Object { } }
+    public class TetherConstraint { public class SerializeData : Il2CppSystem.Object { } }
+    public class DistanceConstraint { public class SerializeData : Il2CppSystem.Object { } }
+    public class TriangleBendingConstraint { public class SerializeData : Il2CppSystem.Object { } }
+    public class AngleRestorationConstraint { public class SerializeData : Il2CppSystem.Object { } }
+    public class AngleLimitConstraint { public class SerializeData : Il2CppSystem.Object { } }
+    public class MotionConstraint { public class SerializeData : Il2CppSystem.Object { } }
+    public class WindParams : Il2CppSystem.Object { }
 
     public class ColliderCollisionConstraint
     {
@@ -105,9 +91,7 @@ namespace MagicaCloth2
         {
             public Mode mode = Mode.Point;
             public float friction = 0.05f;
-            public CurveSerializeData limitDistance = new(0.05f);
             public Il2CppSystem.Collections.Generic.List<ColliderComponent> colliderList = new();
-            public Il2CppSystem.Collections.Generic.List<Transform> collisionBones = new();
         }
     }
 
@@ -155,14 +139,12 @@ namespace MagicaCloth2
     public class ClothSerializeData2 : Il2CppSystem.Object
     {
         public SelectionData selectionData;
-        public Il2CppSystem.Collections.Generic.Dictionary<int, VertexAttribute> boneAttributeDict = new();
     }
 
     public class VirtualMesh : Il2CppSystem.Object
     {
         public string name;
         public int VertexCount { get; internal set; }
-        public int TriangleCount { get; internal set; }
     }
 
     public class VirtualMeshContainer : Il2CppSystem.Object
@@ -179,37 +161,11 @@ namespace MagicaCloth2
         public VirtualMeshContainer ProxyMeshContainer;
         internal bool rodando;
         public bool IsRunning() => rodando;
-        public bool IsValid() => result.IsSuccess();
-        public bool IsEnable => rodando;
     }
 
     public class ColliderComponent : MonoBehaviour
     {
-        public Vector3 center;
         public ColliderComponent() { }
-        public ColliderComponent(IntPtr pointer) : base(pointer) { }
-    }
-
-    public class MagicaSphereCollider : ColliderComponent
-    {
-        public float radius = 0.05f;
-        public MagicaSphereCollider() { }
-        public MagicaSphereCollider(IntPtr pointer) : base(pointer) { }
-    }
-
-    public class MagicaCapsuleCollider : ColliderComponent
-    {
-        public enum Direction { X = 0, Y = 1, Z = 2 }
-        public Direction direction = Direction.X;
-        public float length = 0.1f, startRadius = 0.05f, endRadius = 0.05f;
-        public MagicaCapsuleCollider() { }
-        public MagicaCapsuleCollider(IntPtr pointer) : base(pointer) { }
-    }
-
-    public class MagicaPlaneCollider : ColliderComponent
-    {
-        public MagicaPlaneCollider() { }
-        public MagicaPlaneCollider(IntPtr pointer) : base(pointer) { }
     }
 
     public class MagicaCloth : MonoBehaviour
@@ -221,7 +177,6 @@ namespace MagicaCloth2
         public List<(Vector3 forca, float intensidade, ClothForceMode modo)> Forcas = new();
 
         public MagicaCloth() { }
-        public MagicaCloth(IntPtr pointer) : base(pointer) { }
 
         internal protected override void AoClonar(Component original)
         {
@@ -236,7 +191,6 @@ namespace MagicaCloth2
         public ClothSerializeData SerializeData => serializeData;
         public ClothSerializeData2 GetSerializeData2() => serializeData2;
         public ClothProcess Process => process;
-        public bool IsValid() => process.IsValid();
 
         /// <summary>Checks the setup and starts the cloth; false (with the reason in
         /// Process.result) when built before, inactive, without renderers, or, for a hand-painted
@@ -273,9 +227,6 @@ namespace MagicaCloth2
             if (!process.rodando) return;
             Forcas.Add((forceDirection, forceMagnitude, mode));
         }
-
-        public void ResetCloth(bool keepPose = false) { }
-        public void SetParameterChange() { }
 
         protected override void AoDestruir() { process.rodando = false; }
     }

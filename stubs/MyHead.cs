@@ -55,7 +55,6 @@ namespace ManagerHeads
         private float proxima;
 
         public ManagerHeadsBehaviour() { }
-        public ManagerHeadsBehaviour(IntPtr pointer) : base(pointer) { }
 
         private static MyHeadPlugin P => MyHeadPlugin.Instancia;
 

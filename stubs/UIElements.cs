@@ -2,7 +2,7 @@
 // elements (logical and physical children, contentContainer), inline styles with a resolved view,
 // USS class lists, a small block layout (sizes and positions good enough for worldBound and
 // picking), event callbacks with trickle-down / bubble-up dispatch, the controls the plug-in makes
-// or finds (Button, Slider, SliderInt, TextField, Toggle, ScrollView, Image, Label), UIDocument,
+// or finds (Button, Slider, TextField, ScrollView, Image, Label), UIDocument,
 // VisualTreeAsset templates (deep copies of a registered tree) and the UQuery lookups.
 // The host drives it with VisualElement.Enviar/Clicar, Slider.value, IPanel.Pick and
 // VisualTreeAsset.Registrar. Also TextAnchor and FontStyle (UnityEngine), which the styles use.
@@ -28,7 +28,6 @@ namespace UnityEngine.UIElements
     public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
     public enum Wrap { NoWrap, Wrap, WrapReverse }
     public enum WhiteSpace { Normal, NoWrap }
-    public enum Overflow { Visible, Hidden }
     public enum PickingMode { Position, Ignore }
     public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
     public enum LengthUnit { Pixel, Percent }
@@ -46,7 +45,6 @@ namespace UnityEngine.UIElements
         public Length(float value) : this(value, LengthUnit.Pixel) { }
         public Length(float value, LengthUnit unit) { this.value = value; this.unit = unit; }
         public static Length Percent(float value) => new(value, LengthUnit.Percent);
-        public static implicit operator Length(float value) => new(value);
         public override string ToString() => unit == LengthUnit.Percent ? $"{value}%" : $"{value}px";
     }
 
@@ -71,15 +69,6 @@ namespace UnityEngine.UIElements
         public static implicit operator StyleFloat(float v) => new(v);
         public static implicit operator StyleFloat(StyleKeyword k) => new(k);
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
-    }
-
-    public struct StyleInt
-    {
-        public int value; public StyleKeyword keyword;
-        public StyleInt(int v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleInt(StyleKeyword k) { value = 0; keyword = k; }
-        public static implicit operator StyleInt(int v) => new(v);
-        public static implicit operator StyleInt(StyleKeyword k) => new(k);
     }
 
     public struct StyleColor
@@ -114,7 +103,6 @@ namespace UnityEngine.UIElements
         public StyleBackground(Texture2D v) : this(Background.FromTexture2D(v)) { }
         public StyleBackground(Background v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleBackground(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleBackground(Background v) => new(v);
         public static implicit operator StyleBackground(StyleKeyword k) => new(k);
     }
 
@@ -124,26 +112,20 @@ namespace UnityEngine.UIElements
         StyleEnum<DisplayStyle> display { get; set; }
         StyleEnum<Visibility> visibility { get; set; }
         StyleEnum<Position> position { get; set; }
-        StyleEnum<Overflow> overflow { get; set; }
         StyleEnum<FlexDirection> flexDirection { get; set; }
         StyleEnum<Wrap> flexWrap { get; set; }
         StyleEnum<Align> alignItems { get; set; }
         StyleEnum<Align> alignSelf { get; set; }
-        StyleEnum<Align> alignContent { get; set; }
         StyleEnum<Justify> justifyContent { get; set; }
         StyleFloat flexGrow { get; set; }
         StyleFloat flexShrink { get; set; }
-        StyleLength flexBasis { get; set; }
         StyleLength left { get; set; }
         StyleLength top { get; set; }
         StyleLength right { get; set; }
         StyleLength bottom { get; set; }
         StyleLength width { get; set; }
         StyleLength height { get; set; }
-        StyleLength minWidth { get; set; }
-        StyleLength minHeight { get; set; }
         StyleLength maxWidth { get; set; }
-        StyleLength maxHeight { get; set; }
         StyleLength marginLeft { get; set; }
         StyleLength marginRight { get; set; }
         StyleLength marginTop { get; set; }
@@ -166,7 +148,6 @@ namespace UnityEngine.UIElements
         StyleLength borderBottomRightRadius { get; set; }
         StyleColor backgroundColor { get; set; }
         StyleColor color { get; set; }
-        StyleColor unityBackgroundImageTintColor { get; set; }
         StyleBackground backgroundImage { get; set; }
         StyleFloat opacity { get; set; }
         StyleLength fontSize { get; set; }
@@ -181,16 +162,13 @@ namespace UnityEngine.UIElements
         public StyleEnum<DisplayStyle> display { get; set; } = N;
         public StyleEnum<Visibility> visibility { get; set; } = N;
         public StyleEnum<Position> position { get; set; } = N;
-        public StyleEnum<Overflow> overflow { get; set; } = N;
         public StyleEnum<FlexDirection> flexDirection { get; set; } = N;
         public StyleEnum<Wrap> flexWrap { get; set; } = N;
         public StyleEnum<Align> alignItems { get; set; } = N;
         public StyleEnum<Align> alignSelf { get; set; } = N;
-        public StyleEnum<Align> alignContent { get; set; } = N;
         public StyleEnum<Justify> justifyContent { get; set; } = N;
         public StyleFloat flexGrow { get; set; } = N;
         public StyleFloat flexShrink { get; set; } = N;
-        public StyleLength flexBasis { get; set; } = N;
         public StyleLength left { get; set; } = N;
         public StyleLength top { get; set; } = N;
         public StyleLength right { get; set; } = N;
@@ -223,7 +201,6 @@ namespace UnityEngine.UIElements
         public StyleLength borderBottomRightRadius { get; set; } = N;
         public StyleColor backgroundColor { get; set; } = N;
         public StyleColor color { get; set; } = N;
-        public StyleColor unityBackgroundImageTintColor { get; set; } = N;
         public StyleBackground backgroundImage { get; set; } = N;
         public StyleFloat opacity { get; set; } = N;
         public StyleLength fontSize { get; set; } = N;
@@ -238,18 +215,10 @@ namespace UnityEngine.UIElements
     {
         DisplayStyle display { get; }
         Visibility visibility { get; }
-        Position position { get; }
         FlexDirection flexDirection { get; }
         float opacity { get; }
-        float flexGrow { get; }
-        float flexShrink { get; }
-        float width { get; }
-        float height { get; }
-        float left { get; }
         float top { get; }
-        float fontSize { get; }
         Color color { get; }
-        Color backgroundColor { get; }
         Background backgroundImage { get; }
     }
 
@@ -261,18 +230,10 @@ namespace UnityEngine.UIElements
         private static bool D(StyleKeyword k) => k == StyleKeyword.Undefined;
         public DisplayStyle display => D(s.display.keyword) ? s.display.value : DisplayStyle.Flex;
         public Visibility visibility => D(s.visibility.keyword) ? s.visibility.value : e.hierarchy.parent?.resolvedStyle.visibility ?? Visibility.Visible;
-        public Position position => D(s.position.keyword) ? s.position.value : Position.Relative;
         public FlexDirection flexDirection => D(s.flexDirection.keyword) ? s.flexDirection.value : FlexDirection.Column;
         public float opacity => D(s.opacity.keyword) ? s.opacity.value : 1f;
-        public float flexGrow => D(s.flexGrow.keyword) ? s.flexGrow.value : 0f;
-        public float flexShrink => D(s.flexShrink.keyword) ? s.flexShrink.value : 1f;
-        public float width => e.layout.width;
-        public float height => e.layout.height;
-        public float left => e.layout.x;
         public float top => e.layout.y;
-        public float fontSize => VisualElement.TamanhoFonte(e);
         public Color color => D(s.color.keyword) ? s.color.value : e.hierarchy.parent?.resolvedStyle.color ?? Color.black;
-        public Color backgroundColor => D(s.backgroundColor.keyword) ? s.backgroundColor.value : Color.clear;
         public Background backgroundImage => D(s.backgroundImage.keyword) ? s.backgroundImage.value : default;
     }
 
@@ -281,7 +242,6 @@ namespace UnityEngine.UIElements
     /// <summary>An IL2CPP delegate for an event handler; made from a System.Action&lt;T&gt;.</summary>
     public sealed class EventCallback<TEventType> : Il2CppSystem.MulticastDelegate
     {
-        public EventCallback() { }
         public EventCallback(System.Action<TEventType> a) : base(a) { }
         public void Invoke(TEventType evt) => ((System.Action<TEventType>)Alvo)?.Invoke(evt);
         public static implicit operator EventCallback<TEventType>(System.Action<TEventType> a) => a == null ? null : new EventCallback<TEventType>(a);
@@ -300,9 +260,6 @@ namespace UnityEngine.UIElements
         public bool isPropagationStopped { get; private set; }
         public bool isImmediatePropagationStopped { get; private set; }
         public bool isDefaultPrevented { get; private set; }
-        public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() => isDefaultPrevented = true;
         /// <summary>Pointer and mouse events are not delivered to disabled elements.</summary>
         internal virtual bool DePonteiro => false;
         public void Dispose() { }
@@ -310,7 +267,6 @@ namespace UnityEngine.UIElements
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
-        public static T GetPooled() => new T();
     }
 
     public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
@@ -319,10 +275,7 @@ namespace UnityEngine.UIElements
         public Vector3 position { get; set; }
         public Vector3 localPosition { get; set; }
         public int button { get; set; }
-        public int pointerId { get; set; }
-        public int clickCount { get; set; } = 1;
         internal override bool DePonteiro => true;
-        public static T GetPooled(Vector2 posicao, int botao = 0) => new T { position = posicao, button = botao };
     }
 
     public abstract class MouseEventBase<T> : EventBase<T> where T : MouseEventBase<T>, new()
@@ -331,7 +284,6 @@ namespace UnityEngine.UIElements
         public Vector2 mousePosition { get; set; }
         public Vector2 localMousePosition { get; set; }
         public int button { get; set; }
-        public int clickCount { get; set; } = 1;
         internal override bool DePonteiro => true;
     }
 
@@ -351,36 +303,16 @@ namespace UnityEngine.UIElements
 
     public sealed class AttachToPanelEvent : EventBase<AttachToPanelEvent>
     {
-        public IPanel originPanel { get; set; }
         public IPanel destinationPanel { get; set; }
     }
 
     public sealed class DetachFromPanelEvent : EventBase<DetachFromPanelEvent>
     {
         public IPanel originPanel { get; set; }
-        public IPanel destinationPanel { get; set; }
     }
 
     public interface INotifyValueChanged<T>
     {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
-    }
-
-    public static class INotifyValueChangedExtensions
-    {
-        public static bool RegisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is not VisualElement e) return false;
-            e.RegisterCallback(callback);
-            return true;
-        }
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is not VisualElement e) return false;
-            e.UnregisterCallback(callback);
-            return true;
-        }
     }
 
     // ---------------- panels ----------------
@@ -388,7 +320,6 @@ namespace UnityEngine.UIElements
     public interface IPanel
     {
         VisualElement visualTree { get; }
-        VisualElement focusedElement { get; }
         /// <summary>The topmost pickable element under a point in panel coordinates (y down).</summary>
         VisualElement Pick(Vector2 point);
     }
@@ -398,7 +329,6 @@ namespace UnityEngine.UIElements
     {
         internal readonly UIDocument Documento;
         public VisualElement visualTree { get; }
-        public VisualElement focusedElement { get; internal set; }
         internal Painel(UIDocument doc)
         {
             Documento = doc;
@@ -432,7 +362,6 @@ namespace UnityEngine.UIElements
     public class VisualElement : Il2CppSystem.Object
     {
         private static readonly FieldInfo campoPonteiro = typeof(Il2CppObjectBase).GetField("ponteiro", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly FieldInfo campoPaiLogico = typeof(VisualElement).GetField(nameof(paiLogico), BindingFlags.NonPublic | BindingFlags.Instance);
 
         private List<VisualElement> filhos = new();
         private VisualElement paiReal, paiLogico;
@@ -450,15 +379,11 @@ namespace UnityEngine.UIElements
         }
 
         public VisualElement() { }
-        public VisualElement(IntPtr pointer) : base(pointer) { }
 
         public string name { get; set; } = "";
-        public object userData { get; set; }
         public string tooltip { get; set; } = "";
-        public string viewDataKey { get; set; }
         public PickingMode pickingMode { get; set; }
         public bool focusable { get; set; }
-        public int tabIndex { get; set; }
 
         // --- tree ---
         public virtual VisualElement contentContainer => conteudo ?? this;
@@ -475,9 +400,7 @@ namespace UnityEngine.UIElements
         }
         public int childCount => contentContainer == this ? filhos.Count : contentContainer.childCount;
         public VisualElement this[int key] => contentContainer == this ? filhos[key] : contentContainer[key];
-        public VisualElement ElementAt(int index) => this[index];
         public int IndexOf(VisualElement element) => contentContainer == this ? filhos.IndexOf(element) : contentContainer.IndexOf(element);
-        public IEnumerable<VisualElement> Children() => (contentContainer == this ? filhos : contentContainer.filhos).ToList();
 
         public void Add(VisualElement child)
         {
@@ -491,13 +414,9 @@ namespace UnityEngine.UIElements
             if (contentContainer == this) hierarchy.Insert(index, element); else contentContainer.Insert(index, element);
             element.paiLogico = this;
         }
-        public void Remove(VisualElement element) { if (contentContainer == this) hierarchy.Remove(element); else contentContainer.Remove(element); }
-        public void RemoveAt(int index) { if (contentContainer == this) hierarchy.RemoveAt(index); else contentContainer.RemoveAt(index); }
         public void Clear() { if (contentContainer == this) hierarchy.Clear(); else contentContainer.Clear(); }
         public void RemoveFromHierarchy() => paiReal?.hierarchy.Remove(this);
         public bool Contains(VisualElement child) { for (var p = child?.paiReal; p != null; p = p.paiReal) if (p == this) return true; return false; }
-        public void BringToFront() { if (paiReal == null) return; paiReal.filhos.Remove(this); paiReal.filhos.Add(this); }
-        public void SendToBack() { if (paiReal == null) return; paiReal.filhos.Remove(this); paiReal.filhos.Insert(0, this); }
 
         /// <summary>The physical children, including the internal ones of controls.</summary>
         public readonly struct Hierarchy
@@ -507,7 +426,6 @@ namespace UnityEngine.UIElements
             public VisualElement parent => dono.paiReal;
             public int childCount => dono.filhos.Count;
             public VisualElement this[int key] => dono.filhos[key];
-            public VisualElement ElementAt(int index) => dono.filhos[index];
             public int IndexOf(VisualElement e) => dono.filhos.IndexOf(e);
             public IEnumerable<VisualElement> Children() => dono.filhos.ToList();
             public void Add(VisualElement child) => Insert(dono.filhos.Count, child);
@@ -532,7 +450,6 @@ namespace UnityEngine.UIElements
                 child.paiReal = null;
                 child.paiLogico = null;
             }
-            public void RemoveAt(int index) => Remove(dono.filhos[index]);
             public void Clear() { foreach (var f in dono.filhos.ToArray()) Remove(f); }
         }
 
@@ -545,26 +462,15 @@ namespace UnityEngine.UIElements
         // --- classes ---
         public void AddToClassList(string className) { if (!string.IsNullOrEmpty(className) && !classes.Contains(className)) classes.Add(className); }
         public void RemoveFromClassList(string className) => classes.Remove(className);
-        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
         public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
         public bool ClassListContains(string cls) => classes.Contains(cls);
-        public void ClearClassList() => classes.Clear();
         public IEnumerable<string> GetClasses() => classes.ToList();
 
         // --- style and state ---
         public IStyle style => estilo;
         public IResolvedStyle resolvedStyle => new EstiloResolvido(this);
-        public bool visible
-        {
-            get => resolvedStyle.visibility == Visibility.Visible;
-            set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
-        }
-        public bool enabledSelf => habilitado;
         public bool enabledInHierarchy => habilitado && (paiReal == null || paiReal.enabledInHierarchy);
         public void SetEnabled(bool value) { habilitado = value; EnableInClassList("unity-disabled", !value); }
-        public void MarkDirtyRepaint() { }
-        public void Focus() { if (panel is Painel p && focusable) p.focusedElement = this; }
-        public void Blur() { if (panel is Painel p && p.focusedElement == this) p.focusedElement = null; }
 
         // --- layout: a block layout without a flex solver. Columns stack children top to bottom and
         // stretch them to their width; rows put them side by side at their content width. Absolute
@@ -597,7 +503,6 @@ namespace UnityEngine.UIElements
                 return new Rect(x, y, w, h);
             }
         }
-        public Rect localBound => layout;
         public Rect worldBound
         {
             get
@@ -607,7 +512,6 @@ namespace UnityEngine.UIElements
                 return r;
             }
         }
-        public Rect contentRect => new(0, 0, layout.width, layout.height);
 
         private static bool Def(StyleLength l) => l.keyword == StyleKeyword.Undefined;
         private static float Px(StyleLength l, float baseValor) => l.value.unit == LengthUnit.Percent ? baseValor * l.value.value / 100f : l.value.value;
@@ -706,19 +610,6 @@ namespace UnityEngine.UIElements
             if (chamadas.Any(r => r.Tipo == typeof(TEventType) && r.Desce == desce && Equals(r.Original, callback.Alvo))) return;
             chamadas.Add(new Registro { Tipo = typeof(TEventType), Original = callback.Alvo, Desce = desce, Chamar = e => callback.Invoke((TEventType)e) });
         }
-
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            if (callback == null) return;
-            bool desce = useTrickleDown == TrickleDown.TrickleDown;
-            chamadas.RemoveAll(r => r.Tipo == typeof(TEventType) && r.Desce == desce && Equals(r.Original, callback.Alvo));
-        }
-
-        /// <summary>How many callbacks of an event type are registered here.</summary>
-        public int QuantasChamadas<TEventType>() where TEventType : EventBase => chamadas.Count(r => r.Tipo == typeof(TEventType));
-
-        public void SendEvent(EventBase e) => Enviar(e);
 
         /// <summary>Dispatches an event with this element as target: trickle-down from the root, the
         /// target, then bubble-up for bubbling events. Pointer events skip disabled elements.</summary>
@@ -842,7 +733,6 @@ namespace UnityEngine.UIElements
         public static VisualElement Q(this VisualElement e, string name = null, string className = null) => Q<VisualElement>(e, name, className);
         public static T Q<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement =>
             Arvore(e).OfType<T>().FirstOrDefault(x => Casa(x, name, className));
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null) => new(e, name, className);
         public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement => new(e, name, className);
     }
 
@@ -861,15 +751,7 @@ namespace UnityEngine.UIElements
             var f = filtros;
             return UQueryExtensions.Arvore(raiz).OfType<T>().Where(x => f.All(c => UQueryExtensions.Casa(x, c.nome, c.classe)));
         }
-        public UQueryBuilder<T> Name(string name) { filtros.Add((name, null)); return this; }
-        public UQueryBuilder<T> Class(string classname) { filtros.Add((null, classname)); return this; }
-        public UQueryBuilder<T> Build() => this;
         public List<T> ToList() => Itens().ToList();
-        public void ToList(List<T> results) => results.AddRange(Itens());
-        public void ForEach(Action<T> funcCall) { foreach (var x in Itens().ToList()) funcCall(x); }
-        public T First() => Itens().FirstOrDefault();
-        public T Last() => Itens().LastOrDefault();
-        public T AtIndex(int index) => Itens().ElementAtOrDefault(index);
     }
 
     // ---------------- controls ----------------
@@ -878,31 +760,24 @@ namespace UnityEngine.UIElements
     {
         public TemplateContainer() { }
         public TemplateContainer(string templateId) { this.templateId = templateId; }
-        public TemplateContainer(IntPtr pointer) : base(pointer) { }
         public string templateId { get; set; }
     }
 
     public class TextElement : VisualElement
     {
         public TextElement() { AddToClassList("unity-text-element"); }
-        public TextElement(IntPtr pointer) : base(pointer) { }
         public virtual string text { get; set; } = "";
-        public bool enableRichText { get; set; } = true;
         protected override Vector2 TamanhoProprio() => MedirTexto(text);
     }
 
     public class Label : TextElement
     {
         public Label() { AddToClassList("unity-label"); }
-        public Label(string text) : this() { this.text = text; }
-        public Label(IntPtr pointer) : base(pointer) { }
     }
 
     public class Button : TextElement
     {
         public Button() { AddToClassList("unity-button"); focusable = true; }
-        public Button(Il2CppSystem.Action clickEvent) : this() { clicked = clickEvent; }
-        public Button(IntPtr pointer) : base(pointer) { }
         /// <summary>Raised when the button is clicked (a ClickEvent reaching it while enabled).</summary>
         public Il2CppSystem.Action clicked { get; set; }
         protected override void AoEvento(EventBase e)
@@ -915,17 +790,13 @@ namespace UnityEngine.UIElements
     public class Image : VisualElement
     {
         public Image() { AddToClassList("unity-image"); }
-        public Image(IntPtr pointer) : base(pointer) { }
         public Texture image { get; set; }
-        public Rect uv { get; set; } = new Rect(0, 0, 1, 1);
-        public Color tintColor { get; set; } = Color.white;
     }
 
     public abstract class BaseField<TValueType> : VisualElement, INotifyValueChanged<TValueType>
     {
         private TValueType valor;
         private string rotulo;
-        protected BaseField() : this(null) { }
         protected BaseField(string label)
         {
             AddToClassList("unity-base-field");
@@ -933,7 +804,6 @@ namespace UnityEngine.UIElements
             labelElement.AddToClassList("unity-base-field__label");
             this.label = label;
         }
-        protected BaseField(IntPtr pointer) : base(pointer) { }
         public Label labelElement { get; private set; }
         public string label
         {
@@ -986,16 +856,11 @@ namespace UnityEngine.UIElements
             entrada.hierarchy.Add(pegador);
             SetValueWithoutNotify(start);
         }
-        protected BaseSlider(IntPtr pointer) : base(pointer) { }
         public SliderDirection direction { get; set; }
         public float pageSize { get; set; }
-        public bool showInputField { get; set; }
-        public bool inverted { get; set; }
         public TValueType lowValue { get => baixo; set { baixo = value; Reajustar(); } }
         public TValueType highValue { get => alto; set { alto = value; Reajustar(); } }
-        public TValueType range => Subtrair(alto, baixo);
         private void Reajustar() => this.value = rawValue;
-        protected abstract TValueType Subtrair(TValueType a, TValueType b);
         private TValueType Prender(TValueType v)
         {
             var min = baixo.CompareTo(alto) <= 0 ? baixo : alto;
@@ -1008,22 +873,9 @@ namespace UnityEngine.UIElements
 
     public class Slider : BaseSlider<float>
     {
-        public Slider() : this(null) { }
         public Slider(float start, float end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0) : this(null, start, end, direction, pageSize) { }
         public Slider(string label, float start = 0, float end = 10, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0)
             : base(label, start, end, direction, pageSize) { AddToClassList("unity-slider"); }
-        public Slider(IntPtr pointer) : base(pointer) { }
-        protected override float Subtrair(float a, float b) => a - b;
-    }
-
-    public class SliderInt : BaseSlider<int>
-    {
-        public SliderInt() : this(null) { }
-        public SliderInt(int start, int end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0) : this(null, start, end, direction, pageSize) { }
-        public SliderInt(string label, int start = 0, int end = 10, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0)
-            : base(label, start, end, direction, pageSize) { AddToClassList("unity-slider-int"); }
-        public SliderInt(IntPtr pointer) : base(pointer) { }
-        protected override int Subtrair(int a, int b) => a - b;
     }
 
     public class TextField : BaseField<string>
@@ -1035,29 +887,11 @@ namespace UnityEngine.UIElements
             AddToClassList("unity-text-field");
             SetValueWithoutNotify("");
         }
-        public TextField(IntPtr pointer) : base(pointer) { }
-        public string text { get => value; set => this.value = value; }
-        public bool isReadOnly { get; set; }
-        public bool multiline { get; set; }
         public int maxLength { get; set; } = -1;
-        public bool isPasswordField { get; set; }
         public override void SetValueWithoutNotify(string newValue)
         {
             if (newValue != null && maxLength >= 0 && newValue.Length > maxLength) newValue = newValue.Substring(0, maxLength);
             base.SetValueWithoutNotify(newValue);
-        }
-    }
-
-    public class Toggle : BaseField<bool>
-    {
-        public Toggle() : this(null) { }
-        public Toggle(string label) : base(label) { AddToClassList("unity-toggle"); focusable = true; }
-        public Toggle(IntPtr pointer) : base(pointer) { }
-        public string text { get; set; }
-        /// <summary>A click flips the value, as the toggle's own clickable does.</summary>
-        protected override void AoEvento(EventBase e)
-        {
-            if (e is ClickEvent && enabledInHierarchy) value = !value;
         }
     }
 
@@ -1075,22 +909,16 @@ namespace UnityEngine.UIElements
             conteudo.AddToClassList("unity-scroll-view__content-container");
             contentViewport.hierarchy.Add(conteudo);
         }
-        public ScrollView(IntPtr pointer) : base(pointer) { }
         public ScrollViewMode mode { get; set; }
         public VisualElement contentViewport { get; private set; }
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public Vector2 scrollOffset { get; set; }
-        public void ScrollTo(VisualElement child) { }
     }
 
     // ---------------- assets and the document ----------------
 
     public class PanelSettings : ScriptableObject
     {
-        public PanelSettings() { }
-        public PanelSettings(IntPtr pointer) : base(pointer) { }
-        public float scale { get; set; } = 1f;
         public int sortingOrder { get; set; }
     }
 
@@ -1098,7 +926,6 @@ namespace UnityEngine.UIElements
     public class VisualTreeAsset : ScriptableObject
     {
         public VisualTreeAsset() { }
-        public VisualTreeAsset(IntPtr pointer) : base(pointer) { }
         /// <summary>The template; its physical children are the tree's top-level elements.</summary>
         public VisualElement Modelo { get; set; }
 
@@ -1111,7 +938,6 @@ namespace UnityEngine.UIElements
             CloneTree(t);
             return t;
         }
-        public TemplateContainer CloneTree() => Instantiate();
         public void CloneTree(VisualElement target)
         {
             if (Modelo == null || target == null) return;
@@ -1125,11 +951,9 @@ namespace UnityEngine.UIElements
         private VisualElement raiz;
         private Painel painel;
         public UIDocument() { }
-        public UIDocument(IntPtr pointer) : base(pointer) { }
         public VisualTreeAsset visualTreeAsset { get; set; }
         public PanelSettings panelSettings { get; set; }
         public float sortingOrder { get; set; }
-        public UIDocument parentUI => null;
 
         public VisualElement rootVisualElement
         {

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's object model (Object, GameObject, Component, Transform,
 // MonoBehaviour, ScriptableObject), its lookups, Instantiate/Destroy with Unity's null for
-// destroyed objects, Time, Application, Resources and Screen. The frame loop (Quadros.Rodar) moves
+// destroyed objects, Time, Resources and Screen. The frame loop (Quadros.Rodar) moves
 // time a fixed step and calls Start/Update/LateUpdate on live MonoBehaviours, as the player loop does.
 using System;
 using System.Collections.Generic;
@@ -13,8 +13,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public class Object : Il2CppSystem.Object
     {
@@ -44,16 +42,13 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !(o is null) && !o.destruido;
         public override bool Equals(object o) => o is Object u ? this == u : o is null && destruido;
         public override int GetHashCode() => id;
 
         protected virtual void AoDestruir() { }
 
         public static void Destroy(Object o) { if (!(o is null) && !o.destruido) o.Destruir(); }
-        public static void Destroy(Object o, float t) => Destroy(o);
         public static void DestroyImmediate(Object o) => Destroy(o);
-        public static void DestroyImmediate(Object o, bool assets) => Destroy(o);
         public static void DontDestroyOnLoad(Object o) { }
 
         internal void Destruir()
@@ -78,9 +73,7 @@ namespace UnityEngine
             lock (Vivos) Vivos.Remove(this);
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clonar(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clonar(original, parent);
-        public static T Instantiate<T>(T original, Transform parent, bool worldStays) where T : Object => (T)Clonar(original, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var c = Clonar(original, null);
@@ -88,14 +81,6 @@ namespace UnityEngine
             if (t != null) { t.position = position; t.rotation = rotation; }
             return (T)c;
         }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var c = Clonar(original, parent);
-            var t = (c as GameObject)?.transform ?? (c as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return (T)c;
-        }
-        public static Object Instantiate(Object original) => Clonar(original, null);
 
         private static Object Clonar(Object original, Transform pai)
         {
@@ -205,10 +190,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => Todos<T>().Where(o => NaCena(o, false)).ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Todos<T>().Where(o => NaCena(o, includeInactive)).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode modo) where T : Object => FindObjectsOfType<T>();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inativos, FindObjectsSortMode modo) where T : Object =>
-            FindObjectsOfType<T>(inativos == FindObjectsInactive.Include);
         public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type tipo) =>
             Todos<Object>().Where(o => tipo.Gerenciado.IsInstanceOfType(o) && NaCena(o, false)).ToArray();
         public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Object> FindObjectsByType(Il2CppSystem.Type tipo, FindObjectsSortMode modo) =>
@@ -221,22 +202,15 @@ namespace UnityEngine
         public Component(IntPtr pointer) : base(pointer) { }
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public override string name { get => gameObject?.name ?? base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         /// <summary>Called on a copy made by Instantiate, to copy what a shallow copy would share.</summary>
         internal protected virtual void AoClonar(Component original) { }
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
-        public Component GetComponent(Type t) => gameObject.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) where T : class => gameObject.TryGetComponent(out c);
-        public T[] GetComponents<T>() where T : class => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() where T : class => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool inativos) where T : class => gameObject.GetComponentInChildren<T>(inativos);
         public T[] GetComponentsInChildren<T>() where T : class => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool inativos) where T : class => gameObject.GetComponentsInChildren<T>(inativos);
         public T GetComponentInParent<T>() where T : class => gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool inativos) where T : class => gameObject.GetComponentInParent<T>(inativos);
-        public T[] GetComponentsInParent<T>() where T : class => gameObject.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool inativos) where T : class => gameObject.GetComponentsInParent<T>(inativos);
         public bool CompareTag(string t) => gameObject.CompareTag(t);
     }
 
@@ -253,18 +227,11 @@ namespace UnityEngine
         public MonoBehaviour() { }
         public MonoBehaviour(IntPtr pointer) : base(pointer) { }
         internal bool iniciado;
-        public Coroutine StartCoroutine(System.Collections.IEnumerator rotina) { Quadros.Rotinas.Add(rotina); return new Coroutine(); }
-        public void StopAllCoroutines() { }
-        public bool useGUILayout { get; set; }
     }
-
-    public sealed class Coroutine { }
 
     public class ScriptableObject : Object
     {
         public ScriptableObject() { }
-        public ScriptableObject(IntPtr pointer) : base(pointer) { }
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }
 
     public sealed class GameObject : Object
@@ -277,12 +244,9 @@ namespace UnityEngine
             this.name = name;
             Componentes.Add(new Transform { gameObject = this });
         }
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] tipos) : this(name, true) { foreach (var t in tipos) AddComponent(t); }
 
         public Transform transform => (Transform)Componentes[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => ativoProprio;
@@ -305,14 +269,9 @@ namespace UnityEngine
             if (c is MonoBehaviour mb) Quadros.Acordar(mb);
             return c;
         }
-        public Component AddComponent(Il2CppSystem.Type t) => AddComponent(t.Gerenciado);
 
         private IEnumerable<T> Meus<T>() where T : class => Componentes.Where(c => !c.destruido).OfType<T>();
         public T GetComponent<T>() where T : class => Meus<T>().FirstOrDefault();
-        public Component GetComponent(Type t) => Componentes.FirstOrDefault(c => t.IsInstanceOfType(c));
-        public Component GetComponent(Il2CppSystem.Type t) => GetComponent(t.Gerenciado);
-        public bool TryGetComponent<T>(out T c) where T : class { c = GetComponent<T>(); return c != null; }
-        public T[] GetComponents<T>() where T : class => Meus<T>().ToArray();
 
         private IEnumerable<GameObject> Descendentes(bool inativos)
         {
@@ -331,29 +290,7 @@ namespace UnityEngine
         }
         public T GetComponentInParent<T>() where T : class => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool inativos) where T : class => Ascendentes().Where(g => inativos || g.activeInHierarchy).SelectMany(g => g.Meus<T>()).FirstOrDefault();
-        public T[] GetComponentsInParent<T>() where T : class => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool inativos) where T : class => Ascendentes().Where(g => inativos || g.activeInHierarchy).SelectMany(g => g.Meus<T>()).ToArray();
-
-        public static GameObject Find(string nome)
-        {
-            if (nome.Contains('/'))
-            {
-                var partes = nome.Trim('/').Split('/', 2);
-                var raiz = Todos<GameObject>().FirstOrDefault(g => g.transform.parent == null && g.name == partes[0] && g.activeInHierarchy);
-                return raiz?.transform.Find(partes[1])?.gameObject;
-            }
-            return Todos<GameObject>().FirstOrDefault(g => g.name == nome && g.activeInHierarchy && g.transform.NaCena);
-        }
-        public static GameObject CreatePrimitive(PrimitiveType tipo)
-        {
-            var go = new GameObject(tipo.ToString());
-            go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitiva(tipo);
-            go.AddComponent<MeshRenderer>().sharedMaterial = Material.Padrao;
-            return go;
-        }
     }
-
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     public class Transform : Component, IEnumerable<Transform>
     {
@@ -363,7 +300,6 @@ namespace UnityEngine
         private Quaternion rotLocal = Quaternion.identity;
 
         public Transform() { }
-        public Transform(IntPtr pointer) : base(pointer) { }
 
         /// <summary>Prefabs are kept out of the scene: a root under Quadros.Prefabs is not looked up.</summary>
         internal bool NaCena => !Quadros.Prefabs.Contains(root.gameObject);
@@ -372,10 +308,6 @@ namespace UnityEngine
         public Transform root { get { var t = this; while (t.pai != null) t = t.pai; return t; } }
         public int childCount => Filhos.Count;
         public Transform GetChild(int i) => Filhos[i];
-        public int GetSiblingIndex() => pai?.Filhos.IndexOf(this) ?? 0;
-        public void SetSiblingIndex(int i) { if (pai == null) return; pai.Filhos.Remove(this); pai.Filhos.Insert(Math.Clamp(i, 0, pai.Filhos.Count), this); }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool manterMundo)
         {
@@ -402,13 +334,10 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
-        public void DetachChildren() { foreach (var f in Filhos.ToArray()) f.SetParent(null); }
 
         public Vector3 localPosition { get => posLocal; set => posLocal = value; }
         public Quaternion localRotation { get => rotLocal; set => rotLocal = value; }
         public Vector3 localScale { get => escalaLocal; set => escalaLocal = value; }
-        public Vector3 localEulerAngles { get => rotLocal.eulerAngles; set => rotLocal = Quaternion.Euler(value); }
         public Matrix4x4 localMatrix => Matrix4x4.TRS(posLocal, rotLocal, escalaLocal);
         public Matrix4x4 localToWorldMatrix => pai == null ? localMatrix : pai.localToWorldMatrix * localMatrix;
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -422,23 +351,9 @@ namespace UnityEngine
             get => pai == null ? rotLocal : pai.rotation * rotLocal;
             set => rotLocal = pai == null ? value : Quaternion.Inverse(pai.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 lossyScale => localToWorldMatrix.lossyScale;
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public bool hasChanged { get; set; }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { posLocal = p; rotLocal = r; }
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public void Rotate(Vector3 euler) => rotLocal = rotLocal * Quaternion.Euler(euler);
-        public void Translate(Vector3 d) => position += d;
-        public void LookAt(Transform alvo) => LookAt(alvo.position, Vector3.up);
         public void LookAt(Vector3 alvo) => LookAt(alvo, Vector3.up);
         public void LookAt(Vector3 alvo, Vector3 cima) => rotation = Quaternion.LookRotation(alvo - position, cima);
         public IEnumerator<Transform> GetEnumerator() => Filhos.ToList().GetEnumerator();
@@ -447,16 +362,11 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float deltaTime { get; internal set; } = Quadros.Passo;
-        public static float unscaledDeltaTime => deltaTime;
         public static float time { get; internal set; }
         public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
-        public static double realtimeSinceStartupAsDouble => time;
-        public static float timeSinceLevelLoad => time;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
     }
 
     /// <summary>The stand-in's player loop: each frame moves time a fixed step and runs the live MonoBehaviours.</summary>
@@ -512,19 +422,6 @@ namespace UnityEngine
         public static void Segundos(float s) => Rodar(Math.Max(1, (int)Math.Ceiling(s / Passo)));
     }
 
-    public static class Application
-    {
-        public static string dataPath { get; set; } = Environment.CurrentDirectory;
-        public static string persistentDataPath { get; set; } = Environment.CurrentDirectory;
-        public static string version => "1.0";
-        public static string unityVersion => "2021.3.0f1";
-        public static bool isPlaying => true;
-        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-        public static void OpenURL(string url) { }
-    }
-
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13 }
-
     public static class Screen
     {
         public static int width { get; set; } = 1920;
@@ -534,32 +431,16 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Todos<T>().ToArray();
-        public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Object> FindObjectsOfTypeAll(Il2CppSystem.Type tipo) =>
-            Object.Todos<Object>().Where(o => tipo.Gerenciado.IsInstanceOfType(o)).ToArray();
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
-        public static T Load<T>(string caminho) where T : Object => null;
     }
 
     public class AsyncOperation : Il2CppSystem.Object
     {
         public bool isDone { get; protected set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public Il2CppSystem.Action<AsyncOperation> completed;
     }
 
     public static class Debug
     {
         public static event Action<string> Mensagem;
-        public static void Log(object m) => Mensagem?.Invoke(m?.ToString());
-        public static void LogWarning(object m) => Mensagem?.Invoke(m?.ToString());
         public static void LogError(object m) => Mensagem?.Invoke(m?.ToString());
-    }
-
-    public static class Random
-    {
-        private static readonly System.Random gerador = new(1);
-        public static float value => (float)gerador.NextDouble();
-        public static float Range(float a, float b) => a + (b - a) * value;
-        public static int Range(int a, int b) => gerador.Next(a, b);
     }
 }

@@ -56,9 +56,6 @@ namespace UnityEngine.Rendering
         public uint startIndex, endIndex;
     }
 
-    [Flags]
-    public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
-
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
     public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
@@ -66,40 +63,13 @@ namespace UnityEngine.Rendering
     [Flags]
     public enum ShaderPropertyFlags { None = 0, HideInInspector = 1, PerRendererData = 2, NoScaleOffset = 4, Normal = 8, HDR = 16, Gamma = 32, NonModifiableTextureData = 64, MainTexture = 128, MainColor = 256 }
     public enum CullMode { Off, Front, Back }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
 
     /// <summary>The local keywords a shader declares.</summary>
     public struct LocalKeywordSpace
     {
         private readonly string[] nomes;
         internal LocalKeywordSpace(string[] nomes) { this.nomes = nomes; }
-        public uint keywordCount => (uint)(nomes?.Length ?? 0);
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStringArray keywordNames => nomes ?? Array.Empty<string>();
-        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<LocalKeyword> keywords
-        {
-            get { var s = this; return (nomes ?? Array.Empty<string>()).Select(n => new LocalKeyword(s, n)).ToArray(); }
-        }
-        public LocalKeyword FindKeyword(string name) => new LocalKeyword(this, name);
-    }
-
-    /// <summary>A keyword of a shader's space (blittable: it keeps a number for its name).</summary>
-    public struct LocalKeyword
-    {
-        private static readonly System.Collections.Generic.List<string> nomes = new();
-        private readonly int id;
-        private readonly bool valido;
-        public LocalKeyword(LocalKeywordSpace espaco, string name)
-        {
-            valido = Array.IndexOf((string[])espaco.keywordNames, name) >= 0;
-            lock (nomes) { id = nomes.IndexOf(name); if (id < 0) { id = nomes.Count; nomes.Add(name); } }
-        }
-        public string name { get { lock (nomes) return id < nomes.Count ? nomes[id] : ""; } }
-        public bool isValid => valido;
-        public override string ToString() => name;
     }
 
     /// <summary>The result of a readback: the bytes live in unmanaged memory owned by a holder
@@ -114,12 +84,7 @@ namespace UnityEngine.Rendering
         internal Dados dados;
         public bool done => dados != null;
         public bool hasError => dados == null || dados.Erro;
-        public int layerCount => 1;
         public int layerDataSize => dados?.Tamanho ?? 0;
-        public int width => layerDataSize;
-        public int height => 1;
-        public int depth => 1;
-        public void Update() { }
         public void WaitForCompletion() { }
         public IntPtr GetDataRaw(int layer) => layer == 0 && dados != null ? dados.Ptr : IntPtr.Zero;
     }
@@ -136,7 +101,6 @@ namespace UnityEngine.Rendering
             Marshal.Copy(bytes, 0, d.Ptr, bytes.Length);
             return new AsyncGPUReadbackRequest { dados = d };
         }
-        public static void WaitAllRequests() { }
     }
 }
 
