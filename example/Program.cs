@@ -1,8 +1,8 @@
 // The host: plays BepInEx and starts the stand-in game, nothing more. BepInEx's folders point at a
 // game folder (the build's game/, or --game DIR, which gets copies of the DLL and shader bundle in
-// BepInEx/plugins/FMManagerSuite); the chainloader loads the plug-ins from there (and the MyHead
-// stand-in with --myhead); the world is built and run. Commands come from standard input, one per
-// line (see the README); the log is printed as it comes.
+// BepInEx/plugins/FMManagerSuite, and no bundle when the build has none); the chainloader loads the
+// plug-ins from there (and the MyHead stand-in with --myhead); the world is built and run. Commands
+// come from standard input, one per line (see the README); the log is printed as it comes.
 using System;
 using System.Globalization;
 using System.IO;
@@ -21,7 +21,10 @@ if (raiz != Path.GetFullPath(propria))
 {
     Directory.CreateDirectory(pasta);
     foreach (var f in new[] { "ManagerSuite.dll", "fmms_shaders.bundle" })
-        File.Copy(Path.Combine(propria, "BepInEx", "plugins", "FMManagerSuite", f), Path.Combine(pasta, f), true);
+    {
+        var daBuild = Path.Combine(propria, "BepInEx", "plugins", "FMManagerSuite", f);
+        if (File.Exists(daBuild)) File.Copy(daBuild, Path.Combine(pasta, f), true); else File.Delete(Path.Combine(pasta, f));
+    }
 }
 BepInEx.Logging.Logger.LinhaRecebida += e => Console.WriteLine(e);
 Quadros.Erro += s => Console.WriteLine("[Error:Unity] " + s);

@@ -374,7 +374,7 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
         {
             if (tabela == null) return;
             var item = tabela.Get(indice);
-            if (construidos.TryGetValue(slot, out var feito) && feito == indice && ao.GetPart(slot) != null) return;
+            if (construidos.TryGetValue(slot, out var feito) && feito == indice && (ao.GetPart(slot) != null || item?.m_assetReference == null)) return;
             construidos[slot] = indice;
             GameObject copia = null;
             if (item?.m_assetReference != null)

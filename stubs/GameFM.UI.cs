@@ -141,26 +141,33 @@ namespace FM.UI
             ["manager.headeyeshapestyle"] = "EyeShapeIndex", ["manager.headeyebrowstyle"] = "EyebrowIndex",
             ["manager.headeyeglassesstyle"] = "GlassesIndex", ["manager.headlipstickstyle"] = "MakeupIndex",
             ["manager.headfacepaintstyle"] = "FacePaintIndex",
-            ["manager.headlefteyepatch"] = "EyePatchIndex", ["manager.headrighteyepatch"] = "EyePatchIndex",
-            ["manager.headlefthearingdevice"] = "LeftHearingDeviceIndex", ["manager.headrighthearingdevice"] = "RightHearingDeviceIndex",
             ["manager.attirescarf"] = "ScarfIndex", ["manager.attiregloves"] = "GlovesIndex",
             ["manager.attireleftwristwear"] = "LeftWristwearIndex", ["manager.attirerightwristwear"] = "RightWristwearIndex",
         };
-        private Bindings vinculadas;
+        /// <summary>The grids of a page with a left and a right grid bind one path, each in a context of its
+        /// own: data table -> its binding path -> the appearance field.</summary>
+        public static readonly Dictionary<string, Dictionary<string, string>> Sides = new()
+        {
+            ["EyePatchesLeftStyleDataCollection"] = new() { ["selectedeyepatchindex"] = "EyePatchIndex" },
+            ["EyePatchesRightStyleDataCollection"] = new() { ["selectedeyepatchindex"] = "EyePatchIndex" },
+            ["HearingDevicesLeftStyleDataCollection"] = new() { ["selecteddevice"] = "LeftHearingDeviceIndex" },
+            ["HearingDevicesRightStyleDataCollection"] = new() { ["selecteddevice"] = "RightHearingDeviceIndex" },
+        };
+        private readonly HashSet<Bindings> vinculadas = new();
 
         /// <summary>Publishes the avatar's indices on the editor's binding paths (no change event) and,
         /// the first time, listens to them: a new row goes into the avatar's data and is applied.</summary>
-        public void BindSelections(Bindings bindings)
+        public void BindSelections(Bindings bindings, Dictionary<string, string> selections = null)
         {
-            foreach (var (caminho, campo) in Selections)
+            foreach (var (caminho, campo) in selections ?? Selections)
             {
-                if (vinculadas != bindings)
+                if (!vinculadas.Contains(bindings))
                     bindings.Bind(caminho, this, new Bindings.ValueChangedCallback((System.Action<Bindings.Key, TypedValue>)((_, v) => OnSelection(campo, v.AsInt()))));
                 var k = Bindings.GetKey(caminho);
                 if (m_appearanceController != null)
                     bindings.Set(ref k, TypedValue.Create((int)typeof(AppearanceData).GetField(campo).GetValue(m_appearanceController.m_currentAppearanceData)), Bindings.SetFlags.None);
             }
-            vinculadas = bindings;
+            vinculadas.Add(bindings);
         }
 
         private void OnSelection(string campo, int indice)

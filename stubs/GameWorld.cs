@@ -56,7 +56,8 @@ namespace GameStubs
         private static SIImage imagemPerfil;
         private static Menus topo;
         private static readonly Dictionary<string, DataCollection> colecoes = new();
-        private static readonly Dictionary<string, string> colecaoDaGrade = new();
+        // The left and right grids of a page bind one path, each in its own context (by data table).
+        private static readonly Dictionary<string, Bindings> lados = new();
         private static readonly Dictionary<string, (string aba, string guid)> paginas = new();
         private static readonly Dictionary<string, VisualElement> abas = new();
         private static readonly Dictionary<MenuData, SIMenu> submenus = new();
@@ -106,8 +107,8 @@ namespace GameStubs
             ("Bottoms", "AttireTabView", "manager.attirebottom=BottomsStyleDataCollection"),
             ("Shoes", "AttireTabView", "manager.attireshoes=ShoesStyleDataCollection"),
             ("Glasses", "AccessoriesTabView", "manager.headeyeglassesstyle=GlassesDataCollection"),
-            ("EyePatches", "AccessoriesTabView", "manager.headlefteyepatch=EyePatchesLeftStyleDataCollection;manager.headrighteyepatch=EyePatchesRightStyleDataCollection"),
-            ("HearingDevices", "AccessoriesTabView", "manager.headlefthearingdevice=HearingDevicesLeftStyleDataCollection;manager.headrighthearingdevice=HearingDevicesRightStyleDataCollection"),
+            ("EyePatches", "AccessoriesTabView", "selectedeyepatchindex=EyePatchesLeftStyleDataCollection;selectedeyepatchindex=EyePatchesRightStyleDataCollection"),
+            ("HearingDevices", "AccessoriesTabView", "selecteddevice=HearingDevicesLeftStyleDataCollection;selecteddevice=HearingDevicesRightStyleDataCollection"),
             ("Scarves", "AccessoriesTabView", "manager.attirescarf=ScarvesStyleDataCollection"),
             ("Gloves", "AccessoriesTabView", "manager.attiregloves=GlovesStyleDataCollection"),
             ("Wristwear", "AccessoriesTabView", "manager.attireleftwristwear=LeftWristwearStyleMaleDataCollection;manager.attirerightwristwear=RightWristwearStyleMaleDataCollection"),
@@ -157,11 +158,10 @@ namespace GameStubs
                 foreach (var g in gs.Split(';'))
                 {
                     var (caminho, colecao) = (g.Split('=')[0], g.Split('=')[1]);
-                    colecaoDaGrade[caminho] = colecao;
-                    rolagem.Add(new GridSelector { name = caminho, SelectionIndexBinding = new BindingPath(caminho) });
                     colecoes[colecao] = Colecao(colecao, colecao.StartsWith("Tops") ? roupas.OutfitsTorso.Count : colecao.StartsWith("Bottoms") ? roupas.OutfitsLegs.Count
                         : colecao.StartsWith("Shoes") ? roupas.OutfitsFeet.Count : colecao.StartsWith("Hair") ? cabelos.m_headHairs.Count
                         : colecao.StartsWith("FacialHair") ? cabelos.m_facialHairs.Count : 4);
+                    rolagem.Add(new GridSelector { name = caminho, SelectionIndexBinding = new BindingPath(caminho), m_dataCollection = colecoes[colecao] });
                 }
                 Addressables.Registrar(guid, VisualTreeAsset.Registrar("ManagerCreation" + nome + "Page", modelo));
             }
@@ -217,6 +217,7 @@ namespace GameStubs
             foreach (var dc in colecoes.Values) dc.OnEnable();
             Avatar.ApplyUpdates(null);
             Editor.BindSelections(Vinculos);
+            foreach (var (colecao, selecoes) in EditManagerAppearanceModule.Sides) Editor.BindSelections(Contexto(colecao), selecoes);
             ConstruirMenus();
             Quadros.Rodar(2);
             return "editor open; menu: " + string.Join(" | ", menuTopo.m_choices.Select(c => c.choice.text));
@@ -267,7 +268,7 @@ namespace GameStubs
             if (n < 1 || n > g.childCount) return $"pick: {g.name} has {g.childCount} rows";
             g[n - 1].Clicar();
             Quadros.Rodar(2);
-            return $"pick {n} on {g.name}: binding = {Vinculos.Get(g.name)}; {Dados(Avatar)}\n" + Grades();
+            return $"pick {n} on {g.name}: binding = {g.m_bindings.Get(g.name)}; {Dados(Avatar)}\n" + Grades();
         }
 
         /// <summary>A colour from the editor's free picker: hue 0..360, saturation and brightness 0..100.</summary>
@@ -488,13 +489,16 @@ namespace GameStubs
             grades = arvore.Query<GridSelector>().ToList();
             foreach (var g in grades)
             {
-                var dc = g.m_dataCollection = colecoes[colecaoDaGrade[g.name]];
+                var dc = g.m_dataCollection;
                 var linhas = new Il2CppSystem.Collections.Generic.List<TypedValue>();
                 for (int i = 0; i < dc.Rows; i++) linhas.Add(TypedValue.Create(i));
                 g.SetList(linhas.Cast<Il2CppSystem.Collections.IList>());
-                g.BindSelectionIndex(Vinculos, g.name);
+                g.BindSelectionIndex(Contexto(dc.name), g.name);
             }
         }
+
+        private static Bindings Contexto(string colecao) => !EditManagerAppearanceModule.Sides.ContainsKey(colecao) ? Vinculos
+            : lados.TryGetValue(colecao, out var b) ? b : lados[colecao] = new Bindings();
 
         private static string Grades()
         {
