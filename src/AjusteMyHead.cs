@@ -1,7 +1,7 @@
 /*
  * Keeps per-piece position and size fits for hair, beard and glasses, plus two neck values, in a
  * pipe-separated text file cached in memory, and applies them to vertex arrays. Tabela loads the
- * file once per save folder. De looks up a fit, and Gravar stores one and rewrites the whole file.
+ * file once per save folder (again after a read that failed). De looks up a fit, and Gravar stores one and rewrites the whole file.
  * The neck properties read and write a reserved record through the same pair. AplicarTamanho and
  * AplicarPosicao transform vertices about their bounding-box centre and return a text label of
  * what was applied.
@@ -94,9 +94,9 @@ internal static class AjusteMyHead
                     };
                 }
         }
-        catch (System.Exception e) { Plugin.Registro.LogWarning("myhead_fit: " + e.Message); }
-        // After a read error the entries parsed so far are kept, and the file is not read again
-        // for this folder.
+        catch (System.Exception e) { Plugin.Registro.LogWarning("myhead_fit: " + e.Message); pastaLida = null; }
+        // After a read error the entries parsed so far are returned, but not kept as the folder's
+        // table: the next call reads the file again.
         return tabela;
     }
     internal static string Chave(string peca) => "_" + peca;
@@ -122,8 +122,11 @@ internal static class AjusteMyHead
         if (origem == null || v == null)
             return;
         // The in-memory table is updated even if writing fails. The whole table is rewritten on
-        // every call from the field that Tabela has just filled.
+        // every call from the field that Tabela has just filled, unless Tabela could not read the
+        // file whole: then the file keeps the fits that were not read.
         Tabela()[origem] = v;
+        if (pastaLida == null)
+            return;
         try
         {
             var l = new List<string>();

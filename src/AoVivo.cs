@@ -39,7 +39,7 @@ internal static class AoVivo
     private static float proximaChecagem, proximoQuadro, proximoEsqueleto;
     private static bool ligado;
     /// <summary>
-    /// Last written text, so unchanged files are not rewritten.
+    /// Last text written whole, so unchanged files are not rewritten.
     /// </summary>
     private static string ultimoEsqueleto = "", ultimaCena = "";
     private static int quadro;
@@ -107,8 +107,8 @@ internal static class AoVivo
         var cenaBytes = cena.ToString();
         if (cenaBytes != ultimaCena)
         {
-            Escrever("scene.txt", Encoding.UTF8.GetBytes(cenaBytes));
-            ultimaCena = cenaBytes;
+            if (Escrever("scene.txt", Encoding.UTF8.GetBytes(cenaBytes)))
+                ultimaCena = cenaBytes;
         }
 
         refer = melhor;
@@ -133,8 +133,8 @@ internal static class AoVivo
         var esqueleto = txt.ToString();
         if (esqueleto != ultimoEsqueleto)
         {
-            Escrever("skeleton.txt", Encoding.UTF8.GetBytes(esqueleto));
-            ultimoEsqueleto = esqueleto;
+            if (Escrever("skeleton.txt", Encoding.UTF8.GetBytes(esqueleto)))
+                ultimoEsqueleto = esqueleto;
         }
     }
 
@@ -163,7 +163,7 @@ internal static class AoVivo
                 bw.Write(m[linha, col]);
     }
 
-    private static void Escrever(string nome, byte[] dados)
+    private static bool Escrever(string nome, byte[] dados)
     {
         Directory.CreateDirectory(Pasta);
         var caminho = Path.Combine(Pasta, nome);
@@ -172,12 +172,14 @@ internal static class AoVivo
         try
         {
             // Overwrites the target; if the move fails the temporary file stays and is replaced on
-            // the next write.
+            // the next write, and false tells the caller the text was not written.
             File.Move(tmp, caminho, true); // o leitor vê sempre o arquivo íntegro
+            return true;
         }
         catch (IOException)
         {
             // arquivo ocupado pelo leitor: o próximo quadro resolve
+            return false;
         }
     }
 }

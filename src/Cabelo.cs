@@ -151,8 +151,10 @@ internal static class Cabelo
             // stretched texture when there is one.
             foreach (var m in mats) { Pintar(m, vivo.Pac, vivo.Aj); Fosco(m); if (vivo.Pac.Tingir) LutCabelo.Aplicar(m, vivo.Pac.Peca, vivo.Pac.Esticada ?? vivo.Pac.Png, out _); }
             // Antes goes first so root and cap keep their submesh slots and the new cards fill the
-            // slots after them.
+            // slots after them; the cards they replace are destroyed.
+            var velhos = vivo.Smr.sharedMaterials;
             vivo.Smr.sharedMaterials = Juntar(vivo.Antes, mats);
+            for (int i = vivo.Antes.Length; i < velhos.Length; i++) if (velhos[i] != null) UnityEngine.Object.Destroy(velhos[i]);
             Plugin.Registro.LogInfo(log.ToString().TrimEnd());
         }
         Plugin.Registro.LogInfo($"cabelo do FC: jeito {Variante} '{Nomes[Variante]}' ({vivos.Count} boneco(s))");

@@ -639,8 +639,8 @@ internal static class Catalogo
                 {
                     var appManager = __instance?.GetComponentInParent<AppearanceController>();
                     // When the character already wears the added shirt's torso index, the top is
-                    // not hidden here.
-                    bool eNosso = appManager != null && Pronto && appManager.OutfitTorsoIndex == IndiceTorso;
+                    // not hidden here; bottoms and shoes still are.
+                    bool eNosso = partID == PartID.OutfitTop && appManager != null && Pronto && appManager.OutfitTorsoIndex == IndiceTorso;
 
                     // The game part is handed to Vigia only when Soltas reports a custom file for
                     // that specific slot.

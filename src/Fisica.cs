@@ -199,7 +199,8 @@ namespace ManagerSuite
                     {
                         // WaitForCompletion blocks the calling thread until the addressable prefab
                         // has loaded.
-                        GameObject go = Addressables.LoadAssetAsync<GameObject>(item.m_assetReference.RuntimeKey).WaitForCompletion();
+                        var carga = Addressables.LoadAssetAsync<GameObject>(item.m_assetReference.RuntimeKey);
+                        GameObject go = carga.WaitForCompletion();
                         if (go == null)
                         {
                             continue;
@@ -208,7 +209,9 @@ namespace ManagerSuite
                         MagicaCloth cloth = go.GetComponentInChildren<MagicaCloth>(true);
                         if (cloth == null)
                         {
+                            // A prefab that is not kept as the model is released.
                             log.Append($"'{item.m_name}' sem MagicaCloth; ");
+                            Addressables.Release(carga);
                             continue;
                         }
                         modelo = go;

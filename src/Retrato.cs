@@ -186,9 +186,11 @@ internal static class Retrato
         if (foto != null && escrita == fotoLida) return foto;
         try
         {
-            // The 2x2 size is a placeholder; LoadImage resizes the texture to the decoded image.
+            // The file is read before the texture is made, so a failed read leaves no texture
+            // behind. The 2x2 size is a placeholder; LoadImage resizes the texture to the decoded image.
+            var bytes = File.ReadAllBytes(ArqFoto);
             var nova = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "FMManagerSuite_Retrato" };
-            if (!ImageConversion.LoadImage(nova, File.ReadAllBytes(ArqFoto)))
+            if (!ImageConversion.LoadImage(nova, bytes))
             {
                 // arquivo que nao decodifica: apaga a textura criada e fica com a foto anterior.
                 Object.Destroy(nova);

@@ -4,7 +4,7 @@
  * swap for the array from Categorias.MenuLogos, and Acrescentar for the first item styled as
  * cosmetics. Acrescentar either only registers paint events that already exist, or clones the
  * Eyeliner open-tab event into new Face Paint, Tattoos and optional MyHead buttons. It then passes
- * the grown array to RegioesRosto, which may insert a Face Regions button with one child per
+ * the menu or the grown array to RegioesRosto, which may insert a Face Regions button with one child per
  * region that Cranium lists. Warnings and diagnostics are deduplicated through two static sets.
  */
 using System;
@@ -102,8 +102,8 @@ namespace ManagerSuite
                 {
                     if (menu[i] == null || menu[i].m_style != EstiloCosmeticos) continue;
                     var melhorado = Acrescentar(menu[i], menu);
-                    // Null means nothing was inserted (paint was already present or a check
-                    // failed), so the original array stays in place.
+                    // Null means nothing was inserted (paint and Face Regions were already
+                    // present, or a check failed), so the original array stays in place.
                     if (melhorado != null) __0 = melhorado;
                     return;
                 }
@@ -139,9 +139,9 @@ namespace ManagerSuite
             if (temPintura)
             {
                 // RegioesRosto still runs on this menu, so the Nose and region events get
-                // registered with Categorias.
-                RegioesRosto(menu);
-                return null;           // avos originais, nada a acrescentar
+                // registered with Categorias, and its array with the Face Regions button is
+                // returned (null when it added none).
+                return RegioesRosto(menu);   // avos originais, mais as regioes do rosto
             }
 
             // os rotulos dos grupos da camiseta vem do chunk "cosmetics"

@@ -69,8 +69,9 @@ internal static class UiDump
 
     private static bool DentroDeSubmenu(VisualElement el)
     {
-        // Every ancestor up to the root is checked, not only the direct parent.
-        for (var p = el.hierarchy.parent; p != null; p = p.hierarchy.parent)
+        // The element itself and every ancestor up to the root are checked, not only the direct
+        // parent.
+        for (var p = el; p != null; p = p.hierarchy.parent)
             if (p.name == "SubList") return true;
         return false;
     }

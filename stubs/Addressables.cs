@@ -64,6 +64,9 @@ namespace UnityEngine.AddressableAssets
         }
 
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(Il2CppSystem.Object key) => Carregar<TObject>(key);
+
+        /// <summary>Gives a loaded asset back; the registry keeps its assets, so nothing is unloaded.</summary>
+        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { }
     }
 
     public class AssetReference : Il2CppSystem.Object

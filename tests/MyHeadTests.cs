@@ -120,4 +120,23 @@ public class MyHeadTests : IDisposable
         Mundo.Abrir("Accessories/Glasses");
         Mundo.Escolher(1);
     }
+
+    // a save's myhead_fit.txt that could not be read (held by another program) loses no fit on the next write
+    [Fact]
+    public void UmMyheadFitQueNaoSeLeuNaoPerdeOsAjustesNaProximaGravacao()
+    {
+        _ = Jogo.Pasta;
+        Saves.Treinador("1004"); Saves.Clube("57");
+        var arq = Saves.Arquivo("myhead_fit.txt");
+        try
+        {
+            File.WriteAllText(arq, "_cabelo|5|0|100|2|0|100|0|0\n");
+            using (new FileStream(arq, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.Equal(AjusteMyHead.GolaForcaPadrao, AjusteMyHead.GolaForca);
+            AjusteMyHead.GolaFaixa = 30f;
+            Assert.Contains("_cabelo|5|0|100|2|0|100|0|0", File.ReadAllLines(arq));
+            Assert.Contains(File.ReadAllLines(arq), l => l.StartsWith("_pescoco|30|"));
+        }
+        finally { File.Delete(arq); Saves.Treinador(null); Saves.Clube(null); }
+    }
 }

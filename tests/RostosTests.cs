@@ -9,7 +9,9 @@ using System.Text.RegularExpressions;
 using FM.Graphics.CharacterBuilder.AppearanceController;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using GameStubs;
+using SI.Bindable;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace ManagerSuite.Tests;
@@ -130,6 +132,20 @@ public class RostosTests
             Assert.Equal("1", Rostos.EscolhaTat());
             Mundo.Escolher(1);
             Assert.Null(Rostos.EscolhaTat());
+        });
+    }
+
+    // a Head menu that already opens the paint page (no Face Paint to add) still gets Face Regions
+    [Fact]
+    public void UmMenuQueJaAbreAPinturaGanhaAsRegioes()
+    {
+        NoEditor(ac =>
+        {
+            var cabeca = UnityEngine.Object.FindObjectsOfType<UIDocument>().SelectMany(d => d.rootVisualElement.Query<SIMenu>().ToList()).Single(m => m.name == "Head");
+            var sem = ((MenuTemplate.MenuData[])cabeca.m_items).Where(i => i != null && Categorias.ChaveDe(i.m_label.GameID) != "fc_regions").ToArray();
+            Assert.Contains(sem, i => i.m_label.GetTranslatedString() == "Face Paint");
+            cabeca.BuildChoices(sem);
+            Assert.Contains(cabeca.m_choices, c => c.choice.text == "Face Regions (FC)");
         });
     }
 

@@ -62,6 +62,27 @@ public class SoltasTests
         Assert.True(R(Avatar, "Shoes_01_Feet_LOD0").isVisible);
     }
 
+    // with the suite's torso on, a loose bottom still hides the game's at the swap, before its build
+    [Fact]
+    public void ComOTroncoDoPacoteACalcaSoltaEscondeADoJogoNaTroca()
+    {
+        Pacotes.Tronco(Path.Combine(Jogo.Pasta, "wardrobe", "body.fmcloth"), "camisa_e_calca");
+        if (!Mundo.Editor.m_panelOpen) Mundo.AbrirEditor();
+        Mundo.Abrir("Tops");
+        Mundo.Escolher(4);
+        Ate(() => Soltas.Length == 1);
+        Vigia.Instancia.enabled = false;   // no build yet
+        try
+        {
+            Escolher("Bottoms", "FMManagerSuite_Solta_bottom_1");
+            Assert.False(R(Avatar, "Shorts_01_Legs_LOD0").isVisible);
+        }
+        finally { Vigia.Instancia.enabled = true; }
+        Ate(() => Soltas.Length == 2);
+        foreach (var pagina in new[] { "Tops", "Bottoms" }) { Mundo.Abrir(pagina); Mundo.Escolher(1); }
+        Ate(() => Soltas.Length == 0);
+    }
+
     [Fact]
     public void PacoteDeOutroTipoOuSemInfoFicaDeForaComOMotivo()
     {
