@@ -1,7 +1,8 @@
 /*
  * Keeps per-piece position and size fits for hair, beard and glasses, plus two neck values, in a
  * pipe-separated text file cached in memory, and applies them to vertex arrays. Tabela loads the
- * file once per save folder (again after a read that failed). De looks up a fit, and Gravar stores one and rewrites the whole file.
+ * file once per save folder (again after a read that failed). De looks up a fit, and Gravar
+ * stores one and rewrites the whole file.
  * The neck properties read and write a reserved record through the same pair. AplicarTamanho and
  * AplicarPosicao transform vertices about their bounding-box centre and return a text label of
  * what was applied.

@@ -187,7 +187,8 @@ internal static class Retrato
         try
         {
             // The file is read before the texture is made, so a failed read leaves no texture
-            // behind. The 2x2 size is a placeholder; LoadImage resizes the texture to the decoded image.
+            // behind. The 2x2 size is a placeholder; LoadImage resizes the texture to the decoded
+            // image.
             var bytes = File.ReadAllBytes(ArqFoto);
             var nova = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "FMManagerSuite_Retrato" };
             if (!ImageConversion.LoadImage(nova, bytes))

@@ -4,8 +4,9 @@
  * swap for the array from Categorias.MenuLogos, and Acrescentar for the first item styled as
  * cosmetics. Acrescentar either only registers paint events that already exist, or clones the
  * Eyeliner open-tab event into new Face Paint, Tattoos and optional MyHead buttons. It then passes
- * the menu or the grown array to RegioesRosto, which may insert a Face Regions button with one child per
- * region that Cranium lists. Warnings and diagnostics are deduplicated through two static sets.
+ * the menu or the grown array to RegioesRosto, which may insert a Face Regions button with one
+ * child per region that Cranium lists. Warnings and diagnostics are deduplicated through two
+ * static sets.
  */
 using System;
 using System.Collections.Generic;

@@ -134,8 +134,9 @@ public class MyHeadTests : IDisposable
             using (new FileStream(arq, FileMode.Open, FileAccess.Read, FileShare.None))
                 Assert.Equal(AjusteMyHead.GolaForcaPadrao, AjusteMyHead.GolaForca);
             AjusteMyHead.GolaFaixa = 30f;
-            Assert.Contains("_cabelo|5|0|100|2|0|100|0|0", File.ReadAllLines(arq));
-            Assert.Contains(File.ReadAllLines(arq), l => l.StartsWith("_pescoco|30|"));
+            var linhas = File.ReadAllLines(arq);
+            Assert.Contains("_cabelo|5|0|100|2|0|100|0|0", linhas);
+            Assert.Contains(linhas, l => l.StartsWith("_pescoco|30|"));
         }
         finally { File.Delete(arq); Saves.Treinador(null); Saves.Clube(null); }
     }

@@ -67,9 +67,7 @@ public class SoltasTests
     public void ComOTroncoDoPacoteACalcaSoltaEscondeADoJogoNaTroca()
     {
         Pacotes.Tronco(Path.Combine(Jogo.Pasta, "wardrobe", "body.fmcloth"), "camisa_e_calca");
-        if (!Mundo.Editor.m_panelOpen) Mundo.AbrirEditor();
-        Mundo.Abrir("Tops");
-        Mundo.Escolher(4);
+        Escolher("Tops", Catalogo.NomeImagem);
         Ate(() => Soltas.Length == 1);
         Vigia.Instancia.enabled = false;   // no build yet
         try
