@@ -97,14 +97,14 @@ namespace ManagerSuite
                 if (!tentou)
                 {
                     tentou = true;
-                    string CAMINHO = Path.Combine(Plugin.Pasta, Arquivo);
-                    if (!File.Exists(CAMINHO))
+                    string caminho = Path.Combine(Plugin.Pasta, Arquivo);
+                    if (!File.Exists(caminho))
                     {
                         falhou = true;
-                        Plugin.Registro.LogInfo($"cabelo: sem {CAMINHO} (cabelo no jeito antigo)");
+                        Plugin.Registro.LogInfo($"cabelo: sem {caminho} (cabelo no jeito antigo)");
                         return;
                     }
-                    pedido = AssetBundle.LoadFromFileAsync(CAMINHO);
+                    pedido = AssetBundle.LoadFromFileAsync(caminho);
                     return;
                 }
                 // On the call that sees the bundle finished, control falls through and requests
@@ -131,10 +131,10 @@ namespace ManagerSuite
                 pedidoShader = null;
                 // proximo advances before the checks below, so a missing or unsupported shader is
                 // skipped and loading moves to the next path instead of retrying.
-                int VEIO = proximo++;
+                int indice = proximo++;
                 if (sh == null)
                 {
-                    Plugin.Registro.LogWarning($"shaders do EA: {Arquivo} sem {Caminhos[VEIO]}");
+                    Plugin.Registro.LogWarning($"shaders do EA: {Arquivo} sem {Caminhos[indice]}");
                     return;
                 }
                 if (!sh.isSupported)
@@ -145,25 +145,25 @@ namespace ManagerSuite
                 // Stops the shader from being unloaded as unused while no material references it
                 // yet.
                 sh.hideFlags = HideFlags.DontUnloadUnusedAsset;
-                if (VEIO == 0) { Cabelo = sh; }
-                else if (VEIO == 1) { Tecido = sh; }
-                else if (VEIO == 2) { Pele = sh; }
+                if (indice == 0) { Cabelo = sh; }
+                else if (indice == 1) { Tecido = sh; }
+                else if (indice == 2) { Pele = sh; }
                 else { Vidro = sh; TrocarLentes(); }
                 // Only the arrival of Tecido or Pele triggers this sweep: materials that Vestir
                 // registered before their shader loaded are swapped now, and their keywords are
                 // left unchanged.
-                if (VEIO > 0 && VEIO < 3 && RoupaLigada)
+                if (indice > 0 && indice < 3 && RoupaLigada)
                 {
                     trocados.RemoveAll(x => x.M == null);
                     foreach (Trocado x in trocados) Trocar(x.M, x.Nosso, null);
                 }
                 Plugin.Registro.LogInfo($"shaders do EA: '{sh.name}' carregado ({sh.passCount} passadas)");
             }
-            catch (Exception ERRO)
+            catch (Exception e)
             {
                 // Any exception ends loading for good; shaders that already loaded stay usable.
                 falhou = true;
-                Plugin.Registro.LogWarning($"cabelo: {Arquivo}: {ERRO.Message}");
+                Plugin.Registro.LogWarning($"cabelo: {Arquivo}: {e.Message}");
             }
         }
 
@@ -182,21 +182,21 @@ namespace ManagerSuite
             TextureWrapMode modo = TextureWrapMode.Clamp)
         {
             if (Cabelo == null || png == null) return null;
-            Texture2D cor2 = Tenis.Decodificada(png, false, nome + "_cor", modo, true);
-            if (cor2 == null) return null;
+            Texture2D texCor = Tenis.Decodificada(png, false, nome + "_cor", modo, true);
+            if (texCor == null) return null;
             Material m = new Material(Cabelo) { name = nome };
-            m.SetTexture("_BaseMap", cor2);
+            m.SetTexture("_BaseMap", texCor);
             m.SetColor("_BaseColor", cor);
             Texture2D rev = nrm != null ? Tenis.Decodificada(nrm, true, nome + "_relevo", modo, true) : null;
-            m.SetTexture("_BumpMap", rev != null ? (Texture)rev : Medias.Lisa(new Color(1f, 0.5f, 0.5f, 0.5f), "FMManagerSuite_nrm_lisa"));
+            m.SetTexture("_BumpMap", rev != null ? rev : Medias.Lisa(new Color(1f, 0.5f, 0.5f, 0.5f), "FMManagerSuite_nrm_lisa"));
             m.SetFloat("_BumpScale", 1f);
             m.SetFloat("_Cull", cull);
             m.SetColor("_Spec1", new Color(Spec1, Spec1, Spec1, 1));
             m.SetColor("_Spec2", new Color(Spec2, Spec2, Spec2, 1));
             m.SetFloat("_SoSuave", soSuave ? 1 : 0);
             if (soSuave)
-                foreach (string P in new[] { "UniversalForward", "ShadowCaster", "DepthOnly", "DepthNormals" })
-                    m.SetShaderPassEnabled(P, false);
+                foreach (string passada in new[] { "UniversalForward", "ShadowCaster", "DepthOnly", "DepthNormals" })
+                    m.SetShaderPassEnabled(passada, false);
             m.renderQueue = fila;
             return m;
         }
@@ -245,16 +245,16 @@ namespace ManagerSuite
             if (png == null) return 0;
             // Results are cached per array instance, not per content, and the entry goes away once
             // the array is collected. A failed decode caches 0 as well.
-            if (medias.TryGetValue(png, out StrongBox<float> CAIXA)) return CAIXA.Value;
+            if (medias.TryGetValue(png, out StrongBox<float> caixa)) return caixa.Value;
             float media = 0;
             try
             {
                 Texture2D pixels = Tenis.Decodificada(png, false, "FMManagerSuite_Cabelo_ea_cor", TextureWrapMode.Clamp, true);
                 if (pixels != null)
                 {
-                    int NIV = 0;
-                    while (NIV < pixels.mipmapCount - 1 && (pixels.width >> NIV) > 512) NIV++;
-                    var cs = pixels.GetPixels32(NIV);
+                    int nivel = 0;
+                    while (nivel < pixels.mipmapCount - 1 && (pixels.width >> nivel) > 512) nivel++;
+                    var cs = pixels.GetPixels32(nivel);
                     float[] tb = new float[256];
                     // The table converts each channel value 0 to 255 from gamma to linear once,
                     // not once per pixel.
@@ -272,7 +272,7 @@ namespace ManagerSuite
                     if (n > 0) media = (float)(s / n);
                 }
             }
-            catch (Exception ERRO) { Plugin.Registro.LogWarning($"cabelo: media do cinza: {ERRO.Message}"); }
+            catch (Exception e) { Plugin.Registro.LogWarning($"cabelo: media do cinza: {e.Message}"); }
             medias.AddOrUpdate(png, new StrongBox<float>(media));
             return media;
         }
@@ -352,10 +352,10 @@ namespace ManagerSuite
         {
             // With the switch on and Vidro loaded, lenses use Vidro; otherwise they use Tecido
             // rather than their original shader, and if Tecido is missing too they stay unchanged.
-            Shader LIGADO = RoupaLigada && Vidro != null ? Vidro : Tecido;
-            if (LIGADO == null || m.shader == LIGADO) return;
+            Shader alvo = RoupaLigada && Vidro != null ? Vidro : Tecido;
+            if (alvo == null || m.shader == alvo) return;
             int fila = m.renderQueue;
-            m.shader = LIGADO;
+            m.shader = alvo;
             m.renderQueue = fila;
         }
 
