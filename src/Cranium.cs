@@ -155,30 +155,30 @@ namespace ManagerSuite
                 entV = new int[entradas][]; entD = new Vector3[entradas][];
                 // Read offset, starting right after the header.
                 int q = 24;
-                for (int w = 0; w < entradas; w++)
+                for (int entrada = 0; entrada < entradas; entrada++)
                 {
-                    if (q + 4 > m.Length) throw new Exception($"entrada {w} fora do arquivo");
-                    int x = BitConverter.ToInt32(m, q); q += 4;
+                    if (q + 4 > m.Length) throw new Exception($"entrada {entrada} fora do arquivo");
+                    int n = BitConverter.ToInt32(m, q); q += 4;
                     // Each vertex takes 14 bytes, 2 for the index and 12 for the delta; the
                     // product is computed as long so a huge count cannot overflow the bounds
                     // check.
-                    if (x < 0 || x > nv || q + x * 14L > m.Length) throw new Exception($"entrada {w} fora do arquivo");
-                    var vv = new int[x]; var dd = new Vector3[x];
-                    for (int t = 0; t < x; t++)
+                    if (n < 0 || n > nv || q + n * 14L > m.Length) throw new Exception($"entrada {entrada} fora do arquivo");
+                    var vv = new int[n]; var dd = new Vector3[n];
+                    for (int t = 0; t < n; t++)
                     {
                         vv[t] = BitConverter.ToUInt16(m, q + 2 * t);
                         // Indices outside the mesh are rejected here, so Deformar can index its
                         // arrays without checks.
-                        if (vv[t] >= nv) throw new Exception($"entrada {w}: vertice {vv[t]}");
+                        if (vv[t] >= nv) throw new Exception($"entrada {entrada}: vertice {vv[t]}");
                     }
-                    q += 2 * x;
-                    for (int t = 0; t < x; t++)
+                    q += 2 * n;
+                    for (int t = 0; t < n; t++)
                     {
                         var d = Rapido.V(BitConverter.ToSingle(m, q), BitConverter.ToSingle(m, q + 4), BitConverter.ToSingle(m, q + 8));
-                        if (!Finito(d)) throw new Exception($"entrada {w}: delta nao finito");
+                        if (!Finito(d)) throw new Exception($"entrada {entrada}: delta nao finito");
                         dd[t] = d; q += 12;
                     }
-                    entV[w] = vv; entD[w] = dd;
+                    entV[entrada] = vv; entD[entrada] = dd;
                 }
                 // Trailing bytes count as an error, so the declared counts must account for the
                 // file size exactly.

@@ -247,31 +247,31 @@ internal static class Retrato
 
             // compara com a aparencia do pedido do treinador, que aprendi no PedidoPrefix: a vestida de agora com
             // essa mesma aparencia e a dele.
-            bool Vestir = false;
+            bool vestir = false;
             string motivo;
             if (chaveUsuario != null)
             {
                 // The key comes from the manager's last request, so only a rig built from exactly
                 // that appearance matches.
-                Vestir = Chave(__2.Appearance) == chaveUsuario;
-                motivo = Vestir ? "mesma aparencia do pedido do treinador" : "outra aparencia";
+                vestir = Chave(__2.Appearance) == chaveUsuario;
+                motivo = vestir ? "mesma aparencia do pedido do treinador" : "outra aparencia";
             }
             else motivo = "pedido do treinador ainda nao visto (edite a aparencia no editor uma vez)";
             // senao, o Vigia reconhece o boneco do usuario por conta propria
-            if (!Vestir && Vigia.EhDoUsuario(controller, out var mais))
+            if (!vestir && Vigia.EhDoUsuario(controller, out var mais))
             {
                 // Fallback when no key is known yet or the key differs: Vigia's own check decides,
                 // and its reason is logged.
-                Vestir = true;
+                vestir = true;
                 motivo = mais;
             }
 
             if (registros < 40)
             {
                 registros++;
-                Plugin.Registro.LogInfo($"retrato: pedido {pedido} papel={controller.Role} -> {(Vestir ? "TREINADOR DO USUARIO, vestindo" : "outro (" + motivo + ")")}");
+                Plugin.Registro.LogInfo($"retrato: pedido {pedido} papel={controller.Role} -> {(vestir ? "TREINADOR DO USUARIO, vestindo" : "outro (" + motivo + ")")}");
             }
-            if (!Vestir) return;
+            if (!vestir) return;
 
             // Only dressed requests are stored, so Terminar ignores every other request.
             porPedido[pedido] = controller;

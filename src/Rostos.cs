@@ -338,11 +338,11 @@ internal static class Rostos
             log.AppendLine($"rosto do FC '{chave}': regioes {string.Join(" ", regioes.Values)}; controles {texto}");
         }
         else log.AppendLine($"rosto do FC '{chave}': sem morphs (cranium {(Cranium.Carregar() ? "sem o preset" : "ausente ou invalido")})");
-        var base0 = pac.CabecaBase;
-        var cab1 = w == null || base0 == null ? null : Cranium.Deformar(base0, w);
-        if (w != null && cab1 == null) log.AppendLine($"  AVISO: cabeca_base.bin com {base0?.Length ?? 0} pontos e o cranium {Cranium.Nv}: sem morphs");
-        bool morfado = cab1 != null && cab1.Length == parte.Pos.Length;
-        var pos = morfado ? cab1 : parte.Pos;
+        var cabecaBase = pac.CabecaBase;
+        var cabecaMorfada = w == null || cabecaBase == null ? null : Cranium.Deformar(cabecaBase, w);
+        if (w != null && cabecaMorfada == null) log.AppendLine($"  AVISO: cabeca_base.bin com {cabecaBase?.Length ?? 0} pontos e o cranium {Cranium.Nv}: sem morphs");
+        bool morfado = cabecaMorfada != null && cabecaMorfada.Length == parte.Pos.Length;
+        var pos = morfado ? cabecaMorfada : parte.Pos;
         var normais = morfado ? Cranium.Normais(parte.Pos, pos, parte.Tri, parte.Normal) : parte.Normal;
         var uv = morfado ? Cranium.Uv(parte.Uv, w) ?? parte.Uv : parte.Uv;
 
@@ -373,7 +373,7 @@ internal static class Rostos
         var verts = Rapido.Somar(pos, parte.Ancora);
         var usada = new Pacote.Parte { Ossos = parte.Ossos, Normal = normais, Idx = parte.Idx, Peso = parte.Peso };
         normais = Tronco.AdaptarAoCorpo(verts, usada, pac.BindRef, mapa, bind, log) ?? normais;
-        cabeca = base0 == null ? null : Rapido.Somar(cab1 ?? base0, parte.Ancora);
+        cabeca = cabecaBase == null ? null : Rapido.Somar(cabecaMorfada ?? cabecaBase, parte.Ancora);
 
         var malha = new Mesh { name = "FMManagerSuite_Rosto" };
         malha.vertices = verts;
