@@ -210,8 +210,8 @@ internal static class Peso
         // the normal and tangent arrays are discarded.
         if (m.isReadable)
         {
-            var dv = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>((long)n);
-            m.GetBlendShapeFrameVertices(forma, molduras - 1, dv, new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>((long)n), new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>((long)n));
+            var dv = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
+            m.GetBlendShapeFrameVertices(forma, molduras - 1, dv, new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n), new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n));
             for (int i = 0; i < n; i++) d[i] = dv[i];
             return d;
         }
@@ -312,20 +312,20 @@ internal static class Peso
         // Chave packs three cell indices into 21 bits each after adding 1000000, so indices from
         // -1000000 to 1097151 stay apart; at 3 cm cells that reaches tens of kilometres.
         var cel = new Dictionary<long, List<int>>();
-        var pfm = pFm.ToArray();
-        for (int i = 0; i < pfm.Length; i++)
+        var aFm = pFm.ToArray();
+        for (int i = 0; i < aFm.Length; i++)
         {
-            long k = Chave(Rapido.Piso(pfm[i].x / Celula), Rapido.Piso(pfm[i].y / Celula), Rapido.Piso(pfm[i].z / Celula));
+            long k = Chave(Rapido.Piso(aFm[i].x / Celula), Rapido.Piso(aFm[i].y / Celula), Rapido.Piso(aFm[i].z / Celula));
             if (!cel.TryGetValue(k, out var l)) cel[k] = l = new List<int>();
             l.Add(i);
         }
-        // top holds the indices of the four nearest game points so far and tops their squared
+        // top holds the indices of the four nearest game points so far and d2Top their squared
         // distances. Both are kept sorted nearest first, with -1 and MaxValue marking empty slots.
         int[] top = new int[4];
-        float[] tops = new float[4];
-        // arc counts accepted insertions, not points seen; after four insertions tops[3] holds a
-        // real distance.
-        int arc = 0;
+        float[] d2Top = new float[4];
+        // inseridos counts accepted insertions, not points seen; after four insertions d2Top[3]
+        // holds a real distance.
+        int inseridos = 0;
         int comForma = 0;
         float maior = 0f;
         int camadas = (int)MathF.Ceiling(Longe / Celula);
@@ -335,8 +335,8 @@ internal static class Peso
         {
             Vector3 p = v[vi];
             int cx = Rapido.Piso(p.x / Celula), cy = Rapido.Piso(p.y / Celula), cz = Rapido.Piso(p.z / Celula);
-            arc = 0;
-            for (int k = 0; k < 4; k++) { top[k] = -1; tops[k] = float.MaxValue; }
+            inseridos = 0;
+            for (int k = 0; k < 4; k++) { top[k] = -1; d2Top[k] = float.MaxValue; }
             // Searches shell by shell: ring 1 is the 3x3x3 block around the point's own cell, and
             // each later ring visits only its outer shell.
             for (int camada = 1; camada <= camadas; camada++)
@@ -349,27 +349,27 @@ internal static class Peso
                             if (!cel.TryGetValue(Chave(cx + dx, cy + dy, cz + dz), out var lista)) continue;
                             foreach (int idx in lista)
                             {
-                                float d2 = Rapido.D2(pfm[idx], p);
+                                float d2 = Rapido.D2(aFm[idx], p);
                                 // A point no closer than the current fourth is dropped; otherwise
                                 // farther entries shift down one slot and it is inserted, an
                                 // insertion sort over four items.
-                                if (d2 >= tops[3]) continue;
+                                if (d2 >= d2Top[3]) continue;
                                 int j = 3;
-                                while (j > 0 && tops[j - 1] > d2) { tops[j] = tops[j - 1]; top[j] = top[j - 1]; j--; }
-                                tops[j] = d2;
+                                while (j > 0 && d2Top[j - 1] > d2) { d2Top[j] = d2Top[j - 1]; top[j] = top[j - 1]; j--; }
+                                d2Top[j] = d2;
                                 top[j] = idx;
-                                arc++;
+                                inseridos++;
                             }
                         }
                 // Stops once four points are held and the fourth lies within camada * Celula. Any
                 // point in an unvisited cell is at least that far away because p lies inside the
                 // centre cell, so the four cannot improve. Otherwise the search ends after 3
                 // rings, which is 9 cm and beyond Longe.
-                if (arc >= 4 && MathF.Sqrt(tops[3]) <= camada * Celula) break;
+                if (inseridos >= 4 && MathF.Sqrt(d2Top[3]) <= camada * Celula) break;
             }
             // A vertex with no game point within reach keeps a zero displacement.
             if (top[0] < 0) continue;
-            float d = MathF.Sqrt(tops[0]);
+            float d = MathF.Sqrt(d2Top[0]);
             // Strength depends only on the nearest distance: at d = 0.055 the value before Sat is
             // 1 - 0.025 / 0.05 = 0.5, and from 8 cm on it is zero or less, so the vertex is
             // skipped.
@@ -381,7 +381,7 @@ internal static class Peso
             for (int k = 0; k < 4; k++)
             {
                 if (top[k] < 0) continue;
-                float w = 1f / (MathF.Sqrt(tops[k]) + 0.005f);  // 5 mm: so a media do lado mais perto do FM
+                float w = 1f / (MathF.Sqrt(d2Top[k]) + 0.005f);  // 5 mm: so a media do lado mais perto do FM
                 var de = aEn[top[k]]; bx += de.x * w; by += de.y * w; bz += de.z * w;
                 var dc = aEc[top[k]]; bex += dc.x * w; bey += dc.y * w; bez += dc.z * w;
                 soma += w;
@@ -398,7 +398,7 @@ internal static class Peso
             if (tam > maior) maior = tam;
         }
         ok = true;
-        string resumo = $"peso: {comForma}/{v.Length} vertices com as formas do FM (ate {maior * 100f:0.0} cm), {pfm.Length} pontos de {malhas} malha(s), {(Time.realtimeSinceStartup - t0) * 1000f:0} ms{log}";
+        string resumo = $"peso: {comForma}/{v.Length} vertices com as formas do FM (ate {maior * 100f:0.0} cm), {aFm.Length} pontos de {malhas} malha(s), {(Time.realtimeSinceStartup - t0) * 1000f:0} ms{log}";
         // The cache stores copies of both the points and the results, so callers may change their
         // arrays without affecting it; above 48 entries it is emptied.
         if (feitos.Count > 48) feitos.Clear();
@@ -564,10 +564,10 @@ internal static class Peso
         if (ie >= 0 && ic >= 0 && malha.isReadable)
         {
             int n = malha.vertexCount;
-            var dEn = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>((long)n);
-            var dEc = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>((long)n);
-            malha.GetBlendShapeFrameVertices(ie, 0, dEn, new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>((long)n), new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>((long)n));
-            malha.GetBlendShapeFrameVertices(ic, 0, dEc, new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>((long)n), new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>((long)n));
+            var dEn = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
+            var dEc = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
+            malha.GetBlendShapeFrameVertices(ie, 0, dEn, new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n), new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n));
+            malha.GetBlendShapeFrameVertices(ic, 0, dEc, new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n), new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n));
             en = new Vector3[n];
             ec = new Vector3[n];
             for (int i = 0; i < n; i++) { en[i] = dEn[i]; ec[i] = dEc[i]; }
