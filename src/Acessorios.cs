@@ -188,12 +188,12 @@ internal static class Acessorios
             {
                 int g = Array.IndexOf(t.Grades, dc.name);
                 if (g < 0 || t.Arquivos.Count == 0) continue;
-                int b = Acrescentar(dc, t);
+                int primeira = Acrescentar(dc, t);
                 // -2: erro no meio; a grade e tentada de novo na proxima chamada.
-                if (b == -2) continue;
+                if (primeira == -2) continue;
                 colecoesFeitas.Add(dc.Pointer);
                 // A linha da grade e o indice da aparencia, fora o chapeu (indice do registro).
-                if (g == 0 && b >= 0 && t != Chapeu) t.Base = b;
+                if (g == 0 && primeira >= 0 && t != Chapeu) t.Base = primeira;
             }
         }
     }

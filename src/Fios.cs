@@ -108,16 +108,16 @@ internal static class Fios
         if (!File.Exists(lista)) return;
         foreach (string linha in File.ReadAllLines(lista))
         {
-            string[] b = linha.Trim().Split('|');
+            string[] campos = linha.Trim().Split('|');
             // Lines with fewer than two fields are skipped; a line without a third field falls
             // back to the file name as its display name.
-            if (b.Length < 2) continue;
-            if (!File.Exists(Caminhos.C(Pasta, b[1])))
-                Plugin.Registro.LogWarning($"fios: {b[1]} nao existe: a linha fica no lugar, sem peca");
+            if (campos.Length < 2) continue;
+            if (!File.Exists(Caminhos.C(Pasta, campos[1])))
+                Plugin.Registro.LogWarning($"fios: {campos[1]} nao existe: a linha fica no lugar, sem peca");
             Item it = new()
             {
-                Tipo = b[0], Arquivo = b[1], Nome = b.Length > 2 ? b[2] : b[1],
-                Chave = Path.GetFileNameWithoutExtension(b[1]),
+                Tipo = campos[0], Arquivo = campos[1], Nome = campos.Length > 2 ? campos[2] : campos[1],
+                Chave = Path.GetFileNameWithoutExtension(campos[1]),
             };
             // Hairs past 80 and beards past 100 are dropped, and entries whose type is neither
             // word are ignored.
@@ -256,54 +256,54 @@ internal static class Fios
         // Beards follow the hair steps, with the "None" entry in place of Bald as the required
         // base and as the source of length.
         var beard = reg.m_facialHairs;
-        var obA = beard.m_assets;
-        n = obA.Length;
+        var origBarbas = beard.m_assets;
+        n = origBarbas.Length;
         jaTem = -1;
         for (int i = 0; i < n; i++)
-            if (obA[i] != null && obA[i].m_name == NomeItem(barbas.Count > 0 ? barbas[0] : null)) { jaTem = i; break; }
+            if (origBarbas[i] != null && origBarbas[i].m_name == NomeItem(barbas.Count > 0 ? barbas[0] : null)) { jaTem = i; break; }
         if (!principal && BaseBarba >= 0 && jaTem < 0 && n != BaseBarba)
             Plugin.Registro.LogWarning($"fios: registro {reg.name} tem {n} barbas e o do editor {BaseBarba}: barbas do FC nao entram nele");
         else if (barbas.Count > 0 && jaTem < 0)
         {
-            FacialHairItem ob = null, anf = null;
+            FacialHairItem nenhuma = null, anf = null;
             for (int i = 0; i < n; i++)
-                if (obA[i] != null && obA[i].m_name == "None") { ob = obA[i]; break; }
+                if (origBarbas[i] != null && origBarbas[i].m_name == "None") { nenhuma = origBarbas[i]; break; }
             if (principal)
             {
                 // Lists every game beard name in the log, because the host is found by substring
                 // matching.
                 var nomesB = new List<string>();
-                for (int i = 0; i < n; i++) if (obA[i] != null && obA[i].m_name != null) nomesB.Add(obA[i].m_name);
+                for (int i = 0; i < n; i++) if (origBarbas[i] != null && origBarbas[i].m_name != null) nomesB.Add(origBarbas[i].m_name);
                 Plugin.Registro.LogInfo($"fios: barbas do FM no registro: {string.Join(", ", nomesB)}");
                 foreach (string pref in AnfitrioesBarba)
                     for (int i = 0; i < n && anf == null; i++)
-                        if (obA[i] != null && obA[i].m_name != null
-                            && !obA[i].m_name.StartsWith("FMManagerSuite")
-                            && obA[i].m_name.IndexOf(pref, StringComparison.OrdinalIgnoreCase) >= 0)
-                            anf = obA[i];
+                        if (origBarbas[i] != null && origBarbas[i].m_name != null
+                            && !origBarbas[i].m_name.StartsWith("FMManagerSuite")
+                            && origBarbas[i].m_name.IndexOf(pref, StringComparison.OrdinalIgnoreCase) >= 0)
+                            anf = origBarbas[i];
                 NomeAnfitriaoBarba = anf?.m_name;
             }
             else if (NomeAnfitriaoBarba != null)
                 for (int i = 0; i < n && anf == null; i++)
-                    if (obA[i] != null && obA[i].m_name == NomeAnfitriaoBarba) anf = obA[i];
+                    if (origBarbas[i] != null && origBarbas[i].m_name == NomeAnfitriaoBarba) anf = origBarbas[i];
             // With no "None" entry, or more than 127 beards in total, no beards are added.
-            if (ob is null || n + barbas.Count > 127)
-                Plugin.Registro.LogWarning($"fios: barbas nao entraram (base {ob != null}, {n}+{barbas.Count})");
+            if (nenhuma is null || n + barbas.Count > 127)
+                Plugin.Registro.LogWarning($"fios: barbas nao entraram (base {nenhuma != null}, {n}+{barbas.Count})");
             else
             {
                 var maior = new Il2CppReferenceArray<FacialHairItem>(n + barbas.Count);
-                for (int i = 0; i < n; i++) maior[i] = obA[i];
+                for (int i = 0; i < n; i++) maior[i] = origBarbas[i];
                 for (int i = 0; i < barbas.Count; i++)
                     maior[n + i] = new FacialHairItem {
                         m_name = NomeItem(barbas[i]),
                         // Prefab da barba anfitria; sem ela, o do "None".
-                        m_assetReference = (anf ?? ob).m_assetReference,
+                        m_assetReference = (anf ?? nenhuma).m_assetReference,
                         m_overrideChanceWeight = true, m_chanceWeight = 0,
-                        m_length = ob.m_length,
+                        m_length = nenhuma.m_length,
                     };
                 beard.m_assets = maior;
                 if (principal) { nBarbasFm = n; BaseBarba = n; }
-                Plugin.Registro.LogInfo($"fios: {barbas.Count} barba(s) no registro {reg.name} a partir do indice {n} (carrega '{(anf ?? ob).m_name}' do FM)");
+                Plugin.Registro.LogInfo($"fios: {barbas.Count} barba(s) no registro {reg.name} a partir do indice {n} (carrega '{(anf ?? nenhuma).m_name}' do FM)");
             }
         }
         else if (jaTem >= 0 && principal) { BaseBarba = jaTem; nBarbasFm = jaTem; }
@@ -355,13 +355,13 @@ internal static class Fios
         {
             var ds = cols[i];
             if (ds == null) continue;
-            var di = ds.TryCast<IntDataSet>(); var ds2 = di == null ? ds.TryCast<StringDataSet>() : null;
-            var db = di == null && ds2 == null ? ds.TryCast<BoolDataSet>() : null;
-            int l = di != null ? di.m_rows.Count : ds2 != null ? ds2.m_rows.Count : db != null ? db.m_rows.Count : -1;
+            var di = ds.TryCast<IntDataSet>(); var dstr = di == null ? ds.TryCast<StringDataSet>() : null;
+            var db = di == null && dstr == null ? ds.TryCast<BoolDataSet>() : null;
+            int l = di != null ? di.m_rows.Count : dstr != null ? dstr.m_rows.Count : db != null ? db.m_rows.Count : -1;
             if (l < 0) { Plugin.Registro.LogWarning($"{quem}: {dc.name}: coluna '{ds.Name}' de tipo desconhecido; grade nao alterada"); return -1; }
             if (n >= 0 && l != n) { Plugin.Registro.LogWarning($"{quem}: {dc.name}: colunas com tamanhos diferentes; grade nao alterada"); return -1; }
             n = l;
-            if (di != null) ints.Add(di); else if (ds2 != null) strs.Add(ds2); else bools.Add(db);
+            if (di != null) ints.Add(di); else if (dstr != null) strs.Add(dstr); else bools.Add(db);
         }
         return n;
     }
@@ -466,13 +466,13 @@ internal static class Fios
     {
         // The picker's conversion method is looked up by name; when it is not found, free colours
         // are never detected and h below 9 always counts as a preset.
-        var c = AccessTools.Method(typeof(EditManagerAppearanceModule), "ConvertRGBToLUTIndex");
-        if (c == null)
+        var alvo = AccessTools.Method(typeof(EditManagerAppearanceModule), "ConvertRGBToLUTIndex");
+        if (alvo == null)
         {
             Plugin.Registro.LogWarning("fios: ConvertRGBToLUTIndex nao encontrado (cor livre com h < 9 vira botao)");
             return;
         }
-        h.Patch(c, postfix: new HarmonyMethod(typeof(Fios), nameof(SeletorPostfix)));
+        h.Patch(alvo, postfix: new HarmonyMethod(typeof(Fios), nameof(SeletorPostfix)));
         Plugin.Registro.LogInfo("patch em EditManagerAppearanceModule.ConvertRGBToLUTIndex (cor livre)");
     }
     /// <summary>
