@@ -41,8 +41,8 @@ internal static class FiosFm
         // Only clearly opaque pixels feed the grey histogram. Fewer than 100 of them later gives
         // identity curves.
         for (int i = 0; i < px.Length; i++) if (px[i].a > 128) { hist[px[i].r]++; n++; }
-        var fistAlpha = new int[256]; int nAlpha = 0;
-        for (int i = 0; i < px.Length; i++) if (px[i].a > 8) { fistAlpha[px[i].a]++; nAlpha++; }
+        var histAlpha = new int[256]; int nAlpha = 0;
+        for (int i = 0; i < px.Length; i++) if (px[i].a > 8) { histAlpha[px[i].a]++; nAlpha++; }
         float lo = 0.35f, hi = 0.6f;
         // porVinte and porMeio are the alpha levels where the running count of pixels above alpha
         // 8 reaches 25% and 50%. E.g. 51 and 128 give lo 0.20 and hi about 0.50. With 100 or fewer
@@ -52,7 +52,7 @@ internal static class FiosFm
             int acc = 0, porVinte = -1, porMeio = -1;
             for (int i = 0; i < 256; i++)
             {
-                acc += fistAlpha[i];
+                acc += histAlpha[i];
                 if (porVinte < 0 && acc >= nAlpha * 0.25f) porVinte = i;
                 if (porMeio < 0 && acc >= nAlpha * 0.50f) porMeio = i;
             }
@@ -85,44 +85,44 @@ internal static class FiosFm
         // With neutra set, Fiel's ramp replaces the red curve and green is fixed at 255.
         if (neutra > 0f)
             for (int v = 0; v < 256; v++) { colR[v] = Fiel(v, neutra); colG[v] = 255; }
-        var cheiO = new Color32[px.Length];
-        var craop = new Color32[px.Length];
-        var suave = neutra > 0f ? new Color32[px.Length] : null;
-        byte sptL = (byte)Rapido.Clamp(Rapido.Arred(hi * 255f), 0, 255);
+        var pxCraop = new Color32[px.Length];
+        var pxCol = new Color32[px.Length];
+        var pxSuave = neutra > 0f ? new Color32[px.Length] : null;
+        byte corteAlto = (byte)Rapido.Clamp(Rapido.Arred(hi * 255f), 0, 255);
         for (int i = 0; i < px.Length; i++)
         {
-            byte grurb = fiel[px[i].r];
+            byte cinza = fiel[px[i].r];
             // Red holds the remapped grey and green is constant. Blue rises with grey from 91 at 0
             // to 190 at 255, and the source alpha is kept.
-            cheiO[i] = new Color32(grurb, 121, (byte)Rapido.Clamp(Rapido.Arred(0.390f * grurb + 91f), 0, 255), px[i].a);
+            pxCraop[i] = new Color32(cinza, 121, (byte)Rapido.Clamp(Rapido.Arred(0.390f * cinza + 91f), 0, 255), px[i].a);
             // Coverage goes in blue and alpha is always opaque. With semPontilhado, coverage
             // switches at the band midpoint, e.g. alpha 89.25 for lo 0.2 and hi 0.5.
-            craop[i] = new Color32(colR[px[i].r], colG[px[i].r], semPontilhado
+            pxCol[i] = new Color32(colR[px[i].r], colG[px[i].r], semPontilhado
                 ? (px[i].a >= (lo + hi) * 0.5f * 255 ? (byte)255 : (byte)0)
                 : Cobertura(px[i].a, lo, hi), 255);
             // Alpha survives only below the upper threshold; solid pixels get 0.
-            if (suave != null) suave[i] = new Color32(colR[px[i].r], 255, px[i].a < sptL ? px[i].a : (byte)0, 255);
+            if (pxSuave != null) pxSuave[i] = new Color32(colR[px[i].r], 255, px[i].a < corteAlto ? px[i].a : (byte)0, 255);
         }
         // The last constructor argument means linear, so the default false flags make the textures
         // linear.
-        var tx = new Texture2D(w, h, TextureFormat.RGBA32, true, !srgbA) { name = "FMManagerSuite_fios_craop" };
-        tx.wrapMode = TextureWrapMode.Clamp;
+        var craop = new Texture2D(w, h, TextureFormat.RGBA32, true, !srgbA) { name = "FMManagerSuite_fios_craop" };
+        craop.wrapMode = TextureWrapMode.Clamp;
         // Apply(true) derives these mips with Unity's own filter, unlike the colour texture.
-        var craopT = tx; craopT.SetPixels32(cheiO); craopT.Apply(true);
+        craop.SetPixels32(pxCraop); craop.Apply(true);
 
-        var ora = new Texture2D(w, h, TextureFormat.RGBA32, true, !srgbB) { name = "FMManagerSuite_fios_col" };
-        ora.wrapMode = TextureWrapMode.Clamp;
-        var cheioT = ora; MipsComCobertura(cheioT, craop, w, h);
+        var col = new Texture2D(w, h, TextureFormat.RGBA32, true, !srgbB) { name = "FMManagerSuite_fios_col" };
+        col.wrapMode = TextureWrapMode.Clamp;
+        MipsComCobertura(col, pxCol, w, h);
 
         var vias = new Texture2D[3];
-        vias[0] = craopT; vias[1] = cheioT;
+        vias[0] = craop; vias[1] = col;
         // Slot 2 stays null when neutra is 0.
-        if (suave != null)
+        if (pxSuave != null)
         {
-            var su = new Texture2D(w, h, TextureFormat.RGBA32, true, !srgbB) { name = "FMManagerSuite_fios_suave" };
-            su.wrapMode = TextureWrapMode.Clamp;
-            var suT = su; suT.SetPixels32(suave); suT.Apply(true);
-            vias[2] = suT;
+            var suave = new Texture2D(w, h, TextureFormat.RGBA32, true, !srgbB) { name = "FMManagerSuite_fios_suave" };
+            suave.wrapMode = TextureWrapMode.Clamp;
+            suave.SetPixels32(pxSuave); suave.Apply(true);
+            vias[2] = suave;
         }
         prontas[chave] = vias;
         UltimoCorte += "; versoes reduzidas com a " + UltimaCobertura;
@@ -186,14 +186,14 @@ internal static class FiosFm
                         if (Cobertura(dst, m) < frac0) a = m; else b = m;
                     }
                     esc = b;
-                    var mas = new Color32[dst.Length];
+                    var escalada = new Color32[dst.Length];
                     for (int k = 0; k < dst.Length; k++)
                     {
                         var c = dst[k];
                         c.b = (byte)Math.Min(255, (int)(c.b * esc + 0.5f));
-                        mas[k] = c;
+                        escalada[k] = c;
                     }
-                    t.SetPixels32(mas, n);
+                    t.SetPixels32(escalada, n);
                 }
                 else t.SetPixels32(dst, n);
             }
@@ -277,8 +277,7 @@ internal static class FiosFm
             nm.EnableKeyword("FM_USE_DITHER");
             nm.SetTexture("_BumpMap", Relevo(pac));
             nm.SetTexture("_TangentMap", Fluxo());
-            // 0 is Off in Unity's CullMode numbering.
-            nm.SetFloat("_Cull", 0f);
+            nm.SetFloat("_Cull", (float)UnityEngine.Rendering.CullMode.Off);
             // 2450 is Unity's AlphaTest queue.
             nm.renderQueue = 2450;
             log.AppendLine($"  cabelo: fios com o shader de cabelo do FM (a partir de '{hairLit.name}'; LUT '{p.LutF.name}' asset {p.AssetF:0.00} fatia {p.SliceF:0.00})");
