@@ -56,7 +56,7 @@ internal static class Closeup
     /// <summary>
     /// Counts exceptions in Passo; only the first five are logged.
     /// </summary>
-    private static int conferidos;
+    private static int falhas;
 
     /// <summary>
     /// Installs low-priority prefixes on GetCloseupTexture and OnCloseupReady and a postfix on
@@ -340,7 +340,7 @@ internal static class Closeup
             // documents and changed too.
             if (antiga != null) Trocar(antiga, nossa);
         } catch (Exception ex) {
-            if (conferidos++ < 5) Plugin.Registro.LogWarning($"closeup (passo): {ex.Message}");
+            if (falhas++ < 5) Plugin.Registro.LogWarning($"closeup (passo): {ex.Message}");
         }
     }
 
@@ -462,7 +462,7 @@ internal static class Closeup
     {
         int dif = 0;
         int tot = 0;
-        string? ex1 = null;
+        string? primeiroExemplo = null;
         void Um(string nome, object? x, object? y)
         {
             // The type test looks only at x; a null y then compares as a null string and counts as
@@ -472,11 +472,11 @@ internal static class Closeup
             tot++;
             string? n = x is float fx ? fx.ToString("0.000") : x.ToString();
             string? o = y is float fy ? fy.ToString("0.000") : y?.ToString();
-            bool diferente = x is float qx && y is float ry ? Math.Abs(qx - ry) > 0.05f : n != o;
+            bool diferente = x is float xf && y is float yf ? Math.Abs(xf - yf) > 0.05f : n != o;
             if (diferente) {
                 dif++;
                 // Keeps only the first differing field as the log example.
-                ex1 ??= $"{nome}={n} (usuario {o})";
+                primeiroExemplo ??= $"{nome}={n} (usuario {o})";
             }
         }
         foreach (FieldInfo f in typeof(AppearanceData).GetFields(BindingFlags.Instance | BindingFlags.Public)) {
@@ -493,7 +493,7 @@ internal static class Closeup
             }
         }
         total = tot;
-        exemplo = ex1;
+        exemplo = primeiroExemplo;
         return dif;
     }
 
