@@ -156,16 +156,16 @@ namespace ManagerSuite
             // last child whose page is the Eyeliner template.
             for (int i = 0; filhos != null && i < filhos.Length; i++)
             {
-                var ul = filhos[i];
-                if (ul == null) continue;
-                var at = AbreTab(ul);
+                var filho = filhos[i];
+                if (filho == null) continue;
+                var at = AbreTab(filho);
                 if (at?.m_template?.AssetGUID == GuidFacePaint) continue;   // pintura ja presente: ignora
-                Diagnostico($"Cosmetics: Cosmetics[{i}] GameID={ul.m_label.GameID} eventos={ul.m_events?.Count.ToString() ?? "null"} " +
-                    $"bytes={ul.m_events?.m_bytes?.Length.ToString() ?? "null"} alvo={at?.m_target} " +
+                Diagnostico($"Cosmetics: Cosmetics[{i}] GameID={filho.m_label.GameID} eventos={filho.m_events?.Count.ToString() ?? "null"} " +
+                    $"bytes={filho.m_events?.m_bytes?.Length.ToString() ?? "null"} alvo={at?.m_target} " +
                     $"pagina={at?.m_template?.AssetGUID}");
                 if (at?.m_template?.AssetGUID == GuidEyeliner)
                 {
-                    eyeliner = ul;
+                    eyeliner = filho;
                     eventoEyeliner = at;
                 }
             }
@@ -258,11 +258,11 @@ namespace ManagerSuite
             // menu da Cabeca (eyebrows, eyes, head, ...) para que ele volte
             // pro close-up da cabeca ao trocar pra aba Head, nao so ao trocar
             // pros demais visuais
-            int movidos = 0;
+            int comCamera = 0;
             // ComCloseUp recurses into children and skips items that already have a camera event,
             // so the count covers only items changed now, nested ones included.
-            for (int i = 0; i < menu.Length; i++) movidos += ComCloseUp(menu[i]);
-            Plugin.Registro.LogInfo($"secoes: camera: Tattoos no corpo inteiro; close-up acrescentado em {movidos} item(ns) nativo(s) da Cabeca");
+            for (int i = 0; i < menu.Length; i++) comCamera += ComCloseUp(menu[i]);
+            Plugin.Registro.LogInfo($"secoes: camera: Tattoos no corpo inteiro; close-up acrescentado em {comCamera} item(ns) nativo(s) da Cabeca");
 
             // tira do Cosmetics os itens que ja abrem a pagina da pintura
             int emCosmetics = 0;
@@ -387,7 +387,7 @@ namespace ManagerSuite
                 if (Cranium.Grade(regiao).Count == 0) continue;
                 // Each region child is built from the Nose item and its event, keyed "fc_" plus
                 // the region name, for example "fc_jaw".
-                regioes.Add(Categorias.Novo(nariz, ev, "fc_" + regiao, new[] { "manager.headnosestyle" }, false, null));
+                regioes.Add(Categorias.Novo(nariz, ev, Categorias.PrefixoRegiao + regiao, new[] { Categorias.GradeNariz }, false, null));
             }
             var arrRegioes = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<MenuTemplate.MenuData>(regioes.Count);
             for (int i = 0; i < regioes.Count; i++) arrRegioes[i] = regioes[i];
