@@ -169,11 +169,11 @@ namespace ManagerSuite
             // Medias.Lisa.
             Texture normP = v.Original
                 ? texNorJogo
-                : (v.NormalPes && NormalDe.TryGetValue(m, out Texture na) && na != null ? na : (Texture)Medias.Lisa(new Color(1f, 0.5f, 0.5f, 0.5f), "FMManagerSuite_normal"));
+                : (v.NormalPes && NormalDe.TryGetValue(m, out Texture na) && na != null ? na : Medias.Lisa(new Color(1f, 0.5f, 0.5f, 0.5f), "FMManagerSuite_normal"));
             // MOS slot: the game's texture for Original, otherwise a solid colour carrying G in
             // green and A in alpha, or null when Mos is off, which clears the slot.
             Texture mosP = !v.Original
-                ? (v.Mos ? (Texture)Medias.Lisa(new Color(0f, v.G, 0f, v.A), "FMManagerSuite_mos") : null)
+                ? (v.Mos ? Medias.Lisa(new Color(0f, v.G, 0f, v.A), "FMManagerSuite_mos") : null)
                 : texMosJogo;
 
             // Each write is guarded by HasProperty because the cloned shader may not declare the
@@ -356,8 +356,8 @@ namespace ManagerSuite
         internal static void PreCarregar(Pacote pac)
         {
             if (pac == null) return;
-            byte[][] fios = Usadas(pac);
-            for (int i = 0; i < fios.Length; i++) Pedir(fios[i]);
+            byte[][] usadas = Usadas(pac);
+            for (int i = 0; i < usadas.Length; i++) Pedir(usadas[i]);
         }
 
         private static byte[][] Usadas(Pacote pac)
@@ -377,7 +377,7 @@ namespace ManagerSuite
             for (int k = 0; k < usadas.Length; k++)
             {
                 byte[] png = usadas[k];
-                if (png != null && !JaSubida(png) && brutos.TryGetValue(png, out Task<Bruto> z) && !z.IsCompleted) return false;
+                if (png != null && !JaSubida(png) && brutos.TryGetValue(png, out Task<Bruto> tarefa) && !tarefa.IsCompleted) return false;
             }
             return true;
         }
@@ -399,31 +399,31 @@ namespace ManagerSuite
         // sobe para a GPU o resultado da decodificacao em segundo plano; null cai no caminho antigo
         private static Texture2D DoBruto(byte[] png, bool linear, bool legivel)
         {
-            if (!brutos.TryGetValue(png, out Task<Bruto> a)) return null;
+            if (!brutos.TryGetValue(png, out Task<Bruto> tarefa)) return null;
             // The task is consumed once; later requests are served from the caches.
             brutos.Remove(png);
-            Bruto b;
+            Bruto bruto;
             // Result blocks the frame thread until the task ends, so calling this before Pronto
             // returns true can stall. Task failures arrive wrapped in an AggregateException.
-            try { b = a.Result; }
+            try { bruto = tarefa.Result; }
             catch (Exception e) { if (avisosBruto++ < 5) Plugin.Registro.LogWarning("texturas: decodificacao: " + e.Message); return null; }
-            if (b == null) return null;
+            if (bruto == null) return null;
 
-            Texture2D t = new Texture2D(b.W, b.H, TextureFormat.RGBA32, true, linear);
+            Texture2D t = new Texture2D(bruto.W, bruto.H, TextureFormat.RGBA32, true, linear);
             try
             {
                 // o contrato da decodificacao de fora: os niveis que foram para a GPU
                 // tem que ser os que o Unity espera para essa resolucao
-                if (t.mipmapCount != Pele.Niveis(b.W, b.H) || b.Tudo.Length != Pele.TamanhoComMipmaps(b.W, b.H))
+                if (t.mipmapCount != Pele.Niveis(bruto.W, bruto.H) || bruto.Tudo.Length != Pele.TamanhoComMipmaps(bruto.W, bruto.H))
                 { UnityEngine.Object.Destroy(t); return null; }
 
                 // The managed bytes are copied into an Il2Cpp array at the address Pele.Inicio
                 // derives from its pointer, and KeepAlive holds the wrapper until the upload is
                 // done.
-                Il2CppStructArray<byte> cabe = new Il2CppStructArray<byte>(b.Tudo.LongLength);
-                Marshal.Copy(b.Tudo, 0, Pele.Inicio(cabe.Pointer), b.Tudo.Length);
-                t.LoadRawTextureData(cabe);
-                GC.KeepAlive(cabe);
+                Il2CppStructArray<byte> nativo = new Il2CppStructArray<byte>(bruto.Tudo.LongLength);
+                Marshal.Copy(bruto.Tudo, 0, Pele.Inicio(nativo.Pointer), bruto.Tudo.Length);
+                t.LoadRawTextureData(nativo);
+                GC.KeepAlive(nativo);
                 // No mip regeneration, since the chain is already supplied; non-readable textures
                 // drop their CPU copy.
                 t.Apply(false, !legivel);
