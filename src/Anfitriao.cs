@@ -285,16 +285,15 @@ internal static class Anfitriao
     {
         try
         {
-            // Each flag is true when the game's texture in that slot is sRGB, whatever the
-            // variable name says.
+            // Each flag is true when the game's texture in that slot is sRGB.
             var srgb = Srgb(a.Fio, "_BaseMap");
-            var alvoLinear = Srgb(a.Fio, "_ColorizedMap");
-            var alvoLinearCapa = Srgb(a.Capa, "_BaseMap");
+            var srgbColorizada = Srgb(a.Fio, "_ColorizedMap");
+            var srgbCapa = Srgb(a.Capa, "_BaseMap");
             log.AppendLine($"{pac.Peca}: hospedeiro do FM '{a.H.Dono.gameObject.name}': fio '{a.Fio.name}' ({Lut(a.Fio)}), touca '{a.Capa.name}' ({Lut(a.Capa)})");
-            log.AppendLine($"  sRGB no jogo: fio _BaseMap {(srgb ? "sim" : "nao")}, _ColorizedMap {(alvoLinear ? "sim" : "nao")}, touca _BaseMap {(alvoLinearCapa ? "sim" : "nao")}");
+            log.AppendLine($"  sRGB no jogo: fio _BaseMap {(srgb ? "sim" : "nao")}, _ColorizedMap {(srgbColorizada ? "sim" : "nao")}, touca _BaseMap {(srgbCapa ? "sim" : "nao")}");
             // Prefers the stretched image; the false argument asks for the stippled colour map,
             // while the second call below passes true.
-            var texs = FiosFm.Texturas(pac.Esticada ?? pac.Png, srgb, alvoLinear, false, pac.TintaNeutra);
+            var texs = FiosFm.Texturas(pac.Esticada ?? pac.Png, srgb, srgbColorizada, false, pac.TintaNeutra);
             if (texs == null)
             {
                 log.AppendLine("  hospedeiro: textura dos fios nao abriu");
@@ -302,7 +301,7 @@ internal static class Anfitriao
             }
             log.AppendLine("  hospedeiro: " + FiosFm.UltimoCorte);
             // The cap is built from the unstretched image.
-            var touca = Touca(pac.Png, alvoLinearCapa, pac.TintaNeutra);
+            var touca = Touca(pac.Png, srgbCapa, pac.TintaNeutra);
             if (touca == null)
             {
                 log.AppendLine("  hospedeiro: textura da touca nao abriu");
@@ -313,7 +312,7 @@ internal static class Anfitriao
             a.Relevo = FiosFm.Relevo(pac);
             // Only the colour texture of this second pass is kept; if it fails, ColSemPont stays
             // null and AplicarDiagnostico uses Col.
-            a.ColSemPont = FiosFm.Texturas(pac.Esticada ?? pac.Png, srgb, alvoLinear, true, pac.TintaNeutra)?[1];
+            a.ColSemPont = FiosFm.Texturas(pac.Esticada ?? pac.Png, srgb, srgbColorizada, true, pac.TintaNeutra)?[1];
             a.BlocoFio = new MaterialPropertyBlock();
             // Both write different properties of the same new BlocoFio, so their order does not
             // matter; both need Craop, Col and Relevo set above.
@@ -332,7 +331,7 @@ internal static class Anfitriao
                 a.BlocoSuave.SetTexture("_BaseMap", texs[2]);
                 a.BlocoSuave.SetFloat("_LUTBrightness", brMaterial * 2f);
             }
-            var rz = pac.Raiz != null ? Touca(pac.Raiz, alvoLinearCapa, pac.TintaNeutra) : null;
+            var rz = pac.Raiz != null ? Touca(pac.Raiz, srgbCapa, pac.TintaNeutra) : null;
             if (rz != null)
             {
                 a.BlocoRaiz = new MaterialPropertyBlock();
