@@ -160,7 +160,7 @@ internal static class Captura
             {
                 leitura.ReadPixels(new Rect(0f, 0f, grande, grande), 0, 0);
                 leitura.Apply(false);
-                bruto = (Color32[])leitura.GetPixels32();
+                bruto = leitura.GetPixels32();
             }
             finally
             {

@@ -121,7 +121,7 @@ internal static class Pele
         {
             if (!ImageConversion.LoadImage(t, File.ReadAllBytes(arq))) return null;
             w = t.width; h = t.height;
-            return (Color32[])t.GetPixels32();
+            return t.GetPixels32();
         }
         finally { UnityEngine.Object.Destroy(t); }
     }
