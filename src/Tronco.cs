@@ -19,7 +19,7 @@ using Object = UnityEngine.Object;
 
 namespace ManagerSuite;
 
-// V-Corpo: peça dada é transplantada na ROUPA deste treinador, numa malha só e
+// Peça dada é transplantada na ROUPA deste treinador, numa malha só e
 // no esqueleto dele. O tamanho vem do ombro e do chão do treinador (ou, sem
 // ombro no pacote, da calça do jogo); o braço da peça segue os ossos do braço
 // do FM. A parte de pele da peça ganha um material próprio no tom do
@@ -149,10 +149,10 @@ internal static class Tronco
             if (s == null || s.sharedMesh == null || !s.gameObject.name.EndsWith("_LOD0")) continue;
             try
             {
-                var sb2 = s.sharedMesh.bindposes;
-                var so2 = s.bones;
-                if (sb2 != null && so2 != null && sb2.Length == so2.Length)
-                    candidatos.Add((so2, sb2));
+                var bindsCand = s.sharedMesh.bindposes;
+                var ossosCand = s.bones;
+                if (bindsCand != null && ossosCand != null && bindsCand.Length == ossosCand.Length)
+                    candidatos.Add((ossosCand, bindsCand));
             }
             catch { }
         }
@@ -162,15 +162,15 @@ internal static class Tronco
         // Side arrays follow one convention used throughout: index 0 is Left and index 1 is Right,
         // the same values that LadoFm, bracoLado and the sleeve dictionary keys use.
         int[] sh = { Achar("Character_LeftShoulder"), Achar("Character_RightShoulder") };
-        int[] upImg = { Achar("Character_LeftArm"), Achar("Character_RightArm") };
-        int[] forImg = { Achar("Character_LeftForeArm"), Achar("Character_RightForeArm") };
+        int[] upArm = { Achar("Character_LeftArm"), Achar("Character_RightArm") };
+        int[] foreArm = { Achar("Character_LeftForeArm"), Achar("Character_RightForeArm") };
         int[] handFm = { Achar("Character_LeftHand"), Achar("Character_RightHand") };
         int[] upLeg = { Achar("Character_LeftUpLeg"), Achar("Character_RightUpLeg") };
         int[] shank = { Achar("Character_LeftLeg"), Achar("Character_RightLeg") };
         // Hips, Spine, Spine2 and all four arm bone pairs are required; Spine1 and Neck are
         // optional and fall back to Spine2 below, and leg bones are checked where they are used.
-        if (hips < 0 || spine < 0 || spine2 < 0 || sh.Any(i => i < 0) || upImg.Any(i => i < 0) ||
-            forImg.Any(i => i < 0) || handFm.Any(i => i < 0))
+        if (hips < 0 || spine < 0 || spine2 < 0 || sh.Any(i => i < 0) || upArm.Any(i => i < 0) ||
+            foreArm.Any(i => i < 0) || handFm.Any(i => i < 0))
             return new Tenis.Resultado { Texto = "ossos do tronco/braco do FM nao encontrados" };
 
         // Package space to coach mesh space: x is scaled by escX around centroX (always 0); y is
@@ -191,7 +191,7 @@ internal static class Tronco
         // always hold a valid index.
         if (spine1 < 0) spine1 = spine2;
         if (neck < 0) neck = spine2;
-        log.AppendLine($"FM bracos x: esq={Rep(upImg[0]).x:0.000} dir={Rep(upImg[1]).x:0.000}");
+        log.AppendLine($"FM bracos x: esq={Rep(upArm[0]).x:0.000} dir={Rep(upArm[1]).x:0.000}");
 
         // escala: altura do ombro do pacote contra o ombro deste treinador, do
         // chão (pé) para cima; sem ombro no pacote, pela calça do jogo
@@ -203,7 +203,7 @@ internal static class Tronco
         // The coach's shoulder height is the mean rest height of both upper arms minus a fixed
         // offset; the floor comes from the left foot's rest height when its bind pose is valid,
         // and otherwise from the bottom of the legs mesh.
-        float ombroFM = (Rep(upImg[0]).y + Rep(upImg[1]).y) * 0.5f - 0.018f;
+        float ombroFM = (Rep(upArm[0]).y + Rep(upArm[1]).y) * 0.5f - 0.018f;
         pisoY = footFM >= 0 && Valida(bind[footFM])
             ? Rep(footFM).y - 0.038f : prb.min.y;
         centroZ = Rep(hips).z + 0.026f;
@@ -290,12 +290,12 @@ internal static class Tronco
         }
         else
         {
-            int bw = part.Ossos.Length;
+            int nOssos = part.Ossos.Length;
             // osso do pacote -> osso do FM; os do braço também marcam o lado
-            var bracoFM = new int[bw];
-            var bracoPeso = new bool[bw];
-            var bracoLado = new int[bw];
-            for (int i = 0; i < bw; i++)
+            var ossoFm = new int[nOssos];
+            var bracoPeso = new bool[nOssos];
+            var bracoLado = new int[nOssos];
+            for (int i = 0; i < nOssos; i++)
             {
                 var nm = part.Ossos[i];
                 bracoLado[i] = -1;
@@ -304,53 +304,53 @@ internal static class Tronco
                 // x; anything unrecognised maps to hips.
                 if (nm.StartsWith("sk_shoulder_"))
                 {
-                    int l = LadoFm(nm, upImg[0], upImg[1]); bracoFM[i] = sh[l]; bracoPeso[i] = true; bracoLado[i] = l;
+                    int l = LadoFm(nm, upArm[0], upArm[1]); ossoFm[i] = sh[l]; bracoPeso[i] = true; bracoLado[i] = l;
                 }
                 else if (nm.StartsWith("sk_upperarm_"))
                 {
-                    int l = LadoFm(nm, upImg[0], upImg[1]);
-                    bracoFM[i] = upImg[l]; bracoPeso[i] = true; bracoLado[i] = l;
+                    int l = LadoFm(nm, upArm[0], upArm[1]);
+                    ossoFm[i] = upArm[l]; bracoPeso[i] = true; bracoLado[i] = l;
                 }
                 else if (nm.StartsWith("sk_forearm_"))
                 {
-                    int l = LadoFm(nm, upImg[0], upImg[1]);
-                    bracoFM[i] = forImg[l]; bracoPeso[i] = true; bracoLado[i] = l;
+                    int l = LadoFm(nm, upArm[0], upArm[1]);
+                    ossoFm[i] = foreArm[l]; bracoPeso[i] = true; bracoLado[i] = l;
                 }
                 else if (nm.StartsWith("sk_hand_"))
                 {
-                    int l = LadoFm(nm, upImg[0], upImg[1]);
-                    bracoFM[i] = handFm[l]; bracoPeso[i] = true; bracoLado[i] = l;
+                    int l = LadoFm(nm, upArm[0], upArm[1]);
+                    ossoFm[i] = handFm[l]; bracoPeso[i] = true; bracoLado[i] = l;
                 }
-                else if (nm == "sk_chest") bracoFM[i] = spine2;
-                else if (nm == "sk_belly") bracoFM[i] = spine;
-                else if (nm == "sk_neck") bracoFM[i] = neck;
+                else if (nm == "sk_chest") ossoFm[i] = spine2;
+                else if (nm == "sk_belly") ossoFm[i] = spine;
+                else if (nm == "sk_neck") ossoFm[i] = neck;
                 else if (nm.StartsWith("sk_thigh_") && upLeg[0] >= 0)
-                    bracoFM[i] = upLeg[LadoFm(nm, upLeg[0], upLeg[1])];
+                    ossoFm[i] = upLeg[LadoFm(nm, upLeg[0], upLeg[1])];
                 else if (nm.StartsWith("sk_leg_") && shank[0] >= 0)
-                    bracoFM[i] = shank[LadoFm(nm, upLeg[0], upLeg[1])];
-                else bracoFM[i] = hips;
+                    ossoFm[i] = shank[LadoFm(nm, upLeg[0], upLeg[1])];
+                else ossoFm[i] = hips;
                 // osso sem bind pose valida: sobe na cadeia de parentesco
                 // (mao->braco->peito) ou cai no quadril — senão o braco
                 // estica pro osso padrao na origem do personagem
-                var origem = bracoFM[i];
+                var origem = ossoFm[i];
                 // While the target's bind pose is invalid, the target climbs the chain hand,
                 // forearm, upper arm, shoulder, Spine2, Spine1, Spine, hips, keeping the side;
                 // bones outside those lists, such as the neck, go straight to hips.
-                while (!Valida(bind[bracoFM[i]]) && bracoFM[i] != hips)
+                while (!Valida(bind[ossoFm[i]]) && ossoFm[i] != hips)
                 {
-                    int b = bracoFM[i];
+                    int b = ossoFm[i];
                     int lado = Array.IndexOf(handFm, b) >= 0 ? Array.IndexOf(handFm, b)
-                        : Array.IndexOf(forImg, b) >= 0 ? Array.IndexOf(forImg, b)
-                        : Array.IndexOf(upImg, b) >= 0 ? Array.IndexOf(upImg, b)
+                        : Array.IndexOf(foreArm, b) >= 0 ? Array.IndexOf(foreArm, b)
+                        : Array.IndexOf(upArm, b) >= 0 ? Array.IndexOf(upArm, b)
                         : Array.IndexOf(sh, b);
-                    bracoFM[i] = Array.IndexOf(handFm, b) >= 0 ? forImg[lado]
-                        : Array.IndexOf(forImg, b) >= 0 ? upImg[lado]
-                        : Array.IndexOf(upImg, b) >= 0 ? sh[lado]
+                    ossoFm[i] = Array.IndexOf(handFm, b) >= 0 ? foreArm[lado]
+                        : Array.IndexOf(foreArm, b) >= 0 ? upArm[lado]
+                        : Array.IndexOf(upArm, b) >= 0 ? sh[lado]
                         : Array.IndexOf(sh, b) >= 0 ? spine2
                         : b == spine2 ? spine1 : b == spine1 ? spine : hips;
                 }
-                if (bracoFM[i] != origem)
-                    log.AppendLine($"  {nm}: {ossos[origem].name} sem bindpose valida -> {ossos[bracoFM[i]].name}");
+                if (ossoFm[i] != origem)
+                    log.AppendLine($"  {nm}: {ossos[origem].name} sem bindpose valida -> {ossos[ossoFm[i]].name}");
             }
 
             // Manga: trilho ombro→punho da peça levado ao braço do FM em dois
@@ -362,11 +362,10 @@ internal static class Tronco
             foreach (var kv in pac.Bracos)
             {
                 float mx = kv.Value[0].x + kv.Value[1].x;
-                int l = Math.Abs(mx - Rep(upImg[0]).x * 2f) <= Math.Abs(mx - Rep(upImg[1]).x * 2f) ? 0 : 1;
+                int l = Math.Abs(mx - Rep(upArm[0]).x * 2f) <= Math.Abs(mx - Rep(upArm[1]).x * 2f) ? 0 : 1;
                 // The side used is decided by sign: a shoulder x with the same sign as the left
                 // upper arm's rest x maps to 0, anything else to 1.
-                int lNeg = (UnityEngine.Mathf.Sign(kv.Value[0].x) == UnityEngine.Mathf.Sign(Rep(upImg[0]).x)) ? 0 : 1;
-                l = lNeg;
+                l = UnityEngine.Mathf.Sign(kv.Value[0].x) == UnityEngine.Mathf.Sign(Rep(upArm[0]).x) ? 0 : 1;
                 Vector3 om = Afim(kv.Value[0]), pu = Afim(kv.Value[1]);
                 // The length has a floor before the division, so a zero-length sleeve yields a
                 // finite direction.
@@ -374,8 +373,8 @@ internal static class Tronco
                 // If the hand rest is zero or within 0.05 of the forearm, the wrist is placed one
                 // upper-arm length past the forearm along the same line. Example: upper arm at x
                 // 0.2, forearm at 0.45 gives a wrist at 0.7.
-                Vector3 coFm = Rep(upImg[l]),
-                    foFm = Rep(forImg[l]),
+                Vector3 coFm = Rep(upArm[l]),
+                    foFm = Rep(foreArm[l]),
                     puFm = Rep(handFm[l]);   // mao de repouso: alvo do punho
                     // mão zerada ou colada no antebraço: prolonga o antebraço
                     if (puFm == Vector3.zero || (puFm - foFm).magnitude < 0.05f)
@@ -404,7 +403,7 @@ internal static class Tronco
                 {
                     float pk = part.Peso[i * 4 + k];
                     if (pk <= 0) continue;
-                    int ii = Math.Min((int)part.Idx[i * 4 + k], bw - 1);
+                    int ii = Math.Min((int)part.Idx[i * 4 + k], nOssos - 1);
                     if (!bracoPeso[ii]) continue;
                     pb += pk; bl[bracoLado[ii]] += pk;
                 }
@@ -447,8 +446,8 @@ internal static class Tronco
                 {
                     float pk = part.Peso[i * 4 + k];
                     if (pk <= 0) continue;
-                    int ii = Math.Min((int)part.Idx[i * 4 + k], bw - 1);
-                    int oFm = bracoFM[ii];
+                    int ii = Math.Min((int)part.Idx[i * 4 + k], nOssos - 1);
+                    int oFm = ossoFm[ii];
                     peso[oFm] = peso.TryGetValue(oFm, out var ex) ? ex + pk : pk;
                 }
                 // A vertex with no positive weight is bound fully to hips.
@@ -472,7 +471,7 @@ internal static class Tronco
         aj.Moldar(v, ngrad);
         // The shirt's material is the template for the cloth material; without it the method stops
         // before creating anything.
-        var matModelo = ((Renderer)corpo).sharedMaterial;
+        var matModelo = corpo.sharedMaterial;
         if (matModelo == null) return new Tenis.Resultado { Texto = "camisa de referencia sem material" };
         msCorpo = cron.ElapsedMilliseconds;
 
@@ -613,12 +612,12 @@ internal static class Tronco
         // Every renderer under the torso is hidden except the mod's own and those with "Skin"
         // somewhere in their name chain up to the torso; forceRenderingOff hides them without
         // disabling their objects.
-        foreach (var rkRow in torso.GetComponentsInChildren<Renderer>(true))
+        foreach (var rk in torso.GetComponentsInChildren<Renderer>(true))
         {
-            if (rkRow == null) continue;
-            if (rkRow.transform.IsChildOf(novaRaiz.transform) || rkRow.gameObject.name.StartsWith("FMManagerSuite")) continue;
-            if (NomeNaCadeia(rkRow.transform, torso.transform, "Skin")) { mantidos++; continue; }
-            rkRow.forceRenderingOff = true; escondidos++;
+            if (rk == null) continue;
+            if (rk.transform.IsChildOf(novaRaiz.transform) || rk.gameObject.name.StartsWith("FMManagerSuite")) continue;
+            if (NomeNaCadeia(rk.transform, torso.transform, "Skin")) { mantidos++; continue; }
+            rk.forceRenderingOff = true; escondidos++;
         }
         log.AppendLine($"tronco: {n} vertices; renderizadores do jogo escondidos: {escondidos}, mantidos (pele): {mantidos}");
         if (pac.CorpoInteiro)
@@ -626,8 +625,8 @@ internal static class Tronco
 
         // When the package brings its own hands or a skin submesh, the game's skin is hidden too
         // and the method returns without rebuilding hands.
-        bool mmaos = pac.MaosPeca || ec != null;
-        if (mmaos)
+        bool maosDaPeca = pac.MaosPeca || ec != null;
+        if (maosDaPeca)
         {
             int mEsc = 0;
             foreach (var rk in torso.GetComponentsInChildren<Renderer>(true))
@@ -684,8 +683,8 @@ internal static class Tronco
                     malhaMaos = Exportar.SoMaos(srcA, log, false);   // copia da pele do jogo
                     if (malhaMaos != null)
                         Exportar.GuardarMaos(malhaMaos, srcA.bones, log, false);
-                    ossosMaos = (Il2CppReferenceArray<Transform>)srcA.bones;
-                    matsMaos = ((Renderer)srcA).sharedMaterials;
+                    ossosMaos = srcA.bones;
+                    matsMaos = srcA.sharedMaterials;
                     rootMaos = srcA.rootBone;
                     origem = srcA;
                 }
@@ -698,8 +697,8 @@ internal static class Tronco
                 if (malhaMaos != null)
                 {
                     var mM = new Material[malhaMaos.subMeshCount];
-                    for (int i = 0; i < mM.Length; i++) mM[i] = ((Renderer)srcL).sharedMaterial;
-                    ossosMaos = (Il2CppReferenceArray<Transform>)ossos;
+                    for (int i = 0; i < mM.Length; i++) mM[i] = srcL.sharedMaterial;
+                    ossosMaos = ossos;
                     matsMaos = mM; rootMaos = corpo.rootBone; origem = srcL;
                 }
             }
@@ -725,13 +724,13 @@ internal static class Tronco
                     // The source skin's property block is copied so the hands keep the tone and
                     // tweaks the game set on that renderer.
                     var mpb = new MaterialPropertyBlock();
-                    ((Renderer)origem).GetPropertyBlock(mpb);
-                    ((Renderer)smrM).SetPropertyBlock(mpb);
+                    origem.GetPropertyBlock(mpb);
+                    smrM.SetPropertyBlock(mpb);
                 }
                 catch { }
                 smrM.updateWhenOffscreen = true;
-                ((Renderer)smrM).shadowCastingMode = ((Renderer)origem).shadowCastingMode;
-                ((Renderer)smrM).receiveShadows = ((Renderer)origem).receiveShadows;
+                smrM.shadowCastingMode = origem.shadowCastingMode;
+                smrM.receiveShadows = origem.receiveShadows;
                 // With a SkinArms source only renderers named "SkinArms" are hidden; otherwise
                 // every skin renderer under the torso is hidden.
                 int mEsc = 0;
@@ -921,21 +920,21 @@ internal static class Tronco
             log.AppendLine("  corpo: pacote sem bind_ref (sem adaptacao)");
             return null;
         }
-        var mat = new Matrix4x4[bindRef.Length];
-        for (int i = 0; i < mat.Length; i++)
+        var matrizes = new Matrix4x4[bindRef.Length];
+        for (int i = 0; i < matrizes.Length; i++)
         {
             // Per bone, M takes a point from reference mesh space into bone space through bindRef,
             // then into this coach's mesh space through the inverse target bind; if either matrix
             // is invalid, M is identity and that bone leaves the vertex in place.
             var md = bind[mapa[i]];
-            mat[i] = (Valida(md) && Valida(bindRef[i])) ? md.inverse * bindRef[i] : Matrix4x4.identity;
+            matrizes[i] = (Valida(md) && Valida(bindRef[i])) ? md.inverse * bindRef[i] : Matrix4x4.identity;
         }
         // normais pelo mesmo M
         float desloc = 0f;
         var normF = new Vector3[v.Length];
         for (int i = 0; i < v.Length; i++)
         {
-            var p0b = v[i];
+            var p0 = v[i];
             var n0 = parte.Normal[i];
             float a = 0, b = 0, c = 0, na = 0, nb = 0, nc = 0;
             // Linear blend: each weighted M is applied with translation to the position and
@@ -944,16 +943,16 @@ internal static class Tronco
             {
                 float pk = parte.Peso[i * 4 + k];
                 if (pk <= 0) continue;
-                var M = mat[parte.Idx[i * 4 + k]];
-                a += pk * (M.m00 * p0b.x + M.m01 * p0b.y + M.m02 * p0b.z + M.m03);
-                b += pk * (M.m10 * p0b.x + M.m11 * p0b.y + M.m12 * p0b.z + M.m13);
-                c += pk * (M.m20 * p0b.x + M.m21 * p0b.y + M.m22 * p0b.z + M.m23);
+                var M = matrizes[parte.Idx[i * 4 + k]];
+                a += pk * (M.m00 * p0.x + M.m01 * p0.y + M.m02 * p0.z + M.m03);
+                b += pk * (M.m10 * p0.x + M.m11 * p0.y + M.m12 * p0.z + M.m13);
+                c += pk * (M.m20 * p0.x + M.m21 * p0.y + M.m22 * p0.z + M.m23);
                 na += pk * (M.m00 * n0.x + M.m01 * n0.y + M.m02 * n0.z);
                 nb += pk * (M.m10 * n0.x + M.m11 * n0.y + M.m12 * n0.z);
                 nc += pk * (M.m20 * n0.x + M.m21 * n0.y + M.m22 * n0.z);
             }
             var novo = Rapido.V(a, b, c);
-            desloc = Math.Max(desloc, MathF.Sqrt(Rapido.D2(novo, p0b)));
+            desloc = Math.Max(desloc, MathF.Sqrt(Rapido.D2(novo, p0)));
             v[i] = novo;
             float rn = na * na + nb * nb + nc * nc;
             // The blended normal is renormalised; a near-zero result keeps the original normal.
@@ -991,7 +990,7 @@ internal static class Tronco
 
     // ossos + bindposes válidas do treinador (sobe até o AppearanceController),
     // por nome de osso, de todas as malhas que não são deste mod
-    internal static (Transform deDentro, Dictionary<string, Matrix4x4> binds) BindsPorNome(Transform deDentro)
+    internal static (Transform raiz, Dictionary<string, Matrix4x4> binds) BindsPorNome(Transform deDentro)
     {
         // Walks up to the first transform with an AppearanceController, or to the top of the
         // hierarchy when none exists; the first valid bind pose per bone name wins, in
