@@ -722,7 +722,7 @@ internal static class Categorias
             if (imagens == null) return true;
             // Sem botao ativo so filtra se houver imagem oculta.
             if (chave == null && !imagens.Any(Oculta)) return true;
-            var menores = new List<int>();
+            var mantidas = new List<int>();
             var mapa = Mapa();
             // For keys in semEquivalente, game row 0 is kept first when its image neither belongs
             // to the key nor is ours. With "masks", the list starts with game row 0, followed by
@@ -731,23 +731,23 @@ internal static class Categorias
             if (chave != null && semEquivalente.Contains(chave) && imagens.Count > 0
                 && !Pertence(imagens[0], chave, mapa, caminho) && !(imagens[0] ?? "").StartsWith("FMManagerSuite_", StringComparison.Ordinal))
             {
-                menores.Add(0);
+                mantidas.Add(0);
             }
             // Example: images [g0, g1, bootsA, g3, bootsB] with "boots" active, where the last two
-            // are ours in categorias.txt, give menores [2, 4]. Grid cell 1 then stands for game
+            // are ours in categorias.txt, give mantidas [2, 4]. Grid cell 1 then stands for game
             // row 4.
             for (int i = 0; i < imagens.Count; i++)
-                if (Pertence(imagens[i], chave, mapa, caminho)) menores.Add(i);
+                if (Pertence(imagens[i], chave, mapa, caminho)) mantidas.Add(i);
             var filtrada = new Il2CppSystem.Collections.Generic.List<TypedValue>();
-            foreach (int i in menores) filtrada.Add(st.Completa[i].Cast<TypedValue>());
-            st.Mapa = menores;   // a partir daqui Selecao* e VinculoPrefix traduzem pelo mapa
+            foreach (int i in mantidas) filtrada.Add(st.Completa[i].Cast<TypedValue>());
+            st.Mapa = mantidas;   // a partir daqui Selecao* e VinculoPrefix traduzem pelo mapa
             // Guards the nested SetList so it reaches the game unchanged; finally clears the guard
             // even if it throws.
             naLista.Add(__instance.Pointer);
             aplicado = true;
             try { __instance.SetList(filtrada.Cast<Il2CppSystem.Collections.IList>()); }
             finally { naLista.Remove(__instance.Pointer); }
-            Plugin.Registro.LogInfo($"categorias: grade {caminho} '{chave ?? "todas"}': {menores.Count} de {imagens.Count} linhas");
+            Plugin.Registro.LogInfo($"categorias: grade {caminho} '{chave ?? "todas"}': {mantidas.Count} de {imagens.Count} linhas");
             // The filtered grid and key are also handed to LogosPainel, and on the face-paint grid
             // to MyHeadAba.
             LogosPainel.Mostrar(__instance, chave);
@@ -976,30 +976,30 @@ internal static class Categorias
     {
         // Only collections named for this path are tried, in catalog order; for two-collection
         // paths the first with a matching row count wins.
-        foreach (var coleção in Catalogo.Colecoes())
+        foreach (var colecao in Catalogo.Colecoes())
         {
-            if (coleção == null) continue;
-            if (Array.IndexOf(colecoes[caminho], coleção.name) < 0) continue;
-            var conjuntos = coleção.ColumnData;
-            StringDataSet imgens = null;
-            for (int i = 0; i < conjuntos.Count && imgens == null; i++)
+            if (colecao == null) continue;
+            if (Array.IndexOf(colecoes[caminho], colecao.name) < 0) continue;
+            var conjuntos = colecao.ColumnData;
+            StringDataSet imagens = null;
+            for (int i = 0; i < conjuntos.Count && imagens == null; i++)
             {
                 // The first pass looks only for an "ImagesMale" column; the second accepts any
                 // name containing "Images".
                 var conj = conjuntos[i]?.TryCast<StringDataSet>();
-                if (conj?.Name != null && conj.Name.StartsWith("ImagesMale")) imgens = conj;
+                if (conj?.Name != null && conj.Name.StartsWith("ImagesMale")) imagens = conj;
             }
-            for (int i = 0; i < conjuntos.Count && imgens == null; i++)
+            for (int i = 0; i < conjuntos.Count && imagens == null; i++)
             {
                 var conj = conjuntos[i]?.TryCast<StringDataSet>();
-                if (conj?.Name != null && conj.Name.Contains("Images")) imgens = conj;
+                if (conj?.Name != null && conj.Name.Contains("Images")) imagens = conj;
             }
             // The row count must equal the list size, or the image column cannot be paired row for
             // row with the list.
-            if (imgens != null && imgens.m_rows.Count == linhas)
+            if (imagens != null && imagens.m_rows.Count == linhas)
             {
                 var l = new List<string>(linhas);
-                for (int i = 0; i < linhas; i++) l.Add(imgens.m_rows[i]);
+                for (int i = 0; i < linhas; i++) l.Add(imagens.m_rows[i]);
                 return l;
             }
         }
