@@ -191,11 +191,11 @@ internal static class Cabelo
         float maior = 0f;
         for (int i = 0; i < n; i++)
         {
-            int a = pac.EncTri[i * 3], b0 = pac.EncTri[i * 3 + 1], c0 = pac.EncTri[i * 3 + 2];
+            int i0 = pac.EncTri[i * 3], i1 = pac.EncTri[i * 3 + 1], i2 = pac.EncTri[i * 3 + 2];
             // The unsigned cast also rejects negative indices.
-            if ((uint)a >= cab.Length || (uint)b0 >= cab.Length || (uint)c0 >= cab.Length)
-                return $"encaixe: vertice {Math.Max(a, Math.Max(b0, c0))} fora da cabeca ({cab.Length}); ignorado";
-            var p0 = cab[a]; var p1 = cab[b0]; var p2 = cab[c0];
+            if ((uint)i0 >= cab.Length || (uint)i1 >= cab.Length || (uint)i2 >= cab.Length)
+                return $"encaixe: vertice {Math.Max(i0, Math.Max(i1, i2))} fora da cabeca ({cab.Length}); ignorado";
+            var p0 = cab[i0]; var p1 = cab[i1]; var p2 = cab[i2];
             var cross = Vector3.Cross(p1 - p0, p2 - p0);
             // A zero-area triangle has no normal, so no frame can be built.
             if (cross.magnitude <= 1e-10f) return $"encaixe: triangulo degenerado no rosto (ponto {i}); ignorado";
@@ -226,7 +226,7 @@ internal static class Cabelo
 
     // Cabelo debaixo do chapéu: o casco do chapéu, visto do centro dele, vira um mapa de raios em
     // células de azimute e elevação; os pontos do cabelo que passam desse raio são puxados para dentro.
-    internal static bool[] ApertarSobChapeu(Vector3[] v, int nPontos, (Vector3[] verts, int[] tri, Vector3 c) ch, StringBuilder log, float folga = FOLGA_CHAPEU, string oque = "pontos do cabelo", float maximo = 3.4028235E+38f)
+    internal static bool[] ApertarSobChapeu(Vector3[] v, int nPontos, (Vector3[] verts, int[] tri, Vector3 c) ch, StringBuilder log, float folga = FOLGA_CHAPEU, string oque = "pontos do cabelo", float maximo = float.MaxValue)
     {
         // Seen from centre c, the hat shell becomes a radius per cell; cells with no hat stay
         // infinite.
@@ -272,16 +272,16 @@ internal static class Cabelo
                 // neighbour radius. Azimuth wraps around and elevation does not, so a cell in the
                 // top or bottom row has only 5 neighbours and needs all of them.
                 if (!float.IsPositiveInfinity(raio[el * Az + az])) continue;
-                int viz = 0; float mais = float.PositiveInfinity;
+                int viz = 0; float menor = float.PositiveInfinity;
                 for (int de = -1; de <= 1; de++)
                     for (int da = -1; da <= 1; da++)
                     {
                         int e = el + de;
                         if (de == 0 && da == 0 || e < 0 || e >= El) continue;
                         float r = raio[e * Az + (az + da + Az) % Az];
-                        if (!float.IsPositiveInfinity(r)) { viz++; mais = Math.Min(mais, r); }
+                        if (!float.IsPositiveInfinity(r)) { viz++; menor = Math.Min(menor, r); }
                     }
-                if (viz >= 5) cheio[el * Az + az] = mais;
+                if (viz >= 5) cheio[el * Az + az] = menor;
             }
         raio = cheio;
         int apert = 0; float maiorBaixa = 0f;
