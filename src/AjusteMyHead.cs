@@ -75,7 +75,7 @@ internal static class AjusteMyHead
                     var p = linha.Split('|');
                     if (p.Length < 5 || p[0].Length == 0)
                         continue;
-                    float num(int i, float padrao = 0f)
+                    float Campo(int i, float padrao = 0f)
                     {
                         // Missing, unparsable, infinite or NaN fields fall back to the default.
                         if (i >= p.Length || !float.TryParse(p[i], NumberStyles.Float, CultureInfo.InvariantCulture, out var v) || !float.IsFinite(v))
@@ -87,11 +87,11 @@ internal static class AjusteMyHead
                     // keeps its last line.
                     tabela[p[0]] = new Valores
                     {
-                        Altura = num(1), Frente = num(2),
-                        Tamanho = p[0] == "_pescoco" ? num(3, GolaForcaPadrao) : Math.Clamp(num(3, GolaForcaPadrao), 50f, 200f),
-                        Distancia = num(4), Lado = num(5),
-                        Largura = Math.Clamp(num(6, GolaForcaPadrao), 50f, 200f),
-                        Inclinacao = num(7), Giro = num(8)
+                        Altura = Campo(1), Frente = Campo(2),
+                        Tamanho = p[0] == "_pescoco" ? Campo(3, GolaForcaPadrao) : Math.Clamp(Campo(3, 100f), 50f, 200f),
+                        Distancia = Campo(4), Lado = Campo(5),
+                        Largura = Math.Clamp(Campo(6, 100f), 50f, 200f),
+                        Inclinacao = Campo(7), Giro = Campo(8)
                     };
                 }
         }
@@ -153,12 +153,12 @@ internal static class AjusteMyHead
     internal static string AplicarTamanho(Vector3[] v, Valores a)
     {
         // Skipped when both percentages are within 0.01 of 100.
-        if (a == null || v.Length == 0 || (Math.Abs(a.Tamanho - GolaForcaPadrao) < 0.01f && Math.Abs(a.Largura - GolaForcaPadrao) < 0.01f))
+        if (a == null || v.Length == 0 || (Math.Abs(a.Tamanho - 100f) < 0.01f && Math.Abs(a.Largura - 100f) < 0.01f))
             return "tamanho 100%";
-        var f = a.Tamanho / GolaForcaPadrao;
+        var f = a.Tamanho / 100f;
         // Tamanho 120 and Largura 90 give f = 1.2 and s = (1.08, 1.2, 1.2): width scales x by both
         // factors, while height and depth use size only.
-        var s = new Vector3(f * a.Largura / GolaForcaPadrao, f, f);
+        var s = new Vector3(f * a.Largura / 100f, f, f);
         var c = Centro(v);
         for (int i = 0; i < v.Length; i++)
             v[i] = c + Vector3.Scale(v[i] - c, s);
