@@ -142,11 +142,11 @@ namespace ManagerSuite
                         de = null;
                         var ultimo = DateTime.MinValue;
                         if (Directory.Exists(Raiz))
-                            foreach (var dat in Directory.GetDirectories(Raiz))
+                            foreach (var caminho in Directory.GetDirectories(Raiz))
                             {
-                                string n = Path.GetFileName(dat);
+                                string n = Path.GetFileName(caminho);
                                 if (n == SemSave) continue;
-                                var data = Directory.GetLastWriteTimeUtc(dat);
+                                var data = Directory.GetLastWriteTimeUtc(caminho);
                                 if (data > ultimo) { ultimo = data; de = n; }
                             }
                     }
@@ -160,8 +160,8 @@ namespace ManagerSuite
                 // Limpa tudo do no_save, depois copia o do save.
                 foreach (var arq in Directory.GetFiles(destino)) File.Delete(arq);
                 foreach (var sub in Directory.GetDirectories(destino)) Directory.Delete(sub, true);
-                int n2 = Copiar(origem, destino);
-                Plugin.Registro.LogInfo("saves: menu com as escolhas do save " + de + " (" + n2 + " arquivo(s) copiados para " + SemSave + ")");
+                int copiados = Copiar(origem, destino);
+                Plugin.Registro.LogInfo("saves: menu com as escolhas do save " + de + " (" + copiados + " arquivo(s) copiados para " + SemSave + ")");
             }
             catch (Exception e) { Plugin.Registro.LogWarning("saves: copia para o menu: " + e.Message); }
         }
@@ -258,7 +258,7 @@ namespace ManagerSuite
                     string to = Caminhos.C(d, nome);
                     // The move with overwrite replaces any earlier .old, so only the latest
                     // leftover is kept.
-                    if (File.Exists(to)) { var n = fromPath + ".old"; File.Move(fromPath, n, true); Plugin.Registro.LogInfo("saves: " + fromPath + " sobrando (o save " + destino + " ja tem): virou .old"); continue; }
+                    if (File.Exists(to)) { File.Move(fromPath, fromPath + ".old", true); Plugin.Registro.LogInfo("saves: " + fromPath + " sobrando (o save " + destino + " ja tem): virou .old"); continue; }
                     File.Move(fromPath, to);
                     Plugin.Registro.LogInfo("saves: " + fromPath + " passou para o save " + destino);
                 }
