@@ -22,7 +22,7 @@ internal static class UiDump
         try
         {
             var sb = new StringBuilder();
-            sb.AppendLine($"FM Manager Suite {"0.1.49"}: arvore visivel do UI Toolkit em {System.DateTime.Now:yyyy-MM-dd HH:mm:ss}");
+            sb.AppendLine($"FM Manager Suite {Plugin.Versao}: arvore visivel do UI Toolkit em {System.DateTime.Now:yyyy-MM-dd HH:mm:ss}");
             int docs = 0, linhas = 0;
             var alvo = Object.FindObjectsOfType<UIDocument>();
             for (int i = 0; i < alvo.Length; i++)
@@ -82,7 +82,7 @@ internal static class UiDump
         // If reading the classes fails, the list stays empty and the line is still written.
         try { var lista = new Il2CppSystem.Collections.Generic.List<string>(el.GetClasses()); for (int i = 0; i < lista.Count; i++) classes.Add("." + lista[i]); } catch { }
         string tipo;
-        try { tipo = ((Il2CppSystem.Object)el).GetIl2CppType().Name; } catch { tipo = el.GetType().Name; }
+        try { tipo = el.GetIl2CppType().Name; } catch { tipo = el.GetType().Name; }
         string s = $"{tipo} #{el.name} {string.Join(" ", classes)}";
         var te = el.TryCast<TextElement>();
         if (te != null && !string.IsNullOrEmpty(te.text)) s += " \"" + te.text + "\"";
