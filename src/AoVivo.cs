@@ -96,19 +96,19 @@ internal static class AoVivo
             // candidates.
             if (arq != null) cena.Append(arq).Append('|').Append(r.forceRenderingOff || !r.enabled || !r.gameObject.activeInHierarchy ? 0 : 1).Append('\n');
             if (r.sharedMesh.name.StartsWith("FMManagerSuite")) continue;
-            var ov = r.bones;
-            if (ov == null) continue;
+            var ossosR = r.bones;
+            if (ossosR == null) continue;
             // On a tie the first renderer found is kept.
-            if (melhor == null || ov.Length > melhor.bones.Length) melhor = r;
+            if (melhor == null || ossosR.Length > melhor.bones.Length) melhor = r;
         }
 
         // With no candidate nothing is written and refer keeps its previous value.
         if (melhor == null) return;
-        var cenaBytes = cena.ToString();
-        if (cenaBytes != ultimaCena)
+        var textoCena = cena.ToString();
+        if (textoCena != ultimaCena)
         {
-            if (Escrever("scene.txt", Encoding.UTF8.GetBytes(cenaBytes)))
-                ultimaCena = cenaBytes;
+            if (Escrever("scene.txt", Encoding.UTF8.GetBytes(textoCena)))
+                ultimaCena = textoCena;
         }
 
         refer = melhor;
