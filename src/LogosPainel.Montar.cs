@@ -1,11 +1,11 @@
 /*
  * The part of LogosPainel that builds the panel once (Montar), pins its header (Fixar) and writes
- * the position sliders' texts (Textos2). The header holds the three tabs (logos, colour, position)
- * and the shirt/shorts switch, and sits above the page's scroll view so it stays while the grid
- * scrolls. The panel holds the colour section (the palette swatches, the "+" and the HSV/hex
- * picker, whose tracks show hue, saturation and brightness strips) and the position section (size,
- * height and side sliders from the game's sculpt slider template, and Default). Texts follow the
- * game's language as it was when the panel was built.
+ * the position sliders' texts (EscreverTextos). The header holds the three tabs (logos, colour,
+ * position) and the shirt/shorts switch, and sits above the page's scroll view so it stays while
+ * the grid scrolls. The panel holds the colour section (the palette swatches, the "+" and the
+ * HSV/hex picker, whose tracks show hue, saturation and brightness strips) and the position
+ * section (size, height and side sliders from the game's sculpt slider template, and Default).
+ * Texts follow the game's language as it was when the panel was built.
  */
 using System;
 using System.Globalization;
@@ -130,7 +130,7 @@ internal static partial class LogosPainel
             b.S.lowValue = Minimo[i];
             b.S.highValue = Maximo[i];
             b.Ultimo = b.S.value;
-            Textos2(b, i, pt);
+            EscreverTextos(b, i, pt);
             novas[i] = b;
         }
         var padrao = Pilula(T("Default", "Padrão"), Padrao);
@@ -149,7 +149,7 @@ internal static partial class LogosPainel
         rolagem = null;
         for (var e = onde; e != null && rolagem == null; e = e.hierarchy.parent) rolagem = e.TryCast<ScrollView>();
         var pai = rolagem?.hierarchy.parent ?? onde;
-        var antes = rolagem != null ? (VisualElement)rolagem : painel;
+        var antes = rolagem != null ? rolagem : painel;
         if (cabeca.hierarchy.parent == pai && pai.hierarchy.IndexOf(cabeca) == pai.hierarchy.IndexOf(antes) - 1) return;
         cabeca.RemoveFromHierarchy();
         pai.hierarchy.Insert(Math.Max(0, pai.hierarchy.IndexOf(antes)), cabeca);
@@ -157,7 +157,7 @@ internal static partial class LogosPainel
     }
 
     // titulo com o valor (tamanho em %, altura e lado em mm com sinal) e os rotulos das pontas
-    private static void Textos2(Barra b, int i, bool pt)
+    private static void EscreverTextos(Barra b, int i, bool pt)
     {
         var t = Textos[i];
         float v = (float)Math.Round(b.S.value);

@@ -251,12 +251,12 @@ internal static partial class LogosPainel
         folha.Add(titulo);
         // Uses the static modelo directly, so Modelo() must have found the template before any
         // slider is built.
-        var morto = modelo.Instantiate();
-        folha.Add(morto);
+        var instancia = modelo.Instantiate();
+        folha.Add(instancia);
         dentro.Add(folha);
         // If the template has no element named "slider", painel and barras are cleared. Mostrar
         // then sees the panel as unbuilt and tries Montar again on its next call.
-        var slider = morto.Q("slider")?.TryCast<Slider>();
+        var slider = instancia.Q("slider")?.TryCast<Slider>();
         if (slider == null)
         {
             Aviso("barra sem Slider no modelo");
@@ -268,12 +268,12 @@ internal static partial class LogosPainel
         {
             S = slider,
             Titulo = titulo,
-            Esq = morto.Q("left-side-text")?.TryCast<TextElement>(),
-            Dir = morto.Q("right-side-text")?.TryCast<TextElement>(),
+            Esq = instancia.Q("left-side-text")?.TryCast<TextElement>(),
+            Dir = instancia.Q("right-side-text")?.TryCast<TextElement>(),
             Trilho = slider.Q(null, "unity-base-slider__tracker"),
         };
         // as setas ficam coladas na barra, uma de cada lado
-        var caixa = morto.Q("slider-container") ?? morto;
+        var caixa = instancia.Q("slider-container") ?? instancia;
         // The "<" goes first in the container and the ">" last, so they frame the track.
         caixa.Insert(0, Seta(b, -1));
         caixa.Add(Seta(b, +1));
@@ -507,12 +507,12 @@ internal static partial class LogosPainel
         if (Nesta == 0 && aba == 1) aba = 0; // nenhum nao tem cor
         for (int i = 0; i < abas.Length; i++)
         {
-            bool aa = i == aba;
-            abas[i].EnableInClassList("navigation-tab-default-default--active-true", aa);
-            abas[i].EnableInClassList("navigation-tab-default-default--active-false", !aa);
-            abas[i].EnableInClassList("buttongroup__button--active", aa);
+            bool ativa = i == aba;
+            abas[i].EnableInClassList("navigation-tab-default-default--active-true", ativa);
+            abas[i].EnableInClassList("navigation-tab-default-default--active-false", !ativa);
+            abas[i].EnableInClassList("buttongroup__button--active", ativa);
             // a linhazinha, nao a bolha inteira
-            abas[i].style.borderBottomWidth = aa ? 2 : 0;
+            abas[i].style.borderBottomWidth = ativa ? 2 : 0;
             abas[i].style.borderBottomColor = Color.white;
         }
         // Hides the colour tab button for logo 0, matching the fallback above.
@@ -716,7 +716,7 @@ internal static partial class LogosPainel
                 b.S.SetValueWithoutNotify(v);
                 b.Ultimo = v;
             }
-            Textos2(b, i, pt);
+            EscreverTextos(b, i, pt);
         }
     }
 
@@ -745,9 +745,9 @@ internal static partial class LogosPainel
         {
             // Cleared first so this position log appears only once after each move of the panel.
             conferir = false;
-            var ccp = cabeca.worldBound;
-            var gp = grade?.worldBound ?? default;
-            Plugin.Registro.LogInfo($"logos: cabecalho em x {ccp.x:0} y {ccp.y:0} ({ccp.width:0}x{ccp.height:0}), grade em y {gp.y:0}");
+            var areaCabeca = cabeca.worldBound;
+            var areaGrade = grade?.worldBound ?? default;
+            Plugin.Registro.LogInfo($"logos: cabecalho em x {areaCabeca.x:0} y {areaCabeca.y:0} ({areaCabeca.width:0}x{areaCabeca.height:0}), grade em y {areaGrade.y:0}");
         }
         // The colour picker is polled only on tab 1 and the position sliders only on tab 2.
         if (aba == 1) PassoCor();
@@ -765,7 +765,7 @@ internal static partial class LogosPainel
                 pendente = true;
                 mudouEm = Time.unscaledTime;
             }
-            Textos2(b, i, pt);
+            EscreverTextos(b, i, pt);
         }
         // While nothing is pending, the sliders follow the stored values, so changes written by
         // other code show up.
