@@ -349,7 +349,7 @@ internal static class Exportar
 
         // copies no more than the readback actually returned; any bytes past that stay zero in the
         // returned array of full size
-        var vivo = Math.Min(tam, (int)req.layerDataSize);
+        var vivo = Math.Min(tam, req.layerDataSize);
         var d = new byte[tam];
         System.Runtime.InteropServices.Marshal.Copy(ptr, d, 0, vivo);
         return d;
@@ -465,22 +465,22 @@ internal static class Exportar
         /* sem posicao nao tem malha; a normal pode faltar */
         var n = m.vertexCount;
         // a missing position throws, but a failing normal only logs and leaves normals null
-        var pos2 = Atributo(m, VertexAttribute.Position, cache, log)
+        var posLida = Atributo(m, VertexAttribute.Position, cache, log)
             ?? throw new InvalidOperationException("malha sem posicao");
-        float[][] nrm2 = null;
-        try { nrm2 = Atributo(m, VertexAttribute.Normal, cache, log); }
+        float[][] nrmLida = null;
+        try { nrmLida = Atributo(m, VertexAttribute.Normal, cache, log); }
         catch (Exception e) { log.AppendLine($"    normal ignorada: {e.Message}"); }
 
         var weight = Atributo(m, VertexAttribute.BlendWeight, cache, log);
         var bone = Atributo(m, VertexAttribute.BlendIndices, cache, log);
 
         pos = new Vector3[n];
-        for (var i = 0; i < n; i++) pos[i] = new Vector3(pos2[i][0], pos2[i][1], pos2[i][2]);
+        for (var i = 0; i < n; i++) pos[i] = new Vector3(posLida[i][0], posLida[i][1], posLida[i][2]);
         nrm = null;
-        if (nrm2 != null)
+        if (nrmLida != null)
         {
             nrm = new Vector3[n];
-            for (var i = 0; i < n; i++) nrm[i] = new Vector3(nrm2[i][0], nrm2[i][1], nrm2[i][2]);
+            for (var i = 0; i < n; i++) nrm[i] = new Vector3(nrmLida[i][0], nrmLida[i][1], nrmLida[i][2]);
         }
 
         bw = null;
@@ -569,11 +569,11 @@ internal static class Exportar
             var t = new int[sub.indexCount];
             for (var i = 0; i < sub.indexCount; i++)
             {
-                var pos32 = sub.indexStart + i;
+                var elemento = sub.indexStart + i;
                 // baseVertex is added to turn the stored index into an index into the full vertex
                 // array
-                t[i] = (int)(n32 ? BitConverter.ToUInt32(indices, pos32 * 4)
-                                 : BitConverter.ToUInt16(indices, pos32 * 2)) + sub.baseVertex;
+                t[i] = (int)(n32 ? BitConverter.ToUInt32(indices, elemento * 4)
+                                 : BitConverter.ToUInt16(indices, elemento * 2)) + sub.baseVertex;
             }
             log.AppendLine($"    sub{s}: {sub.topology} inicio={sub.indexStart} indices={sub.indexCount} baseVertex={sub.baseVertex}");
             tris.Add(t);
@@ -620,12 +620,12 @@ internal static class Exportar
 
         var bind = m.bindposes;
         /* a posicao de repouso das duas maos, pela bindpose invertida */
-        var maoVida = new List<Vector3>();
+        var juntasMao = new List<Vector3>();
         // rest positions of the two hand joints, found by exact name; a bindpose that
         // Tronco.Valida rejects adds nothing
         for (var i = 0; i < ossos.Length && i < bind.Length; i++)
             if (ossos[i] != null && (ossos[i].name == "Character_LeftHand" || ossos[i].name == "Character_RightHand"))
-                if (Tronco.Valida(bind[i])) maoVida.Add(bind[i].inverse.MultiplyPoint3x4(Vector3.zero));
+                if (Tronco.Valida(bind[i])) juntasMao.Add(bind[i].inverse.MultiplyPoint3x4(Vector3.zero));
 
         /* vertice de mao: o peso dominante num osso de mao ou de dedo;
            os de fora a menos de 7 cm de uma junta de mao tambem ficam */
@@ -635,21 +635,21 @@ internal static class Exportar
         {
             // the dominant bone is the first one with the largest weight; for example, 0.4 on bone
             // 5 and 0.6 on bone 12 gives bone 12
-            var ha = bw[i];
-            var peso = ha.weight0;
-            var dono = ha.boneIndex0;
-            if (ha.weight1 > peso) { peso = ha.weight1; dono = ha.boneIndex1; }
-            if (ha.weight2 > peso) { peso = ha.weight2; dono = ha.boneIndex2; }
-            if (ha.weight3 > peso) { peso = ha.weight3; dono = ha.boneIndex3; }
+            var w = bw[i];
+            var peso = w.weight0;
+            var dono = w.boneIndex0;
+            if (w.weight1 > peso) { peso = w.weight1; dono = w.boneIndex1; }
+            if (w.weight2 > peso) { peso = w.weight2; dono = w.boneIndex2; }
+            if (w.weight3 > peso) { peso = w.weight3; dono = w.boneIndex3; }
             // a vertex not owned by a hand bone is still kept when its squared distance to a hand
             // joint is under 0.0049, which is 0.07 squared, and pulso counts these vertices
             manter[i] = tudo || dono >= 0 && dono < maos.Length && maos[dono];
 
             if (!manter[i])
-                foreach (var mv in maoVida)
+                foreach (var mv in juntasMao)
                     if ((pos[i] - mv).sqrMagnitude < 0.0049f) { manter[i] = true; pulso++; break; }
         }
-        log.AppendLine($"  maos: {maoVida.Count} juntas de mao; {pulso} vertices do pulso mantidos");
+        log.AppendLine($"  maos: {juntasMao.Count} juntas de mao; {pulso} vertices do pulso mantidos");
 
         /* malha nova: todos os vertices, so os triangulos mantidos */
         var nova = new Mesh { name = "FMManagerSuite_Maos", indexFormat = IndexFormat.UInt32 };
@@ -658,10 +658,10 @@ internal static class Exportar
             nova.normals = nrm;
         if (uv != null)
         {
-            var uv2 = new Vector2[pos.Length];
-            for (var i = 0; i < uv2.Length; i++)
-                uv2[i] = new Vector2(uv[i][0], uv[i][1]);
-            nova.uv = uv2;
+            var uv0 = new Vector2[pos.Length];
+            for (var i = 0; i < uv0.Length; i++)
+                uv0[i] = new Vector2(uv[i][0], uv[i][1]);
+            nova.uv = uv0;
         }
         if (tan != null)
         {
@@ -677,19 +677,19 @@ internal static class Exportar
         // unchanged
         nova.bindposes = bind;
         nova.subMeshCount = tris.Count;
-        var faz = 0; var origin = 0;
+        var mantidos = 0; var vistos = 0;
         for (var s = 0; s < tris.Count; s++)
         {
             var t = tris[s];
             var lista = new List<int>();
             for (var i = 0; i + 2 < t.Length; i += 3)
             {
-                origin++;
-                // one vertex outside the kept set drops the whole triangle; origin counts every
+                vistos++;
+                // one vertex outside the kept set drops the whole triangle; vistos counts every
                 // triangle looked at, kept or not
                 if (!manter[t[i]] || !manter[t[i + 1]] || !manter[t[i + 2]]) continue;
                 {
-                    lista.Add(t[i]); lista.Add(t[i + 1]); lista.Add(t[i + 2]); faz++;
+                    lista.Add(t[i]); lista.Add(t[i + 1]); lista.Add(t[i + 2]); mantidos++;
                 }
             }
             // every submesh is set, even an empty one, so the submesh numbering still matches the
@@ -697,8 +697,8 @@ internal static class Exportar
             nova.SetTriangles(lista.ToArray(), s);
         }
         nova.RecalculateBounds();
-        log.AppendLine($"  maos: {faz}/{origin} triangulos da pele '{m.name}' ficaram (so maos)");
-        return faz > 0 ? nova : null;
+        log.AppendLine($"  maos: {mantidos}/{vistos} triangulos da pele '{m.name}' ficaram (so maos)");
+        return mantidos > 0 ? nova : null;
     }
 
     /// <summary>
@@ -710,7 +710,7 @@ internal static class Exportar
     /// <summary>
     /// first int32 of the cache file; LerMaos rejects a file that starts with any other value
     /// </summary>
-    private const int requisito = 1129138246;
+    private const int Assinatura = 1129138246;
 
     /// <summary>
     /// grava a malha de maos (ou de bracos) em disco, com os nomes dos
@@ -732,48 +732,48 @@ internal static class Exportar
             var bw = m.boneWeights;
             // the per-vertex loop below reads bw[i] for every vertex, so the mesh needs one bone
             // weight per vertex or the write throws and is logged
-            using var bw1 = new BinaryWriter(File.Create(arq + ".tmp"));
+            using var escritor = new BinaryWriter(File.Create(arq + ".tmp"));
 
-            bw1.Write(requisito);
+            escritor.Write(Assinatura);
             /* versao do formato */
-            bw1.Write(1);
-            bw1.Write(ossos.Length);
+            escritor.Write(1);
+            escritor.Write(ossos.Length);
             // a null bone is stored as an empty name; on reading it matches only a bone whose name
             // is empty
-            foreach (var o in ossos) bw1.Write(o == null ? "" : o.name);
-            bw1.Write(ver.Length);
+            foreach (var o in ossos) escritor.Write(o == null ? "" : o.name);
+            escritor.Write(ver.Length);
             // each optional array is written only when it has one entry per vertex, and the three
             // flags tell the reader which ones follow
-            var normal = normais != null && normais.Length == ver.Length;
+            var normalok = normais != null && normais.Length == ver.Length;
             var uvok = uv != null && uv.Length == ver.Length;
             var tanok = tan != null && tan.Length == ver.Length;
-            bw1.Write(normal);
-            bw1.Write(uvok);
-            bw1.Write(tanok);
+            escritor.Write(normalok);
+            escritor.Write(uvok);
+            escritor.Write(tanok);
             for (var i = 0; i < ver.Length; i++)
             {
-                bw1.Write(ver[i].x); bw1.Write(ver[i].y); bw1.Write(ver[i].z);
-                if (normal) { bw1.Write(normais[i].x); bw1.Write(normais[i].y); bw1.Write(normais[i].z); }
-                if (uvok) { bw1.Write(uv[i].x); bw1.Write(uv[i].y); }
-                if (tanok) { bw1.Write(tan[i].x); bw1.Write(tan[i].y); bw1.Write(tan[i].z); bw1.Write(tan[i].w); }
+                escritor.Write(ver[i].x); escritor.Write(ver[i].y); escritor.Write(ver[i].z);
+                if (normalok) { escritor.Write(normais[i].x); escritor.Write(normais[i].y); escritor.Write(normais[i].z); }
+                if (uvok) { escritor.Write(uv[i].x); escritor.Write(uv[i].y); }
+                if (tanok) { escritor.Write(tan[i].x); escritor.Write(tan[i].y); escritor.Write(tan[i].z); escritor.Write(tan[i].w); }
                 // records are interleaved per vertex (position, optional normal, uv and tangent,
                 // then four index/weight pairs), and LerMaos reads them in this same order
                 var w = bw[i];
-                bw1.Write(w.boneIndex0); bw1.Write(w.weight0);
-                bw1.Write(w.boneIndex1); bw1.Write(w.weight1);
-                bw1.Write(w.boneIndex2); bw1.Write(w.weight2);
-                bw1.Write(w.boneIndex3); bw1.Write(w.weight3);
+                escritor.Write(w.boneIndex0); escritor.Write(w.weight0);
+                escritor.Write(w.boneIndex1); escritor.Write(w.weight1);
+                escritor.Write(w.boneIndex2); escritor.Write(w.weight2);
+                escritor.Write(w.boneIndex3); escritor.Write(w.weight3);
             }
-            bw1.Write(m.subMeshCount);
+            escritor.Write(m.subMeshCount);
             for (var s = 0; s < m.subMeshCount; s++)
             {
                 var t = m.GetTriangles(s);
-                bw1.Write(t.Length);
-                foreach (var i in t) bw1.Write(i);
+                escritor.Write(t.Length);
+                foreach (var i in t) escritor.Write(i);
             }
             // closed explicitly because the using declaration would close the file only at the end
             // of the method, after the Move that needs the file closed
-            bw1.Close();
+            escritor.Close();
             // true overwrites an existing cache file
             File.Move(arq + ".tmp", arq, true);
             log.AppendLine($"  maos guardadas em {arq} ({ver.Length} vertices)");
@@ -805,7 +805,7 @@ internal static class Exportar
             using var br = new BinaryReader(File.OpenRead(arq));
             var magia = br.ReadInt32();
             var versao = br.ReadInt32();
-            if (magia != requisito || versao != 1)
+            if (magia != Assinatura || versao != 1)
             {
                 log.AppendLine("  maos: copia em formato desconhecido");
                 return null;
@@ -844,14 +844,13 @@ internal static class Exportar
                 if (comNormal) nrm[i] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
                 if (comUv) uv[i] = new Vector2(br.ReadSingle(), br.ReadSingle());
                 if (comTan) tan[i] = new Vector4(br.ReadSingle(), br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
-                var w = new BoneWeight
+                bw[i] = new BoneWeight
                 {
                     boneIndex0 = Mapear(br.ReadInt32()), weight0 = br.ReadSingle(),
                     boneIndex1 = Mapear(br.ReadInt32()), weight1 = br.ReadSingle(),
                     boneIndex2 = Mapear(br.ReadInt32()), weight2 = br.ReadSingle(),
                     boneIndex3 = Mapear(br.ReadInt32()), weight3 = br.ReadSingle(),
                 };
-                bw[i] = w;
             }
             var m = new Mesh { name = "FMManagerSuite_Maos", indexFormat = IndexFormat.UInt32 };
             m.vertices = pos;
