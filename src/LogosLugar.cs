@@ -37,13 +37,13 @@ namespace ManagerSuite
         private static Vector3 V3(float x, float y, float z) => new() { x = x, y = y, z = z };
 
         // Uma linha pode ser ID·Nome: devolve o ID numérico depois do último '·', ou null se não for só dígitos
-        internal static string IdFc(string o)
+        internal static string IdFc(string texto)
         {
-            if (o == null) return null;
-            int p = o.LastIndexOf('·');
+            if (texto == null) return null;
+            int p = texto.LastIndexOf('·');
             // Without a '·' the whole trimmed text is checked, so "Club·200021" gives "200021" and
             // "Club·12a" gives null.
-            string id = (p >= 0 ? o.Substring(p + 1) : o).Trim();
+            string id = (p >= 0 ? texto.Substring(p + 1) : texto).Trim();
             return id.All(char.IsDigit) ? id : null;
         }
 
@@ -51,22 +51,22 @@ namespace ManagerSuite
         internal static Vector3[][] Coordenadas(Vector3[] v, Vector3[] n, int proprios, Func<string, Vector3?> osso, string idFc, bool calca, bool[] usar, float[] tamanho, float[] altura, float[] lado, StringBuilder log)
         {
             if (!usar.Any(x => x)) return null;
-            var props = osso("Character_LeftArm"); var prope = osso("Character_RightArm"); var pno = osso("Character_Neck");
+            var bracoEsq = osso("Character_LeftArm"); var bracoDir = osso("Character_RightArm"); var pescoco = osso("Character_Neck");
             var l = osso("Character_LeftUpLeg"); var r = osso("Character_RightUpLeg");
             var lb = osso("Character_LeftLeg"); var rb = osso("Character_RightLeg");
-            if (l == null || r == null || (calca ? lb == null || rb == null : props == null || prope == null || pno == null)) { log?.AppendLine("  logos: ossos do FM nao encontrados"); return null; }
-            Vector3 lado2, lado3; float cy, yalvo;
+            if (l == null || r == null || (calca ? lb == null || rb == null : bracoEsq == null || bracoDir == null || pescoco == null)) { log?.AppendLine("  logos: ossos do FM nao encontrados"); return null; }
+            Vector3 ladoEsq, ladoDir; float cy, yalvo;
             // Heights run from cy to yalvo: from the lower legs to the hips for shorts, and from
             // the hips to the neck for the shirt.
-            if (calca) { lado2 = l.Value; lado3 = r.Value; cy = (lb.Value.y + rb.Value.y) * 0.5f; yalvo = (l.Value.y + r.Value.y) * 0.5f; }
-            else { lado2 = props.Value; lado3 = prope.Value; cy = (l.Value.y + r.Value.y) * 0.5f; yalvo = pno.Value.y; }
-            float dx = lado2.x - lado3.x, dz = lado2.z - lado3.z, lb2 = MathF.Sqrt(dx * dx + dz * dz);
-            if (lb2 < 0.05f) { log?.AppendLine("  logos: largura do corpo invalida"); return null; }
+            if (calca) { ladoEsq = l.Value; ladoDir = r.Value; cy = (lb.Value.y + rb.Value.y) * 0.5f; yalvo = (l.Value.y + r.Value.y) * 0.5f; }
+            else { ladoEsq = bracoEsq.Value; ladoDir = bracoDir.Value; cy = (l.Value.y + r.Value.y) * 0.5f; yalvo = pescoco.Value.y; }
+            float dx = ladoEsq.x - ladoDir.x, dz = ladoEsq.z - ladoDir.z, largura = MathF.Sqrt(dx * dx + dz * dz);
+            if (largura < 0.05f) { log?.AppendLine("  logos: largura do corpo invalida"); return null; }
             // (dx, dz) is now the unit side-to-side direction and (px, pz) the perpendicular that
             // serves as the facing direction. The 0.05 check above keeps this division away from a
             // near-zero width.
-            dx /= lb2; dz /= lb2; float px = dz, pz = -dx;
-            float cx = (lado2.x + lado3.x) * 0.5f, cz = (lado2.z + lado3.z) * 0.5f;
+            dx /= largura; dz /= largura; float px = dz, pz = -dx;
+            float cx = (ladoEsq.x + ladoDir.x) * 0.5f, cz = (ladoEsq.z + ladoDir.z) * 0.5f;
             // Qual dos lados é o da frente muda de modelo para modelo: decide pelas normais de uma amostra dos vértices
             double contatras = 0;
             // Each seventh vertex adds its side along p, as a sign, times its normal's component
@@ -82,19 +82,19 @@ namespace ManagerSuite
             {
                 if (!usar[i]) continue;
                 float a, top, lx, ly;
-                // a is measured in half-widths from the centre: 1 lands on lado2's bone and
-                // negative values move toward lado3, so the mark mirrors the crest.
-                if (i == Escudo) { a = pad.Item1; top = pad.Item2; ly = lx = pad.Item3 * lb2; }
-                else if (i == Marca) { a = -pad.Item1; top = pad.Item2; ly = lx = pad.Item3 * MarcaFator * lb2; }
-                else if (calca) { a = pad.Item1; top = pad.Item2 + PatroCalcaAcima; lx = PatroCalcaLargura * lb2; ly = lx / PatroProporcao; }
-                else { a = 0; top = pad.Item2 - PatroAbaixo; lx = PatroLargura * lb2; ly = lx / PatroProporcao; }
+                // a is measured in half-widths from the centre: 1 lands on ladoEsq's bone and
+                // negative values move toward ladoDir, so the mark mirrors the crest.
+                if (i == Escudo) { a = pad.Item1; top = pad.Item2; ly = lx = pad.Item3 * largura; }
+                else if (i == Marca) { a = -pad.Item1; top = pad.Item2; ly = lx = pad.Item3 * MarcaFator * largura; }
+                else if (calca) { a = pad.Item1; top = pad.Item2 + PatroCalcaAcima; lx = PatroCalcaLargura * largura; ly = lx / PatroProporcao; }
+                else { a = 0; top = pad.Item2 - PatroAbaixo; lx = PatroLargura * largura; ly = lx / PatroProporcao; }
                 // At size 100 on a 0.40 m body, the default crest is 0.22 × 0.40 = 0.088, times
                 // 1.3, about 0.114 m.
                 float fator = tamanho[i] / 100f * Maior;
                 lx *= fator; ly *= fator;
                 // lado and altura are divided by 1000, which matches the log's conversion between
                 // metres and millimetres.
-                float off = a * lb2 * 0.5f + lado[i] / 1000f;
+                float off = a * largura * 0.5f + lado[i] / 1000f;
                 float ox = cx + dx * off, oz = cz + dz * off;
                 // The shirt default top of 0.80 places the logo 80% of the way from the hips to
                 // the neck.
@@ -105,13 +105,13 @@ namespace ManagerSuite
                     float ux = v[k].x - ox, yy = v[k].y - oy, zz = v[k].z - oz;
                     // Values from 0 to 1 fall inside the rectangle centred on (ox, oy, oz). x
                     // follows the side-to-side axis and y is world height.
-                    float ox2 = (ux * dx + zz * dz) / lx + 0.5f, oy2 = yy / ly + 0.5f;
+                    float xLogo = (ux * dx + zz * dz) / lx + 0.5f, yLogo = yy / ly + 0.5f;
                     // A vertex needs a normal that points no more than slightly backward and must
                     // lie on the front half. A back vertex gets z = 0 even when it falls inside
                     // the rectangle.
                     bool front = (n[k].x * px + n[k].z * pz > -0.15f) && ((v[k].x - cx) * px + (v[k].z - cz) * pz) > 0f;
-                    uv[k] = V3(ox2, oy2, front ? 1f : 0f);
-                    if (front && ox2 >= 0 && ox2 <= 1 && oy2 >= 0 && oy2 <= 1) inside++;
+                    uv[k] = V3(xLogo, yLogo, front ? 1f : 0f);
+                    if (front && xLogo >= 0 && xLogo <= 1 && yLogo >= 0 && yLogo <= 1) inside++;
                 }
                 coords[i] = uv;
                 log?.AppendLine($"  logos: {Nomes[i]} em ({a:+0.00;-0.00}, {top:0.00}) {lx * 1000:0}x{ly * 1000:0} mm, {inside} pontos dentro");
@@ -143,7 +143,7 @@ namespace ManagerSuite
         // Posições padrão da camisa e do calção
         private static readonly (float, float, float) PadraoCima = (0.58f, 0.80f, 0.22f);
         /// <summary>
-        /// For shorts, a = 1.35 places the logo past the upper-leg bone on lado2's side.
+        /// For shorts, a = 1.35 places the logo past the upper-leg bone on ladoEsq's side.
         /// </summary>
         private static readonly (float, float, float) PadraoCalca = (1.35f, 0.60f, 0.31f);
     }
