@@ -196,7 +196,7 @@ internal static class MyHeadAba {
             if (rolavel == null && e.TryCast<ScrollView>() != null) rolavel = e;
         }
         Aviso("HeadTabView nao achado acima da grade; uso o pai do ScrollView. Caminho:" + caminho.ToString());
-        return rolavel?.hierarchy.parent ?? ((VisualElement)grade).hierarchy.parent;
+        return rolavel?.hierarchy.parent ?? grade.hierarchy.parent;
     }
 
     /// <summary>
@@ -369,7 +369,7 @@ internal static class MyHeadAba {
         var btn = new Button();
         btn.text = dir < 0 ? "<" : ">";
         btn.RemoveFromClassList("unity-button");
-        btn.clicked += (Il2CppSystem.Action)new Action(() => {
+        btn.clicked += new Action(() => {
             // Value 12.3 with step 1 rounds to 12, then becomes 13; the clamp keeps it in range.
             // Setting value notifies, so Passo sees the change against Ultimo and saves it like a
             // drag.
