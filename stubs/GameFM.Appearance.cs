@@ -14,7 +14,6 @@ using FM.Graphics.CharacterBuilder.AssetRegistry.Data;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using ListaIl2 = Il2CppSystem.Collections.Generic;
 
 namespace FM.Graphics.CharacterBuilder
 {
@@ -139,7 +138,7 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
 
         /// <summary>Renderers under root, split into caps (a material named "Cap...") and the rest; each
         /// renderer gets its own instances of its materials.</summary>
-        public static void Collect(Transform root, ListaIl2.List<Renderer> strands, ListaIl2.List<Renderer> caps,
+        public static void Collect(Transform root, Il2CppSystem.Collections.Generic.List<Renderer> strands, Il2CppSystem.Collections.Generic.List<Renderer> caps,
                                    List<Material> strandMats, List<Material> capMats)
         {
             foreach (var r in root.GetComponentsInChildren<Renderer>(true))
@@ -164,10 +163,10 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
     /// <summary>The hair part: its strand and cap renderers and their material instances.</summary>
     public class AppearanceHairObject : MonoBehaviour
     {
-        public ListaIl2.List<Renderer> m_hairRenderers = new();
-        public ListaIl2.List<Renderer> m_hairCapRenderers = new();
-        public ListaIl2.List<Material> m_hairMaterialInstances = new();
-        public ListaIl2.List<Material> m_hairCapMaterialInstances = new();
+        public Il2CppSystem.Collections.Generic.List<Renderer> m_hairRenderers = new();
+        public Il2CppSystem.Collections.Generic.List<Renderer> m_hairCapRenderers = new();
+        public Il2CppSystem.Collections.Generic.List<Material> m_hairMaterialInstances = new();
+        public Il2CppSystem.Collections.Generic.List<Material> m_hairCapMaterialInstances = new();
         /// <summary>The colour table the hair materials read (_LUT).</summary>
         public Texture m_colourLUT;
         public bool m_initialised;
@@ -206,8 +205,8 @@ namespace FM.Graphics.CharacterBuilder.AppearanceController
     /// <summary>The beard part: strand and cap renderers, one material instance each.</summary>
     public class AppearanceFacialHairObject : MonoBehaviour
     {
-        public ListaIl2.List<Renderer> m_beardRenderers = new();
-        public ListaIl2.List<Renderer> m_beardCapRenderers = new();
+        public Il2CppSystem.Collections.Generic.List<Renderer> m_beardRenderers = new();
+        public Il2CppSystem.Collections.Generic.List<Renderer> m_beardCapRenderers = new();
         public Material m_beardMaterialInstance;
         public Material m_beardCapMaterialInstance;
         public Texture m_colourLUT;

@@ -13,7 +13,6 @@ using FM.Graphics;
 using FM.Graphics.CharacterBuilder.AppearanceController;
 using FM.Graphics.Portraits;
 using UnityEngine;
-using ListaIl2 = Il2CppSystem.Collections.Generic;
 
 namespace FM.Graphics
 {
@@ -125,8 +124,8 @@ namespace FM.Graphics.Portraits
             public PortraitRequest() { }
         }
 
-        public ListaIl2.List<Rig> m_rigs = new();
-        public ListaIl2.Queue<PortraitRequest> m_requests = new();
+        public Il2CppSystem.Collections.Generic.List<Rig> m_rigs = new();
+        public Il2CppSystem.Collections.Generic.Queue<PortraitRequest> m_requests = new();
         private readonly Dictionary<int, (PortraitRequest Pedido, Rig Rig)> emCurso = new();
         private int proximoId;
 
@@ -203,7 +202,7 @@ namespace FM.UI
         public static NewGenPortraitManager Instance { get; private set; }
         public NewgenPortraitRenderer m_renderer;
         /// <summary>Portraits made, by resource id and description.</summary>
-        public ListaIl2.Dictionary<string, Texture> m_cache = new();
+        public Il2CppSystem.Collections.Generic.Dictionary<string, Texture> m_cache = new();
 
         public NewGenPortraitManager() { }
 

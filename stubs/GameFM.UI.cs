@@ -14,7 +14,6 @@ using SI.Bindable;
 using SI.Bindable.Events;
 using SI.Match;
 using UnityEngine;
-using ListaIl2 = Il2CppSystem.Collections.Generic;
 
 namespace FM.UI
 {
@@ -162,7 +161,7 @@ namespace FM.UI
             foreach (var (caminho, campo) in selections ?? Selections)
             {
                 if (!vinculadas.Contains(bindings))
-                    bindings.Bind(caminho, this, new Bindings.ValueChangedCallback((System.Action<Bindings.Key, TypedValue>)((_, v) => OnSelection(campo, v.AsInt()))));
+                    bindings.Bind(caminho, this, new Bindings.ValueChangedCallback((_, v) => OnSelection(campo, v.AsInt())));
                 var k = Bindings.GetKey(caminho);
                 if (m_appearanceController != null)
                     bindings.Set(ref k, TypedValue.Create((int)typeof(AppearanceData).GetField(campo).GetValue(m_appearanceController.m_currentAppearanceData)), Bindings.SetFlags.None);
@@ -200,8 +199,8 @@ namespace FM.UI
         public AppearanceController m_rig;
         public int m_size = 256;
         public GenerateManagerCloseupRequest m_currentRequest;
-        public ListaIl2.Queue<GenerateManagerCloseupRequest> m_closeupRequests = new();
-        public ListaIl2.Dictionary<int, Texture2D> m_closeupCache = new();
+        public Il2CppSystem.Collections.Generic.Queue<GenerateManagerCloseupRequest> m_closeupRequests = new();
+        public Il2CppSystem.Collections.Generic.Dictionary<int, Texture2D> m_closeupCache = new();
 
         public ManagerCloseupShotGenerator() { }
 

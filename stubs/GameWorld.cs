@@ -134,8 +134,8 @@ namespace GameStubs
             GameSubsystems.Register(Vinculos = new BindingSubsystem());
             SI.UI.Image.Fonte = id => imagensDoJogo.Contains(id) ? Miniatura(id) : null;
             Idioma(false);
-            uber = Sombra("FM/Character/FMUber", 2f, "_BaseMap", "_BumpMap", "_MOS", "_LUT");
-            fios = Sombra("FM/Character/Hair/HairLit", 0f, "_BaseMap", "_BumpMap", "_LUT");
+            uber = Sombreador("FM/Character/FMUber", 2f, "_BaseMap", "_BumpMap", "_MOS", "_LUT");
+            fios = Sombreador("FM/Character/Hair/HairLit", 0f, "_BaseMap", "_BumpMap", "_LUT");
             lut = Textura("HairColourLUT", new Color(.35f, .25f, .15f), 16);
             pele = Mat("Skin_Body", uber, new Color(.85f, .65f, .5f), false);
             sobrancelha = Mat("HairEyebrow_Mat", uber, new Color(.2f, .15f, .1f), false);
@@ -553,11 +553,11 @@ namespace GameStubs
                 // blend shapes and their weights, e.g. the body-weight ones
                 if (r is SkinnedMeshRenderer smr && malha != null && malha.blendShapeCount > 0)
                     sb.Append(" shapes " + string.Join(",", Enumerable.Range(0, malha.blendShapeCount).Select(k => $"{malha.GetBlendShapeName(k)}={smr.GetBlendShapeWeight(k):0.#}")));
-                foreach (var m in (Material[])r.sharedMaterials)
+                foreach (var m in r.sharedMaterials)
                 {
                     if (m == null) continue;
                     sb.Append($"; material '{m.name}' ({m.shader?.name})");
-                    foreach (var nome in (string[])m.GetTexturePropertyNames())
+                    foreach (var nome in m.GetTexturePropertyNames())
                         if (m.GetTexture(nome) is Texture t) sb.Append($" {nome}={Desc(t)}");
                 }
             }
@@ -612,16 +612,16 @@ namespace GameStubs
             return dc;
         }
 
-        private static HairRegistry Registro(string nome, GameObject[] p)
+        private static HairRegistry Registro(string nome, GameObject[] prefabs)
         {
             var r = new HairRegistry { name = nome };
-            var ch = new[] { HairLength.Bald, HairLength.Short, HairLength.Short, HairLength.Long };
-            r.m_headHairs.m_assets = Enumerable.Range(0, 4).Select(i => new HeadHairItem { m_name = p[i].name, m_assetReference = Ref(p[i]), m_hairLength = ch[i] }).ToArray();
+            var comprimentos = new[] { HairLength.Bald, HairLength.Short, HairLength.Short, HairLength.Long };
+            r.m_headHairs.m_assets = Enumerable.Range(0, 4).Select(i => new HeadHairItem { m_name = prefabs[i].name, m_assetReference = Ref(prefabs[i]), m_hairLength = comprimentos[i] }).ToArray();
             r.m_facialHairs.m_assets = new[]
             {
                 new FacialHairItem { m_name = "None", m_length = FacialHairLength.None },
-                new FacialHairItem { m_name = "Stubble_01", m_assetReference = Ref(p[4]), m_length = FacialHairLength.Stubble },
-                new FacialHairItem { m_name = "Beard_01", m_assetReference = Ref(p[5]), m_length = FacialHairLength.Short },
+                new FacialHairItem { m_name = "Stubble_01", m_assetReference = Ref(prefabs[4]), m_length = FacialHairLength.Stubble },
+                new FacialHairItem { m_name = "Beard_01", m_assetReference = Ref(prefabs[5]), m_length = FacialHairLength.Short },
             };
             return r;
         }
@@ -707,13 +707,13 @@ namespace GameStubs
             var grupo = new GameObject(barba ? "Facial Hair" : "Hair");
             grupo.transform.SetParent(go.transform, false);
             var cor = new Color(.3f, .2f, .1f);
-            var fios1 = fio == null ? null : Peca(grupo.transform, nome + "_LOD0", ossos, Mat("Hair_" + nome, fios, cor, true), fio);
+            var smrFios = fio == null ? null : Peca(grupo.transform, nome + "_LOD0", ossos, Mat("Hair_" + nome, fios, cor, true), fio);
             Peca(grupo.transform, nome + "_Cap_LOD0", ossos, Mat("CapHair_" + nome, uber, cor, true), barba ? fio : Touca);
             if (pano)
             {
                 var c = go.AddComponent<MagicaCloth>();
                 c.SerializeData.clothType = ClothProcess.ClothType.MeshCloth;
-                c.SerializeData.sourceRenderers.Add(fios1);
+                c.SerializeData.sourceRenderers.Add(smrFios);
             }
             return go;
         }
@@ -758,7 +758,7 @@ namespace GameStubs
             return smr;
         }
 
-        private static Shader Sombra(string nome, float cull, params string[] texturas)
+        private static Shader Sombreador(string nome, float cull, params string[] texturas)
         {
             var s = new Shader(nome).ComPropriedade("_BaseColor", Color.white).ComPropriedade("_Cull", cull);
             foreach (var t in texturas) s.ComTextura(t, t == "_BumpMap" ? "bump" : "white");

@@ -239,7 +239,7 @@ namespace UnityEngine
         internal readonly List<Component> Componentes = new();
         internal bool ativoProprio = true;
 
-        internal GameObject(string name, bool semTransform)
+        internal GameObject(string name, bool comTransform)
         {
             this.name = name;
             Componentes.Add(new Transform { gameObject = this });
