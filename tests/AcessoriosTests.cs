@@ -1,4 +1,4 @@
-// Accessories (issue 8) through the stand-in world's editor: a hat and glasses from packages made
+// Accessories through the stand-in world's editor: a hat and glasses from packages made
 // by Pacotes show in their grids with thumbnails, are worn when picked (the hat from the hair grid,
 // its hair in place of the game's, the glasses with a lens) and come off, as does a bracelet from
 // the wrist grid; then the rules: the hair squeezed under a hat without hair of its own, the hat's
@@ -50,7 +50,7 @@ public class AcessoriosTests
     private static Renderer[] Todos(string nome) => VestirTests.Todos(Avatar, nome);
 
     [Fact]
-    public void J11_ChapeuEOculosNasGradesVestidosETirados()
+    public void ChapeuEOculosNasGradesVestidosETirados()
     {
         var cabeloDoChapeu = Path.Combine(Roupas, "hat_hair", "bone.fmcloth");
         Pacotes.Fio(cabeloDoChapeu, "cabelo", 1.8f);
@@ -70,7 +70,7 @@ public class AcessoriosTests
 
             Mundo.Escolher(Linha("Accessories/Glasses", "FMManagerSuite_Acess_aro"));
             VestirTests.Ate(() => Todos("FMManagerSuite_Acess_oculos").Length == 1);
-            var lente = ((Material[])Todos("FMManagerSuite_Acess_oculos")[0].sharedMaterials)[1];
+            var lente = Todos("FMManagerSuite_Acess_oculos")[0].sharedMaterials[1];
             Assert.Equal(("FMManagerSuite_Lente", 3000), (lente.name, lente.renderQueue));
 
             // um cabelo da grade tira o chapeu; a primeira linha dos oculos, os oculos
@@ -86,7 +86,7 @@ public class AcessoriosTests
 
     // a pick in the right wrist grid sets the avatar's index: the piece is worn; row 1 takes it off
     [Fact]
-    public void J11_APulseiraEscolhidaNaGradeDoPulsoEVestidaEALinha1ATira()
+    public void APulseiraEscolhidaNaGradeDoPulsoEVestidaEALinha1ATira()
     {
         Mundo.Escolher(Linha("Accessories/Wristwear", "FMManagerSuite_Acess_pulseira"), 2);
         VestirTests.Ate(() => Todos("FMManagerSuite_Acess_pulso_d").Length == 1);

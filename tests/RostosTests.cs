@@ -142,7 +142,7 @@ public class RostosTests
         NoEditor(ac =>
         {
             var cabeca = UnityEngine.Object.FindObjectsOfType<UIDocument>().SelectMany(d => d.rootVisualElement.Query<SIMenu>().ToList()).Single(m => m.name == "Head");
-            var sem = ((MenuTemplate.MenuData[])cabeca.m_items).Where(i => i != null && Categorias.ChaveDe(i.m_label.GameID) != "fc_regions").ToArray();
+            var sem = cabeca.m_items.Where(i => i != null && Categorias.ChaveDe(i.m_label.GameID) != "fc_regions").ToArray();
             Assert.Contains(sem, i => i.m_label.GetTranslatedString() == "Face Paint");
             cabeca.BuildChoices(sem);
             Assert.Contains(cabeca.m_choices, c => c.choice.text == "Face Regions (FC)");

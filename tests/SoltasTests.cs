@@ -28,7 +28,7 @@ public class SoltasTests
     }
 
     [Fact]
-    public void J8_CadaSoltaTemUmaLinhaComMiniaturaNaGradeDoSeuLugar()
+    public void CadaSoltaTemUmaLinhaComMiniaturaNaGradeDoSeuLugar()
     {
         _ = Jogo.Pasta;
         Mundo.AbrirEditor();
@@ -37,7 +37,7 @@ public class SoltasTests
     }
 
     [Fact]
-    public void J8_AsSoltasSaoVestidasNoLugarDasPecasDoJogoQueVoltamNaTroca()
+    public void AsSoltasSaoVestidasNoLugarDasPecasDoJogoQueVoltamNaTroca()
     {
         File.WriteAllText(Path.Combine(Jogo.Pasta, "wardrobe", "bottom.ini"), "dy=0.05");
         Escolher("Tops", "FMManagerSuite_Solta_camisa_solta");

@@ -23,7 +23,7 @@ public class TarefasTests
     private static void Save(string treinador, string clube) => Mundo.Carregar(treinador, clube, "Clube " + clube);
 
     [Fact]
-    public void J2_OMaterialCopiadoVaiParaODespejoEApagarOArquivoDesliga()
+    public void OMaterialCopiadoVaiParaODespejoEApagarOArquivoDesliga()
     {
         var marca = Path.Combine(Jogo.Pasta, "diagnostics.txt");
         File.WriteAllText(marca, "");
@@ -31,9 +31,9 @@ public class TarefasTests
         try
         {
             var jogo = Mundo.Avatar.GetComponentsInChildren<Renderer>(true).First(r => r.name == "Top_TShirt_01_LOD0").sharedMaterial;
-            var mat = Tenis.CriarMaterial(new Material(jogo) { name = "J2 teste (Clone)" }, new Pacote { Png = Png(4) }, Ajuste.Ler("-"), "FMManagerSuite_J2", Tenis.Tecido, new StringBuilder(), out _);
+            var mat = Tenis.CriarMaterial(new Material(jogo) { name = "Diag teste (Clone)" }, new Pacote { Png = Png(4) }, Ajuste.Ler("-"), "FMManagerSuite_Diag", Tenis.Tecido, new StringBuilder(), out _);
             Assert.NotNull(mat);
-            var d = Path.Combine(Jogo.Pasta, "dump", "material_J2_teste_");
+            var d = Path.Combine(Jogo.Pasta, "dump", "material_Diag_teste_");
             Assert.Contains("shader='FM/Character/FMUber'", File.ReadAllText(Path.Combine(d, "material.txt")));
             Assert.Equal(4 * 4 * 4, new FileInfo(Path.Combine(d, "_BaseMap_4x4_lin.rgba")).Length);
         }
@@ -43,7 +43,7 @@ public class TarefasTests
     }
 
     [Fact]
-    public void J3_APoseSaiADezPorSegundoEParaComOAvisoVelho()
+    public void APoseSaiADezPorSegundoEParaComOAvisoVelho()
     {
         var vivo = Em("dump", "live", "enabled");
         File.WriteAllText(vivo, "");
@@ -68,7 +68,7 @@ public class TarefasTests
     }
 
     [Fact]
-    public void J4_OsMenusDoEditorGanhamOsBotoesDaSuite()
+    public void OsMenusDoEditorGanhamOsBotoesDaSuite()
     {
         _ = Jogo.Pasta;
         Mundo.AbrirEditor();
@@ -81,7 +81,7 @@ public class TarefasTests
     // categories.txt wins over the logo rule ('#' comments, spaces trimmed); Lapel Badges shows the
     // game's rows again after a logo button, and its clicks keep the game's row.
     [Fact]
-    public void J5_CadaBotaoMostraAsLinhasDaSuaChave()
+    public void CadaBotaoMostraAsLinhasDaSuaChave()
     {
         var categorias = Em("wardrobe", "categories.txt");
         File.WriteAllText(categorias, "# crest b fica no patrocinador\n FMManagerSuite_Logo_crest_1 = logo_sponsor\n");
@@ -100,10 +100,10 @@ public class TarefasTests
     }
 
     [Fact]
-    public void J6_ALinhaDoTroncoMostraAMiniaturaDoPacoteComOSelo()
+    public void ALinhaDoTroncoMostraAMiniaturaDoPacoteComOSelo()
     {
         var corpo = Em("wardrobe", "body.fmcloth");
-        Pacotes.Tronco(corpo, "j6");                              // its miniatura.png is 4x4
+        Pacotes.Tronco(corpo, "camisa_miniatura");                // its miniatura.png is 4x4
         try
         {
             Mundo.AbrirEditor();
@@ -117,7 +117,7 @@ public class TarefasTests
     }
 
     // The game started with fmms_shaders.bundle beside the DLL (the placeholder the plug-in ships): ShaderEA loads it anew.
-    private static void ShaderEa(bool tentou, bool falhou, int proximo)
+    private static void EstadoShaderEA(bool tentou, bool falhou, int proximo)
     {
         void Pôr(string campo, object v) => typeof(ShaderEA).GetField(campo, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, v);
         Pôr("tentou", tentou); Pôr("falhou", falhou); Pôr("proximo", proximo);
@@ -125,14 +125,14 @@ public class TarefasTests
     }
 
     [Fact]
-    public void J16_OsShadersDoBundleVestemOsMateriaisDaSuiteEShiftF7Alterna()
+    public void OsShadersDoBundleVestemOsMateriaisDaSuiteEShiftF7Alterna()
     {
         var arq = Path.Combine(Jogo.Pasta, "fmms_shaders.bundle");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "plugin", "fmms_shaders.bundle"), arq, true);
         var tons = Path.Combine(Jogo.Pasta, "wardrobe", "skin", "skin.txt");
         Directory.CreateDirectory(Path.GetDirectoryName(tons));
         File.WriteAllLines(tons, new[] { "", "", "0.8 0.4 0.28" });   // the avatar's tone 2: twice a package's skin colour
-        ShaderEa(false, false, 0);
+        EstadoShaderEA(false, false, 0);
         try
         {
             Quadros.Rodar(12);
@@ -152,11 +152,11 @@ public class TarefasTests
             Mundo.Tecla("shift+F7");
             Assert.Equal(new[] { "TecidoEA", "PeleEA", "VidroEA" }, new[] { roupa, pele, lente }.Select(m => m.shader.name));
         }
-        finally { File.Delete(arq); File.Delete(tons); ShaderEa(true, true, 4); }
+        finally { File.Delete(arq); File.Delete(tons); EstadoShaderEA(true, true, 4); }
     }
 
     [Fact]
-    public void J20_OCloseupDoUsuarioEAFotoDaSuiteSenaoADoManagerPhoto()
+    public void OCloseupDoUsuarioEAFotoDaSuiteSenaoADoManagerPhoto()
     {
         _ = Jogo.Pasta;
         Save("2001", "20");
@@ -181,7 +181,7 @@ public class TarefasTests
         .SelectMany(d => d.rootVisualElement.Query<GridSelector>().ToList()).Single(g => g.name == grade && g.panel != null).SelectedIndex;
 
     [Fact]
-    public void J21_CadaSaveTemSuaPastaEAGradeDeLogosSegueOSave()
+    public void CadaSaveTemSuaPastaEAGradeDeLogosSegueOSave()
     {
         var raiz = Path.Combine(Jogo.Pasta, "wardrobe", "saves");
         Save("", "");
@@ -211,7 +211,7 @@ public class TarefasTests
     }
 
     [Fact]
-    public void J22_APartidaRecebeOCabeloDoConfirm()
+    public void APartidaRecebeOCabeloDoConfirm()
     {
         _ = Jogo.Pasta;
         Save("2201", "22");
@@ -246,7 +246,7 @@ public class TarefasTests
     }
 
     [Fact]
-    public void J23_AsTrocasDeCabeloEAsChamadasDoEditorVaoParaOLog()
+    public void AsTrocasDeCabeloEAsChamadasDoEditorVaoParaOLog()
     {
         _ = Jogo.Pasta;
         Mundo.AbrirEditor();

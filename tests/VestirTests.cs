@@ -40,7 +40,7 @@ public class VestirTests
     private static string[] Desde(int i, string trecho) { lock (Jogo.Log) return Jogo.Log.Skip(i).Where(l => l.Contains(trecho)).ToArray(); }
 
     [Fact]
-    public void J7_OTroncoDoPacoteTomaOLugarDaCamisaDoJogo()
+    public void OTroncoDoPacoteTomaOLugarDaCamisaDoJogo()
     {
         File.WriteAllText(Path.Combine(Jogo.Pasta, "wardrobe", "body.ini"), "dy=0.05");
         Pacotes.Tronco(Corpo, "camisa_teste");
@@ -57,7 +57,7 @@ public class VestirTests
     }
 
     [Fact]
-    public void J9_CabeloEBarbaDoPacoteComACorDoEditor()
+    public void CabeloEBarbaDoPacoteComACorDoEditor()
     {
         Escolher("Hair", 5);
         Escolher("Facial Hair", 4);
@@ -77,7 +77,7 @@ public class VestirTests
     }
 
     [Fact]
-    public void J15_OTroncoSegueOPesoDoCorpoDoJogo()
+    public void OTroncoSegueOPesoDoCorpoDoJogo()
     {
         Pacotes.Tronco(Corpo, "camisa_peso");
         Escolher("Tops", 4);
@@ -91,7 +91,7 @@ public class VestirTests
     }
 
     [Fact]
-    public void J18_ORetratoDoJogoVesteAsPecasEAsTiraEAFotoDoConfirmEsperaPorElas()
+    public void ORetratoDoJogoVesteAsPecasEAsTiraEAFotoDoConfirmEsperaPorElas()
     {
         Pacotes.Tronco(Corpo, "camisa_retrato");
         Escolher("Tops", 4);
@@ -132,7 +132,7 @@ public class VestirTests
     // In a save whose portrait request has not been seen yet, Vigia knows the user's rig whatever
     // suite clothes are worn, and leaves another manager's rig alone.
     [Fact]
-    public void J18_NumSaveNovoORetratoDoUsuarioEReconhecidoComAsRoupasDaSuite()
+    public void NumSaveNovoORetratoDoUsuarioEReconhecidoComAsRoupasDaSuite()
     {
         Pacotes.Tronco(Corpo, "camisa_save_novo");
         try
@@ -158,7 +158,7 @@ public class VestirTests
     }
 
     [Fact]
-    public void J24_MalhaEMaterialDaPecaTiradaSaoDestruidos()
+    public void MalhaEMaterialDaPecaTiradaSaoDestruidos()
     {
         Pacotes.Tronco(Corpo, "camisa_limpeza");
         Escolher("Tops", 4);
