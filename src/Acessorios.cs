@@ -16,7 +16,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
 using FM.Graphics.CharacterBuilder.AppearanceController;
 using FM.Graphics.CharacterBuilder.AssetRegistry;
